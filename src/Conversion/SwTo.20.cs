@@ -1,0 +1,6 @@
+namespace Fennetec.Addin.SW.Conversion
+{
+    public static partial class SwTo
+    {
+    }
+}

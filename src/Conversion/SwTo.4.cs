@@ -1,0 +1,89 @@
+/*
+ * Turns layout editor objects, read as dynamic Python objects, into SolidWorks sketch entities and
+ * relations, with each handler tagged by a SwTo name. The circle handler holds the Python lock
+ * while it reads the object, scales the center and radius to meters, and creates the circle. It
+ * then applies the construction flag, binds the center point and registers the circle in the
+ * cache. The constraint handlers only pass the referenced members and a relation constant to
+ * ConstrainOne or ConstrainTwo.
+ */
+using System;
+using SolidWorks.Interop.sldworks;
+using Python.Runtime;
+
+namespace Fennetec.Addin.SW.Conversion
+{
+    /// <summary>
+    /// Static class responsible for converting LayoutEditor output into SolidWorks API objects.
+    /// Uses SwToAttribute methodology for clean, modular entity creation.
+    /// </summary>
+    public static partial class SwTo
+    {
+        // ====================================================================
+        // GEOMETRIC ENTITIES
+        // ====================================================================
+
+        [SwTo("Circle")]
+        private static object CreateCircle(dynamic circle, SketchContext context, EntityCache cache)
+        {
+            // The lock is held for the whole body because every read of circle's members,
+            // including the id cast at the end, touches Python objects.
+            using (Py.GIL())
+            {
+                // 1. Convert center point coordinates to meters
+                var c = PointToMeters(circle.center); 
+                
+                // 2. Hydrate Scalar: Extract radius and scale to meters
+                var radiusUnits = (double)ToMeters(circle.radius);
+
+                // 3. Grounding: Direct committed API invocation
+                var swCircle = context.SketchManager.CreateCircleByRadius(
+                    c.Item1, c.Item2, c.Item3, 
+                    radiusUnits);
+
+                // A null result means no circle was created, so the construction flag, point
+                // binding and cache registration are all skipped.
+                if (swCircle == null) return null;
+
+                // Construction Geometry Handling
+                SetConstruction(swCircle, circle);
+                
+                if (swCircle is SolidWorks.Interop.sldworks.SketchArc swArc)
+                {
+                    // The center point is passed as a lambda, so it is fetched from the arc only
+                    // when BindPoint invokes it.
+                    BindPoint((Func<SketchPoint>)(() => swArc.GetCenterPoint2() as SketchPoint), circle.center, context, cache);
+                }
+
+                // 4. Registry: Register entity in cache for subsequent link creation (e.g. Center Point entity bindings)
+                string id = (string)circle.id;
+                cache.Register(swCircle, id, circle);
+                
+                return swCircle;
+            }
+        }
+
+        // ====================================================================
+        // SKETCH CONSTRAINTS
+        // ====================================================================
+
+        [SwTo("HorizontalConstraint")]
+        private static object CreateHorizontalConstraint(dynamic c, SketchContext ctx, EntityCache cache) =>
+            ConstrainOne(c.line, SG_HORIZONTAL, ctx, cache);
+
+        [SwTo("VerticalConstraint")]
+        private static object CreateVerticalConstraint(dynamic c, SketchContext ctx, EntityCache cache) =>
+            ConstrainOne(c.line, SG_VERTICAL, ctx, cache);
+
+        /// <summary>
+        /// The point variants pass two members, first and second, to ConstrainTwo, while the line
+        /// variants pass one line to ConstrainOne.
+        /// </summary>
+        [SwTo("HorizontalPointsConstraint")]
+        private static object CreateHorizontalPointsConstraint(dynamic c, SketchContext ctx, EntityCache cache) =>
+            ConstrainTwo(c.first, c.second, SG_HORIZONTAL_POINTS, ctx, cache);
+
+        [SwTo("VerticalPointsConstraint")]
+        private static object CreateVerticalPointsConstraint(dynamic c, SketchContext ctx, EntityCache cache) =>
+            ConstrainTwo(c.first, c.second, SG_VERTICAL_POINTS, ctx, cache);
+    }
+}

@@ -1,0 +1,86 @@
+/*
+ * Each converter is tagged with an SwTo attribute naming one dimension kind. It reads a
+ * scripting-model dimension under the Python GIL and resolves its referenced geometry through
+ * SwRegistry.ToSw. It then converts the value and label position to meters and passes everything
+ * to ApplyDimension. If referenced geometry does not resolve, it returns null and makes no
+ * dimension.
+ */
+using Python.Runtime;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
+
+namespace Fennetec.Addin.SW.Conversion
+{
+    public static partial class SwTo
+    {
+        #region Dimensions
+
+        [SwTo("RadialDimension")]
+        private static object? CreateRadialDimension(dynamic dimension, SketchContext context, EntityCache? cache)
+        {
+            // Every read of the dynamic Python object happens inside this block, which holds the
+            // interpreter lock those accesses require.
+            using (Py.GIL())
+            {
+                object? entity = SwRegistry.ToSw(dimension.entity, context, cache);
+                // Unresolved geometry skips the dimension and returns null before any value or
+                // position is read.
+                if (entity == null)
+                    return null;
+
+                var args = new object?[] { entity };
+                var (swTextX, swTextY, swTextZ) = PointToMeters2D((object)dimension.text_position);
+                double distance = (double)SwTo.ToMeters(dimension.value);
+                bool isDriving = (bool)dimension.is_driving;
+
+                return ApplyDimension(args, (swTextX, swTextY, swTextZ), distance, isDriving, context, null, null);
+            }
+        }
+
+        [SwTo("DiameterDimension")]
+        private static object? CreateDiameterDimension(dynamic dimension, SketchContext context, EntityCache? cache)
+        {
+            using (Py.GIL())
+            {
+                object? entity = SwRegistry.ToSw(dimension.entity, context, cache);
+                if (entity == null)
+                    return null;
+
+                var args = new object?[] { entity };
+                var (swTextX, swTextY, swTextZ) = PointToMeters2D((object)dimension.text_position);
+                double distance = (double)SwTo.ToMeters(dimension.value);
+                bool isDriving = (bool)dimension.is_driving;
+
+                // This is the only converter that passes a callback; it makes the display
+                // dimension show as a diameter.
+                return ApplyDimension(args, (swTextX, swTextY, swTextZ), distance, isDriving, context, null, (DisplayDimension dim) =>
+                {
+                    dim.Diametric = true;
+                });
+            }
+        }
+
+        [SwTo("ConcentricDimension")]
+        private static object? CreateConcentricDimension(dynamic dimension, SketchContext context, EntityCache? cache)
+        {
+            using (Py.GIL())
+            {
+                object? first = SwRegistry.ToSw(dimension.first, context, cache);
+                object? second = SwRegistry.ToSw(dimension.second, context, cache);
+                // Both references must resolve; if either is missing, nothing is created.
+                if (first == null || second == null)
+                    return null;
+
+                // The two entities are passed in model order, first then second.
+                var args = new object?[] { first, second };
+                var (swTextX, swTextY, swTextZ) = PointToMeters2D((object)dimension.text_position);
+                double distance = (double)SwTo.ToMeters(dimension.value);
+                bool isDriving = (bool)dimension.is_driving;
+
+                return ApplyDimension(args, (swTextX, swTextY, swTextZ), distance, isDriving, context, null, null);
+            }
+        }
+
+        #endregion
+    }
+}

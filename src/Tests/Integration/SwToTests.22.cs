@@ -1,0 +1,5 @@
+namespace Fennetec.Addin.SW.Tests.Integration;
+
+public partial class SwToTests
+{
+}

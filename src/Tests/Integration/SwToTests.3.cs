@@ -1,0 +1,77 @@
+/*
+ * Two integration tests build entities with the scripted design module, convert the sketch into
+ * the fixture's live CAD sketch through SwTo.Add and then inspect the result. Each design module
+ * is disposed before conversion, so only the built sketch object carries over. The point test
+ * reads the converted entity back from the cache and checks its millimetre coordinates, while the
+ * circle test counts segments on the fixture's active sketch.
+ */
+using System;
+using System.Linq;
+using NUnit.Framework;
+using SolidWorks.Interop.sldworks;
+using Fennetec.Addin.SW.Conversion;
+
+namespace Fennetec.Addin.SW.Tests.Integration
+{
+    public partial class SwToTests
+    {
+        [Test]
+        public void CreatePoint_WithCoordinates_CreatesSketchPoint()
+        {
+            using var fixture = new SketchFixture(_swApp);
+
+            // Declared outside the using block so the sketch stays reachable after the design
+            // module is disposed.
+            dynamic sketch;
+            using (var design = DesignModule.Acquire())
+            {
+                sketch = design.Module.Sketch();
+                sketch.add(design.Module.Point(id: "pt1", x: 50, y: 75, z: 0));
+            }
+
+            var cache = new EntityCache();
+            SwTo.Add(sketch, fixture, cache);
+
+            Assert.That(cache.Count, Is.GreaterThanOrEqualTo(1), 
+                "Expected at least 1 entity in cache");
+            Assert.That(cache.ContainsId("pt1"), Is.True, 
+                "Expected point 'pt1' in cache");
+            
+            var point = cache.GetSwEntity("pt1") as SketchPoint;
+            Assert.That(point, Is.Not.Null, "Expected SketchPoint for 'pt1'");
+            // The tolerance of 0.001 mm allows for floating-point error when converting units.
+            Assert.That(point.X.ToMm(), Is.EqualTo(50.0).Within(0.001), 
+                "X coordinate");
+            Assert.That(point.Y.ToMm(), Is.EqualTo(75.0).Within(0.001), 
+                "Y coordinate");
+        }
+
+        [Test]
+        public void CreateCircle_WithCenterAndRadius_CreatesCircle()
+        {
+            using var fixture = new SketchFixture(_swApp);
+
+            dynamic sketch;
+            using (var design = DesignModule.Acquire())
+            {
+                sketch = design.Module.Sketch();
+
+                // First create center point
+                var center = design.Module.Point(id: "center", x: 50, y: 50, z: 0);
+                sketch.add(center);
+                
+                // Then create circle with center reference
+                sketch.add(design.Module.Circle(id: "circle1", center: center, radius: 20));
+            }
+
+            var cache = new EntityCache();
+            SwTo.Add(sketch, fixture, cache);
+
+            // Exactly one segment is expected, so the centre point must not be counted among the
+            // segments; a null array counts as zero.
+            var segments = (fixture.ActiveSketch as Sketch).GetSketchSegments() as object[];
+            Assert.That(segments?.Length ?? 0, Is.EqualTo(1), 
+                "Expected 1 segment (circle)");
+        }
+    }
+}
