@@ -19,7 +19,7 @@ namespace Fennetec.Addin.SW.Conversion
     ///     Converts SolidWorks entities into EditorAPI entities; the handler methods
     ///     are marked with the SwFrom attribute and dispatched through the SwRegistry
     /// </summary>
-    public static class SwFrom
+    public static partial class SwFrom
     {
         private static int _sketchCounter = 0;
 

@@ -18,7 +18,6 @@ namespace Fennetec.Addin.SW.Conversion
 {
    public static partial class SwTo
    {
-      static PyObject _builtins;
       private const double PointMatchToleranceM = 1e-9;
       private const string SG_HORIZONTAL = "sgHORIZONTAL";
       private const string SG_VERTICAL = "sgVERTICAL";

@@ -9,7 +9,7 @@
  */
 using System;
 using Fennetec.Addin.SW.Conversion;
-using Fennetec.Addin.SW.Conversion.SwTo;
+using static Fennetec.Addin.SW.Conversion.SwTo;
 using NUnit.Framework;
 using Python.Runtime;
 using SolidWorks.Interop.sldworks;

@@ -10,7 +10,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 {
     [TestFixture]
     [Category("Integration")]
-    public class SwFromTests
+    public partial class SwFromTests
     {
         private static (int quantity, double distance)? GetLinearPatternInfo(dynamic designSketchObj)
         {

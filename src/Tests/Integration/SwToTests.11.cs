@@ -18,9 +18,8 @@ namespace Fennetec.Addin.SW.Tests.Integration;
 /// </summary>
 [TestFixture]
 [Category("Integration")]
-public class SwToTests
+public partial class SwToTests
 {
-    private readonly SolidWorks.Interop.sldworks.ISldWorks _swApp;
 
     [Test]
     public void CreateNurbsCurve_CreatesApproximateSpline()

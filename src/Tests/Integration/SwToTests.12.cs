@@ -15,9 +15,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
 {
     [TestFixture]
     [Category("Integration")]
-    public class SwToTests
+    public partial class SwToTests
     {
-        private readonly ISldWorks _swApp;
 
         [Test]
         public void CreateFixedSpline_CreatesApproximateSpline()

@@ -10,7 +10,7 @@
 using System;
 using System.Collections.Generic;
 using Fennetec.Addin.SW.Conversion;
-using Fennetec.Addin.SW.Conversion.SwTo;
+using static Fennetec.Addin.SW.Conversion.SwTo;
 using Fennetec.Addin.SW.Python.SolidWorksAdapter;
 using NUnit.Framework;
 using Python.Runtime;

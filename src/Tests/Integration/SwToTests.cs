@@ -17,7 +17,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 {
     [TestFixture]
     [Category("Integration")]
-    public class SwToTests
+    public partial class SwToTests
     {
         /// <summary>
         /// Each test builds its SketchFixture from this application instance.

@@ -14,7 +14,7 @@ using System.Linq;
 using Fennetec.Addin.SW.Core;
 using Fennetec.Addin.SW.Core.Sketch;
 using Fennetec.Addin.SW.Conversion;
-using Fennetec.Addin.SW.Conversion.SwTo;
+using static Fennetec.Addin.SW.Conversion.SwTo;
 using Fennetec.Addin.SW.Python.SolidWorksAdapter;
 using Fennetec.Addin.SW.Tests.Integration;
 using Python.Runtime;

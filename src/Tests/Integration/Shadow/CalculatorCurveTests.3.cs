@@ -82,6 +82,11 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             var first = pts[0];
             var last = pts[pts.Length - 1];
 
+            // A point rounds to an end when all three coordinates match within 1e-6 m, the same
+            // slack AssertDrawsQuarter allows.
+            bool Rounds(Common.Point p, (double x, double y, double z) end) =>
+                Math.Abs(p.X - end.x) < 1e-6 && Math.Abs(p.Y - end.y) < 1e-6 && Math.Abs(p.Z - end.z) < 1e-6;
+
             // Either order passes, because the test does not fix the direction in which the curve
             // is drawn.
             bool runsBetween =

@@ -4,7 +4,6 @@
  * calls such as Arc and EllipticalArc are bound at run time, not compile time.
  */
 using Fennetec.Addin.SW;
-using Fennetec.Addin.SW.Bridge;
 using NUnit.Framework;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;

@@ -13,7 +13,6 @@ using SolidWorks.Interop.sldworks;
 using Fennetec.Addin.SW.Common;
 using Fennetec.Addin.SW.Conversion;
 using Fennetec.Addin.SW.Shadow;
-using Fennetec.Addin.SW.Sketch;
 
 
 namespace Fennetec.Addin.SW.Tests.Integration.Shadow

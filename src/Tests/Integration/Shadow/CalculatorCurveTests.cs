@@ -19,7 +19,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 {
     [TestFixture]
     [Category("Integration")]
-    public class CalculatorCurveTests
+    public partial class CalculatorCurveTests
     {
         /// <summary>
         /// Kept for the fixture's lifetime; the methods shown here do not read it.

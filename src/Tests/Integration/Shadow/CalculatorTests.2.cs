@@ -15,6 +15,8 @@ using SolidWorks.Interop.sldworks;
 
 namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 {
+    using Sketch = SolidWorks.Interop.sldworks.Sketch;
+
     public partial class CalculatorTests
     {
         [Test]

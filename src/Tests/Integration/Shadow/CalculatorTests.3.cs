@@ -21,9 +21,8 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
     /// live sketch, so they need SOLIDWORKS like the conversion round trips.
     /// </summary>
     [TestFixture, Category("Integration")]
-    public class CalculatorTests
+    public partial class CalculatorTests
     {
-        private readonly SolidWorks.Interop.sldworks.ISldWorks _swApp;
 
         /// <summary>
         /// Builds an action group holding one icon action, then runs

@@ -18,6 +18,8 @@ using System.Linq;
 
 namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 {
+    using Sketch = SolidWorks.Interop.sldworks.Sketch;
+
     /// <summary>
     /// Verifies that the Python shadow engine correctly computes updated geometry
     /// after an ActionGroup modifies, removes and creates sketch entities.

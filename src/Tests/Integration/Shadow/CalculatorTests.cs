@@ -10,9 +10,11 @@ using System.Collections.Generic;
 
 namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 {
+    using Conversion = Fennetec.Addin.SW.Conversion;
+
     [TestFixture]
     [Category("Integration")]
-    public class CalculatorTests
+    public partial class CalculatorTests
     {
         private readonly ISldWorks _swApp;
 

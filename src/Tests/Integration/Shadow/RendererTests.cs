@@ -18,6 +18,7 @@ using Fennetec.Addin.SW.Common;
 using Fennetec.Addin.SW.Shadow;
 using NUnit.Framework;
 using SolidWorks.Interop.sldworks;
+using Color = System.Drawing.Color;
 using GL = Fennetec.Addin.SW.Shadow.GL;
 using Icon = Fennetec.Addin.SW.Shadow.Icon;
 using Point = Fennetec.Addin.SW.Common.Point;

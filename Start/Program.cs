@@ -1,0 +1,28 @@
+/*
+ * Start program: plays the CAD host's part. It creates the host stand-in, loads the add-in's real
+ * AddinCore on it, lets the idle loop run, drives a sketch session and unloads the add-in.
+ * With --test [--unit] [-k filter] it runs the add-in's in-host test runner instead.
+ */
+using System;
+using Fennetec.Addin.SW;
+using SolidWorks.Interop.sldworks;
+
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        var app = new SldWorks();
+        var core = new AddinCore();
+        if (Array.IndexOf(args, "--test") >= 0)
+        {
+            core.InitForTests(app);
+            var k = Array.IndexOf(args, "-k");
+            var result = core.RunTestsFiltered(Array.IndexOf(args, "--unit") >= 0, k >= 0 ? args[k + 1] : null);
+            Console.WriteLine(result[1]);
+            return (int)result[0];
+        }
+        core.Start(app, IntPtr.Zero);
+        core.Stop();
+        return 0;
+    }
+}

@@ -1,0 +1,1 @@
+"""SolidWorks-side Python code of the add-in."""

@@ -1,0 +1,1 @@
+"""The CAD-neutral sketch model (design.design), suggestion actions and helpers."""
