@@ -206,6 +206,9 @@ namespace Fennetec.Addin.SW.Python
                 return repoPath;
             }
 
+            // Linux/Mono: no embedded distribution; Debian's interpreter (PYTHONNET_PYDLL) lives under /usr.
+            if (Path.DirectorySeparatorChar == '/' && File.Exists(Environment.GetEnvironmentVariable("PYTHONNET_PYDLL"))) return "/usr";
+
             // Default to embedded location for error message
             return embeddedPath;
         }
@@ -219,6 +222,9 @@ namespace Fennetec.Addin.SW.Python
             {
                 throw new DirectoryNotFoundException($"Python directory not found: {pythonPath}");
             }
+
+            // Linux/Mono: the shared library named by PYTHONNET_PYDLL (e.g. libpython3.11.so.1.0).
+            if (Path.DirectorySeparatorChar == '/' && File.Exists(Environment.GetEnvironmentVariable("PYTHONNET_PYDLL"))) return Environment.GetEnvironmentVariable("PYTHONNET_PYDLL");
 
             // Look for python3*.dll, excluding the python3.dll stub
             var dll = Directory.GetFiles(pythonPath, "python3*.dll")
@@ -325,6 +331,16 @@ namespace Fennetec.Addin.SW.Python
                 }.Where(p => p != null && (Directory.Exists(p) || File.Exists(p) || p == codePath || p == packagesDir));
 
                 return string.Join(";", stdlibDeployPaths);
+            }
+
+            // Linux/Mono: the system stdlib <home>/lib/python3.X (X from the library name set as
+            // Runtime.PythonDLL above), its lib-dynload and Debian's dist-packages, ':'-separated.
+            if (Path.DirectorySeparatorChar == '/')
+            {
+                string stdlib = Path.Combine(pythonHome, "lib", System.Text.RegularExpressions.Regex.Match(Path.GetFileName(Runtime.PythonDLL ?? ""), @"python3\.\d+").Value);
+                var systemPaths = new[] { stdlib, Path.Combine(stdlib, "lib-dynload"), Path.Combine(pythonHome, "lib", "python3", "dist-packages"), codePath, packagesDir, vendorDir, fennetecLocation }
+                    .Where(p => p != null && (Directory.Exists(p) || File.Exists(p) || p == codePath || p == packagesDir));
+                return string.Join(Path.PathSeparator.ToString(), systemPaths);
             }
 
             // Production/Dev (stdlib shipped as a single zip).

@@ -12,7 +12,7 @@ namespace SolidWorks.Interop.sldworks
     public delegate int DSldWorksEvents_CommandOpenPreNotifyEventHandler(int Command, int UserCommand);
     public delegate int DSldWorksEvents_CommandCloseNotifyEventHandler(int Command, int reason);
 
-    public interface ISldWorks
+    public partial interface ISldWorks
     {
         object ActiveDoc { get; }
         object NewDocument(string TemplateName, int PaperSize, double Width, double Height);
@@ -31,7 +31,7 @@ namespace SolidWorks.Interop.sldworks
         string RevisionNumber();
     }
 
-    public interface IModelDoc2
+    public partial interface IModelDoc2
     {
         string GetTitle();
         int GetType();
@@ -56,7 +56,7 @@ namespace SolidWorks.Interop.sldworks
         void GraphicsRedraw2();
     }
 
-    public interface IModelDocExtension
+    public partial interface IModelDocExtension
     {
         bool SelectByID2(string Name, string Type, double X, double Y, double Z, bool Append, int Mark,
             object Callout, int SelectOption);
@@ -71,7 +71,7 @@ namespace SolidWorks.Interop.sldworks
         object AddSpecificDimension(double X, double Y, double Z, int DimType, ref int Error);
     }
 
-    public interface ISketchManager
+    public partial interface ISketchManager
     {
         Sketch ActiveSketch { get; }
         bool AddToDB { get; set; }
@@ -107,7 +107,7 @@ namespace SolidWorks.Interop.sldworks
         bool SketchOffset2(double Offset, bool BothDirections, bool Chain, int CapEnds, int MakeConstruction, bool AddDimensions);
     }
 
-    public interface ISketch
+    public partial interface ISketch
     {
         object GetSketchSegments();
         object GetSketchPoints2();
@@ -117,7 +117,7 @@ namespace SolidWorks.Interop.sldworks
         bool Is3D();
     }
 
-    public interface ISketchSegment
+    public partial interface ISketchSegment
     {
         int GetType();
         string GetName();
@@ -131,13 +131,13 @@ namespace SolidWorks.Interop.sldworks
         object GetID();
     }
 
-    public interface ISketchLine
+    public partial interface ISketchLine
     {
         object GetStartPoint2();
         object GetEndPoint2();
     }
 
-    public interface ISketchArc
+    public partial interface ISketchArc
     {
         object GetCenterPoint2();
         object GetStartPoint2();
@@ -147,7 +147,7 @@ namespace SolidWorks.Interop.sldworks
         int IsCircle();
     }
 
-    public interface ISketchEllipse
+    public partial interface ISketchEllipse
     {
         object GetCenterPoint2();
         object GetMajorPoint2();
@@ -157,12 +157,12 @@ namespace SolidWorks.Interop.sldworks
         int GetRotationDir();
     }
 
-    public interface ISketchSpline
+    public partial interface ISketchSpline
     {
         object GetPoints2();
     }
 
-    public interface ISketchParabola
+    public partial interface ISketchParabola
     {
         object GetFocalPoint2();
         object GetApexPoint2();
@@ -170,13 +170,13 @@ namespace SolidWorks.Interop.sldworks
         object GetEndPoint2();
     }
 
-    public interface ISketchText
+    public partial interface ISketchText
     {
         object GetTextFormat();
         bool SetTextFormat(bool UseDoc, object TextFormat);
     }
 
-    public interface ISketchPoint
+    public partial interface ISketchPoint
     {
         double X { get; set; }
         double Y { get; set; }
@@ -186,7 +186,7 @@ namespace SolidWorks.Interop.sldworks
         bool Select4(bool Append, SelectData Data);
     }
 
-    public interface ISketchRelation
+    public partial interface ISketchRelation
     {
         int GetRelationType();
         object GetEntities();
@@ -195,12 +195,12 @@ namespace SolidWorks.Interop.sldworks
         bool Suppressed { get; set; }
     }
 
-    public interface ISketchRelationManager
+    public partial interface ISketchRelationManager
     {
         object GetRelations(int Filter);
     }
 
-    public interface ISelectionMgr
+    public partial interface ISelectionMgr
     {
         int GetSelectedObjectCount2(int Mark);
         object GetSelectedObject6(int Index, int Mark);
@@ -208,13 +208,13 @@ namespace SolidWorks.Interop.sldworks
     }
 
 
-    public interface IModelView
+    public partial interface IModelView
     {
         bool EnableGraphicsUpdate { get; set; }
         void ZoomByFactor(double Factor);
     }
 
-    public interface ICommandManager
+    public partial interface ICommandManager
     {
         bool GetGroupDataFromRegistry(int UserID, out object IdList);
         CommandGroup CreateCommandGroup2(int UserID, string Title, string ToolTip, string Hint, int Position,
@@ -225,7 +225,7 @@ namespace SolidWorks.Interop.sldworks
         bool RemoveCommandTab(CommandTab Tab);
     }
 
-    public interface ICommandGroup
+    public partial interface ICommandGroup
     {
         object IconList { get; set; }
         object MainIconList { get; set; }
@@ -237,24 +237,24 @@ namespace SolidWorks.Interop.sldworks
         int get_CommandID(int Index);
     }
 
-    public interface ICommandTab
+    public partial interface ICommandTab
     {
         CommandTabBox AddCommandTabBox();
     }
 
-    public interface ICommandTabBox
+    public partial interface ICommandTabBox
     {
         bool AddCommands(object CommandIDs, object TextTypes);
     }
 
-    public interface IDimension
+    public partial interface IDimension
     {
         double SystemValue { get; set; }
         int DrivenState { get; set; }
         string FullName { get; }
     }
 
-    public interface IDisplayDimension
+    public partial interface IDisplayDimension
     {
         int Type2 { get; }
         bool Diametric { get; set; }
@@ -262,39 +262,39 @@ namespace SolidWorks.Interop.sldworks
         Annotation GetAnnotation();
     }
 
-    public interface IAnnotation
+    public partial interface IAnnotation
     {
         object GetPosition();
         object GetAttachedEntities2();
         object GetAttachedEntities3();
     }
 
-    public interface IMathUtility
+    public partial interface IMathUtility
     {
         object CreatePoint(object ArrayDataIn);
         object CreateVector(object ArrayDataIn);
         object CreateTransform(object ArrayDataIn);
     }
 
-    public interface IMathPoint
+    public partial interface IMathPoint
     {
         object ArrayData { get; }
         object MultiplyTransform(object TransformObjIn);
     }
 
-    public interface IMathVector
+    public partial interface IMathVector
     {
         object ArrayData { get; }
         object MultiplyTransform(object TransformObjIn);
     }
 
-    public interface IMathTransform
+    public partial interface IMathTransform
     {
         object ArrayData { get; }
         object Inverse();
     }
 
-    public interface IFeature
+    public partial interface IFeature
     {
         string Name { get; set; }
         string GetTypeName2();
@@ -304,24 +304,24 @@ namespace SolidWorks.Interop.sldworks
         object GetNextDisplayDimension(object Cursor);
     }
 
-    public interface IFeatureManager
+    public partial interface IFeatureManager
     {
         object InsertRefPlane(int FirstConstraint, double FirstConstraintValue, int SecondConstraint,
             double SecondConstraintValue, int ThirdConstraint, double ThirdConstraintValue);
     }
 
-    public interface IFrame
+    public partial interface IFrame
     {
         int GetHWnd();
     }
 
-    public interface ICurve
+    public partial interface ICurve
     {
         bool GetEndParams(out double Start, out double End, out bool IsClosed, out bool IsPeriodic);
         object Evaluate2(double Parameter, int NumDerivs);
     }
 
-    public interface ITextFormat
+    public partial interface ITextFormat
     {
         double CharHeight { get; set; }
     }

@@ -23,7 +23,12 @@ namespace Fennetec.Addin.SW.Core.Sketch
         UndoRedoCompleted = 4,
 
         /// <summary>The user accepted a constraint proposal.</summary>
-        SuggestionAccepted = 5
+        SuggestionAccepted = 5,
+
+        // Names the state-machine tests use for the same signals.
+        IdleTick = Tick,
+        Activate = SketchActivated,
+        Deactivate = SketchDeactivated
     }
 
     /// <summary>

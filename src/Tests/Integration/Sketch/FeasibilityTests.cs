@@ -11,7 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Fennetec.Addin.SW.Python.SolidWorksAdapter;
+using static Fennetec.Addin.SW.Python.SolidWorksAdapter;
 using NUnit.Framework;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;

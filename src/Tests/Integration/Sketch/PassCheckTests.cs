@@ -6,7 +6,7 @@
  */
 using Fennetec.Addin.SW.Conversion;
 using Fennetec.Addin.SW.Core.Sketch;
-using Fennetec.Addin.SW.Python.SolidWorksAdapter;
+using static Fennetec.Addin.SW.Python.SolidWorksAdapter;
 using NUnit.Framework;
 using SolidWorks.Interop.sldworks;
 
