@@ -82,12 +82,7 @@ namespace Fennetec.Addin.SW.UI
             return _index >= 0 && _index < _suggestions.Count ? _suggestions[_index] : null;
         }
 
-        public void ClearSuggestions()
-        {
-            _suggestions = new List<SuggestionReference>();
-            _index = 0;
-            Refresh();
-        }
+        public void ClearSuggestions() => SetSuggestions(null);
 
         /// <summary>Moves to the previous suggestion; false when already at the first.</summary>
         public bool NavigatePrev()

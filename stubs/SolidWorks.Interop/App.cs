@@ -189,7 +189,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>The stand-in application a start program creates and hands to the add-in.</summary>
-    public partial class StandInSldWorks : SldWorks
+    public class StandInSldWorks : SldWorks
     {
     }
 
@@ -265,7 +265,7 @@ namespace SolidWorks.Interop.sldworks
         private readonly CommandManager _mgr;
 
         /// <summary>One command item as added.</summary>
-        public partial class Item
+        public class Item
         {
             public string Name, Hint, ToolTip, CallbackFunction, EnableMethod;
             public int Position, ImageListIndex, UserID, MenuTBOption, CommandId;

@@ -150,7 +150,7 @@ namespace SolidWorks.Interop.swconst
 namespace SolidWorks.Interop.swpublished
 {
     /// <summary>Stand-in for the host's add-in entry interface.</summary>
-    public partial interface SwAddin
+    public interface SwAddin
     {
         bool ConnectToSW(object ThisSW, int cookie);
         bool DisconnectFromSW();

@@ -3,7 +3,7 @@
  */
 namespace SolidWorks.Interop.sldworks
 {
-    public partial interface ISelectData { }
+    public interface ISelectData { }
 
     public delegate int DPartDocEvents_UserSelectionPostNotifyEventHandler();
     public delegate int DPartDocEvents_DynamicHighlightNotifyEventHandler(bool highlightOn);

@@ -12,7 +12,7 @@ namespace SolidWorks.Interop.sldworks
     public delegate int DSldWorksEvents_CommandOpenPreNotifyEventHandler(int Command, int UserCommand);
     public delegate int DSldWorksEvents_CommandCloseNotifyEventHandler(int Command, int reason);
 
-    public partial interface ISldWorks
+    public interface ISldWorks
     {
         object ActiveDoc { get; }
         object NewDocument(string TemplateName, int PaperSize, double Width, double Height);
@@ -31,7 +31,7 @@ namespace SolidWorks.Interop.sldworks
         string RevisionNumber();
     }
 
-    public partial interface IModelDoc2
+    public interface IModelDoc2
     {
         string GetTitle();
         int GetType();
@@ -56,7 +56,7 @@ namespace SolidWorks.Interop.sldworks
         void GraphicsRedraw2();
     }
 
-    public partial interface IModelDocExtension
+    public interface IModelDocExtension
     {
         bool SelectByID2(string Name, string Type, double X, double Y, double Z, bool Append, int Mark,
             object Callout, int SelectOption);
@@ -71,7 +71,7 @@ namespace SolidWorks.Interop.sldworks
         object AddSpecificDimension(double X, double Y, double Z, int DimType, ref int Error);
     }
 
-    public partial interface ISketchManager
+    public interface ISketchManager
     {
         Sketch ActiveSketch { get; }
         bool AddToDB { get; set; }
@@ -107,7 +107,7 @@ namespace SolidWorks.Interop.sldworks
         bool SketchOffset2(double Offset, bool BothDirections, bool Chain, int CapEnds, int MakeConstruction, bool AddDimensions);
     }
 
-    public partial interface ISketch
+    public interface ISketch
     {
         object GetSketchSegments();
         object GetSketchPoints2();
@@ -117,7 +117,7 @@ namespace SolidWorks.Interop.sldworks
         bool Is3D();
     }
 
-    public partial interface ISketchSegment
+    public interface ISketchSegment
     {
         int GetType();
         string GetName();
@@ -131,13 +131,13 @@ namespace SolidWorks.Interop.sldworks
         object GetID();
     }
 
-    public partial interface ISketchLine
+    public interface ISketchLine
     {
         object GetStartPoint2();
         object GetEndPoint2();
     }
 
-    public partial interface ISketchArc
+    public interface ISketchArc
     {
         object GetCenterPoint2();
         object GetStartPoint2();
@@ -147,7 +147,7 @@ namespace SolidWorks.Interop.sldworks
         int IsCircle();
     }
 
-    public partial interface ISketchEllipse
+    public interface ISketchEllipse
     {
         object GetCenterPoint2();
         object GetMajorPoint2();
@@ -157,12 +157,12 @@ namespace SolidWorks.Interop.sldworks
         int GetRotationDir();
     }
 
-    public partial interface ISketchSpline
+    public interface ISketchSpline
     {
         object GetPoints2();
     }
 
-    public partial interface ISketchParabola
+    public interface ISketchParabola
     {
         object GetFocalPoint2();
         object GetApexPoint2();
@@ -170,13 +170,13 @@ namespace SolidWorks.Interop.sldworks
         object GetEndPoint2();
     }
 
-    public partial interface ISketchText
+    public interface ISketchText
     {
         object GetTextFormat();
         bool SetTextFormat(bool UseDoc, object TextFormat);
     }
 
-    public partial interface ISketchPoint
+    public interface ISketchPoint
     {
         double X { get; set; }
         double Y { get; set; }
@@ -186,7 +186,7 @@ namespace SolidWorks.Interop.sldworks
         bool Select4(bool Append, SelectData Data);
     }
 
-    public partial interface ISketchRelation
+    public interface ISketchRelation
     {
         int GetRelationType();
         object GetEntities();
@@ -195,12 +195,12 @@ namespace SolidWorks.Interop.sldworks
         bool Suppressed { get; set; }
     }
 
-    public partial interface ISketchRelationManager
+    public interface ISketchRelationManager
     {
         object GetRelations(int Filter);
     }
 
-    public partial interface ISelectionMgr
+    public interface ISelectionMgr
     {
         int GetSelectedObjectCount2(int Mark);
         object GetSelectedObject6(int Index, int Mark);
@@ -208,13 +208,13 @@ namespace SolidWorks.Interop.sldworks
     }
 
 
-    public partial interface IModelView
+    public interface IModelView
     {
         bool EnableGraphicsUpdate { get; set; }
         void ZoomByFactor(double Factor);
     }
 
-    public partial interface ICommandManager
+    public interface ICommandManager
     {
         bool GetGroupDataFromRegistry(int UserID, out object IdList);
         CommandGroup CreateCommandGroup2(int UserID, string Title, string ToolTip, string Hint, int Position,
@@ -225,7 +225,7 @@ namespace SolidWorks.Interop.sldworks
         bool RemoveCommandTab(CommandTab Tab);
     }
 
-    public partial interface ICommandGroup
+    public interface ICommandGroup
     {
         object IconList { get; set; }
         object MainIconList { get; set; }
@@ -237,24 +237,24 @@ namespace SolidWorks.Interop.sldworks
         int get_CommandID(int Index);
     }
 
-    public partial interface ICommandTab
+    public interface ICommandTab
     {
         CommandTabBox AddCommandTabBox();
     }
 
-    public partial interface ICommandTabBox
+    public interface ICommandTabBox
     {
         bool AddCommands(object CommandIDs, object TextTypes);
     }
 
-    public partial interface IDimension
+    public interface IDimension
     {
         double SystemValue { get; set; }
         int DrivenState { get; set; }
         string FullName { get; }
     }
 
-    public partial interface IDisplayDimension
+    public interface IDisplayDimension
     {
         int Type2 { get; }
         bool Diametric { get; set; }
@@ -262,39 +262,39 @@ namespace SolidWorks.Interop.sldworks
         Annotation GetAnnotation();
     }
 
-    public partial interface IAnnotation
+    public interface IAnnotation
     {
         object GetPosition();
         object GetAttachedEntities2();
         object GetAttachedEntities3();
     }
 
-    public partial interface IMathUtility
+    public interface IMathUtility
     {
         object CreatePoint(object ArrayDataIn);
         object CreateVector(object ArrayDataIn);
         object CreateTransform(object ArrayDataIn);
     }
 
-    public partial interface IMathPoint
+    public interface IMathPoint
     {
         object ArrayData { get; }
         object MultiplyTransform(object TransformObjIn);
     }
 
-    public partial interface IMathVector
+    public interface IMathVector
     {
         object ArrayData { get; }
         object MultiplyTransform(object TransformObjIn);
     }
 
-    public partial interface IMathTransform
+    public interface IMathTransform
     {
         object ArrayData { get; }
         object Inverse();
     }
 
-    public partial interface IFeature
+    public interface IFeature
     {
         string Name { get; set; }
         string GetTypeName2();
@@ -304,24 +304,24 @@ namespace SolidWorks.Interop.sldworks
         object GetNextDisplayDimension(object Cursor);
     }
 
-    public partial interface IFeatureManager
+    public interface IFeatureManager
     {
         object InsertRefPlane(int FirstConstraint, double FirstConstraintValue, int SecondConstraint,
             double SecondConstraintValue, int ThirdConstraint, double ThirdConstraintValue);
     }
 
-    public partial interface IFrame
+    public interface IFrame
     {
         int GetHWnd();
     }
 
-    public partial interface ICurve
+    public interface ICurve
     {
         bool GetEndParams(out double Start, out double End, out bool IsClosed, out bool IsPeriodic);
         object Evaluate2(double Parameter, int NumDerivs);
     }
 
-    public partial interface ITextFormat
+    public interface ITextFormat
     {
         double CharHeight { get; set; }
     }
