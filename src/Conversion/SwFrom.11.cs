@@ -6,7 +6,6 @@
  * oriented linear dimension. Sketch entities become design objects through GetCachedDesignObject
  * with the shared context and cache, and the value is always passed on in millimetres.
  */
-using Fennetec.Addin.SW.Utils;
 using sw = SolidWorks.Interop.sldworks;
 using swconst = SolidWorks.Interop.swconst;
 

@@ -7,11 +7,9 @@
 using System;
 using System.Collections.Generic;
 using Fennetec.Addin.SW.Common;
-using Fennetec.Addin.SW.Elements;
 using Python.Runtime;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using DriverInterop = Fennetec.Addin.SW.Driver.DriverInterop;
 
 namespace Fennetec.Addin.SW.Conversion
 {

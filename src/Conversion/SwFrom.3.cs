@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using Fennetec.Addin.SW.Bridge;
 using Python.Runtime;
 
 namespace Fennetec.Addin.SW.Conversion

@@ -6,7 +6,6 @@
  * ReadTwoCurveConstraint.
  */
 using System.Runtime.InteropServices;
-using Fennetec.Addin.SW.Bridge;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 
@@ -24,7 +23,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// Reads a midpoint relation between a segment and a point,
         /// whichever order the references come in.
         /// </summary>
-        [SwFrom(typeof(SketchRelation), swConstraintType_e.swConstraintType_ATMIDDLE)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_ATMIDDLE)]
         private static object ReadMidpointConstraint(object swObj, SketchContext context, EntityCache cache)
         {
             var rel = (SketchRelation)swObj;
@@ -69,7 +68,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// Passes SketchSegment as the type and a lambda that builds the EqualConstraint from the
         /// two converted objects and the id.
         /// </summary>
-        [SwFrom(typeof(SketchRelation), swConstraintType_e.swConstraintType_SAMELENGTH)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_SAMELENGTH)]
         private static object ReadEqualConstraint(object swObj, SketchContext context, EntityCache cache)
             => ReadTwoCurveConstraint<SketchSegment>(swObj, context, cache,
                 (c1, c2, id) => _design.EqualConstraint(first: c1, second: c2, id: id));

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
-using Fennetec.Addin.SW.Bridge;
 
 namespace Fennetec.Addin.SW.Conversion {
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Fennetec.Addin.SW.Bridge;
-using Fennetec.Addin.SW.Model;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

@@ -8,8 +8,7 @@
  * Lengths are converted to millimetres, and skipped or failed items give null.
  */
 using System;
-using Fennetec.Addin.Common;
-using Fennetec.Addin.SW.Bridge;
+using Fennetec.Addin.SW.Common;
 using SolidWorks.Interop.sldworks;
 
 namespace Fennetec.Addin.SW.Conversion

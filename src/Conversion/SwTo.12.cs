@@ -4,7 +4,7 @@ namespace Fennetec.Addin.SW.Conversion
     using System.Collections.Generic;
     using System.Linq;
     using SolidWorks.Interop.sldworks;
-    using Python.Runtime;
+    using global::Python.Runtime;
     using SolidWorks.Interop.swconst;
 
     public static partial class SwTo

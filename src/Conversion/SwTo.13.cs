@@ -9,7 +9,7 @@
  */
 namespace Fennetec.Addin.SW.Conversion
 {
-    using Python.Runtime;
+    using global::Python.Runtime;
     using SolidWorks.Interop.sldworks;
     using SolidWorks.Interop.swconst;
     using System;

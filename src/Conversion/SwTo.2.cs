@@ -15,10 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Python.Runtime;
 using Fennetec.Addin.SW;
-using Fennetec.Addin.SW.Tools;
-using Fennetec.Addin.SW.Constants;
 using Fennetec.Addin.SW.Python;
-using Fennetec.Addin.SW.PythonTypes;
 
 namespace Fennetec.Addin.SW.Conversion
 {

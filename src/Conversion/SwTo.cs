@@ -12,7 +12,6 @@ using Fennetec.Addin.SW;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using Python.Runtime;
-using Fennetec.Addin.SW.Bridge;
 
 namespace Fennetec.Addin.SW.Conversion
 {

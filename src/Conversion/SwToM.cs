@@ -3,7 +3,6 @@
  * handlers pass two entities and a relation constant to ConstrainTwo, while symmetry converts
  * three entities itself through SwRegistry.ToSw and hands them to SelectAndConstrain.
  */
-using Fennetec.Addin.SW.Bridge;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

@@ -5,7 +5,6 @@
  * operation's name and the expected numbers.
  */
 using System;
-using Fennetec.Addin.SW.Bridge;
 using NUnit.Framework;
 using SwConst = SolidWorks.Interop.swconst;
 

@@ -9,7 +9,6 @@ using NUnit.Framework;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using Python.Runtime;
-using Fennetec.Addin.SW.Bridge;
 using Fennetec.Addin.SW.Conversion;
 
 namespace Fennetec.Addin.SW.Tests.Integration

@@ -11,7 +11,7 @@ using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using Fennetec.Addin.SW;
 using Fennetec.Addin.SW.Conversion;
-using Fennetec.Addin.SW.Python.SolidWorksAdapter;
+using static Fennetec.Addin.SW.Python.SolidWorksAdapter;
 using System.Collections.Generic;
 
 namespace Fennetec.Addin.SW.Tests.Integration

@@ -9,8 +9,6 @@
  */
 using System;
 using Fennetec.Addin.SW.Conversion;
-using Fennetec.Addin.SW.Core.Logger;
-using Fennetec.Addin.SW.Servers;
 using Fennetec.Addin.SW.Core;
 using NUnit.Framework;
 using Python.Runtime;

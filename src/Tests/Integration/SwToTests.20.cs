@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using Fennetec.Addin.SW.Conversion;
 using static Fennetec.Addin.SW.Conversion.SwTo;
-using Fennetec.Addin.SW.Python.SolidWorksAdapter;
+using static Fennetec.Addin.SW.Python.SolidWorksAdapter;
 using NUnit.Framework;
 using Python.Runtime;
 using SolidWorks.Interop.sldworks;

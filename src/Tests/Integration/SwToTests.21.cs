@@ -12,7 +12,7 @@ using NUnit.Framework;
 using Python.Runtime;
 using SolidWorks.Interop.sldworks;
 using Fennetec.Addin.SW.Conversion;
-using Fennetec.Addin.SW.Python.SolidWorksAdapter;
+using static Fennetec.Addin.SW.Python.SolidWorksAdapter;
 
 namespace Fennetec.Addin.SW.Tests.Integration
 {

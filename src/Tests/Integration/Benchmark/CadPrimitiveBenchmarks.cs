@@ -6,7 +6,7 @@
  */
 using System;
 using Fennetec.Addin.SW.Conversion;
-using Fennetec.Addin.SW.Python.SolidWorksAdapter;
+using static Fennetec.Addin.SW.Python.SolidWorksAdapter;
 using Fennetec.Addin.SW.Telemetry;
 using NUnit.Framework;
 using Python.Runtime;

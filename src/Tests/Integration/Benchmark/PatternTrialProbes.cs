@@ -15,7 +15,7 @@ using Fennetec.Addin.SW.Core;
 using Fennetec.Addin.SW.Core.Sketch;
 using Fennetec.Addin.SW.Conversion;
 using static Fennetec.Addin.SW.Conversion.SwTo;
-using Fennetec.Addin.SW.Python.SolidWorksAdapter;
+using static Fennetec.Addin.SW.Python.SolidWorksAdapter;
 using Fennetec.Addin.SW.Tests.Integration;
 using Python.Runtime;
 using SolidWorks.Interop.sldworks;
