@@ -17,7 +17,7 @@ namespace Fennetec.Addin.SW.Conversion
         [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_HORIZONTAL)]
         private static dynamic? ReadHorizontalConstraint(object swObj, SketchContext context, EntityCache cache)
         {
-            var info = GetRelationInfo((SketchRelation)swObj);
+            (object[] info, string id) info = GetRelationInfo((SketchRelation)swObj);
             // A null or empty entity list leaves nothing to constrain, so it returns before
             // indexing.
             if (info.info == null || info.info.Length < 1) return null;
@@ -53,7 +53,7 @@ namespace Fennetec.Addin.SW.Conversion
         [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_VERTICAL)]
         private static dynamic? ReadVerticalConstraint(object swObj, SketchContext context, EntityCache cache)
         {
-            var info = GetRelationInfo((SketchRelation)swObj);
+            (object[] info, string id) info = GetRelationInfo((SketchRelation)swObj);
             if (info.info == null || info.info.Length < 1) return null;
             var first = info.info[0];
 

@@ -48,6 +48,17 @@ namespace Fennetec.Addin.SW.Conversion
             }
         }
 
+        /// <summary>
+        /// The model origin in the sketch's own coordinates (metres): the translation part of
+        /// the sketch's model-to-sketch transform. Null when there is no sketch or transform.
+        /// </summary>
+        private static (double x, double y)? ModelOriginInSketch(SketchContext context)
+        {
+            var data = context.Sketch?.ModelToSketchTransform?.ArrayData as double[];
+            if (data == null || data.Length < 12) return null;
+            return (data[9], data[10]);
+        }
+
         private static SketchPoint FindOriginPoint(IModelDoc2 doc)
         {
             for (Feature f = doc?.FirstFeature() as Feature; f != null; f = f.GetNextFeature() as Feature)

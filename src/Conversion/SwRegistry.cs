@@ -280,7 +280,7 @@ namespace Fennetec.Addin.SW.Conversion
 
             // All attribute reads on the Python object and the converter call run while holding
             // the GIL.
-            using (Python.Runtime.Py.GIL())
+            using (global::Python.Runtime.Py.GIL())
             {
                 string typeName = designObj.__class__.__name__;
                 string existingId = (string)designObj.id;

@@ -34,7 +34,7 @@ namespace Fennetec.Addin.SW.Conversion
             // Every read of the dynamic dimension's attributes touches a Python object, so the
             // whole body holds the GIL; the using block releases it on every return, including the
             // early null return.
-            using (Python.Runtime.Py.GIL())
+            using (global::Python.Runtime.Py.GIL())
             {
                 // Convert first and second entities to SolidWorks points
                 object startPoint = SwRegistry.ToSw(dimension.first, context, cache);

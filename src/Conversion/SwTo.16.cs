@@ -23,11 +23,11 @@ namespace Fennetec.Addin.SW.Conversion
             {
                 // The center is bound outside the try, so an exception while reading the start or
                 // end point is swallowed and the center binding still stands.
-                BindPoint(() => ((ISketchEllipse)swEllipse).GetCenterPoint2() as SketchPoint, designEllipse.center, context, cache);
+                BindPoint(() => ((ISketchEllipse)swEllipse).GetCenterPoint2() as SketchPoint, (object)designEllipse.center, context, cache);
                 try
                 {
-                    BindPoint(() => ((ISketchEllipse)swEllipse).GetStartPoint2() as SketchPoint, designEllipse.start, context, cache);
-                    BindPoint(() => ((ISketchEllipse)swEllipse).GetEndPoint2() as SketchPoint, designEllipse.end, context, cache);
+                    BindPoint(() => ((ISketchEllipse)swEllipse).GetStartPoint2() as SketchPoint, (object)designEllipse.start, context, cache);
+                    BindPoint(() => ((ISketchEllipse)swEllipse).GetEndPoint2() as SketchPoint, (object)designEllipse.end, context, cache);
                 }
                 catch
                 {
@@ -58,7 +58,7 @@ namespace Fennetec.Addin.SW.Conversion
                     // gives each lambda its own index.
                     int index = i;
                     BindPoint(() => (((ISketchSpline)swSpline).GetPoints2() as object[])?[index] as SketchPoint,
-                        controls[i].point, context, cache);
+                        (object)controls[i].point, context, cache);
                 }
             }
         }

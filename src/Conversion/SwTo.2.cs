@@ -98,7 +98,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// <summary>
         /// The Python builtins module, imported on first use.
         /// </summary>
-        private static object Builtins
+        private static dynamic Builtins
         {
             get
             {

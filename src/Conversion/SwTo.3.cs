@@ -33,7 +33,7 @@ namespace Fennetec.Addin.SW.Conversion
             using (Py.GIL())
             {
                 // COORDINATE CONVERSION: Python meters → SW meters
-                var (x, y, z) = PointToMeters(point);
+                var (x, y, z) = PointToMeters((object)point);
 
                 // SW API: CreatePoint(x, y, z) -- all in meters
                 var swPoint = context.SketchManager.CreatePoint(x, y, z);

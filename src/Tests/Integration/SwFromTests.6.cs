@@ -37,9 +37,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
                 // The read result is a Python object, so every dynamic access to it below must run
                 // while this GIL block is held.
-                using (Python.Runtime.Py.GIL())
+                using (global::Python.Runtime.Py.GIL())
                 {
-                    dynamic builtins = Python.Runtime.Py.Import("builtins");
+                    dynamic builtins = global::Python.Runtime.Py.Import("builtins");
                     // The filtered values are copied into a Python list so that len and indexing
                     // by position work on them.
                     dynamic patterns = builtins.list(sketch.filter(DesignModule.Design.RectangularPatternConstraint).values());

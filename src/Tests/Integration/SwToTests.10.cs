@@ -66,17 +66,17 @@ public partial class SwToTests
             {
                 // The Python lists are built while holding the GIL, so the constraint gets native
                 // Python lists rather than .NET lists.
-                var pyPoints = new Python.Runtime.PyList();
+                var pyPoints = new global::Python.Runtime.PyList();
                 foreach (dynamic p in points)
                 {
                     // The cast unwraps each dynamic point to its PyObject so Append stores the
                     // Python object itself.
-                    pyPoints.Append((Python.Runtime.PyObject)p);
+                    pyPoints.Append((global::Python.Runtime.PyObject)p);
                 }
-                var pyLines = new Python.Runtime.PyList();
+                var pyLines = new global::Python.Runtime.PyList();
                 foreach (dynamic l in lines)
                 {
-                    pyLines.Append((Python.Runtime.PyObject)l);
+                    pyLines.Append((global::Python.Runtime.PyObject)l);
                 }
                 dynamic polygon = mod.PolygonConstraint(
                     id: "polygon1",
