@@ -14,7 +14,7 @@ namespace Fennetec.Addin.SW.Conversion
         public const double MmToMeters = 0.001;
 
         /// <summary>Convert a value from SW internal meters to display millimeters.</summary>
-        public static double ToMm(double meters) => meters * MetersToMm;
+        public static double ToMm(this double meters) => meters * MetersToMm;
 
         /// <summary>Convert a value from display millimeters to SW internal meters.</summary>
         public static double ToMeters(double mm) => mm * MmToMeters;

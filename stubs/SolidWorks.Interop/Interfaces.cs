@@ -125,7 +125,7 @@ namespace SolidWorks.Interop.sldworks
         int Style { get; set; }
         object GetRelations();
         bool Select4(bool Append, SelectData Data);
-        object GetSketch();
+        Sketch GetSketch();
         object GetCurve();
         double GetLength();
         object GetID();

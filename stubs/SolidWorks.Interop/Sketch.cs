@@ -88,7 +88,7 @@ namespace SolidWorks.Interop.sldworks
 
         public string GetName() => _name;
         public object GetID() => new int[] { 2, Serial };
-        public object GetSketch() => OwnerSketch;
+        public Sketch GetSketch() => OwnerSketch;
 
         public bool ConstructionGeometry { get => _construction; set { Doc.NoteEdit(); _construction = value; } }
         public int Style { get => _style; set { Doc.NoteEdit(); _style = value; } }

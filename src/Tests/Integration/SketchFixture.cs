@@ -160,7 +160,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
             // With no active sketch, or an active sketch that is not a Sketch, an empty list is
             // returned.
-            if (!(ActiveSketch is Sketch sk))
+            if (!(ActiveSketch is SolidWorks.Interop.sldworks.Sketch sk))
                 return relations;
 
             // Segments are visited before points, so the result lists relations in the order they

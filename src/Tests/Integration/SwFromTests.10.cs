@@ -33,7 +33,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 		{
 			using var fixture = new SketchFixture(_swApp);
 
-			CreateLinearCirclePattern(fixture, rotationRad: 0, mirror: false);
+			CreateLinearCirclePattern(fixture, angle: 0, withDimensions: false);
 
 			object designSketchObj = null;
 			List<string> logged;
@@ -87,7 +87,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 		{
 			using var fixture = new SketchFixture(_swApp);
 
-			CreateLinearCirclePattern(fixture, rotationRad: 0, mirror: false);
+			CreateLinearCirclePattern(fixture, angle: 0, withDimensions: false);
 
 			// The GIL is held across both the stubbed read and the asserts on the Python objects
 			// it returns.
@@ -144,7 +144,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 			SketchSegment seed = fixture.SketchMgr.CreateCircleByRadius(0.2, 0.0, 0.0, 0.01);
 			// The second seed sits at x=0.2, apart from the circular pattern, and copies: 3 counts
 			// the seed, so this pattern adds three circles.
-			SketchPatterns.Linear(fixture, seed, rotationRad: 0, mirror: false, copies: 3);
+			SketchPatterns.Linear(fixture, seed, angle: 0, dimensioned: false, instances: 3);
 
 			using (Py.GIL())
 			{
@@ -283,7 +283,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 		{
 			using var fixture = new SketchFixture(_swApp);
 
-			CreateLinearCirclePattern(fixture, rotationRad: 0, mirror: false);
+			CreateLinearCirclePattern(fixture, angle: 0, withDimensions: false);
 
 			var context = (SketchContext)fixture;
 			List<SketchRelation> relations = SwFrom.SketchRelations(fixture.ActiveSketch);
@@ -352,16 +352,16 @@ namespace Fennetec.Addin.SW.Tests.Integration
 		{
 			using var fixture = new SketchFixture(_swApp);
 
-			CreateLinearCirclePattern(fixture, rotationRad: 0, mirror: false);
+			CreateLinearCirclePattern(fixture, angle: 0, withDimensions: false);
 
 			// The circle centred at x=0.025 (within 1e-6) becomes the seed of a second, rotated
 			// pattern, so the two groups share that circle.
 			SketchArc arc = ((object[])fixture.ActiveSketch.GetSketchSegments()).OfType<SketchArc>()
 				.Single(c => Math.Abs(((SketchPoint)c.GetCenterPoint2()).X - 0.025) < 1e-6);
 
-			SketchPatterns.Linear(fixture, (SketchSegment)arc, rotationRad: Math.PI / 2.0, mirror: false, copies: 2);
+			SketchPatterns.Linear(fixture, (SketchSegment)arc, angle: Math.PI / 2.0, dimensioned: false, instances: 2);
 
-			AssertDroppedGroupPassesOverTheSmallerGroup(fixture, rotatePattern: true);
+			AssertDroppedGroupPassesOverTheSmallerGroup(fixture, sharesSmallerSeed: true);
 		}
 
 		[Test]
@@ -373,14 +373,14 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
 			// A pattern rotated by π/2 with 2 instances places its copy at y=0.025; that copy
 			// seeds a horizontal pattern of 3 below.
-			SketchPatterns.Linear(fixture, seed, rotationRad: Math.PI / 2.0, mirror: false, copies: 2);
+			SketchPatterns.Linear(fixture, seed, angle: Math.PI / 2.0, dimensioned: false, instances: 2);
 
 			SketchArc arc = ((object[])fixture.ActiveSketch.GetSketchSegments()).OfType<SketchArc>()
 				.Single(c => Math.Abs(((SketchPoint)c.GetCenterPoint2()).Y - 0.025) < 1e-6);
 
-			SketchPatterns.Linear(fixture, (SketchSegment)arc, rotationRad: 0, mirror: false, copies: 3);
+			SketchPatterns.Linear(fixture, (SketchSegment)arc, angle: 0, dimensioned: false, instances: 3);
 
-			AssertDroppedGroupPassesOverTheSmallerGroup(fixture, rotatePattern: false);
+			AssertDroppedGroupPassesOverTheSmallerGroup(fixture, sharesSmallerSeed: false);
 		}
 	}
 }

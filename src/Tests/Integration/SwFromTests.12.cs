@@ -12,7 +12,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
     [Category("Integration")]
     public partial class SwFromTests
     {
-        private static (int quantity, double distance)? GetLinearPatternInfo(dynamic designSketchObj)
+        private static (int instances, double spacing)? GetLinearPatternInfo(dynamic designSketchObj)
         {
             // Every Python object access, including the casts and returns, happens inside this
             // block while the GIL is held.

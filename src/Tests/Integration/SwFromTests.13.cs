@@ -8,7 +8,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 {
     public partial class SwFromTests
     {
-        private static (int numInstances, double totalAngle, bool equalSpacing)? GetCircularPatternInfo(dynamic designSketchObj)
+        private static (int instances, double spanAngle, bool symmetric)? GetCircularPatternInfo(dynamic designSketchObj)
         {
             using (Py.GIL())
             {
@@ -30,6 +30,35 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// The quantity and angle of the first circular pattern constraint ((0, 0) when there is
+        /// none), then the number of circular and of rectangular pattern constraints.
+        /// </summary>
+        private static ((int quantity, double angle) circular, (int circular, int rectangular) counts) CountPatternConstraints(object designSketchObj)
+        {
+            (int quantity, double angle) circular = (0, 0.0);
+            int circularCount = 0, rectangularCount = 0;
+            using (Py.GIL())
+            {
+                dynamic pythonBuiltins = Py.Import("builtins");
+                dynamic constraints = pythonBuiltins.list(((dynamic)designSketchObj).constraints.values());
+                for (int count = pythonBuiltins.len(constraints), i = 0; i < count; i++)
+                {
+                    string name = (string)constraints[i].__class__.__name__;
+                    if (name == "CircularPatternConstraint")
+                    {
+                        if (circularCount++ == 0)
+                            circular = ((int)constraints[i].quantity, (double)constraints[i].angle);
+                    }
+                    else if (name == "RectangularPatternConstraint")
+                    {
+                        rectangularCount++;
+                    }
+                }
+            }
+            return (circular, (circularCount, rectangularCount));
         }
     }
 }

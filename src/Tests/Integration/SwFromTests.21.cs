@@ -78,7 +78,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             /// <summary>
             /// The proxy reports the Sketch interface as the type it stands for.
             /// </summary>
-            public ThrowingSketch() : base(typeof(Sketch)) { }
+            public ThrowingSketch() : base(typeof(SolidWorks.Interop.sldworks.Sketch)) { }
         }
 
         /// <summary>

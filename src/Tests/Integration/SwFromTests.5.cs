@@ -68,7 +68,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
         public void ReadSketch_AngledLinearPattern_ProducesRectangularPatternConstraint()
         {
             using var fixture = new SketchFixture(_swApp);
-            CreateLinearCirclePattern(fixture, angleRad: System.Math.PI / 4.0);
+            CreateLinearCirclePattern(fixture, angle: System.Math.PI / 4.0);
 
             ISketch sketch = fixture.ActiveSketch;
             var context = (SketchContext)fixture;
@@ -82,20 +82,20 @@ namespace Fennetec.Addin.SW.Tests.Integration
         public void ReadSketch_LinearPattern_KeepsItsDirectionOutOfTheSketch()
         {
             // Same check as the angled test below, with only the angle changed: 0 here, π/4 there.
-            AssertDirectionOutOfTheSketch(angleRad: 0.0);
+            AssertDirectionOutOfTheSketch(angle: 0.0);
         }
 
         [Test]
         public void ReadSketch_AngledLinearPattern_KeepsItsDirectionOutOfTheSketch()
         {
-            AssertDirectionOutOfTheSketch(angleRad: System.Math.PI / 4.0);
+            AssertDirectionOutOfTheSketch(angle: System.Math.PI / 4.0);
         }
 
         /// <summary>
         /// The caller supplies direction and the end points it expects to read back, since the
         /// created geometry is identical for every call.
         /// </summary>
-        private void AssertEllipticalArcReads(int direction, (double x, double y) start, (double x, double y) end)
+        private void AssertEllipticalArcReads(int directionToCreate, (double x, double y) expectedStart, (double x, double y) expectedEnd)
         {
             using var fixture = new SketchFixture(_swApp);
 
@@ -105,7 +105,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 0.05, 0.065, 0.0,
                 0.08, 0.05, 0.0,      // start point
                 0.05, 0.065, 0.0,     // end point
-                (short)direction);
+                (short)directionToCreate);
             // Stops early with a clear message if SolidWorks returns no segment, before the read
             // runs.
             Assert.That(seg, Is.Not.Null, "SolidWorks should create the arc");
@@ -126,9 +126,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 Assert.That((double)item.major_radius, Is.EqualTo(30.0).Within(1e-6));
                 Assert.That((double)item.minor_radius, Is.EqualTo(15.0).Within(1e-6));
                 Assert.That(new[] { (double)item.start.x, (double)item.start.y },
-                    Is.EqualTo(new[] { start.x, start.y }).Within(1e-6), "start");
+                    Is.EqualTo(new[] { expectedStart.x, expectedStart.y }).Within(1e-6), "start");
                 Assert.That(new[] { (double)item.end.x, (double)item.end.y },
-                    Is.EqualTo(new[] { end.x, end.y }).Within(1e-6), "end");
+                    Is.EqualTo(new[] { expectedEnd.x, expectedEnd.y }).Within(1e-6), "end");
             }
         }
     }

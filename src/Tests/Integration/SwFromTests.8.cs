@@ -293,7 +293,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     DesignStubs.WithFailingConstructor("Circle", () => {
                         designSketchObj = SwFrom.Read(fixture.ActiveSketch,
                             fixture, new EntityCache());
-                    }, log: false);
+                    }, returnsNonEntity: false);
 
                     Assert.That(designSketchObj, Is.Not.Null, "The sketch should read");
                     Assert.That(GetCurveTypes(designSketchObj), Is.EqualTo(new[] { "Line" }),

@@ -117,7 +117,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // The distance off a circle is measured to its newest copy. When an earlier copy fails to read,
             // the offset constraint and the measurement must follow the copy that read, not the skipped one.
             static double RadiusMm(object copy) =>
-                Conversion.UnitConverter.ToMm(((SolidWorks.Interop.sldworks.ISketchArc)copy).GetRadius());
+                Fennetec.Addin.SW.Conversion.UnitConverter.ToMm(((SolidWorks.Interop.sldworks.ISketchArc)copy).GetRadius());
 
             using var fixture = new SketchFixture(_swApp);
             // Radii that round to distinct sketch values, so the fault can single out one copy.
@@ -147,7 +147,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // SOLIDWORKS radii are in metres, so the 0.020 circle is 20 mm. Whichever side the
             // 0.010 offset falls, the newest copy is at 10 or 30 mm, which gives an expected
             // distance of 10 mm.
-            double expectedDistance = Math.Abs(newestRadius - Conversion.UnitConverter.ToMm(0.020));
+            double expectedDistance = Math.Abs(newestRadius - Fennetec.Addin.SW.Conversion.UnitConverter.ToMm(0.020));
 
             using var __ = Py.GIL();
             PyObject design = (PyObject)DesignModule.Design;

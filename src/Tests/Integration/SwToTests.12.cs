@@ -67,7 +67,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 SwTo.Add(sketch, fixture, new EntityCache());
 
                 // Check if it successfully created the approximate curve (usually 1 spline segment)
-                var segments = (fixture.ActiveSketch as Sketch).GetSketchSegments() as object[];
+                var segments = (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
                 int splineCount = 0;
                 if (segments != null)
                 {

@@ -74,7 +74,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             AssertLinearDimensionDrivesLine(
                 design => design.LinearOrientation.ALIGNED,
                 swDimensionType_e.swLinearDimension,
-                expected_length: 80.0,
+                valueMm: 80.0,
                 measure: (dx, dy) => Math.Sqrt((dx * dx) + (dy * dy)));
         }
 
@@ -86,7 +86,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             AssertLinearDimensionDrivesLine(
                 design => design.LinearOrientation.HORIZONTAL,
                 swDimensionType_e.swHorLinearDimension,
-                expected_length: 60.0,
+                valueMm: 60.0,
                 measure: (dx, dy) => Math.Abs(dx));
         }
 
@@ -96,7 +96,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             AssertLinearDimensionDrivesLine(
                 design => design.LinearOrientation.VERTICAL,
                 swDimensionType_e.swVertLinearDimension,
-                expected_length: 70.0,
+                valueMm: 70.0,
                 measure: (dx, dy) => Math.Abs(dy));
         }
 

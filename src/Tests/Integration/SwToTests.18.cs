@@ -15,7 +15,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 {
     public partial class SwToTests
     {
-        private void AssertPointDimensionDrivesPoints(Func<object, object> orientation, int type, Func<double, double, double> measure)
+        private void AssertPointDimensionDrivesPoints(Func<dynamic, dynamic> orientation, swDimensionType_e type, Func<double, double, double> measure)
         {
             using (var fixture = new SketchFixture(_swApp))
             {
@@ -45,7 +45,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 Assert.That(
                     measure(UnitConverter.ToMm(p2.X - p1.X), UnitConverter.ToMm(p2.Y - p1.Y)),
                     Is.EqualTo(30.0).Within(1E-6), "The two points should be moved to the value");
-                Assert.That(dim.Type2, Is.EqualTo(type), "Unexpected dimension type");
+                Assert.That(dim.Type2, Is.EqualTo((int)type), "Unexpected dimension type");
             }
         }
     }

@@ -29,7 +29,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
         /// </summary>
         private void AssertLinearDimensionDrivesLine(
             Func<dynamic, dynamic> orientation,
-            int type,
+            swDimensionType_e type,
             double valueMm,
             Func<double, double, double> measure)
         {
@@ -71,7 +71,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 "The line should be moved to the value");
             // The expected type comes from the caller, so each orientation is checked against its
             // own type code.
-            Assert.That(dispDim.Type2, Is.EqualTo(type), "Unexpected dimension type");
+            Assert.That(dispDim.Type2, Is.EqualTo((int)type), "Unexpected dimension type");
         }
 
         /// <summary>

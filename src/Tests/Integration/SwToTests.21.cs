@@ -60,7 +60,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
         static SketchLine LineEndingAt(SketchFixture fixture, double x, double y)
         {
             // A null segment array becomes an empty loop, so the method returns null.
-            foreach (object item in ((ISketch) (fixture.ActiveSketch as Sketch)).GetSketchSegments() as object[] ?? new object[] {})
+            foreach (object item in ((ISketch) (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch)).GetSketchSegments() as object[] ?? new object[] {})
             {
                 SketchLine line = item as SketchLine;
                 if (line == null)

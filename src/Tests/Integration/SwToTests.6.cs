@@ -37,7 +37,7 @@ namespace Fennetec.Addin.SW.Tests.Integration {
                 SwTo.Add(sketch, fixture, cache);
 
                 // Points are not sketch segments, so the single line is expected at index 0.
-                var line_sw = ((fixture.ActiveSketch as Sketch)
+                var line_sw = ((fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch)
                     .GetSketchSegments() as object[])[0] as SketchLine;
 
                 var p1_sw = line_sw.GetStartPoint2() as SketchPoint;

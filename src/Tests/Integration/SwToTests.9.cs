@@ -76,7 +76,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 var ctx = new EntityCache();
                 SwTo.Add(sketch, fixture, ctx);
 
-                var segs = ((ISketch)(fixture.ActiveSketch as Sketch)).GetSketchSegments() as object[];
+                var segs = ((ISketch)(fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch)).GetSketchSegments() as object[];
                 int lines = 0;
                 // If the sketch returns no segment array, the count stays 0 and the assertion
                 // below fails.

@@ -131,7 +131,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Sketch
             {
                 // Cast to the concrete Sketch type; every point count in the steps below is read
                 // from this one reference.
-                var sketch = fixture.ActiveSketch as Sketch;
+                var sketch = fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch;
 
                 // Step 1: Verify empty sketch has 0 points
                 int emptyPoints = (sketch.GetSketchPoints2() as object[])?.Length ?? 0;

@@ -228,7 +228,7 @@ public class FeasibilityTests
             $"Expected swNoSolution, but got: {FormatConstrainedStatus(constrainedStatus)}");
 
         // Check for no solution state via a support method.
-        var sketchId = Conversion.SketchContextRegistry.Register(fixture);
+        var sketchId = Fennetec.Addin.SW.Conversion.SketchContextRegistry.Register(fixture);
         try
         {
             var check = Fennetec.Addin.SW.Python.SolidWorksAdapter.SketchIO.IsOverconstrained(sketchId);
@@ -238,7 +238,7 @@ public class FeasibilityTests
         }
         finally
         {
-            Conversion.SketchContextRegistry.Unregister(sketchId);
+            Fennetec.Addin.SW.Conversion.SketchContextRegistry.Unregister(sketchId);
         }
     }
 

@@ -297,7 +297,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Sketch
                 var mgr = fixture.SketchMgr;
                 // The transactions in this test receive the fixture through the
                 // Conversion.SketchContext cast rather than as the fixture itself.
-                var ctx = (Conversion.SketchContext)fixture;
+                var ctx = (Fennetec.Addin.SW.Conversion.SketchContext)fixture;
 
                 // User draws a line first.
                 Assert.That(mgr.CreateLine(0, 0, 0, 0.1, 0, 0), Is.Not.Null);
