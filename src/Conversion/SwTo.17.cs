@@ -24,7 +24,7 @@ namespace Fennetec.Addin.SW.Conversion
             {
                 int fixedApplied = 0;
 
-                foreach (dynamic curve in Builtins.list(Builtins.values(designSketch.curves)))
+                foreach (dynamic curve in Builtins.list(designSketch.curves.values()))
                     if (PyObjectExtensions.GetAttrBool((PyObject)curve, "fixed"))
                     {
                         dynamic seg = SwRegistry.ToSw(curve, context, cache);
@@ -34,7 +34,7 @@ namespace Fennetec.Addin.SW.Conversion
                             fixedApplied++;
                     }
 
-                foreach (dynamic point in Builtins.list(Builtins.values(designSketch.points)))
+                foreach (dynamic point in Builtins.list(designSketch.points.values()))
                     if (PyObjectExtensions.GetAttrBool((PyObject)point, "fixed"))
                     {
                         dynamic sp = SwRegistry.ToSw(point, context, cache);

@@ -28,7 +28,7 @@ namespace Fennetec.Addin.SW.Conversion
             {
                 // Copies the constraint dict's values into a list so it can be counted and
                 // iterated; an empty dict logs 0/0.
-                dynamic constraints = Builtins.list(Builtins.values(designSketch.constraints));
+                dynamic constraints = Builtins.list(designSketch.constraints.values());
                 int count = Builtins.len(constraints);
                 Log.Debug($"Applying {count} constraints...");
                 
