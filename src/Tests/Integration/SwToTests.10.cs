@@ -66,17 +66,17 @@ public partial class SwToTests
             {
                 // The Python lists are built while holding the GIL, so the constraint gets native
                 // Python lists rather than .NET lists.
-                var pyPoints = new Python.Runtime.PyList();
+                var pyPoints = new global::Python.Runtime.PyList();
                 foreach (dynamic p in points)
                 {
                     // The cast unwraps each dynamic point to its PyObject so Append stores the
                     // Python object itself.
-                    pyPoints.Append((Python.Runtime.PyObject)p);
+                    pyPoints.Append((global::Python.Runtime.PyObject)p);
                 }
-                var pyLines = new Python.Runtime.PyList();
+                var pyLines = new global::Python.Runtime.PyList();
                 foreach (dynamic l in lines)
                 {
-                    pyLines.Append((Python.Runtime.PyObject)l);
+                    pyLines.Append((global::Python.Runtime.PyObject)l);
                 }
                 dynamic polygon = mod.PolygonConstraint(
                     id: "polygon1",
@@ -93,7 +93,7 @@ public partial class SwToTests
         SwTo.Add(swSketch, fixture, entityCache);
 
         // Assert - verify polygon was created (6 lines)
-        var sketch = (ISketch)(fixture.ActiveSketch as Sketch);
+        var sketch = (ISketch)(fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch);
         var segments = sketch.GetSketchSegments() as object[];
         int lineCount = 0;
 
