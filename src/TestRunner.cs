@@ -640,7 +640,7 @@ namespace Fennetec.Addin.SW
             public readonly IReadOnlyList<string> Report;
 
             public TestResult(string className, string testName, string status,
-                string message, bool isIntegration, IReadOnlyList<string> report = null)
+                string message = null, bool isIntegration = false, IReadOnlyList<string> report = null)
             {
                 ClassName = className;
                 TestName = testName;

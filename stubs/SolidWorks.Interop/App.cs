@@ -175,6 +175,7 @@ namespace SolidWorks.Interop.sldworks
         public event DSldWorksEvents_ActiveModelDocChangeNotifyEventHandler ActiveModelDocChangeNotify;
         public event DSldWorksEvents_DocumentLoadNotify2EventHandler DocumentLoadNotify2;
         public event DSldWorksEvents_FileOpenNotify2EventHandler FileOpenNotify2;
+        public event DSldWorksEvents_FileOpenPostNotifyEventHandler FileOpenPostNotify;
         public event DSldWorksEvents_FileNewNotify2EventHandler FileNewNotify2;
         public event DSldWorksEvents_CommandOpenPreNotifyEventHandler CommandOpenPreNotify;
         public event DSldWorksEvents_CommandCloseNotifyEventHandler CommandCloseNotify;
@@ -185,6 +186,7 @@ namespace SolidWorks.Interop.sldworks
         public void RaiseActiveModelDocChangeNotify() => ActiveModelDocChangeNotify?.Invoke();
         public void RaiseDocumentLoadNotify2(string docTitle, string docPath) => DocumentLoadNotify2?.Invoke(docTitle, docPath);
         public void RaiseFileOpenNotify2(string fileName) => FileOpenNotify2?.Invoke(fileName);
+        public void RaiseFileOpenPostNotify(string fileName) => FileOpenPostNotify?.Invoke(fileName);
         private void RaiseFileNewNotify2(object doc, int docType, string template) => FileNewNotify2?.Invoke(doc, docType, template);
     }
 

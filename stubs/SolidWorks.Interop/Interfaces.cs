@@ -8,6 +8,7 @@ namespace SolidWorks.Interop.sldworks
     public delegate int DSldWorksEvents_ActiveModelDocChangeNotifyEventHandler();
     public delegate int DSldWorksEvents_DocumentLoadNotify2EventHandler(string docTitle, string docPath);
     public delegate int DSldWorksEvents_FileOpenNotify2EventHandler(string FileName);
+    public delegate int DSldWorksEvents_FileOpenPostNotifyEventHandler(string FileName);
     public delegate int DSldWorksEvents_FileNewNotify2EventHandler(object NewDoc, int DocType, string TemplateName);
     public delegate int DSldWorksEvents_CommandOpenPreNotifyEventHandler(int Command, int UserCommand);
     public delegate int DSldWorksEvents_CommandCloseNotifyEventHandler(int Command, int reason);

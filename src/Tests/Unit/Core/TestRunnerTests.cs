@@ -25,9 +25,9 @@ namespace Fennetec.Addin.SW.Tests.Unit.Core
 
             // FailAndCatch swallows its own AssertionException and returns normally, but the
             // failed assert has already been recorded; the next body must not inherit that record.
-            TestRunner.RunTestBody(fixture, "SwallowedFailureHost", typeof(SwallowedFailureHost).GetMethod("FailAndCatch"), record: false);
+            TestRunner.RunTestBody(fixture, "SwallowedFailureHost", typeof(SwallowedFailureHost).GetMethod("FailAndCatch"), isIntegration: false);
 
-            TestRunner.TestResult result = TestRunner.RunTestBody(fixture, "SwallowedFailureHost", typeof(SwallowedFailureHost).GetMethod("ExpectNoAssertionResults"), record: false);
+            TestRunner.TestResult result = TestRunner.RunTestBody(fixture, "SwallowedFailureHost", typeof(SwallowedFailureHost).GetMethod("ExpectNoAssertionResults"), isIntegration: false);
 
             // result.Message is passed as the failure text, so a leaked result shows up in the
             // test output.
