@@ -125,8 +125,15 @@ namespace Fennetec.Addin.SW.Core.Sketch
             {
                 return 0;
             }
-            return Attempt.OrLog("SelectedObjectCount", 0,
-                () => (doc.SelectionManager as ISelectionMgr)?.GetSelectedObjectCount2(-1) ?? 0);
+            try
+            {
+                return (doc.SelectionManager as ISelectionMgr)?.GetSelectedObjectCount2(-1) ?? 0;
+            }
+            catch (Exception ex)
+            {
+                Log.Error("SelectedObjectCount failed: " + ex.Message);
+                return 0;
+            }
         }
 
         /// <summary>
@@ -206,7 +213,14 @@ namespace Fennetec.Addin.SW.Core.Sketch
             }
             foreach (Action<string> handler in handlers.GetInvocationList())
             {
-                Attempt.OrLog(name + " listener", () => handler(token));
+                try
+                {
+                    handler(token);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(name + " listener failed: " + ex.Message);
+                }
             }
         }
     }
