@@ -4,12 +4,11 @@
 #   bash run.sh test    runs the add-in's NUnit tests through its in-host test runner
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build SketchHelper.slnx -c Debug -v q -nologo
+dotnet build SketchHelper.slnx -c Debug -v q -nologo -clp:ErrorsOnly
 export MONO_IOMAP=all
 export PYTHONNET_PYDLL="${PYTHONNET_PYDLL:-/usr/lib/x86_64-linux-gnu/libpython3.11.so.1.0}"
 exe=Start/bin/Debug/net48/Start.exe
 mode="${1:-start}"; shift || true
-if [ ! -f "$exe" ]; then echo "Start program not in the build yet (src/Pending.props lists the files still out of it)"; exit 0; fi
 case "$mode" in
   start) exec xvfb-run -a mono --debug "$exe" "$@" ;;
   test)  exec xvfb-run -a mono --debug "$exe" --test "$@" ;;

@@ -1,7 +1,8 @@
 /*
  * Start program: plays the CAD host's part. It creates the host stand-in, loads the add-in's real
  * AddinCore on it, lets the idle loop run, drives a sketch session and unloads the add-in.
- * With --test [--unit] [-k filter] it runs the add-in's in-host test runner instead.
+ * With --test [--unit] [-k filter] it runs the add-in's in-host test runner in the loaded host,
+ * on a second AddinCore set up with InitForTests.
  */
 using System;
 using Fennetec.Addin.SW;
@@ -13,16 +14,23 @@ internal static class Program
     {
         var app = new SldWorks();
         var core = new AddinCore();
-        if (Array.IndexOf(args, "--test") >= 0)
-        {
-            core.InitForTests(app);
-            var k = Array.IndexOf(args, "-k");
-            var result = core.RunTestsFiltered(Array.IndexOf(args, "--unit") >= 0, k >= 0 ? args[k + 1] : null);
-            Console.WriteLine(result[1]);
-            return (int)result[0];
-        }
         core.Start(app, IntPtr.Zero);
-        core.Stop();
-        return 0;
+        try
+        {
+            if (Array.IndexOf(args, "--test") >= 0)
+            {
+                var tests = new AddinCore();
+                tests.InitForTests(app);
+                var k = Array.IndexOf(args, "-k");
+                var result = tests.RunTestsFiltered(Array.IndexOf(args, "--unit") >= 0, k >= 0 ? args[k + 1] : null);
+                Console.WriteLine(result[1]);
+                return (int)result[0];
+            }
+            return 0;
+        }
+        finally
+        {
+            core.Stop();
+        }
     }
 }

@@ -453,7 +453,7 @@ namespace Fennetec.Addin.SW
             try
             {
                 // Pass the SW main-window HWND so the palettes get a native owner.
-                _uiManager = new UIManager(_swHwnd);
+                _uiManager = CreateUIManager();
                 // A UI failure leaves _uiManager null; every later use goes through the
                 // null-conditional operator.
                 Log.Info("UI initialized");
@@ -664,6 +664,13 @@ namespace Fennetec.Addin.SW
         /// Telemetry boot: seed the cached identity (MachineId + email), fire ADDIN_STARTED, and
         /// show the email prompt if the preferences ask for it.
         /// </summary>
+        /// <summary>
+        /// Kept out of StartCore so that a UI framework missing at run time fails here, inside
+        /// the caller's try, rather than when StartCore itself is compiled.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private UIManager CreateUIManager() => new UIManager(_swHwnd);
+
         private void InitializeTelemetry()
         {
             // Stays false when Python is not running or any identity step throws, so no prompt is

@@ -8,8 +8,6 @@ using Python.Runtime;
 
 namespace Fennetec.Addin.SW.Tests.Integration
 {
-    [TestFixture]
-    [Category("Integration")]
     public partial class SwFromTests
     {
         private static (int instances, double spacing)? GetLinearPatternInfo(dynamic designSketchObj)

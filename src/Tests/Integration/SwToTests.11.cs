@@ -16,8 +16,6 @@ namespace Fennetec.Addin.SW.Tests.Integration;
 /// Integration tests for the SwTo static class API.
 /// Verifies that sketch creation methods produce the expected SolidWorks entities.
 /// </summary>
-[TestFixture]
-[Category("Integration")]
 public partial class SwToTests
 {
 

@@ -13,8 +13,6 @@ using Fennetec.Addin.SW.Conversion;
 
 namespace Fennetec.Addin.SW.Tests.Integration
 {
-    [TestFixture]
-    [Category("Integration")]
     public partial class SwToTests
     {
 

@@ -15,8 +15,6 @@ namespace Fennetec.Addin.SW.Tests.Integration
     /// <summary>
     /// Integration tests for SwTo.
     /// </summary>
-    [TestFixture]
-    [Category("Integration")]
     public partial class SwToTests
     {
         /// <summary>

@@ -20,7 +20,6 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
     /// These tests run the shadow calculator against entities created on a
     /// live sketch, so they need SOLIDWORKS like the conversion round trips.
     /// </summary>
-    [TestFixture, Category("Integration")]
     public partial class CalculatorTests
     {
 

@@ -33,8 +33,6 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
     /// </code>
     /// </para>
     /// </summary>
-    [TestFixture]
-    [Category("Integration")]
     public partial class CalculatorTests
     {
         [Test]
