@@ -12,6 +12,9 @@ internal static class Program
 {
     private static int Main(string[] args)
     {
+        // A thread of the add-in that ends on an exception (its WPF palette here) is reported, not fatal.
+        AppDomain.CurrentDomain.UnhandledException += (s, e) =>
+            Console.Error.WriteLine("host: an add-in thread ended: " + ((Exception)e.ExceptionObject).Message);
         var app = new SldWorks();
         var core = new AddinCore();
         core.Start(app, IntPtr.Zero);
