@@ -665,11 +665,13 @@ namespace Fennetec.Addin.SW
         /// show the email prompt if the preferences ask for it.
         /// </summary>
         /// <summary>
-        /// Kept out of StartCore so that a UI framework missing at run time fails here, inside
-        /// the caller's try, rather than when StartCore itself is compiled.
+        /// Kept out of StartCore so that a UI failure lands inside the caller's try. WPF does not
+        /// run under Mono, so there the palette fails to start, as on a host without WPF.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private UIManager CreateUIManager() => new UIManager(_swHwnd);
+        private UIManager CreateUIManager() => Type.GetType("Mono.Runtime") == null
+            ? new UIManager(_swHwnd)
+            : throw new PlatformNotSupportedException("WPF does not run under Mono; no palette");
 
         private void InitializeTelemetry()
         {
