@@ -102,7 +102,7 @@ namespace SolidWorks.Interop.sldworks
         internal virtual double T1 => 1;
         internal virtual bool Closed => false;
 
-        public double GetLength()
+        public virtual double GetLength()
         {
             const int n = 256;
             double len = 0;
@@ -187,6 +187,8 @@ namespace SolidWorks.Interop.sldworks
             }
         }
         internal override double T1 => Sweep;
+        /// <summary>Exact arc length (radius times sweep) rather than the sampled chord sum.</summary>
+        public override double GetLength() => GetRadius() * Sweep;
         internal override (double x, double y, double z) At(double t)
         {
             double r = GetRadius();

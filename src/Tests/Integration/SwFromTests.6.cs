@@ -51,7 +51,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     dynamic end = direction.end;
                     // The slope must equal the input angle to within 1e-6, so the direction
                     // follows the line along which the circles step.
-                    Assert.That((double)direction.slope(), Is.EqualTo(angle).Within(1e-6),
+                    Assert.That((double)direction.angle(), Is.EqualTo(angle).Within(1e-6),
                         "The direction runs along the pattern");
 
                     // Exactly three curves, all circles and in this order, means no line for the
