@@ -268,6 +268,11 @@ namespace SolidWorks.Interop.sldworks
                 case SketchEllipse e: copy = new SketchEllipse(s, M(e.Center), M(e.Major), M(e.Minor), M(e.Start), M(e.End), e.Direction); break;
                 case SketchSpline sp: copy = new SketchSpline(s, sp.Points.Select(M).ToList(), sp.Periodic); break;
                 case SketchParabola pa: copy = new SketchParabola(s, M(pa.Focal), M(pa.Apex), M(pa.Start), M(pa.End)); break;
+                case SketchText t:
+                    var text = new SketchText(s, M(t.Anchor), t.Text);
+                    text.SetTextFormat(false, t.GetTextFormat());
+                    copy = text;
+                    break;
                 default: return null;
             }
             copy.ConstructionGeometry = seg.ConstructionGeometry;
@@ -292,6 +297,8 @@ namespace SolidWorks.Interop.sldworks
                     var copy = Copy(s, seed, map);
                     if (copy == null) continue;
                     rec.Copies.Add(copy);
+                    // The host ties no spline copy back to its seed.
+                    if (seed is SketchSpline) continue;
                     s.Relations.Add(new SketchRelation(s, (int)swConstraintType_e.swConstraintType_PATTERNED, new object[] { seed, copy }));
                 }
             }
@@ -366,14 +373,34 @@ namespace SolidWorks.Interop.sldworks
             int nx = Math.Max(1, NumX), ny = Math.Max(1, NumY);
             if (s == null || seeds.Count == 0 || nx * ny < 2) return false;
             _doc.NoteEdit();
-            MakePattern(s, seeds, nx * ny, k =>
+            var rec = MakePattern(s, seeds, nx * ny, k =>
             {
                 int i = k % nx, j = k / nx;
                 double dx = i * SpacingX * Math.Cos(AngleX) + j * SpacingY * Math.Cos(AngleY);
                 double dy = i * SpacingX * Math.Sin(AngleX) + j * SpacingY * Math.Sin(AngleY);
                 return p => (p.x + dx, p.y + dy, p.z);
             });
+            // Copy k of the first seed sits at index (k - 1) * seeds.Count; the first step along
+            // X is copy 1 and along Y copy nx.
+            if (nx > 1) PatternDims(s, rec, seeds[0], 0, SpacingX, nx, XSpacingDim, CreateNumOfInstancesDimInXDir);
+            if (ny > 1) PatternDims(s, rec, seeds[0], (nx - 1) * seeds.Count, SpacingY, ny, YSpacingDim, CreateNumOfInstancesDimInYDir);
             return true;
+        }
+
+        /// <summary>
+        /// A pattern direction's dimensions: the spacing from the seed to its first copy that way
+        /// (linear) and the instance count (a unitless scalar on the seed).
+        /// </summary>
+        private static void PatternDims(Sketch s, PatternRecord rec, SketchSegment seed, int copyIndex, double spacing,
+            int count, bool spacingDim, bool countDim)
+        {
+            var pos = RefPos(seed);
+            if (spacingDim && copyIndex < rec.Copies.Count)
+                s.Dimensions.Add(new DisplayDimension(s, (int)swDimensionType_e.swLinearDimension, Math.Abs(spacing), false,
+                    new[] { seed, rec.Copies[copyIndex] }, new[] { pos.x, pos.y + 0.01, 0.0 }, "D" + s.NextNameIndex("D@dim") + "@" + s.Name));
+            if (countDim)
+                s.Dimensions.Add(new DisplayDimension(s, (int)swDimensionType_e.swScalarDimension, count, false,
+                    new object[] { seed }, new[] { pos.x, pos.y - 0.01, 0.0 }, "D" + s.NextNameIndex("D@dim") + "@" + s.Name));
         }
 
         /// <summary>

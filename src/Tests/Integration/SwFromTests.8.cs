@@ -245,7 +245,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                         warnings = CaptureLog(LogLevel.Warn,
                             () => designSketchObj = SwFrom.Read(fixture.ActiveSketch,
                                 fixture, new EntityCache()));
-                    });
+                    }, onlyFirstCall: true);
 
                     Assert.That(designSketchObj, Is.Not.Null, "The sketch should read");
                     var skipMessage = $"Skipping SketchSegment type {(int)swSketchSegments_e.swSketchSPLINE}";

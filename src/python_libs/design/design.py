@@ -303,6 +303,8 @@ class Sketch(Model):
 
     def add(self, obj):
         """Adds an entity under its id (an id-less one under a private key) and returns it."""
+        if not isinstance(obj, Model):
+            raise TypeError(f"Sketch.add takes a design entity, not {type(obj).__name__}")
         key = getattr(obj, "id", None)
         if key is None:
             key = f"_anonymous_{next(_anonymous)}"
