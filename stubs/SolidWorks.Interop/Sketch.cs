@@ -395,7 +395,8 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>swConstraintType_e value of the relation.</summary>
         public int GetRelationType() => Type;
         public object GetEntities() => Entities.ToArray();
-        public object GetDefinitionEntities2() => Entities.ToArray();
+        /// <summary>The relation's defining sketch geometry; sketch text is not among it.</summary>
+        public object GetDefinitionEntities2() => Entities.Where(e => !(e is SketchText)).ToArray();
         public object GetEntitiesType() => Entities.Select(EntityType).ToArray();
         public bool Suppressed { get => _suppressed; set { OwnerSketch.Doc.NoteEdit(); _suppressed = value; } }
 
@@ -580,6 +581,8 @@ namespace SolidWorks.Interop.sldworks
     {
         public List<SketchSegment> Seeds = new List<SketchSegment>();
         public List<object> Copies = new List<object>();
+        /// <summary>The centre point of a circular pattern (null for a linear one).</summary>
+        public SketchPoint Center;
     }
 
     /// <summary>Small geometry helpers of the stand-in.</summary>

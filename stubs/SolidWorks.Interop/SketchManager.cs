@@ -326,7 +326,7 @@ namespace SolidWorks.Interop.sldworks
         {
             var pos = RefPos(seeds[0]);
             double cx = pos.x + r * Math.Cos(angle), cy = pos.y + r * Math.Sin(angle);
-            MakePattern(s, seeds, n, k =>
+            var rec = MakePattern(s, seeds, n, k =>
             {
                 double a = k * spacing;
                 if (rotate) return p => Geo.Rotate(p, cx, cy, a);
@@ -334,6 +334,9 @@ namespace SolidWorks.Interop.sldworks
                 double dx = moved.x - pos.x, dy = moved.y - pos.y;
                 return p => (p.x + dx, p.y + dy, p.z);
             });
+            // The host puts a point at the pattern's centre.
+            rec.Center = new SketchPoint(s, cx, cy, 0);
+            s.LoosePoints.Add(rec.Center);
         }
 
         /// <summary>
@@ -359,6 +362,7 @@ namespace SolidWorks.Interop.sldworks
                 s.Dimensions.RemoveAll(d => d.Attached.Contains(c));
             }
             s.Patterns.Remove(rec);
+            s.LoosePoints.Remove(rec.Center);
             CircularCopies(s, rec.Seeds, ArcRadius, ArcAngle, n, PatternSpacing, PatternRotate);
             return true;
         }
