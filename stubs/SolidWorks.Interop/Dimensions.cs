@@ -226,6 +226,9 @@ namespace SolidWorks.Interop.sldworks
         {
             if (b == null) return null;
             if (a is SketchLine && !(b is SketchLine)) (a, b) = (b, a);
+            // Two concentric circles or arcs measure the gap between them.
+            if (a is SketchArc ca && b is SketchArc cb && Geo.Dist(ca.Center.P, cb.Center.P) < 1e-9)
+                return Math.Abs(ca.GetRadius() - cb.GetRadius());
             var pa = Anchor(a);
             var pb = Anchor(b);
             if (pa != null && pb != null) return Geo.Dist(pa.Value, pb.Value);

@@ -208,7 +208,13 @@ namespace SolidWorks.Interop.sldworks
         {
             Center = center; Major = major; Minor = minor; Start = start; End = end;
             Direction = direction < 0 ? -1 : 1;
+            // The host also puts points at the far ends of both axes.
+            MajorOpposite = new SketchPoint(owner, 2 * center.X - major.X, 2 * center.Y - major.Y, 2 * center.Z - major.Z);
+            MinorOpposite = new SketchPoint(owner, 2 * center.X - minor.X, 2 * center.Y - minor.Y, 2 * center.Z - minor.Z);
         }
+
+        /// <summary>The axis end points mirrored through the centre from Major and Minor.</summary>
+        internal readonly SketchPoint MajorOpposite, MinorOpposite;
 
         public object GetCenterPoint2() => Center;
         public object GetMajorPoint2() => Major;
@@ -221,7 +227,7 @@ namespace SolidWorks.Interop.sldworks
         {
             get
             {
-                var pts = new List<SketchPoint> { Center, Major, Minor };
+                var pts = new List<SketchPoint> { Center, Major, Minor, MajorOpposite, MinorOpposite };
                 if (!pts.Contains(Start)) pts.Add(Start);
                 if (!pts.Contains(End)) pts.Add(End);
                 return pts;
