@@ -102,7 +102,7 @@ namespace SolidWorks.Interop.sldworks
         internal virtual double T1 => 1;
         internal virtual bool Closed => false;
 
-        public double GetLength()
+        public virtual double GetLength()
         {
             const int n = 256;
             double len = 0;
@@ -187,6 +187,8 @@ namespace SolidWorks.Interop.sldworks
             }
         }
         internal override double T1 => Sweep;
+        /// <summary>Exact arc length (radius times sweep) rather than the sampled chord sum.</summary>
+        public override double GetLength() => GetRadius() * Sweep;
         internal override (double x, double y, double z) At(double t)
         {
             double r = GetRadius();
@@ -206,7 +208,13 @@ namespace SolidWorks.Interop.sldworks
         {
             Center = center; Major = major; Minor = minor; Start = start; End = end;
             Direction = direction < 0 ? -1 : 1;
+            // The host also puts points at the far ends of both axes.
+            MajorOpposite = new SketchPoint(owner, 2 * center.X - major.X, 2 * center.Y - major.Y, 2 * center.Z - major.Z);
+            MinorOpposite = new SketchPoint(owner, 2 * center.X - minor.X, 2 * center.Y - minor.Y, 2 * center.Z - minor.Z);
         }
+
+        /// <summary>The axis end points mirrored through the centre from Major and Minor.</summary>
+        internal readonly SketchPoint MajorOpposite, MinorOpposite;
 
         public object GetCenterPoint2() => Center;
         public object GetMajorPoint2() => Major;
@@ -219,7 +227,7 @@ namespace SolidWorks.Interop.sldworks
         {
             get
             {
-                var pts = new List<SketchPoint> { Center, Major, Minor };
+                var pts = new List<SketchPoint> { Center, Major, Minor, MajorOpposite, MinorOpposite };
                 if (!pts.Contains(Start)) pts.Add(Start);
                 if (!pts.Contains(End)) pts.Add(End);
                 return pts;
@@ -393,7 +401,8 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>swConstraintType_e value of the relation.</summary>
         public int GetRelationType() => Type;
         public object GetEntities() => Entities.ToArray();
-        public object GetDefinitionEntities2() => Entities.ToArray();
+        /// <summary>The relation's defining sketch geometry; sketch text is not among it.</summary>
+        public object GetDefinitionEntities2() => Entities.Where(e => !(e is SketchText)).ToArray();
         public object GetEntitiesType() => Entities.Select(EntityType).ToArray();
         public bool Suppressed { get => _suppressed; set { OwnerSketch.Doc.NoteEdit(); _suppressed = value; } }
 
@@ -578,6 +587,8 @@ namespace SolidWorks.Interop.sldworks
     {
         public List<SketchSegment> Seeds = new List<SketchSegment>();
         public List<object> Copies = new List<object>();
+        /// <summary>The centre point of a circular pattern (null for a linear one).</summary>
+        public SketchPoint Center;
     }
 
     /// <summary>Small geometry helpers of the stand-in.</summary>
