@@ -49,6 +49,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
             List<SuggestionReference> shown = null;
             SketchEvents.PanelActiveProbe = () => true;
             SolidWorksAdapter.OnSuggestionsUpdated = list => shown = list;
+            // The MainThread unit tests end with MainThread shut down; set it up again as Start does.
+            MainThread.Initialize(_swApp, IntPtr.Zero);
             try
             {
                 using (var fixture = new SketchFixture(_swApp))

@@ -430,7 +430,10 @@ def shutdown():
         if events is not None:
             event = getattr(events, name)
             event -= handler
+    running = _runtime._pass
     _runtime.cancel_pass("the add-in is shutting down")
+    if running is not None:
+        running.done.wait(5.0)  # a stopped pass ends at its next step; none outlives the add-in
     _save_preferences()
 
 
