@@ -1,8 +1,8 @@
 /*
  * The add-in as the host runs it: BuildUI puts the Fennetec tab with the Sketch Helper command on
- * the part workspace and TeardownUI takes both away; the add-in loaded in the host offers
- * suggestions for a sketch on its idle loop, and accepting one (as the palette's Accept does)
- * adds a relation to that sketch. UpdaterManager hands a staged update on as Staged.
+ * the part workspace and TeardownUI takes both away; a started add-in offers suggestions for a
+ * sketch on its idle loop, and accepting one (as the palette's Accept does) adds a relation to
+ * that sketch. UpdaterManager hands a staged update on as Staged.
  */
 using System;
 using System.Collections.Generic;
@@ -41,19 +41,18 @@ namespace Fennetec.Addin.SW.Tests.Integration
         }
 
         [Test]
-        public void LoadedAddin_OffersSuggestionsOnIdle_AndAcceptingOneAddsARelation()
+        public void StartedAddin_OffersSuggestionsOnIdle_AndAcceptingOneAddsARelation()
         {
-            var app = (SldWorks)_swApp;
-            var panelProbe = SketchEvents.PanelActiveProbe;
-            var toPanel = SolidWorksAdapter.OnSuggestionsUpdated;
-            List<SuggestionReference> shown = null;
-            SketchEvents.PanelActiveProbe = () => true;
-            SolidWorksAdapter.OnSuggestionsUpdated = list => shown = list;
-            // The MainThread unit tests end with MainThread shut down; set it up again as Start does.
-            MainThread.Initialize(_swApp, IntPtr.Zero);
+            var app = new SldWorks();
+            var core = new AddinCore();
+            core.Start(app, IntPtr.Zero);
             try
             {
-                using (var fixture = new SketchFixture(_swApp))
+                // No palette runs here (WPF); play the user with it open, as the start program does.
+                SketchEvents.PanelActiveProbe = () => true;
+                List<SuggestionReference> shown = null;
+                SolidWorksAdapter.OnSuggestionsUpdated = list => shown = list;
+                using (var fixture = new SketchFixture(app))
                 {
                     fixture.SketchMgr.CreateLine(0, 0, 0, 0.05, 0.0004, 0);
                     fixture.SketchMgr.CreateLine(0.05, 0.0004, 0, 0.0502, 0.03, 0);
@@ -64,14 +63,14 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     SolidWorksAdapter.OnAcceptSuggestion(shown[0].Id);
                     Assert.That(IdleUntil(app, () => relations.GetRelationsCount(0) > before), Is.True,
                         "accepting " + shown[0].Name + " adds a relation");
-                    fixture.SketchMgr.InsertSketch(true);
-                    IdleUntil(app, () => false, 200);
                 }
             }
             finally
             {
-                SketchEvents.PanelActiveProbe = panelProbe;
-                SolidWorksAdapter.OnSuggestionsUpdated = toPanel;
+                core.Stop();
+                SolidWorksAdapter.OnSuggestionsUpdated = null;
+                // Stop resets the adapter; give the test runner's setup back.
+                new AddinCore().InitForTests(_swApp);
             }
         }
 
