@@ -31,7 +31,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Benchmark
                 {
                     bracket = Module().bracket_design_sketch();
                 }
-                SwTo.Add((SketchContext)fixture, bracket, new EntityCache());
+                SwTo.Add(bracket, (SketchContext)fixture, new EntityCache());
                 return fixture;
             }
             catch

@@ -1,0 +1,1 @@
+"""Harness modules of the benchmark tests (src/Tests/Integration/Benchmark)."""

@@ -1,0 +1,1 @@
+"""Harnesses for the integration tests (src/Tests/Integration)."""

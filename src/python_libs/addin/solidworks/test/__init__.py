@@ -1,0 +1,1 @@
+"""Python harnesses that the add-in's integration tests import through Python.NET."""
