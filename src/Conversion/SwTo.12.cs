@@ -21,7 +21,7 @@ namespace Fennetec.Addin.SW.Conversion
                 dynamic points = Builtins.list(sketch.points.values());
                 Log.Debug(string.Format("Creating {0} points...", (int)Builtins.len(points)));
 
-                foreach (dynamic point in (System.Collections.IEnumerable)points)
+                foreach (dynamic point in points)
                 {
                     string id = point.id;
                     try
@@ -49,7 +49,7 @@ namespace Fennetec.Addin.SW.Conversion
 
                 // A failing or unsupported curve is only logged, so the remaining curves are still
                 // created and no exception leaves this method.
-                foreach (dynamic curve in (System.Collections.IEnumerable)curves)
+                foreach (dynamic curve in curves)
                 {
                     string typeName = curve.__class__.__name__;
                     string id = curve.id;
