@@ -60,8 +60,8 @@ namespace Fennetec.Addin.SW.Conversion
         {
             using (Py.GIL())
             {
-                var start = PointToMeters(line.start);
-                var end = PointToMeters(line.end);
+                var start = PointToMeters((object)line.start);
+                var end = PointToMeters((object)line.end);
 
                 // The object is cast to PyObject because the dynamic binder cannot resolve
                 // GetAttrBool on the dynamic line.
@@ -129,9 +129,9 @@ namespace Fennetec.Addin.SW.Conversion
         {
             using (Py.GIL())
             {
-                var center = PointToMeters(arc.center);
-                var start = PointToMeters(arc.start);
-                var end = PointToMeters(arc.end);
+                var center = PointToMeters((object)arc.center);
+                var start = PointToMeters((object)arc.start);
+                var end = PointToMeters((object)arc.end);
 
                 // The final 1 is the SOLIDWORKS direction argument, which sweeps the arc
                 // counterclockwise from start to end around the centre.
