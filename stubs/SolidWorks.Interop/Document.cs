@@ -123,7 +123,12 @@ namespace SolidWorks.Interop.sldworks
                 if (perEntity)
                     foreach (var e in ents) s.Relations.Add(new SketchRelation(s, (int)type, new[] { e }));
                 else
+                {
+                    // A torsion-continuous (G3) joint is curvature-continuous too: the host keeps both relations.
+                    if (type == swConstraintType_e.swConstraintType_SMOOTH)
+                        s.Relations.Add(new SketchRelation(s, (int)swConstraintType_e.swConstraintType_EQUALCURVATURE, ents));
                     s.Relations.Add(new SketchRelation(s, (int)type, ents));
+                }
             }
         }
 
