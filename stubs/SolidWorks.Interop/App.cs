@@ -515,7 +515,7 @@ namespace SolidWorks.Interop.sldworks
             return true;
         }
 
-        /// <summary>Point (x, y, z) at a parameter, then the first derivative when asked for.</summary>
+        /// <summary>Point (x, y, z) at a parameter, then the first derivative when asked for, then the status.</summary>
         public object Evaluate2(double Parameter, int NumDerivs)
         {
             var p = Model(_seg.At(Parameter));
@@ -527,6 +527,8 @@ namespace SolidWorks.Interop.sldworks
                 var b = Model(_seg.At(Parameter + h));
                 r.Add((b.x - a.x) / (2 * h)); r.Add((b.y - a.y) / (2 * h)); r.Add((b.z - a.z) / (2 * h));
             }
+            // Last comes the status, packed as the host does: the double whose low 32 bits are 1 (success).
+            r.Add(BitConverter.Int64BitsToDouble(1));
             return r.ToArray();
         }
 

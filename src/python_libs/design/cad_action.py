@@ -10,14 +10,14 @@ import enum
 class Colors(enum.Enum):
     """RGB, 0-255."""
     BLUE = (26, 128, 255)
-    GREEN = (40, 200, 80)
+    GREEN = (0, 255, 0)
     ORANGE = (255, 150, 30)
-    RED = (230, 50, 50)
+    RED = (255, 0, 0)
     GREY = (128, 128, 128)
 
 
 class HighlightStyle:
-    def __init__(self, color=Colors.BLUE, transparency=0.2):
+    def __init__(self, color=Colors.RED, transparency=0.2):
         self.color = color
         self.transparency = transparency
 
