@@ -119,7 +119,7 @@ namespace Fennetec.Addin.SW.Conversion
 
                 // Only this assembly is scanned, so converters defined in other assemblies are
                 // never registered.
-                var types = TestRunner.GetTypesSafely(Assembly.GetExecutingAssembly()).types;
+                var types = Assembly.GetExecutingAssembly().GetTypes();
                 int fromCount = 0;
                 int toCount = 0;
 

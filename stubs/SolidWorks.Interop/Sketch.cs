@@ -104,8 +104,6 @@ namespace SolidWorks.Interop.sldworks
 
         public virtual double GetLength()
         {
-            // Arcs and circles have an exact length; other curves are measured along a polyline.
-            if (this is SketchArc arc) return arc.GetRadius() * arc.T1;
             const int n = 256;
             double len = 0;
             var prev = At(T0);
