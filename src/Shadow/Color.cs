@@ -24,7 +24,7 @@ namespace Fennetec.Addin.SW.Shadow
         /// <summary>
         /// Highlighted shadow geometry without a style colour.
         /// </summary>
-        public static readonly Color Primary = new Color(0.1f, 0.5f, 1f, 0.8f);
+        public static readonly Color Primary = new Color(1f, 0f, 0f, 0.8f);
 
         /// <summary>
         /// Unhighlighted shadow geometry (id-less and changed entities).

@@ -496,14 +496,11 @@ namespace SolidWorks.Interop.sldworks
         }
     }
 
-    /// <summary>A segment's curve in model space, sampled from the segment.</summary>
+    /// <summary>A segment's curve in its sketch's space (as the add-in maps it to model space itself), sampled from the segment.</summary>
     public partial class Curve : ICurve
     {
         private readonly SketchSegment _seg;
         internal Curve(SketchSegment seg) { _seg = seg; }
-
-        private (double x, double y, double z) Model((double x, double y, double z) p)
-            => new MathTransform(_seg.OwnerSketch.SketchToModelData).Apply(p);
 
         /// <summary>Start and end parameters, closed and periodic flags.</summary>
         public bool GetEndParams(out double Start, out double End, out bool IsClosed, out bool IsPeriodic)
@@ -518,13 +515,13 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>Point (x, y, z) at a parameter, then the first derivative when asked for, then the status.</summary>
         public object Evaluate2(double Parameter, int NumDerivs)
         {
-            var p = Model(_seg.At(Parameter));
+            var p = _seg.At(Parameter);
             var r = new List<double> { p.x, p.y, p.z };
             if (NumDerivs > 0)
             {
                 double h = 1e-6 * Math.Max(1, Math.Abs(_seg.T1 - _seg.T0));
-                var a = Model(_seg.At(Parameter - h));
-                var b = Model(_seg.At(Parameter + h));
+                var a = _seg.At(Parameter - h);
+                var b = _seg.At(Parameter + h);
                 r.Add((b.x - a.x) / (2 * h)); r.Add((b.y - a.y) / (2 * h)); r.Add((b.z - a.z) / (2 * h));
             }
             // Last comes the status, packed as the host does: the double whose low 32 bits are 1 (success).
