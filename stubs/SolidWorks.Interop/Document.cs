@@ -71,9 +71,9 @@ namespace SolidWorks.Interop.sldworks
 
         public void ClearSelection2(bool All) => Selection.Clear();
 
-        public void ViewZoomTo2(double X1, double Y1, double Z1, double X2, double Y2, double Z2) { }
+        public void ViewZoomTo2(double X1, double Y1, double Z1, double X2, double Y2, double Z2) => GetFirstModelView().ZoomTo(X1, Y1, X2, Y2);
         public void ViewZoomtofit2() { }
-        public void GraphicsRedraw2() { }
+        public void GraphicsRedraw2() => GetFirstModelView().GraphicsRedraw(null);
         public bool EditRebuild3() => true;
         public bool ForceRebuild3(bool TopOnly) => true;
 
@@ -569,7 +569,7 @@ namespace SolidWorks.Interop.sldworks
 
         public void GraphicsRedraw(object Rect) { if (EnableGraphicsUpdate) RaiseBufferSwapNotify(); }
 
-        public void RaiseBufferSwapNotify() => BufferSwapNotify?.Invoke();
+        public void RaiseBufferSwapNotify() => Frame(() => BufferSwapNotify?.Invoke());
         public void RaiseRepaintNotify(int paintType) => RepaintNotify?.Invoke(paintType);
     }
 
