@@ -71,9 +71,9 @@ namespace SolidWorks.Interop.sldworks
 
         public void ClearSelection2(bool All) => Selection.Clear();
 
-        public void ViewZoomTo2(double X1, double Y1, double Z1, double X2, double Y2, double Z2) { }
+        public void ViewZoomTo2(double X1, double Y1, double Z1, double X2, double Y2, double Z2) => GetFirstModelView().ZoomTo(X1, Y1, X2, Y2);
         public void ViewZoomtofit2() { }
-        public void GraphicsRedraw2() { }
+        public void GraphicsRedraw2() => GetFirstModelView().GraphicsRedraw(null);
         public bool EditRebuild3() => true;
         public bool ForceRebuild3(bool TopOnly) => true;
 
@@ -123,7 +123,12 @@ namespace SolidWorks.Interop.sldworks
                 if (perEntity)
                     foreach (var e in ents) s.Relations.Add(new SketchRelation(s, (int)type, new[] { e }));
                 else
+                {
+                    // A torsion-continuous (G3) joint is curvature-continuous too: the host keeps both relations.
+                    if (type == swConstraintType_e.swConstraintType_SMOOTH)
+                        s.Relations.Add(new SketchRelation(s, (int)swConstraintType_e.swConstraintType_EQUALCURVATURE, ents));
                     s.Relations.Add(new SketchRelation(s, (int)type, ents));
+                }
             }
         }
 
@@ -564,7 +569,7 @@ namespace SolidWorks.Interop.sldworks
 
         public void GraphicsRedraw(object Rect) { if (EnableGraphicsUpdate) RaiseBufferSwapNotify(); }
 
-        public void RaiseBufferSwapNotify() => BufferSwapNotify?.Invoke();
+        public void RaiseBufferSwapNotify() => Frame(() => BufferSwapNotify?.Invoke());
         public void RaiseRepaintNotify(int paintType) => RepaintNotify?.Invoke(paintType);
     }
 
