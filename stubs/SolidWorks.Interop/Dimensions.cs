@@ -24,7 +24,13 @@ namespace SolidWorks.Interop.sldworks
         public double SystemValue
         {
             get => Si;
-            set { _owner.Sketch.Doc.NoteEdit(); Si = value; }
+            set
+            {
+                _owner.Sketch.Doc.NoteEdit();
+                Si = value;
+                // A driving dimension moves the geometry to its value.
+                if (Driven != (int)swDimensionDrivenState_e.swDimensionDriven) _owner.Sketch.ApplyDimension(_owner, value);
+            }
         }
 
         /// <summary>Value in the document's units (swUnitsLinear / swUnitsAngular).</summary>
@@ -110,7 +116,7 @@ namespace SolidWorks.Interop.sldworks
         public Annotation GetAnnotation() => Anno;
         public bool IsDriven() => Dim.Driven == (int)swDimensionDrivenState_e.swDimensionDriven;
 
-        internal object SaveState() => new object[] { Dim.Si, Dim.Driven, _diametric, Anno.Position.ToArray() };
+        internal object SaveState() => new object[] { Dim.Si, Dim.Driven, _diametric, Anno.Position.ToArray(), OverDefining };
         internal void RestoreState(object state)
         {
             var s = (object[])state;
@@ -118,6 +124,7 @@ namespace SolidWorks.Interop.sldworks
             Dim.Driven = (int)s[1];
             _diametric = (bool)s[2];
             Anno.Position = (double[])s[3];
+            OverDefining = (bool)s[4];
         }
     }
 

@@ -121,13 +121,13 @@ namespace SolidWorks.Interop.sldworks
             {
                 NoteEdit();
                 if (perEntity)
-                    foreach (var e in ents) s.Relations.Add(new SketchRelation(s, (int)type, new[] { e }));
+                    foreach (var e in ents) s.AddWithEffect(new SketchRelation(s, (int)type, new[] { e }));
                 else
                 {
                     // A torsion-continuous (G3) joint is curvature-continuous too: the host keeps both relations.
                     if (type == swConstraintType_e.swConstraintType_SMOOTH)
                         s.Relations.Add(new SketchRelation(s, (int)swConstraintType_e.swConstraintType_EQUALCURVATURE, ents));
-                    s.Relations.Add(new SketchRelation(s, (int)type, ents));
+                    s.AddWithEffect(new SketchRelation(s, (int)type, ents));
                 }
             }
         }
@@ -171,6 +171,8 @@ namespace SolidWorks.Interop.sldworks
                 var dd = new DisplayDimension(s, m.Value.type, m.Value.value, m.Value.diametric, ents, new[] { x, y, z },
                     "D" + s.NextNameIndex("D@dim") + "@" + s.Name);
                 s.Dimensions.Add(dd);
+                // A dimension on geometry that can no longer change size is created driven.
+                if (!s.DimensionIsFree(dd)) dd.Dim.Driven = (int)swDimensionDrivenState_e.swDimensionDriven;
                 Selection.Clear();
                 return dd;
             }

@@ -440,7 +440,7 @@ namespace SolidWorks.Interop.sldworks
             if (!(Entities is object[] ents) || ents.Length == 0) return null;
             _sketch.Doc.NoteEdit();
             var rel = new SketchRelation(_sketch, RelationType, ents);
-            _sketch.Relations.Add(rel);
+            _sketch.AddWithEffect(rel);
             return rel;
         }
     }
@@ -522,6 +522,8 @@ namespace SolidWorks.Interop.sldworks
         /// </summary>
         public int GetConstrainedStatus()
         {
+            if (Relations.Any(r => r.OverDefining && !r.Suppressed) || Dimensions.Any(d => d.OverDefining && !d.IsDriven()))
+                return (int)swconst.swConstrainedStatus_e.swOverConstrained;
             int dof = AllPoints().Count * 2;
             foreach (var s in Segments)
                 if (s is SketchArc a && a.Closed) dof += 0; // centre + rim point already counted
