@@ -251,7 +251,8 @@ namespace SolidWorks.Interop.sldworks
             bool changed = _editCount != _recordStartCount;
             if (changed)
             {
-                _undo.Add(new UndoEntry { Name = name, State = _recordStart });
+                // A hidden step gets no entry of its own: the step before it (if any) undoes it too.
+                if (!hidden) _undo.Add(new UndoEntry { Name = name, State = _recordStart });
                 _redo.Clear();
             }
             _recordStart = null;

@@ -44,7 +44,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 					}
 
 					// Either end referring to the origin qualifies.
-					if ((string)x.first != originId && (string)x.second != originId)
+					if ((string)x.first.id != originId && (string)x.second.id != originId)
 					{
 						continue;
 					}
