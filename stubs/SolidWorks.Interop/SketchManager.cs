@@ -92,7 +92,13 @@ namespace SolidWorks.Interop.sldworks
             if (s == null) return null;
             if (Math.Abs(X1 - X2) < MergeTolerance && Math.Abs(Y1 - Y2) < MergeTolerance && Math.Abs(Z1 - Z2) < MergeTolerance)
                 return null;
-            return Add(s, new SketchLine(s, Pt(s, X1, Y1, Z1), Pt(s, X2, Y2, Z2)));
+            var line = Add(s, new SketchLine(s, Pt(s, X1, Y1, Z1), Pt(s, X2, Y2, Z2)));
+            // Drawn (not added to the database directly), an axis-aligned line gets the host's
+            // automatic horizontal or vertical relation.
+            bool h = Math.Abs(Y1 - Y2) < MergeTolerance, v = Math.Abs(X1 - X2) < MergeTolerance;
+            if (!AddToDB && (h || v))
+                s.Relations.Add(new SketchRelation(s, (int)(h ? swConstraintType_e.swConstraintType_HORIZONTAL : swConstraintType_e.swConstraintType_VERTICAL), new object[] { line }));
+            return line;
         }
 
         /// <summary>A line created as construction geometry.</summary>
