@@ -1,6 +1,6 @@
 // Stand-in for the CAD host's interop API (not the real host): sketch dimensions, their display
 // objects and annotations. Values are measured from the geometry when the dimension is placed and
-// then stored as set (no solver moves geometry when a value changes).
+// then stored as set; setting a driving value moves the geometry directly (Effects.cs, no solver).
 using System;
 using System.Linq;
 using SolidWorks.Interop.swconst;

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's interop API (not the real host): sketches and sketch entities.
 // A small in-memory model: entities, their points, relations and dimensions are stored and read
-// back as created. There is no constraint solver; relations and dimensions are only recorded.
+// back as created. There is no constraint solver; a relation or driving dimension only has its
+// direct effect on the geometry (Effects.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
