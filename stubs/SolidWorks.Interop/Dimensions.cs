@@ -27,6 +27,9 @@ namespace SolidWorks.Interop.sldworks
             set
             {
                 _owner.Sketch.Doc.NoteEdit();
+                // On a radial dimension shown as a diameter the value set is the diameter; the
+                // dimension keeps (and reads back) the radius.
+                if (_owner.Type2 == (int)swDimensionType_e.swRadialDimension && _owner.Diametric) value /= 2;
                 Si = value;
                 // A driving dimension moves the geometry to its value.
                 if (Driven != (int)swDimensionDrivenState_e.swDimensionDriven) _owner.Sketch.ApplyDimension(_owner, value);

@@ -235,7 +235,7 @@ namespace SolidWorks.Interop.sldworks
             var ents = dd.Attached;
             var type = (swDimensionType_e)dd.Type2;
             if (ents.Length == 1 && ents[0] is SketchArc arc)
-                return SetRadius(arc, type == swDimensionType_e.swDiameterDimension || dd.Diametric ? value / 2 : value);
+                return SetRadius(arc, type == swDimensionType_e.swDiameterDimension ? value / 2 : value);
             if (type != swDimensionType_e.swLinearDimension && type != swDimensionType_e.swHorLinearDimension
                 && type != swDimensionType_e.swVertLinearDimension)
                 return null;
@@ -279,7 +279,7 @@ namespace SolidWorks.Interop.sldworks
         {
             var m = DimensionMeasure.Measure(d.Attached, d.Type2);
             if (m == null) return null;
-            return d.Type2 == (int)swDimensionType_e.swRadialDimension && d.Diametric ? 2 * m.Value.value : m.Value.value;
+            return m.Value.value;
         }
 
         private static bool Holds(DisplayDimension d)
