@@ -85,7 +85,7 @@ namespace SolidWorks.Interop.sldworks
 
     public partial class DisplayDimension : IDisplayDimension
     {
-        internal readonly Sketch Sketch;
+        internal readonly SketchObject Sketch;
         internal readonly long PersistId;
         internal readonly object[] Attached;
         internal readonly Dimension Dim;
@@ -93,7 +93,7 @@ namespace SolidWorks.Interop.sldworks
         private readonly int _type;
         private bool _diametric;
 
-        internal DisplayDimension(Sketch sketch, int type, double value, bool diametric, object[] attached,
+        internal DisplayDimension(SketchObject sketch, int type, double value, bool diametric, object[] attached,
             double[] position, string fullName)
         {
             Sketch = sketch;

@@ -16,7 +16,7 @@ namespace SolidWorks.Interop.sldworks
         private readonly Dictionary<string, int> _featureCounters = new Dictionary<string, int>();
 
         internal readonly List<Feature> Features = new List<Feature>();
-        internal Sketch ActiveSketchInternal;
+        internal SketchObject ActiveSketchInternal;
         internal readonly SelectionMgr Selection;
         internal readonly Feature FrontPlane;
 
@@ -35,7 +35,7 @@ namespace SolidWorks.Interop.sldworks
             Features.Add(FrontPlane);
             Features.Add(new Feature(this, "Top Plane", "RefPlane") { PlaneFrame = Frame((1, 0, 0), (0, 0, -1), (0, 0, 0)) });
             Features.Add(new Feature(this, "Right Plane", "RefPlane") { PlaneFrame = Frame((0, 0, -1), (0, 1, 0), (0, 0, 0)) });
-            var origin = new Sketch(this, "Origin", FrontPlane.PlaneFrame, "OriginProfileFeature");
+            var origin = new SketchObject(this, "Origin", FrontPlane.PlaneFrame, "OriginProfileFeature");
             origin.LoosePoints.Add(new SketchPoint(origin, 0, 0, 0));
             Features.Add(origin);
         }
@@ -299,7 +299,7 @@ namespace SolidWorks.Interop.sldworks
             {
                 [this] = new object[] { Features.ToList(), ActiveSketchInternal }
             };
-            foreach (var sk in Features.OfType<Sketch>())
+            foreach (var sk in Features.OfType<SketchObject>())
             {
                 st[sk] = sk.SaveState();
                 foreach (var o in sk.StatefulObjects())
@@ -323,12 +323,12 @@ namespace SolidWorks.Interop.sldworks
                 var docState = (object[])st[this];
                 Features.Clear();
                 Features.AddRange((List<Feature>)docState[0]);
-                ActiveSketchInternal = (Sketch)docState[1];
+                ActiveSketchInternal = (SketchObject)docState[1];
                 foreach (var kv in st)
                 {
                     switch (kv.Key)
                     {
-                        case Sketch sk: sk.RestoreState(kv.Value); break;
+                        case SketchObject sk: sk.RestoreState(kv.Value); break;
                         case StandInEntity en: en.RestoreState(kv.Value); break;
                         case SketchRelation r: r.Suppressed = (bool)kv.Value; break;
                         case DisplayDimension d: d.RestoreState(kv.Value); break;
@@ -444,7 +444,7 @@ namespace SolidWorks.Interop.sldworks
             foreach (var f in _doc.Features)
             {
                 if (Same(f, b)) { ErrorCode = 0; return f; }
-                if (f is Sketch s)
+                if (f is SketchObject s)
                     foreach (var o in s.StatefulObjects())
                         if (Same(o, b)) { ErrorCode = 0; return o; }
             }
@@ -528,7 +528,7 @@ namespace SolidWorks.Interop.sldworks
                 case SketchText _: return (int)swSelectType_e.swSelSKETCHTEXT;
                 case SketchSegment _: return (int)swSelectType_e.swSelSKETCHSEGS;
                 case SketchPoint _: return (int)swSelectType_e.swSelSKETCHPOINTS;
-                case Sketch _: return (int)swSelectType_e.swSelSKETCHES;
+                case SketchObject _: return (int)swSelectType_e.swSelSKETCHES;
                 case Feature _: return (int)swSelectType_e.swSelDATUMPLANES;
                 case DisplayDimension _: return (int)swSelectType_e.swSelDIMENSIONS;
                 case SketchRelation _: return (int)swSelectType_e.swSelSKETCHRELATIONS;

@@ -23,7 +23,7 @@ namespace SolidWorks.Interop.sldworks
         internal bool OverDefining;
     }
 
-    public partial class Sketch
+    public partial class SketchObject
     {
         private const double Tol = 1e-8;
         private bool _blocked;

@@ -118,6 +118,13 @@ namespace SolidWorks.Interop.sldworks
         bool Is3D();
     }
 
+    /// <summary>The sketch type itself is an interface on the host, extending <see cref="ISketch"/>.</summary>
+    public interface Sketch : ISketch
+    {
+        /// <summary>The name of the sketch's feature (Start/Program.cs prints it).</summary>
+        string Name { get; set; }
+    }
+
     public interface ISketchSegment
     {
         int GetType();

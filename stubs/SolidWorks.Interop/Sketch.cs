@@ -11,11 +11,11 @@ namespace SolidWorks.Interop.sldworks
     /// <summary>Common part of the stand-in's sketch points and segments.</summary>
     public abstract class StandInEntity
     {
-        internal Sketch OwnerSketch;
+        internal SketchObject OwnerSketch;
         internal readonly long PersistId;
         internal readonly int Serial;
 
-        internal StandInEntity(Sketch owner)
+        internal StandInEntity(SketchObject owner)
         {
             OwnerSketch = owner;
             PersistId = owner.Doc.NextPersistId();
@@ -42,7 +42,7 @@ namespace SolidWorks.Interop.sldworks
     {
         private double _x, _y, _z;
 
-        internal SketchPoint(Sketch owner, double x, double y, double z) : base(owner)
+        internal SketchPoint(SketchObject owner, double x, double y, double z) : base(owner)
         {
             _x = x; _y = y; _z = z;
         }
@@ -78,7 +78,7 @@ namespace SolidWorks.Interop.sldworks
         private bool _construction;
         private int _style;
 
-        internal SketchSegment(Sketch owner, int segType, string baseName) : base(owner)
+        internal SketchSegment(SketchObject owner, int segType, string baseName) : base(owner)
         {
             _segType = segType;
             _name = baseName + owner.NextNameIndex(baseName);
@@ -132,7 +132,7 @@ namespace SolidWorks.Interop.sldworks
     {
         internal readonly SketchPoint Start, End;
 
-        internal SketchLine(Sketch owner, SketchPoint start, SketchPoint end)
+        internal SketchLine(SketchObject owner, SketchPoint start, SketchPoint end)
             : base(owner, 0, "Line")
         {
             Start = start; End = end;
@@ -156,7 +156,7 @@ namespace SolidWorks.Interop.sldworks
         internal readonly SketchPoint Center, Start, End;
         internal readonly int Direction;
 
-        internal SketchArc(Sketch owner, SketchPoint center, SketchPoint start, SketchPoint end, int direction)
+        internal SketchArc(SketchObject owner, SketchPoint center, SketchPoint start, SketchPoint end, int direction)
             : base(owner, 1, "Arc")
         {
             Center = center; Start = start; End = end;
@@ -203,7 +203,7 @@ namespace SolidWorks.Interop.sldworks
         internal readonly SketchPoint Center, Major, Minor, Start, End;
         internal readonly int Direction;
 
-        internal SketchEllipse(Sketch owner, SketchPoint center, SketchPoint major, SketchPoint minor,
+        internal SketchEllipse(SketchObject owner, SketchPoint center, SketchPoint major, SketchPoint minor,
             SketchPoint start, SketchPoint end, int direction)
             : base(owner, 2, "Ellipse")
         {
@@ -279,7 +279,7 @@ namespace SolidWorks.Interop.sldworks
         internal readonly List<SketchPoint> Points;
         internal readonly bool Periodic;
 
-        internal SketchSpline(Sketch owner, List<SketchPoint> points, bool periodic)
+        internal SketchSpline(SketchObject owner, List<SketchPoint> points, bool periodic)
             : base(owner, 3, "Spline")
         {
             Points = points; Periodic = periodic;
@@ -316,7 +316,7 @@ namespace SolidWorks.Interop.sldworks
     {
         internal readonly SketchPoint Focal, Apex, Start, End;
 
-        internal SketchParabola(Sketch owner, SketchPoint focal, SketchPoint apex, SketchPoint start, SketchPoint end)
+        internal SketchParabola(SketchObject owner, SketchPoint focal, SketchPoint apex, SketchPoint start, SketchPoint end)
             : base(owner, 5, "Parabola")
         {
             Focal = focal; Apex = apex; Start = start; End = end;
@@ -356,7 +356,7 @@ namespace SolidWorks.Interop.sldworks
         private TextFormat _format = new TextFormat();
         internal readonly SketchPoint Anchor;
 
-        internal SketchText(Sketch owner, SketchPoint anchor, string text) : base(owner, 4, "Sketch Text")
+        internal SketchText(SketchObject owner, SketchPoint anchor, string text) : base(owner, 4, "Sketch Text")
         {
             Anchor = anchor;
             _text = text;
@@ -385,13 +385,13 @@ namespace SolidWorks.Interop.sldworks
 
     public partial class SketchRelation : ISketchRelation
     {
-        internal readonly Sketch OwnerSketch;
+        internal readonly SketchObject OwnerSketch;
         internal readonly long PersistId;
         internal readonly int Type;
         internal readonly object[] Entities;
         private bool _suppressed;
 
-        internal SketchRelation(Sketch owner, int type, object[] entities)
+        internal SketchRelation(SketchObject owner, int type, object[] entities)
         {
             OwnerSketch = owner;
             PersistId = owner.Doc.NextPersistId();
@@ -424,8 +424,8 @@ namespace SolidWorks.Interop.sldworks
 
     public partial class SketchRelationManager : ISketchRelationManager
     {
-        private readonly Sketch _sketch;
-        internal SketchRelationManager(Sketch sketch) { _sketch = sketch; }
+        private readonly SketchObject _sketch;
+        internal SketchRelationManager(SketchObject sketch) { _sketch = sketch; }
 
         /// <summary>All relations of the sketch (every filter reads the full list in the stand-in).</summary>
         public object GetRelations(int Filter)
@@ -447,7 +447,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>A sketch; it is also the feature that holds it, as on the host.</summary>
-    public partial class Sketch : Feature, ISketch
+    public partial class SketchObject : Feature, Sketch
     {
         internal readonly List<SketchSegment> Segments = new List<SketchSegment>();
         internal readonly List<SketchPoint> LoosePoints = new List<SketchPoint>();
@@ -458,7 +458,7 @@ namespace SolidWorks.Interop.sldworks
         private readonly Dictionary<string, int> _nameCounters = new Dictionary<string, int>();
         private int _serial;
 
-        internal Sketch(ModelDoc2 doc, string name, double[] sketchToModel, string typeName = "ProfileFeature")
+        internal SketchObject(ModelDoc2 doc, string name, double[] sketchToModel, string typeName = "ProfileFeature")
             : base(doc, name, typeName)
         {
             SketchToModelData = sketchToModel;

@@ -36,14 +36,14 @@ namespace SolidWorks.Interop.sldworks
                 return;
             }
             var selected = _doc.Selection.Items.Select(i => i.Obj).OfType<Feature>().FirstOrDefault();
-            if (selected is Sketch existing)
+            if (selected is SketchObject existing)
             {
                 _doc.ActiveSketchInternal = existing;
             }
             else
             {
                 double[] frame = (selected as Feature)?.PlaneFrame ?? _doc.FrontPlane.PlaneFrame;
-                var sketch = new Sketch(_doc, "Sketch" + _doc.NextFeatureIndex("Sketch"), frame);
+                var sketch = new SketchObject(_doc, "Sketch" + _doc.NextFeatureIndex("Sketch"), frame);
                 _doc.Features.Add(sketch);
                 _doc.ActiveSketchInternal = sketch;
             }
@@ -52,9 +52,9 @@ namespace SolidWorks.Interop.sldworks
 
         // ---- point helpers ----
 
-        private Sketch Need() => _doc.ActiveSketchInternal;
+        private SketchObject Need() => _doc.ActiveSketchInternal;
 
-        private SketchPoint Pt(Sketch s, double x, double y, double z, bool mayMerge = true)
+        private SketchPoint Pt(SketchObject s, double x, double y, double z, bool mayMerge = true)
         {
             if (mayMerge && !AddToDB)
             {
@@ -67,7 +67,7 @@ namespace SolidWorks.Interop.sldworks
             return new SketchPoint(s, x, y, z);
         }
 
-        private T Add<T>(Sketch s, T seg) where T : SketchSegment
+        private T Add<T>(SketchObject s, T seg) where T : SketchSegment
         {
             _doc.NoteEdit();
             s.Segments.Add(seg);
@@ -254,7 +254,7 @@ namespace SolidWorks.Interop.sldworks
         }
 
         /// <summary>A copy of a segment with every point mapped through <paramref name="map"/>.</summary>
-        private SketchSegment Copy(Sketch s, SketchSegment seg, Func<(double x, double y, double z), (double x, double y, double z)> map)
+        private SketchSegment Copy(SketchObject s, SketchSegment seg, Func<(double x, double y, double z), (double x, double y, double z)> map)
         {
             var made = new Dictionary<SketchPoint, SketchPoint>();
             SketchPoint M(SketchPoint p)
@@ -290,7 +290,7 @@ namespace SolidWorks.Interop.sldworks
         private List<SketchSegment> SelectedSegments()
             => _doc.Selection.Items.Select(i => i.Obj).OfType<SketchSegment>().Distinct().ToList();
 
-        private PatternRecord MakePattern(Sketch s, List<SketchSegment> seeds, int count,
+        private PatternRecord MakePattern(SketchObject s, List<SketchSegment> seeds, int count,
             Func<int, Func<(double x, double y, double z), (double x, double y, double z)>> mapFor)
         {
             var rec = new PatternRecord { Seeds = seeds };
@@ -328,7 +328,7 @@ namespace SolidWorks.Interop.sldworks
             return true;
         }
 
-        private void CircularCopies(Sketch s, List<SketchSegment> seeds, double r, double angle, int n, double spacing, bool rotate)
+        private void CircularCopies(SketchObject s, List<SketchSegment> seeds, double r, double angle, int n, double spacing, bool rotate)
         {
             var pos = RefPos(seeds[0]);
             double cx = pos.x + r * Math.Cos(angle), cy = pos.y + r * Math.Sin(angle);
@@ -401,7 +401,7 @@ namespace SolidWorks.Interop.sldworks
         /// A pattern direction's dimensions: the spacing from the seed to its first copy that way
         /// (linear) and the instance count (a unitless scalar on the seed).
         /// </summary>
-        private static void PatternDims(Sketch s, PatternRecord rec, SketchSegment seed, int copyIndex, double spacing,
+        private static void PatternDims(SketchObject s, PatternRecord rec, SketchSegment seed, int copyIndex, double spacing,
             int count, bool spacingDim, bool countDim)
         {
             var pos = RefPos(seed);
