@@ -78,7 +78,7 @@ internal static class Program
         doc.RaiseSketchSolveNotify();
         var sketch = (Sketch)doc.SketchManager.ActiveSketch;
         int before = sketch.RelationManager.GetRelationsCount(0);
-        Console.WriteLine($"host: sketch '{sketch.Name}' with 2 lines, {before} relations");
+        Console.WriteLine($"host: sketch '{((Feature)sketch).Name}' with 2 lines, {before} relations");
 
         if (!IdleUntil(app, () => shown != null && shown.Count > 0, 60000))
         {

@@ -121,8 +121,6 @@ namespace SolidWorks.Interop.sldworks
     /// <summary>The sketch type itself is an interface on the host, extending <see cref="ISketch"/>.</summary>
     public interface Sketch : ISketch
     {
-        /// <summary>The name of the sketch's feature (Start/Program.cs prints it).</summary>
-        string Name { get; set; }
     }
 
     public interface ISketchSegment
