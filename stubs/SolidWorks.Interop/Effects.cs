@@ -3,7 +3,8 @@
 // no simultaneous solver: the free end is moved, points joined to it by coincident, horizontal or
 // vertical relations follow, and the stored relations and dimensions are then checked again. An
 // addition that breaks an earlier one (or collapses a line) is kept but marks the sketch over
-// defined, and the geometry stays as it was.
+// defined, and the geometry stays as it was. A relation that only breaks dimension values (the
+// relations themselves agree) leaves the sketch without a solution instead.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,6 +16,9 @@ namespace SolidWorks.Interop.sldworks
     {
         /// <summary>True when adding the relation over-defined the sketch.</summary>
         internal bool OverDefining;
+
+        /// <summary>True when the relation could only be met by breaking a dimension's value (no solution).</summary>
+        internal bool NoSolution;
     }
 
     public partial class DisplayDimension
@@ -27,11 +31,19 @@ namespace SolidWorks.Interop.sldworks
     {
         private const double Tol = 1e-8;
         private bool _blocked;
+        private bool _valuesOnly;
+
+        /// <summary>True when every over-defining item is a relation that only breaks dimension values.</summary>
+        internal bool HasNoSolution
+            => Relations.Any(r => r.NoSolution && !r.Suppressed)
+               && Relations.All(r => !r.OverDefining || r.Suppressed || r.NoSolution)
+               && Dimensions.All(d => !d.OverDefining || d.IsDriven());
 
         /// <summary>Adds a relation and applies its effect; a conflicting one is flagged over-defining.</summary>
         internal void AddWithEffect(SketchRelation rel)
         {
             rel.OverDefining = !TryEffect(() => RelationEffect(rel), () => Relations.Add(rel), true, rel);
+            rel.NoSolution = rel.OverDefining && _valuesOnly;
         }
 
         /// <summary>Moves the geometry so a driving dimension measures <paramref name="value"/>.</summary>
@@ -58,16 +70,18 @@ namespace SolidWorks.Interop.sldworks
             _blocked = false;
             bool? done = effect();
             bool ok = done != false && !_blocked;
+            _valuesOnly = false;
             if (done == true && checkSelf) heldBefore.Add(self);
             afterEffect?.Invoke();
             if (ok)
             {
                 ok = Segments.OfType<SketchLine>().All(l => Geo.Dist(l.Start.P, l.End.P) > Tol)
                      && Relations.All(r => r.Suppressed || r.OverDefining || !heldBefore.Contains(r) || Holds(r))
-                     && Dimensions.All(d => d.IsDriven() || d.OverDefining || !heldBefore.Contains(d) || Holds(d))
                      && Relations.Where(r => r.Type == (int)swConstraintType_e.swConstraintType_FIXED)
                          .SelectMany(r => r.Entities).SelectMany(PointsOf)
                          .All(p => !before.ContainsKey(p) || Geo.Dist(p.P, Pos(before[p])) < Tol);
+                _valuesOnly = ok && !Dimensions.All(d => d.IsDriven() || d.OverDefining || !heldBefore.Contains(d) || Holds(d));
+                ok = ok && !_valuesOnly;
             }
             if (!ok || !keep)
             {
@@ -186,8 +200,45 @@ namespace SolidWorks.Interop.sldworks
                                  + (r.Type == (int)swConstraintType_e.swConstraintType_PERPENDICULAR ? Math.PI / 2 : 0);
                     return SetLine(lb, Geo.Dist(lb.Start.P, lb.End.P), ang);
                 }
+                case swConstraintType_e.swConstraintType_TANGENT:
+                    if (ents.Length != 2 || Holds(r)) return null;
+                    return Tangent(ents[0], ents[1]);
             }
             return null;
+        }
+
+        /// <summary>
+        /// Direct effect of a tangent relation between two circles/arcs (external tangency: the
+        /// centres move apart along the centre line to r1 + r2) or a line and a circle/arc (the
+        /// circle moves across the line). Null when the two share a point or are other entities.
+        /// </summary>
+        private bool? Tangent(object e0, object e1)
+        {
+            if (e0 is SketchArc && e1 is SketchLine) (e0, e1) = (e1, e0);
+            if (!(e1 is SketchArc b) || !(e0 is SketchArc || e0 is SketchLine)) return null;
+            var seg0 = (SketchSegment)e0;
+            if (seg0.OwnPoints.SelectMany(CoincidentGroup).Intersect(b.OwnPoints).Any()) return null;
+            double tx, ty;
+            if (e0 is SketchArc a)
+            {
+                double dx = b.Center.X - a.Center.X, dy = b.Center.Y - a.Center.Y, d = Math.Sqrt(dx * dx + dy * dy);
+                double ux = d == 0 ? 1 : dx / d, uy = d == 0 ? 0 : dy / d, dist = a.GetRadius() + b.GetRadius();
+                tx = a.Center.X + ux * dist - b.Center.X; ty = a.Center.Y + uy * dist - b.Center.Y;
+            }
+            else
+            {
+                var l = (SketchLine)e0;
+                double lx = l.End.X - l.Start.X, ly = l.End.Y - l.Start.Y, len = Math.Sqrt(lx * lx + ly * ly);
+                if (len == 0) return null;
+                double nx = -ly / len, ny = lx / len;
+                double side = (b.Center.X - l.Start.X) * nx + (b.Center.Y - l.Start.Y) * ny;
+                double shift = (side < 0 ? -b.GetRadius() : b.GetRadius()) - side;
+                tx = nx * shift; ty = ny * shift;
+            }
+            if (!b.OwnPoints.Any(Pinned)) Move(b.OwnPoints, tx, ty);
+            else if (!seg0.OwnPoints.Any(Pinned)) Move(seg0.OwnPoints, -tx, -ty);
+            else return false;
+            return true;
         }
 
         /// <summary>Gives a line the length and (optionally) the direction, keeping the sense closest to its own.</summary>
@@ -314,6 +365,24 @@ namespace SolidWorks.Interop.sldworks
                     double n = Math.Sqrt((ax * ax + ay * ay) * (bx * bx + by * by));
                     double v = r.Type == (int)swConstraintType_e.swConstraintType_PARALLEL ? ax * by - ay * bx : ax * bx + ay * by;
                     return n == 0 || Math.Abs(v) / n < 1e-9;
+                }
+                case swConstraintType_e.swConstraintType_TANGENT:
+                {
+                    if (ents.Length != 2) return true;
+                    var c = ents.OfType<SketchArc>().ToList();
+                    if (c.Count == 2)
+                    {
+                        double d = Geo.Dist(c[0].Center.P, c[1].Center.P), r0 = c[0].GetRadius(), r1 = c[1].GetRadius();
+                        return Math.Abs(d - (r0 + r1)) < Tol || Math.Abs(d - Math.Abs(r0 - r1)) < Tol;
+                    }
+                    if (c.Count == 1 && ents.OfType<SketchLine>().FirstOrDefault() is SketchLine l)
+                    {
+                        double lx = l.End.X - l.Start.X, ly = l.End.Y - l.Start.Y, len = Math.Sqrt(lx * lx + ly * ly);
+                        if (len == 0) return true;
+                        double side = ((c[0].Center.X - l.Start.X) * ly - (c[0].Center.Y - l.Start.Y) * lx) / len;
+                        return Math.Abs(Math.Abs(side) - c[0].GetRadius()) < Tol;
+                    }
+                    return true;
                 }
             }
             return true;

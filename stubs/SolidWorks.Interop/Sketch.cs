@@ -523,6 +523,7 @@ namespace SolidWorks.Interop.sldworks
         /// </summary>
         public int GetConstrainedStatus()
         {
+            if (HasNoSolution) return (int)swconst.swConstrainedStatus_e.swNoSolution;
             if (Relations.Any(r => r.OverDefining && !r.Suppressed) || Dimensions.Any(d => d.OverDefining && !d.IsDriven()))
                 return (int)swconst.swConstrainedStatus_e.swOverConstrained;
             int dof = AllPoints().Count * 2;
