@@ -661,10 +661,6 @@ namespace Fennetec.Addin.SW
         }
 
         /// <summary>
-        /// Telemetry boot: seed the cached identity (MachineId + email), fire ADDIN_STARTED, and
-        /// show the email prompt if the preferences ask for it.
-        /// </summary>
-        /// <summary>
         /// Kept out of StartCore so that a UI failure lands inside the caller's try. WPF does not
         /// run under Mono, so there the palette fails to start, as on a host without WPF.
         /// </summary>
@@ -673,6 +669,10 @@ namespace Fennetec.Addin.SW
             ? new UIManager(_swHwnd)
             : throw new PlatformNotSupportedException("WPF does not run under Mono; no palette");
 
+        /// <summary>
+        /// Telemetry boot: seed the cached identity (MachineId + email), fire ADDIN_STARTED, and
+        /// show the email prompt if the preferences ask for it.
+        /// </summary>
         private void InitializeTelemetry()
         {
             // Stays false when Python is not running or any identity step throws, so no prompt is

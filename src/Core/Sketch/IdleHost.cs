@@ -111,6 +111,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
             while (true)
             {
                 long now = _clock.ElapsedMilliseconds;
+                long until = deadline;
                 lock (_lock)
                 {
                     if (_wakeAtMs != null && _wakeAtMs.Value <= now)
@@ -118,10 +119,6 @@ namespace Fennetec.Addin.SW.Core.Sketch
                         _wakeAtMs = null;
                         return true;
                     }
-                }
-                long until = deadline;
-                lock (_lock)
-                {
                     if (_wakeAtMs != null && _wakeAtMs.Value < until)
                     {
                         until = _wakeAtMs.Value;

@@ -109,25 +109,17 @@ namespace Fennetec.Addin.SW.Core.Sketch
         /// Queues <paramref name="callback"/> for the next idle wake. From a thread other than the
         /// idle loop's, the loop is woken through the frame.
         /// </summary>
-        public static void CallOnMain(Action callback)
-        {
-            lock (_lock)
-            {
-                _callbacks.Enqueue(callback);
-            }
-            _workQueued.Set();
-            if (_initialized && Thread.CurrentThread.ManagedThreadId != _idleThread)
-            {
-                Host?.Wake(_frame);
-            }
-        }
+        public static void CallOnMain(Action callback) => Enqueue(_callbacks, callback);
 
         /// <summary>Queues one step of a job; steps run in order, after the waiting callbacks.</summary>
-        public static void QueueStep(Action step)
+        public static void QueueStep(Action step) => Enqueue(_steps, step);
+
+        /// <summary>Queues the work; from a thread other than the idle loop's, wakes the loop through the frame.</summary>
+        private static void Enqueue(Queue<Action> queue, Action work)
         {
             lock (_lock)
             {
-                _steps.Enqueue(step);
+                queue.Enqueue(work);
             }
             _workQueued.Set();
             if (_initialized && Thread.CurrentThread.ManagedThreadId != _idleThread)
