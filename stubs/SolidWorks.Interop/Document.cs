@@ -169,7 +169,7 @@ namespace SolidWorks.Interop.sldworks
             {
                 NoteEdit();
                 var dd = new DisplayDimension(s, m.Value.type, m.Value.value, m.Value.diametric, ents, new[] { x, y, z },
-                    "D" + s.NextNameIndex("D@dim") + "@" + s.Name);
+                    s.NextDimensionName());
                 s.Dimensions.Add(dd);
                 // A dimension on geometry that can no longer change size is created driven.
                 if (!s.DimensionIsFree(dd)) dd.Dim.Driven = (int)swDimensionDrivenState_e.swDimensionDriven;

@@ -158,10 +158,16 @@ namespace SolidWorks.Interop.sldworks
         private void MoveTo(SketchPoint p, (double x, double y, double z) to) => Move(new[] { p }, to.x - p.X, to.y - p.Y);
 
         /// <summary>Moves <paramref name="b"/> (or <paramref name="a"/> when b is pinned) by the shift that moves b to the target.</summary>
-        private bool MoveFree(SketchPoint a, SketchPoint b, double dx, double dy)
+        private bool MoveFree(SketchPoint a, SketchPoint b, double dx, double dy) => MoveFree(new[] { a }, new[] { b }, dx, dy);
+
+        /// <summary>
+        /// Shifts the points of <paramref name="b"/>, or those of <paramref name="a"/> the other way
+        /// when some point of b is pinned; with both pinned, true only when no shift is needed.
+        /// </summary>
+        private bool MoveFree(IEnumerable<SketchPoint> a, IEnumerable<SketchPoint> b, double dx, double dy)
         {
-            if (!Pinned(b)) Move(new[] { b }, dx, dy);
-            else if (!Pinned(a)) Move(new[] { a }, -dx, -dy);
+            if (!b.Any(Pinned)) Move(b, dx, dy);
+            else if (!a.Any(Pinned)) Move(a, -dx, -dy);
             else return Math.Abs(dx) < Tol && Math.Abs(dy) < Tol;
             return true;
         }
@@ -235,10 +241,7 @@ namespace SolidWorks.Interop.sldworks
                 double shift = (side < 0 ? -b.GetRadius() : b.GetRadius()) - side;
                 tx = nx * shift; ty = ny * shift;
             }
-            if (!b.OwnPoints.Any(Pinned)) Move(b.OwnPoints, tx, ty);
-            else if (!seg0.OwnPoints.Any(Pinned)) Move(seg0.OwnPoints, -tx, -ty);
-            else return false;
-            return true;
+            return MoveFree(seg0.OwnPoints, b.OwnPoints, tx, ty);
         }
 
         /// <summary>Gives a line the length and (optionally) the direction, keeping the sense closest to its own.</summary>
@@ -320,18 +323,10 @@ namespace SolidWorks.Interop.sldworks
                 double ux = d == 0 ? 1 : dx / d, uy = d == 0 ? 0 : dy / d;
                 tx = a.X + ux * value - b.X; ty = a.Y + uy * value - b.Y;
             }
-            if (!bPts.Any(Pinned)) Move(bPts, tx, ty);
-            else if (!aPts.Any(Pinned)) Move(aPts, -tx, -ty);
-            else return Math.Abs(tx) < Tol && Math.Abs(ty) < Tol;
-            return true;
+            return MoveFree(aPts, bPts, tx, ty);
         }
 
-        private static double? Measured(DisplayDimension d)
-        {
-            var m = DimensionMeasure.Measure(d.Attached, d.Type2);
-            if (m == null) return null;
-            return m.Value.value;
-        }
+        private static double? Measured(DisplayDimension d) => DimensionMeasure.Measure(d.Attached, d.Type2)?.value;
 
         private static bool Holds(DisplayDimension d)
         {

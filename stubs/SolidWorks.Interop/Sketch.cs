@@ -473,6 +473,9 @@ namespace SolidWorks.Interop.sldworks
             return n;
         }
 
+        /// <summary>The name of the sketch's next dimension, as "D{n}@{sketch}".</summary>
+        internal string NextDimensionName() => "D" + NextNameIndex("D@dim") + "@" + Name;
+
         public SketchRelationManager RelationManager { get; }
 
         public object GetSketchSegments()

@@ -407,10 +407,10 @@ namespace SolidWorks.Interop.sldworks
             var pos = RefPos(seed);
             if (spacingDim && copyIndex < rec.Copies.Count)
                 s.Dimensions.Add(new DisplayDimension(s, (int)swDimensionType_e.swLinearDimension, Math.Abs(spacing), false,
-                    new[] { seed, rec.Copies[copyIndex] }, new[] { pos.x, pos.y + 0.01, 0.0 }, "D" + s.NextNameIndex("D@dim") + "@" + s.Name));
+                    new[] { seed, rec.Copies[copyIndex] }, new[] { pos.x, pos.y + 0.01, 0.0 }, s.NextDimensionName()));
             if (countDim)
                 s.Dimensions.Add(new DisplayDimension(s, (int)swDimensionType_e.swScalarDimension, count, false,
-                    new object[] { seed }, new[] { pos.x, pos.y - 0.01, 0.0 }, "D" + s.NextNameIndex("D@dim") + "@" + s.Name));
+                    new object[] { seed }, new[] { pos.x, pos.y - 0.01, 0.0 }, s.NextDimensionName()));
         }
 
         /// <summary>
