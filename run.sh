@@ -6,7 +6,10 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build SketchHelper.slnx -c Debug -v q -nologo -clp:ErrorsOnly
 export MONO_IOMAP=all
-export PYTHONNET_PYDLL="${PYTHONNET_PYDLL:-/usr/lib/x86_64-linux-gnu/libpython3.11.so.1.0}"
+# Preemptive suspend: a pass thread waiting for the GIL in native code must not hold up a collection.
+export MONO_THREADS_SUSPEND=preemptive
+# The Debian libpython of this machine's own architecture (multiarch folder), unless one is given.
+export PYTHONNET_PYDLL="${PYTHONNET_PYDLL:-/usr/lib/$(uname -m)-linux-gnu/libpython3.11.so.1.0}"
 exe=Start/bin/Debug/net48/Start.exe
 mode="${1:-start}"; shift || true
 case "$mode" in

@@ -1,9 +1,10 @@
 /*
  * Start program: plays the CAD host's part. It creates the host stand-in, loads the add-in's real
  * AddinCore on it (Start, then BuildUI with the add-in's cookie), lets the idle loop run, drives a
- * sketch session (a new part, a sketch with two lines, a solve, the first suggestion accepted as
- * the palette's Accept would, the sketch closed) and unloads the add-in. WPF does not run here,
- * so the host also plays the user's open palette.
+ * sketch session (the tab's command clicked, a new part, a sketch with two lines, a solve, the
+ * first suggestion accepted as the palette's Accept would, the sketch closed) and unloads the
+ * add-in (TeardownUI, then Stop). WPF does not run here, so the host also plays the user's open
+ * palette.
  * With --test [--unit] [-k filter] it runs the add-in's in-host test runner in the loaded host,
  * on a second AddinCore set up with InitForTests.
  */
@@ -40,6 +41,8 @@ internal static class Program
         }
         finally
         {
+            // The host's unload of an add-in: its UI first, then the add-in.
+            core.TeardownUI();
             core.Stop();
         }
     }
@@ -62,6 +65,9 @@ internal static class Program
     {
         foreach (var tab in app.GetCommandManager(AddinCookie).Tabs)
             Console.WriteLine($"host: tab '{tab.Name}'");
+        // The user clicks the tab's command once (it opens the palette where WPF runs).
+        var command = app.GetCommandManager(AddinCookie).Tabs[0].Boxes[0].Commands[0].Id;
+        Console.WriteLine($"host: command {command} clicked: {(app.ClickCommand(command) ? "ran" : "did not run")}");
 
         // WPF does not run here, so the add-in's palette (UIManager) is not created. The host plays
         // the user with the palette open: it reports it open, keeps the list the palette would

@@ -146,6 +146,8 @@ namespace Fennetec.Addin.SW
                 // Kept for TeardownUI and TryRemoveCommandGroup, which both do nothing while it is
                 // null.
                 _cmdMgr = _swApp.GetCommandManager(cookie);
+                // The host calls the item's callbacks, named below, on this object.
+                _swApp.SetAddinCallbackInfo2(0, this, cookie);
 
                 // If the registry holds a group whose item ids differ from ours, the previous
                 // group is ignored so that it gets rebuilt.
@@ -373,9 +375,20 @@ namespace Fennetec.Addin.SW
         /// </summary>
         public void LaunchPanel()
         {
-            // Does nothing when UIManager failed to construct.
+            // Does nothing but log when UIManager failed to construct.
+            if (_uiManager == null) Log.Warn("Core: LaunchPanel: no palette to show.");
             _uiManager?.ShowShadowMenu();
         }
+
+        /// <summary>
+        /// The launch command's callback, named in BuildUI; the host calls it on a click.
+        /// </summary>
+        public void LaunchFennetecPanel() => LaunchPanel();
+
+        /// <summary>
+        /// The launch command's state callback, named in BuildUI; 1 is the host's "enabled".
+        /// </summary>
+        public int LaunchFennetecPanelEnabled() => 1;
 
         public void Start(object swApp, IntPtr swHwnd)
         {

@@ -162,7 +162,7 @@ namespace Fennetec.Addin.SW.Conversion
             }
 
             // Used only for the log message.
-            string swCall = addDimension is null ? "AddDimension2" : "AddHorizontal/VerticalDimension2";
+            string swCall = addDimension is null ? "AddDimension2" : "the converter's own creator";
             Log.Info($"ApplyDimension: {swCall}");
             DisplayDimension? created = addDimension is not null
                 ? addDimension(textPos, context)

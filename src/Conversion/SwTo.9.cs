@@ -33,7 +33,9 @@ namespace Fennetec.Addin.SW.Conversion
                 double distance = (double)SwTo.ToMeters(dimension.value);
                 bool isDriving = (bool)dimension.is_driving;
 
-                return ApplyDimension(args, (swTextX, swTextY, swTextZ), distance, isDriving, context, null, null);
+                // Created as radial: the default placement makes a diameter dimension on a circle.
+                return ApplyDimension(args, (swTextX, swTextY, swTextZ), distance, isDriving, context,
+                    (p, ctx) => ctx.Doc.AddRadialDimension2(p.Item1, p.Item2, p.Item3) as DisplayDimension, null);
             }
         }
 

@@ -107,9 +107,12 @@ namespace Fennetec.Addin.SW.Telemetry
             // Read on the caller's thread before queuing, so the report holds the log as it was
             // when it was filed. It is null when there is no log file or reading fails.
             string logs = ReadLatestLogTail();
+            // Taken once per report, with the log; null when no window can be captured.
+            string screenshot = Screenshot.CaptureBase64Png();
             Forward(adapter => adapter.send_bug_report(
                 description: description ?? string.Empty,
-                logs: logs));
+                logs: logs,
+                screenshot: screenshot));
         }
 
         public static void SetUserEmail(string email) {

@@ -418,7 +418,7 @@ namespace Fennetec.Addin.SW.UI
         private void OnShadowMenuDof(InteractionSource src)
         {
             // Second press dismisses
-            string trigger = src == InteractionSource.Shortcut ? "SHORTCUT_DOF" : "PANEL_REJECT";
+            string trigger = src == InteractionSource.Shortcut ? "SHORTCUT_DOF" : "PANEL_DOF";
             // This acts as a toggle: a press while the highlight is on dismisses it, and any other
             // press shows it.
             if (_dofActiveSince != null)

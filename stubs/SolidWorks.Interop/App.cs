@@ -1,5 +1,6 @@
 // Stand-in for the CAD host's interop API (not the real host): the application object, its
-// command manager (command groups and tabs, kept so they can be read back), user preferences,
+// command manager (command groups and tabs, kept so they can be read back; a command click calls
+// the item's callback by name on the add-in's callback object), user preferences,
 // running-command state, the main frame and the math utility. A start program creates a
 // StandInSldWorks and raises the host's notifications through its public Raise* methods.
 using System;
@@ -16,6 +17,7 @@ namespace SolidWorks.Interop.sldworks
         private readonly Dictionary<int, int> _integers = new Dictionary<int, int>();
         private readonly Dictionary<int, string> _strings = new Dictionary<int, string>();
         private readonly Dictionary<int, CommandManager> _commandManagers = new Dictionary<int, CommandManager>();
+        private readonly Dictionary<int, object> _callbacks = new Dictionary<int, object>();
         private readonly MathUtility _math = new MathUtility();
         private readonly Frame _frame = new Frame();
         private int _partCounter;
@@ -115,6 +117,31 @@ namespace SolidWorks.Interop.sldworks
             if (!_commandManagers.TryGetValue(Cookie, out var mgr))
                 _commandManagers[Cookie] = mgr = new CommandManager(Cookie);
             return mgr;
+        }
+
+        /// <summary>The object whose methods an add-in's command items name as callbacks, by cookie.</summary>
+        public bool SetAddinCallbackInfo2(long ModuleHandle, object AddinCallbacks, int Cookie)
+        {
+            _callbacks[Cookie] = AddinCallbacks;
+            return AddinCallbacks != null;
+        }
+
+        /// <summary>
+        /// The user clicks an add-in command: its enable method (when it names one) is asked first,
+        /// 0 meaning disabled, then its callback is called by name on the add-in's callback object.
+        /// False when no such command, no callback object or the command is disabled.
+        /// </summary>
+        public bool ClickCommand(int CommandID)
+        {
+            var (cookie, item) = _commandManagers.Values
+                .SelectMany(m => m.Groups.Values.SelectMany(g => g.Items), (m, i) => (m.Cookie, i))
+                .FirstOrDefault(c => c.i.CommandId == CommandID);
+            if (item == null || !_callbacks.TryGetValue(cookie, out var target) || target == null) return false;
+            object Call(string name) => (target.GetType().GetMethod(name, Type.EmptyTypes)
+                ?? throw new MissingMethodException(target.GetType().Name, name)).Invoke(target, null);
+            if (!string.IsNullOrEmpty(item.EnableMethod) && Convert.ToInt32(Call(item.EnableMethod)) == 0) return false;
+            Call(item.CallbackFunction);
+            return true;
         }
 
         /// <summary>True while a command runs (also settable, as on the host).</summary>

@@ -24,6 +24,7 @@ namespace SolidWorks.Interop.sldworks
         int GetUserPreferenceIntegerValue(int UserPreferenceValue);
         string GetUserPreferenceStringValue(int UserPreferenceValue);
         CommandManager GetCommandManager(int Cookie);
+        bool SetAddinCallbackInfo2(long ModuleHandle, object AddinCallbacks, int Cookie);
         bool CommandInProgress { get; set; }
         void GetRunningCommandInfo(out int CommandID, out string Title, out bool IsUiActive);
         bool RunCommand(int CommandID, string NewTitle);

@@ -1,16 +1,20 @@
 /*
  * The add-in as the host runs it: BuildUI puts the Fennetec tab with the Sketch Helper command on
- * the part workspace and TeardownUI takes both away; a started add-in offers suggestions for a
+ * the part workspace, a click on the command reaches LaunchPanel, and TeardownUI takes both away;
+ * a bug report is saved with its screenshot field; a started add-in offers suggestions for a
  * sketch on its idle loop, and accepting one (as the palette's Accept does) adds a relation to
- * that sketch. UpdaterManager hands a staged update on as Staged.
+ * that sketch. UpdaterManager hands a staged update on as Staged, from the variable's folder or by
+ * default from the one beside the preferences.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Fennetec.Addin.SW.Core.Sketch;
 using Fennetec.Addin.SW.Python;
+using Fennetec.Addin.SW.Telemetry;
 using Fennetec.Addin.SW.UI;
 using NUnit.Framework;
 using Python.Runtime;
@@ -26,7 +30,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
         public AddinCoreTests(ISldWorks swApp) { _swApp = swApp; }
 
         [Test]
-        public void BuildUI_AddsTheTabWithTheLaunchCommand_TeardownUIRemovesIt()
+        public void BuildUI_AddsTheTabWhoseCommandLaunchesThePanel_TeardownUIRemovesIt()
         {
             var app = new SldWorks();
             var core = new AddinCore();
@@ -35,9 +39,35 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var commands = app.GetCommandManager(5);
             Assert.That(commands.Tabs, Has.Count.EqualTo(1).And.Some.Property("Name").EqualTo("Fennetec"));
             Assert.That(commands.Groups, Has.Count.EqualTo(1), "the launch command's group");
+            // The host calls the command's callbacks by name; with no palette here, LaunchPanel logs so.
+            var marker = Guid.NewGuid().ToString();
+            Log.Info(marker);
+            Assert.That(app.ClickCommand(commands.Tabs[0].Boxes[0].Commands[0].Id), Is.True, "the command is enabled");
+            var log = TelemetryBridge.ReadLatestLogTail();
+            Assert.That(log.Substring(log.IndexOf(marker)), Does.Contain("LaunchPanel"));
             core.TeardownUI();
             Assert.That(commands.Tabs, Is.Empty);
             Assert.That(commands.Groups, Is.Empty);
+        }
+
+        // Before StartedAddin_..., whose Stop ends the telemetry worker for the rest of the run.
+        [Test]
+        public void BugReport_IsSavedWithItsScreenshotField()
+        {
+            var dir = SetPythonFolder("FENNETEC_PREFS_DIR");
+            try
+            {
+                TelemetryBridge.SendBugReport("the sketch froze");
+                var reports = Path.Combine(dir, "bug_reports");
+                // "events" is written last.
+                Func<string> saved = () => Directory.Exists(reports)
+                    ? Directory.GetFiles(reports).Select(File.ReadAllText).FirstOrDefault(t => t.Contains("\"events\"")) : null;
+                var clock = Stopwatch.StartNew();
+                while (saved() == null && clock.ElapsedMilliseconds < 10000) Thread.Sleep(20);
+                // No window is captured here (no host window handle), which the report keeps as null.
+                Assert.That(saved(), Does.Contain("the sketch froze").And.Contain("\"screenshot\": null"));
+            }
+            finally { ClearPythonFolder("FENNETEC_PREFS_DIR", dir); }
         }
 
         [Test]
@@ -87,13 +117,17 @@ namespace Fennetec.Addin.SW.Tests.Integration
         }
 
         [Test]
-        public void UpdaterManager_ReportsAStagedUpdate()
+        public void UpdaterManager_ReportsAStagedUpdate() => AssertStagedUpdateReported("FENNETEC_UPDATE_DIR", "");
+
+        [Test]
+        public void UpdaterManager_ReportsAStagedUpdateBesideThePreferences()
+            => AssertStagedUpdateReported("FENNETEC_PREFS_DIR", "updates");
+
+        private static void AssertStagedUpdateReported(string variable, string folder)
         {
-            var dir = Path.Combine(Path.GetTempPath(), "fennetec_update_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "staged"), "");
-            // The updater reads Python's environment, which Python copied when it started.
-            using (Py.GIL()) Py.Import("os").GetAttr("environ").SetItem("FENNETEC_UPDATE_DIR", new PyString(dir));
+            var dir = SetPythonFolder(variable);
+            Directory.CreateDirectory(Path.Combine(dir, folder));
+            File.WriteAllText(Path.Combine(dir, folder, "staged"), "");
             var statuses = new List<UpdaterStatus>();
             var updater = new UpdaterManager(s => { lock (statuses) statuses.Add(s); });
             try
@@ -106,9 +140,26 @@ namespace Fennetec.Addin.SW.Tests.Integration
             finally
             {
                 updater.Dispose();
-                using (Py.GIL()) Py.Import("os").GetAttr("environ").DelItem("FENNETEC_UPDATE_DIR");
-                Directory.Delete(dir, true);
+                ClearPythonFolder(variable, dir);
             }
+        }
+
+        /// <summary>
+        /// A new folder set as a variable of Python's environment, which Python copied when it
+        /// started.
+        /// </summary>
+        private static string SetPythonFolder(string variable)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "fennetec_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            using (Py.GIL()) Py.Import("os").GetAttr("environ").SetItem(variable, new PyString(dir));
+            return dir;
+        }
+
+        private static void ClearPythonFolder(string variable, string dir)
+        {
+            using (Py.GIL()) Py.Import("os").GetAttr("environ").DelItem(variable);
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -67,6 +67,28 @@ namespace Fennetec.Addin.SW.Tests.Integration
         }
 
         [Test]
+        public void AddEntity_RadialDimensionOnACircle_SetsTheRadius()
+        {
+            using (var fixture = new SketchFixture(_swApp))
+            {
+                // An 8 mm radius driven to 9 mm; 9 mm set as a diameter would leave 4.5 mm.
+                var circle = (SketchArc)fixture.SketchMgr.CreateCircleByRadius(0.03, 0.03, 0, 0.008);
+                var dimension = AddDimension(fixture, (design, sketch) =>
+                {
+                    dynamic entity = null;
+                    foreach (var curve in sketch.curves.values())
+                        if ((string)curve.__class__.__name__ == "Circle") entity = curve;
+                    Assert.That(entity, Is.Not.Null, "Expected the circle in the read sketch");
+                    return design.RadialDimension(entity: entity, value: 9.0, is_driving: true,
+                        text_position: design.EphemeralPoint(x: 50, y: 50, z: 0));
+                });
+
+                Assert.That(dimension, Is.Not.Null, "AddEntity should create the dimension");
+                Assert.That(UnitConverter.ToMm(circle.GetRadius()), Is.EqualTo(9.0).Within(1e-6));
+            }
+        }
+
+        [Test]
         public void AddEntity_AlignedLinearDimension_SetsTheLineLength()
         {
             // Aligned measures the true length, so offsets of 48 and 64 give sqrt(2304 + 4096) =

@@ -528,10 +528,12 @@ def send_events_telemetry(event_type, event_details=None, suggestion_id=None, ca
             str(cad_id) if cad_id is not None else None)
 
 
-def send_bug_report(description, logs=None):
-    """Writes the report, the log tail and the recent events to a file next to the preferences."""
+def send_bug_report(description, logs=None, screenshot=None):
+    """Writes the report, the log tail, the screenshot (base64 PNG, None when there is none) and
+    the recent events to a file next to the preferences."""
     report = {"time": time.time(), "user_id": _user_id, "email": get_user_email(),
               "description": str(description), "logs": str(logs) if logs is not None else None,
+              "screenshot": str(screenshot) if screenshot is not None else None,
               "events": list(_events)}
     try:
         folder = os.path.join(os.path.dirname(_preferences_path()), "bug_reports")

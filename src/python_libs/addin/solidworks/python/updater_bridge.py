@@ -1,10 +1,13 @@
 """The add-in's updater, called by UpdaterManager.cs. Updates are staged on this machine by the
 installer (nothing is downloaded here): when a staged update is present, the C# callback is told
-so the panel can ask for a restart. The staging folder is $FENNETEC_UPDATE_DIR, and an update
-counts as staged when it holds a file named "staged"."""
+so the panel can ask for a restart. The staging folder is $FENNETEC_UPDATE_DIR, by default the
+folder "updates" beside the preferences, and an update counts as staged when it holds a file named
+"staged"."""
 import logging
 import os
 import threading
+
+from .solidworks_adapter import _preferences_path
 
 log = logging.getLogger(__name__)
 
@@ -17,8 +20,9 @@ class SolidWorksUpdater:
 
     @classmethod
     def _staged(cls):
-        folder = os.environ.get("FENNETEC_UPDATE_DIR")
-        return bool(folder) and os.path.isfile(os.path.join(folder, "staged"))
+        folder = (os.environ.get("FENNETEC_UPDATE_DIR")
+                  or os.path.join(os.path.dirname(_preferences_path()), "updates"))
+        return os.path.isfile(os.path.join(folder, "staged"))
 
     @classmethod
     def _watch(cls, stop):
