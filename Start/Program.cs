@@ -63,10 +63,11 @@ internal static class Program
 
     private static bool SketchSession(SldWorks app)
     {
-        foreach (var tab in app.GetCommandManager(AddinCookie).Tabs)
+        var tabs = app.GetCommandManager(AddinCookie).Tabs;
+        foreach (var tab in tabs)
             Console.WriteLine($"host: tab '{tab.Name}'");
         // The user clicks the tab's command once (it opens the palette where WPF runs).
-        var command = app.GetCommandManager(AddinCookie).Tabs[0].Boxes[0].Commands[0].Id;
+        var command = tabs[0].Boxes[0].Commands[0].Id;
         Console.WriteLine($"host: command {command} clicked: {(app.ClickCommand(command) ? "ran" : "did not run")}");
 
         // WPF does not run here, so the add-in's palette (UIManager) is not created. The host plays

@@ -59,13 +59,12 @@ namespace Fennetec.Addin.SW.Tests.Integration
             {
                 TelemetryBridge.SendBugReport("the sketch froze");
                 var reports = Path.Combine(dir, "bug_reports");
+                string report = null;
                 // "events" is written last.
-                Func<string> saved = () => Directory.Exists(reports)
-                    ? Directory.GetFiles(reports).Select(File.ReadAllText).FirstOrDefault(t => t.Contains("\"events\"")) : null;
-                var clock = Stopwatch.StartNew();
-                while (saved() == null && clock.ElapsedMilliseconds < 10000) Thread.Sleep(20);
+                WaitUntil(() => Directory.Exists(reports) && (report = Directory.GetFiles(reports)
+                    .Select(File.ReadAllText).FirstOrDefault(t => t.Contains("\"events\""))) != null);
                 // No window is captured here (no host window handle), which the report keeps as null.
-                Assert.That(saved(), Does.Contain("the sketch froze").And.Contain("\"screenshot\": null"));
+                Assert.That(report, Does.Contain("the sketch froze").And.Contain("\"screenshot\": null"));
             }
             finally { ClearPythonFolder("FENNETEC_PREFS_DIR", dir); }
         }
@@ -133,8 +132,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             try
             {
                 Assert.That(updater.Initialize(), Is.True);
-                var clock = Stopwatch.StartNew();
-                while (clock.ElapsedMilliseconds < 10000) { lock (statuses) if (statuses.Count > 0) break; Thread.Sleep(20); }
+                WaitUntil(() => { lock (statuses) return statuses.Count > 0; });
                 Assert.That(statuses, Is.EqualTo(new[] { UpdaterStatus.Staged }));
             }
             finally
@@ -142,6 +140,13 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 updater.Dispose();
                 ClearPythonFolder(variable, dir);
             }
+        }
+
+        /// <summary>Polls until the condition holds or 10 s are up.</summary>
+        private static void WaitUntil(Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.ElapsedMilliseconds < 10000) Thread.Sleep(20);
         }
 
         /// <summary>
