@@ -189,7 +189,12 @@ namespace Fennetec.Addin.SW
                 foreach (var method in GetTestMethods(fixtureType).Where(
                     m => MatchesFilter(fixtureType.Name, m.Name, filter)))
                 {
-                    results.Add(RunSingleTest(fixture, fixtureType.Name, method, isIntegration));
+                    // A [TestCase] method runs once per case, with that case's arguments.
+                    var cases = method.GetCustomAttributes<TestCaseAttribute>().ToList();
+                    if (cases.Count == 0)
+                        results.Add(RunSingleTest(fixture, fixtureType.Name, method, isIntegration));
+                    foreach (var testCase in cases)
+                        results.Add(RunSingleTest(fixture, fixtureType.Name, method, isIntegration, testCase.Arguments));
                 }
 
                 var oneTimeTearDown = GetLifecycleMethod<OneTimeTearDownAttribute>(fixtureType);
@@ -254,12 +259,14 @@ namespace Fennetec.Addin.SW
         }
 
         /// <summary>
-        /// Takes public instance methods, inherited ones included. [Explicit] methods are excluded
-        /// here, so they never run, even when a filter names them exactly.
+        /// Takes public instance methods with [Test] or [TestCase], inherited ones included.
+        /// [Explicit] methods are excluded here, so they never run, even when a filter names them
+        /// exactly.
         /// </summary>
         private static IEnumerable<MethodInfo> GetTestMethods(Type fixtureType) =>
             fixtureType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                       .Where(m => m.GetCustomAttribute<TestAttribute>() != null)
+                       .Where(m => m.GetCustomAttribute<TestAttribute>() != null
+                                   || m.GetCustomAttributes<TestCaseAttribute>().Any())
                        .Where(m => m.GetCustomAttribute<ExplicitAttribute>() == null);
 
         /// <summary>
@@ -319,7 +326,7 @@ namespace Fennetec.Addin.SW
         }
 
         private static TestResult RunSingleTest(object fixture, string className,
-            MethodInfo method, bool isIntegration)
+            MethodInfo method, bool isIntegration, object[] arguments = null)
         {
             // Ignored tests return before SetUp runs and before the report buffer is touched.
             if (method.GetCustomAttribute<IgnoreAttribute>() != null)
@@ -331,7 +338,7 @@ namespace Fennetec.Addin.SW
             TestReport.Take(); // lines left over from outside this test must never attach to it
             // The second Take collects only the lines written during SetUp, body and TearDown,
             // whether the test passed or not.
-            return RunTestBody(fixture, className, method, isIntegration).WithReport(TestReport.Take());
+            return RunTestBody(fixture, className, method, isIntegration, arguments).WithReport(TestReport.Take());
         }
 
         /// <summary>
@@ -339,7 +346,7 @@ namespace Fennetec.Addin.SW
         /// failures become "Fail", ignores "Skip", anything else "Error".
         /// </summary>
         internal static TestResult RunTestBody(object fixture, string className,
-            MethodInfo method, bool isIntegration)
+            MethodInfo method, bool isIntegration, object[] arguments = null)
         {
             try
             {
@@ -350,7 +357,7 @@ namespace Fennetec.Addin.SW
                     // only when SetUp and the body both return normally.
                     var setUp = GetLifecycleMethod<SetUpAttribute>(fixture.GetType());
                     setUp?.Invoke(fixture, null);
-                    method.Invoke(fixture, null);
+                    method.Invoke(fixture, arguments);
                     var tearDown = GetLifecycleMethod<TearDownAttribute>(fixture.GetType());
                     tearDown?.Invoke(fixture, null);
                 }
@@ -367,6 +374,12 @@ namespace Fennetec.Addin.SW
                     : inner is IgnoreException ? "Skip"
                     : "Error";
                 return new TestResult(className, method.Name, status, Describe(inner), isIntegration);
+            }
+            catch (Exception ex) when (ex is TargetParameterCountException || ex is ArgumentException)
+            {
+                // The body could not be called with these arguments (none for a method that takes
+                // parameters, or a case's values of the wrong type).
+                return new TestResult(className, method.Name, "Error", Describe(ex), isIntegration);
             }
         }
 

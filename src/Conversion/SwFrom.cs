@@ -134,18 +134,20 @@ namespace Fennetec.Addin.SW.Conversion
             dynamic start = SwRegistry.FromSw(startPoint, context, cache);
             dynamic end = SwRegistry.FromSw(endPoint, context, cache);
 
-            // The default of -1 means a failed style read can never match the centerline test
+            // The default of -1 means a failed style read can never match the construction test
             // below.
             int style = -1;
             try { style = sketchSegment.Style; }
             catch (Exception e) { Log.Warn("Could not read line (" + id + ") style (" + e.Message + "); treating as non-construction."); }
 
-            bool isCenterline = style == 4;
-            // Construction is only checked when the segment is not a centerline, so the two flags
-            // are never both true.
-            bool isConstruction = !isCenterline && sketchSegment.ConstructionGeometry;
+            // The centre style (4) marks a construction line; a centerline is construction
+            // geometry drawn without it (as CreateCenterLine leaves it).
+            bool isConstruction = style == 4;
+            // Centerline is only checked when the segment is not a construction line, so the two
+            // flags are never both true.
+            bool isCenterline = !isConstruction && sketchSegment.ConstructionGeometry;
 
-            dynamic line = _design.Line(start: start, end: end, id: id, construction: isCenterline, centerline: isConstruction);
+            dynamic line = _design.Line(start: start, end: end, id: id, construction: isConstruction, centerline: isCenterline);
             cache.Register(sketchSegment, id, line);
             return line;
         }

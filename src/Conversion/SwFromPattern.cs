@@ -414,16 +414,17 @@ namespace Fennetec.Addin.SW.Conversion
                     positions.Add(pos.Value);
             }
 
-            // Fit the radius ourselves; only when it fails does the sketch's pattern-center
-            // point rescue.
+            // Fit the radius ourselves; only when it fails, or the positions lie off the fitted
+            // circle, does the sketch's pattern-center point rescue (as DetectPatternType decides).
             var center = Geometry.FindCircleCenter(positions);
             // Returns null before the GIL block if no centre is found, so a null result never
             // leaves a centre Point in the sketch.
-            if (!center.HasValue && sketch != null)
+            if ((!center.HasValue || !Geometry.ArePointsOnCircle(positions, center.Value, 0.1)) && sketch != null)
             {
-                center = Geometry.FindPatternCenterPoint(sketch, positions);
-                if (center.HasValue)
-                    Log.Debug($"Pattern center at ({center.Value.X:F2}, {center.Value.Y:F2})mm");
+                var sketchCenter = Geometry.FindPatternCenterPoint(sketch, positions);
+                if (sketchCenter.HasValue)
+                    Log.Debug($"Pattern center at ({sketchCenter.Value.X:F2}, {sketchCenter.Value.Y:F2})mm");
+                center = sketchCenter ?? center;
             }
             if (!center.HasValue)
             {
@@ -498,8 +499,9 @@ namespace Fennetec.Addin.SW.Conversion
                 // median rather than assuming its position.
                 var sortedDiffs = new List<double>(angleDiffs);
                 sortedDiffs.Sort();
-                // For an even gap count this takes the upper of the two middle values.
-                var medianDiff = sortedDiffs[sortedDiffs.Count / 2];
+                // For an even gap count this takes the lower of the two middle values, so with
+                // one copy the small gap is the median and the large one the sweep.
+                var medianDiff = sortedDiffs[(sortedDiffs.Count - 1) / 2];
 
                 // Example: instances at 0°, 30°, 60° and 90° give gaps 30, 30, 30 and 270. The
                 // median is 30, the 270 gap deviates most, and the pattern angle is 360 − 270 =

@@ -149,11 +149,8 @@ namespace Fennetec.Addin.SW.Conversion
                             fromCount++;
                         }
                         
-                        // [SwTo]
-                        var toAttr = method.GetCustomAttribute<SwToAttribute>();
-                        // GetCustomAttribute reads a single SwTo, so unlike SwFrom only one design
-                        // name is registered per method here.
-                        if (toAttr != null)
+                        // [SwTo] — may be multiple per method too (one per design name)
+                        foreach (var toAttr in method.GetCustomAttributes<SwToAttribute>())
                         {
                             var fn = (ToSwFunc)Delegate.CreateDelegate(typeof(ToSwFunc), method);
                             // As with SwFrom, a second method claiming the same design name

@@ -113,10 +113,12 @@ namespace Fennetec.Addin.SW.Conversion
                 dx /= distance;
                 dy /= distance;
 
-                // Focus is placed at (distance of apex from chord midpoint) / 4 from apex
-                double focaLength = distance / 4;
+                // y = x² / (4f) through the chord ends puts the focus at (half chord)² / (4 ·
+                // distance of apex from chord midpoint) from the apex
+                double halfChordX = start.x - midX, halfChordY = start.y - midY;
+                double focaLength = (halfChordX * halfChordX + halfChordY * halfChordY) / (4 * distance);
                 // Example: apex (0,0), start (-2,1) and end (2,1) give midpoint (0,1), distance 1,
-                // unit direction (0,1), focal length 0.25 and focus (0,0.25).
+                // unit direction (0,1), half chord 2, focal length 1 and focus (0,1).
                 double focusX = apex.x + dx * focaLength;
                 double focusY = apex.y + dy * focaLength;
                 // The focus takes the apex z, so it lies in the apex's plane whatever the z of the

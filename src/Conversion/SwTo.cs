@@ -84,9 +84,9 @@ namespace Fennetec.Addin.SW.Conversion
             }
             catch (Exception ex)
             {
-               // Only the exception message is logged, at Debug level, and null is returned like a
-               // null converter result.
-               Log.Debug($"Error adding {entityType} {entityId}: {ex.Message}");
+               // The failure is logged as an error, and null is returned like a null converter
+               // result.
+               Log.Error(ex, $"Error adding {entityType} {entityId}");
                return null;
             }
          }

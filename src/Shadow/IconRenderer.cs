@@ -130,11 +130,13 @@ namespace Fennetec.Addin.SW.Shadow
             double top = Math.Round(cy - halfH);
             double bottom = top + texture.Height;
 
+            // The texture's first row is the bitmap's top row, and in the y-up ortho `bottom`
+            // (top + height) is the upper screen edge, so that row is mapped there.
             GL.glBegin(GL.GL_QUADS);
-            GL.glTexCoord2f(0f, 0f); GL.glVertex2d(left, top);
-            GL.glTexCoord2f(1f, 0f); GL.glVertex2d(right, top);
-            GL.glTexCoord2f(1f, 1f); GL.glVertex2d(right, bottom);
-            GL.glTexCoord2f(0f, 1f); GL.glVertex2d(left, bottom);
+            GL.glTexCoord2f(0f, 1f); GL.glVertex2d(left, top);
+            GL.glTexCoord2f(1f, 1f); GL.glVertex2d(right, top);
+            GL.glTexCoord2f(1f, 0f); GL.glVertex2d(right, bottom);
+            GL.glTexCoord2f(0f, 0f); GL.glVertex2d(left, bottom);
             GL.glEnd();
 
             GL.glDisable(GL.GL_TEXTURE_2D);

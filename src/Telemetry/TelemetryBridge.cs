@@ -160,8 +160,10 @@ namespace Fennetec.Addin.SW.Telemetry
             if (!PythonEngine.IsInitialized) { return; }
             if (_queue.IsAddingCompleted) { return; }
             // TryAdd with no timeout returns false at once when MaxQueuedForwards calls are
-            // already waiting.
-            if (!_queue.TryAdd(body)) { Log.Warn("TelemetryBridge: queue full, dropping telemetry event"); }
+            // already waiting; it throws when Shutdown completed adding after the check above,
+            // and the call is dropped.
+            try { if (!_queue.TryAdd(body)) { Log.Warn("TelemetryBridge: queue full, dropping telemetry event"); } }
+            catch (InvalidOperationException) { }
         }
 
         private static PyObject ToPyObject(Dictionary<string, object> dict) {

@@ -59,9 +59,13 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 throw new InvalidOperationException("Failed to create new part document");
 
             // The plane must be selected before InsertSketch so that the new sketch is placed on
-            // it; with nothing selected the default plane is used.
+            // it; with nothing selected the default plane is used. A failed selection closes the
+            // new document before the exception leaves the constructor.
             if (plane != null)
-                SelectPlane(plane.Value);
+            {
+                try { SelectPlane(plane.Value); }
+                catch { Dispose(); throw; }
+            }
 
             SketchMgr = Doc.SketchManager;
             // InsertSketch toggles sketch mode, and here it enters it.

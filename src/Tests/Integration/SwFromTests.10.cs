@@ -275,6 +275,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 				// lines are returned.
 				configuration.RemoveRuleByName("swfromtests_capture");
 				configuration.RemoveTarget(target.Name);
+				LogManager.ReconfigExistingLoggers();
 			}
 		}
 

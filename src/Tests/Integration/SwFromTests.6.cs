@@ -114,6 +114,25 @@ namespace Fennetec.Addin.SW.Tests.Integration
         }
 
         [Test]
+        public void ReadSketch_TwoInstanceCircularPattern_SpansItsOneStep()
+        {
+            using (var fixture = new SketchFixture(_swApp))
+            {
+                var circle = fixture.SketchMgr.CreateCircleByRadius(0.05, 0, 0, 0.01);
+                fixture.Doc.ClearSelection2(true);
+                ((ISketchSegment)circle).Select4(false, null);
+                // 60° apart: the gaps are 60° and 300°, and the pattern spans the 60° one.
+                fixture.SketchMgr.CreateCircularSketchStepAndRepeat(0.05, Math.PI, 2, Math.PI / 3, true, "",
+                    false, false, false);
+
+                var info = GetCircularPatternInfo(
+                    SwFrom.Read(fixture.ActiveSketch, (SketchContext)fixture, new EntityCache()));
+                Assert.That(info, Is.Not.Null, "Should detect a CircularPatternConstraint");
+                Assert.That(info.Value.spanAngle, Is.EqualTo(Math.PI / 3).Within(0.01));
+            }
+        }
+
+        [Test]
         public void ReadSketch_CircularPattern_StraddlingPiBoundary()
         {
             using (var fixture = new SketchFixture(_swApp))
@@ -140,6 +159,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             }
         }
 
+        [Test]
         public void ReadSketch_CircularPattern_PartialArc349()
         {
             using (var fixture = new SketchFixture(_swApp))

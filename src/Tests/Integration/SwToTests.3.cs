@@ -73,5 +73,46 @@ namespace Fennetec.Addin.SW.Tests.Integration
             Assert.That(segments?.Length ?? 0, Is.EqualTo(1), 
                 "Expected 1 segment (circle)");
         }
+
+        [Test]
+        public void CreateParabola_PutsTheFocusWhereTheCurvePassesThroughItsEnds()
+        {
+            using var fixture = new SketchFixture(_swApp);
+
+            dynamic sketch;
+            using (var design = DesignModule.Acquire())
+            {
+                sketch = design.Module.Sketch();
+                var apex = design.Module.Point(id: "apex", x: 0, y: 0, z: 0);
+                var start = design.Module.Point(id: "start", x: -20, y: 10, z: 0);
+                var end = design.Module.Point(id: "end", x: 20, y: 10, z: 0);
+                sketch.add(apex);
+                sketch.add(start);
+                sketch.add(end);
+                sketch.add(design.Module.ConicCurve(id: "parabola1", apex: apex, start: start, end: end));
+            }
+
+            var cache = new EntityCache();
+            SwTo.Add(sketch, fixture, cache);
+
+            // y = x² / (4f) through (20, 10) needs f = 400 / 40 = 10 mm.
+            var parabola = cache.GetSwEntity("parabola1") as SketchParabola;
+            Assert.That(parabola, Is.Not.Null, "Expected SketchParabola for 'parabola1'");
+            var focus = (SketchPoint)parabola.GetFocalPoint2();
+            Assert.That(focus.X.ToMm(), Is.EqualTo(0.0).Within(0.001), "Focus X");
+            Assert.That(focus.Y.ToMm(), Is.EqualTo(10.0).Within(0.001), "Focus Y");
+        }
+
+        [Test]
+        public void Registry_ConverterWithTwoDesignNames_ServesBoth()
+        {
+            Assert.That(SwRegistry.HasToConverter("TwoNamedTestEntityA"), Is.True);
+            Assert.That(SwRegistry.HasToConverter("TwoNamedTestEntityB"), Is.True);
+        }
+
+        /// <summary>A converter claiming two design names, as the SwTo attribute allows.</summary>
+        [SwTo("TwoNamedTestEntityA")]
+        [SwTo("TwoNamedTestEntityB")]
+        private static object CreateTwoNamedTestEntity(dynamic entity, SketchContext context, EntityCache cache) => null;
     }
 }

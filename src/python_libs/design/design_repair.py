@@ -1,5 +1,15 @@
 """Fix-ups run on a sketch after it is read: the bounding box."""
+import math
+
 from design import design
+
+
+def _sweeps(entity, angle):
+    """False only for an arc whose counter-clockwise sweep from start to end misses angle."""
+    if not isinstance(entity, design.Arc):
+        return True
+    start = entity.start_angle()
+    return (angle - start) % (2 * math.pi) <= (entity.end_angle() - start) % (2 * math.pi)
 
 
 def _extent(entity):
@@ -10,8 +20,11 @@ def _extent(entity):
     radius = getattr(entity, "radius", None) or getattr(entity, "major_radius", None)
     center = getattr(entity, "center", None)
     if center is not None and radius:
-        xs += [center.x - radius, center.x + radius]
-        ys += [center.y - radius, center.y + radius]
+        # The right, top, left and bottom extremes, those an arc's sweep reaches.
+        for quarter in range(4):
+            if _sweeps(entity, quarter * math.pi / 2):
+                xs.append(center.x + radius * round(math.cos(quarter * math.pi / 2)))
+                ys.append(center.y + radius * round(math.sin(quarter * math.pi / 2)))
     for p in entity.points() if isinstance(entity, design.Curve) else []:
         xs.append(p.x)
         ys.append(p.y)

@@ -145,6 +145,43 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             }
         }
 
+        [Test]
+        public void RenderIcon_DrawsThePngsTopRowsAtTheTop()
+        {
+            // The PNG's upper half is magenta and its lower half lime.
+            var iconPath = Path.Combine(Path.GetTempPath(), $"fennetec_icon_{Guid.NewGuid():N}.png");
+            using (var bitmap = new Bitmap(IconW, IconH, PixelFormat.Format32bppArgb))
+            {
+                for (int y = 0; y < IconH; y++)
+                    for (int x = 0; x < IconW; x++)
+                        bitmap.SetPixel(x, y, y < IconH / 2 ? Color.Magenta : Color.Lime);
+                bitmap.Save(iconPath, ImageFormat.Png);
+            }
+
+            try
+            {
+                using (var fixture = new SketchFixture(_swApp))
+                {
+                    var renderer = new Renderer();
+                    ShowIcon(renderer, iconPath, 0.02, 0.01);
+                    (double X, double Y) s = default;
+                    var (pixels, w, _) = CaptureFrame(fixture, renderer, () => s = ProjectToWindow(0.02, 0.01));
+                    Assert.That(pixels, Is.Not.Null, "BufferSwap should capture pixels");
+
+                    // Window rows count up from the bottom, so four rows above the anchor lie in
+                    // the icon's upper half and four below it in its lower half.
+                    int Index(int rowOffset) => (((int)s.Y + rowOffset) * w + (int)s.X) * 4;
+                    int above = Index(4), below = Index(-4);
+                    Assert.That(pixels[above] - pixels[above + 1], Is.GreaterThan(60), "Magenta above the anchor");
+                    Assert.That(pixels[below + 1] - pixels[below], Is.GreaterThan(60), "Lime below the anchor");
+                }
+            }
+            finally
+            {
+                File.Delete(iconPath);
+            }
+        }
+
         /// <summary>
         /// Shows the icon near (x, y), moved so its unsnapped corner would sit OffGrid of a pixel past the
         /// pixel grid, and captures a frame together with the window position of the icon's anchor.

@@ -35,6 +35,26 @@ namespace Fennetec.Addin.SW.Tests.Unit.Core
         }
 
         [Test]
+        public void RunTestBody_MethodTakingAValueCalledWithNone_IsAnErrorRow()
+        {
+            TestRunner.TestResult result = TestRunner.RunTestBody(new SwallowedFailureHost(), "SwallowedFailureHost",
+                typeof(SwallowedFailureHost).GetMethod("TakesAValue"), isIntegration: false);
+
+            Assert.That(result.Status, Is.EqualTo("Error"));
+        }
+
+        [Test]
+        public void RunTests_RunsEachTestCaseWithItsArguments()
+        {
+            CaseHost.Seen.Clear();
+
+            var (exitCode, report) = new TestRunner(null).RunTests(unitOnly: true, filter: "CaseHost.Records");
+
+            Assert.That(CaseHost.Seen, Is.EqualTo(new[] { 1, 2 }), report);
+            Assert.That(exitCode, Is.EqualTo(0), report);
+        }
+
+        [Test]
         public void FormatFailureSummary_ListsFailsAndErrors_LeavesOutPassesAndSkips()
         {
             var text = new StringBuilder();
@@ -101,6 +121,21 @@ namespace Fennetec.Addin.SW.Tests.Unit.Core
                 // assert passes.
                 Assert.Multiple(() => Assert.That(true));
             }
+
+            public void TakesAValue(int value)
+            {
+            }
+        }
+
+        // A fixture whose only tests are cases; the runner test above runs it by filter.
+        [TestFixture]
+        public class CaseHost
+        {
+            public static readonly System.Collections.Generic.List<int> Seen = new System.Collections.Generic.List<int>();
+
+            [TestCase(1)]
+            [TestCase(2)]
+            public void Records(int value) => Seen.Add(value);
         }
     }
 }
