@@ -343,7 +343,7 @@ namespace Fennetec.Addin.SW
 
         /// <summary>
         /// Runs one test's SetUp/body/TearDown, converting the outcome into a result: assertion
-        /// failures become "Fail", ignores "Skip", anything else "Error".
+        /// failures become "Fail", ignores and inconclusives "Skip", anything else "Error".
         /// </summary>
         internal static TestResult RunTestBody(object fixture, string className,
             MethodInfo method, bool isIntegration, object[] arguments = null)
@@ -353,25 +353,32 @@ namespace Fennetec.Addin.SW
                 // Each test runs in an isolated NUnit execution context.
                 using (new TestExecutionContext.IsolatedContext())
                 {
-                    // SetUp, body and TearDown run in sequence inside one try, so TearDown runs
-                    // only when SetUp and the body both return normally.
+                    // TearDown runs whenever SetUp returned normally, whether or not the body
+                    // did, so a failed test still puts back what SetUp changed.
                     var setUp = GetLifecycleMethod<SetUpAttribute>(fixture.GetType());
                     setUp?.Invoke(fixture, null);
-                    method.Invoke(fixture, arguments);
-                    var tearDown = GetLifecycleMethod<TearDownAttribute>(fixture.GetType());
-                    tearDown?.Invoke(fixture, null);
+                    try
+                    {
+                        method.Invoke(fixture, arguments);
+                    }
+                    finally
+                    {
+                        var tearDown = GetLifecycleMethod<TearDownAttribute>(fixture.GetType());
+                        tearDown?.Invoke(fixture, null);
+                    }
                 }
                 return new TestResult(className, method.Name, "Pass", null, isIntegration);
             }
             catch (TargetInvocationException outer)
             {
                 // Reflection wraps every exception from the invoked methods, so the status comes
-                // from the inner one. A failed assertion (AssertionException) gives Fail and
-                // Assert.Ignore (IgnoreException) gives Skip. Anything else gives Error, so a
-                // NullReferenceException reads "NullReferenceException: ...".
+                // from the inner one. A failed assertion (AssertionException) gives Fail, and
+                // Assert.Ignore (IgnoreException) and Assert.Inconclusive (InconclusiveException)
+                // give Skip. Anything else gives Error, so a NullReferenceException reads
+                // "NullReferenceException: ...".
                 var inner = outer.InnerException;
                 var status = inner is AssertionException ? "Fail"
-                    : inner is IgnoreException ? "Skip"
+                    : inner is IgnoreException || inner is InconclusiveException ? "Skip"
                     : "Error";
                 return new TestResult(className, method.Name, status, Describe(inner), isIntegration);
             }

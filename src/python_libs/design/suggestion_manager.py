@@ -218,18 +218,22 @@ def compute_suggestions(sketch, selection_ids=None, limit=MAX_SUGGESTIONS):
     return [to_group(c, i + 1) for i, c in enumerate(found[:limit])]
 
 
+def _applied(result):
+    return result is not None and result is not False
+
+
 def apply_group(group, add, remove=None):
     """Carries out the group's actions: add(entity) for AddEntityAction (and the new entity of a
     ModifyEntityAction), remove(entity) for RemoveEntityAction. Returns True when every step gave
-    a result."""
+    a result (neither None nor the False of a relation that was not applied)."""
     ok = True
     for action in group.actions:
         if isinstance(action, cad_action.AddEntityAction):
-            ok = add(action.entity) is not None and ok
+            ok = _applied(add(action.entity)) and ok
         elif isinstance(action, cad_action.ModifyEntityAction):
             if remove is not None:
                 remove(action.entity)
-            ok = add(action.new_entity) is not None and ok
+            ok = _applied(add(action.new_entity)) and ok
         elif isinstance(action, cad_action.RemoveEntityAction):
             ok = remove is not None and remove(action.entity) is not False and ok
     return ok

@@ -44,6 +44,21 @@ namespace Fennetec.Addin.SW.Tests.Unit.Core
         }
 
         [Test]
+        public void RunTestBody_FailedBody_StillRunsTearDown_AndInconclusiveIsASkip()
+        {
+            var fixture = new SwallowedFailureHost();
+
+            TestRunner.TestResult failed = TestRunner.RunTestBody(fixture, "SwallowedFailureHost",
+                typeof(SwallowedFailureHost).GetMethod("Fails"), isIntegration: false);
+            TestRunner.TestResult inconclusive = TestRunner.RunTestBody(fixture, "SwallowedFailureHost",
+                typeof(SwallowedFailureHost).GetMethod("EndsInconclusive"), isIntegration: false);
+
+            Assert.That(failed.Status, Is.EqualTo("Fail"));
+            Assert.That(fixture.TearDowns, Is.EqualTo(2), "TearDown runs after each body");
+            Assert.That(inconclusive.Status, Is.EqualTo("Skip"));
+        }
+
+        [Test]
         public void RunTests_RunsEachTestCaseWithItsArguments()
         {
             CaseHost.Seen.Clear();
@@ -125,6 +140,15 @@ namespace Fennetec.Addin.SW.Tests.Unit.Core
             public void TakesAValue(int value)
             {
             }
+
+            public int TearDowns;
+
+            [TearDown]
+            public void CountTearDown() => TearDowns++;
+
+            public void Fails() => Assert.Fail("fails");
+
+            public void EndsInconclusive() => Assert.Inconclusive("no verdict");
         }
 
         // A fixture whose only tests are cases; the runner test above runs it by filter.
