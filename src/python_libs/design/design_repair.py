@@ -21,10 +21,10 @@ def _extent(entity):
     center = getattr(entity, "center", None)
     if center is not None and radius:
         # The right, top, left and bottom extremes, those an arc's sweep reaches.
-        for quarter in range(4):
+        for quarter, (dx, dy) in enumerate(((1, 0), (0, 1), (-1, 0), (0, -1))):
             if _sweeps(entity, quarter * math.pi / 2):
-                xs.append(center.x + radius * round(math.cos(quarter * math.pi / 2)))
-                ys.append(center.y + radius * round(math.sin(quarter * math.pi / 2)))
+                xs.append(center.x + radius * dx)
+                ys.append(center.y + radius * dy)
     for p in entity.points() if isinstance(entity, design.Curve) else []:
         xs.append(p.x)
         ys.append(p.y)

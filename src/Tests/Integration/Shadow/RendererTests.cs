@@ -102,25 +102,10 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
         public void RenderIcon_DrawsOnWholePixelsAtNativeSizeAndIconOpacity()
         {
             // A checkerboard icon: a blend at a fractional corner would mix its two colours together.
-            var iconPath = Path.Combine(
-                Path.GetTempPath(),
-                $"fennetec_icon_{Guid.NewGuid():N}.png");
             // Adjacent pixels alternate, so pixel (x, y) is magenta when x + y is even; magenta
             // has no green and lime has no red, which the assertions use to tell them apart and to
-            // spot any mix.
-            using (var bitmap = new Bitmap(IconW, IconH, PixelFormat.Format32bppArgb))
-            {
-                for (int y = 0; y < IconH; y++)
-                {
-                    for (int x = 0; x < IconW; x++)
-                    {
-                        bitmap.SetPixel(x, y, (x + y) % 2 == 0 ? Color.Magenta : Color.Lime);
-                    }
-                }
-                // The PNG gets a unique temp path from the Guid so the Icon can load it from disk;
-                // the finally block deletes it even when an assertion fails.
-                bitmap.Save(iconPath, ImageFormat.Png);
-            }
+            // spot any mix. The finally block deletes the PNG even when an assertion fails.
+            var iconPath = SaveIconPng((x, y) => (x + y) % 2 == 0 ? Color.Magenta : Color.Lime);
 
             try
             {
@@ -149,14 +134,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
         public void RenderIcon_DrawsThePngsTopRowsAtTheTop()
         {
             // The PNG's upper half is magenta and its lower half lime.
-            var iconPath = Path.Combine(Path.GetTempPath(), $"fennetec_icon_{Guid.NewGuid():N}.png");
-            using (var bitmap = new Bitmap(IconW, IconH, PixelFormat.Format32bppArgb))
-            {
-                for (int y = 0; y < IconH; y++)
-                    for (int x = 0; x < IconW; x++)
-                        bitmap.SetPixel(x, y, y < IconH / 2 ? Color.Magenta : Color.Lime);
-                bitmap.Save(iconPath, ImageFormat.Png);
-            }
+            var iconPath = SaveIconPng((x, y) => y < IconH / 2 ? Color.Magenta : Color.Lime);
 
             try
             {
@@ -180,6 +158,29 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             {
                 File.Delete(iconPath);
             }
+        }
+
+        /// <summary>
+        /// Saves an IconW by IconH PNG, pixel (x, y) (row 0 at the top) in colorAt(x, y), under a
+        /// unique temp path from a Guid so the Icon can load it from disk; the caller deletes it.
+        /// </summary>
+        private static string SaveIconPng(Func<int, int, Color> colorAt)
+        {
+            var iconPath = Path.Combine(
+                Path.GetTempPath(),
+                $"fennetec_icon_{Guid.NewGuid():N}.png");
+            using (var bitmap = new Bitmap(IconW, IconH, PixelFormat.Format32bppArgb))
+            {
+                for (int y = 0; y < IconH; y++)
+                {
+                    for (int x = 0; x < IconW; x++)
+                    {
+                        bitmap.SetPixel(x, y, colorAt(x, y));
+                    }
+                }
+                bitmap.Save(iconPath, ImageFormat.Png);
+            }
+            return iconPath;
         }
 
         /// <summary>
