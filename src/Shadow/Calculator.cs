@@ -293,18 +293,17 @@ namespace Fennetec.Addin.SW.Shadow
             string curveType = curve.__class__.__name__;
             // Coordinates are multiplied by 0.001 before the transform, converting millimetres to
             // metres.
-            double maxLen = 0.001; // meters (sketch uses metric)
 
             if (curveType == LINE_TYPE)
             {
                 // Line endpoints are scaled and mapped separately; lines are not tessellated.
-                double x1 = (double)curve.start.x * maxLen;
-                double y1 = (double)curve.start.y * maxLen;
-                double z1 = (double)curve.start.z * maxLen;
+                double x1 = (double)curve.start.x * UnitConverter.MmToMeters;
+                double y1 = (double)curve.start.y * UnitConverter.MmToMeters;
+                double z1 = (double)curve.start.z * UnitConverter.MmToMeters;
 
-                double x2 = (double)curve.end.x * maxLen;
-                double y2 = (double)curve.end.y * maxLen;
-                double z2 = (double)curve.end.z * maxLen;
+                double x2 = (double)curve.end.x * UnitConverter.MmToMeters;
+                double y2 = (double)curve.end.y * UnitConverter.MmToMeters;
+                double z2 = (double)curve.end.z * UnitConverter.MmToMeters;
 
                 var (gx1, gy1, gz1) = xform.Apply(x1, y1, z1);
                 var (gx2, gy2, gz2) = xform.Apply(x2, y2, z2);
@@ -363,10 +362,9 @@ namespace Fennetec.Addin.SW.Shadow
 
             // Parametric results are scaled here, while live-sampled points come back unscaled
             // from Evaluate2.
-            double maxLen = 0.001; // meters (sketch uses metric)
             (double X, double Y) u;
             (double X, double Y) v;
-            (double X, double Y, double Z) center = ScaledPoint(curve.center, ref maxLen);
+            (double X, double Y, double Z) center = ScaledPoint(curve.center);
             // Circles and ellipses sweep a full turn starting at parameter 0.
             double from = 0, span = TwoPi;
 
@@ -374,7 +372,7 @@ namespace Fennetec.Addin.SW.Shadow
             {
                 // Circles use axis-aligned u and v; radius 10 gives u = (0.01, 0) and v = (0,
                 // 0.01).
-                double r = (double)curve.radius * maxLen;
+                double r = (double)curve.radius * UnitConverter.MmToMeters;
                 u = (r, 0);
                 v = (0, r);
 
@@ -394,8 +392,8 @@ namespace Fennetec.Addin.SW.Shadow
                 // so axis (1, 0), major 20 and minor 10 give u = (0.02, 0) and v = (0, 0.01).
                 double axisX = (double)curve.major_axis.x;
                 double axisY = (double)curve.major_axis.y;
-                double rMajor = (double)curve.major_radius * maxLen;
-                double rMinor = (double)curve.minor_radius * maxLen;
+                double rMajor = (double)curve.major_radius * UnitConverter.MmToMeters;
+                double rMinor = (double)curve.minor_radius * UnitConverter.MmToMeters;
                 u = (rMajor * axisX, rMajor * axisY);
                 v = (-rMinor * axisY, rMinor * axisX);
 
@@ -403,8 +401,8 @@ namespace Fennetec.Addin.SW.Shadow
                 {
                     // The span wraps into (0, 2π]: from 3 and an end parameter of -3 give -6 + 2π
                     // ≈ 0.283, and equal ends give a full turn.
-                    from = ParameterOf(ScaledPoint(curve.start, ref maxLen), center, u, v);
-                    span = ParameterOf(ScaledPoint(curve.end, ref maxLen), center, u, v) - from;
+                    from = ParameterOf(ScaledPoint(curve.start), center, u, v);
+                    span = ParameterOf(ScaledPoint(curve.end), center, u, v) - from;
                     while (span <= 0) span += TwoPi;
                 }
             }
@@ -491,11 +489,9 @@ namespace Fennetec.Addin.SW.Shadow
         private static void AddPoint(dynamic point, GeometryGroup group, SketchToModel xform)
         {
             // Uses the same 0.001 scale as AddCurve.
-            double maxLen = 0.001; // meters
-
-            double x = (double)point.x * maxLen;
-            double y = (double)point.y * maxLen;
-            double z = (double)point.z * maxLen;
+            double x = (double)point.x * UnitConverter.MmToMeters;
+            double y = (double)point.y * UnitConverter.MmToMeters;
+            double z = (double)point.z * UnitConverter.MmToMeters;
 
             var (gx, gy, gz) = xform.Apply(x, y, z);
             group.Points.Add(new Point(gx, gy, gz));
@@ -567,9 +563,9 @@ namespace Fennetec.Addin.SW.Shadow
                     }
 
                     // Icon locations use the same 0.001 scale as points.
-                    double x = (double)gui.location.x * 0.001;
-                    double y = (double)gui.location.y * 0.001;
-                    double z = (double)gui.location.z * 0.001;
+                    double x = (double)gui.location.x * UnitConverter.MmToMeters;
+                    double y = (double)gui.location.y * UnitConverter.MmToMeters;
+                    double z = (double)gui.location.z * UnitConverter.MmToMeters;
                     var (gx, gy, gz) = xform.Apply(x, y, z);
 
                     // Created lazily so that no empty icon group is returned; all icons share this
@@ -632,12 +628,12 @@ namespace Fennetec.Addin.SW.Shadow
         }
 
         // Reads an {x, y, z} point and scales it.
-        private static (double X, double Y, double Z) ScaledPoint(dynamic point, ref double maxLen)
+        private static (double X, double Y, double Z) ScaledPoint(dynamic point)
         {
-            // Each coordinate is multiplied by maxLen, which is 0.001 at every call site.
-            double x = (double)point.x * maxLen;
-            double y = (double)point.y * maxLen;
-            double z = (double)point.z * maxLen;
+            // Each coordinate is multiplied by UnitConverter.MmToMeters.
+            double x = (double)point.x * UnitConverter.MmToMeters;
+            double y = (double)point.y * UnitConverter.MmToMeters;
+            double z = (double)point.z * UnitConverter.MmToMeters;
             return (x, y, z);
         }
     }
