@@ -127,24 +127,23 @@ namespace Fennetec.Addin.SW.Shadow
                 }
 
                 // Index the pre-apply snapshot by entity id.
-                var preIds = new Dictionary<string, dynamic>();
+                var preCurves = new Dictionary<string, dynamic>();
                 // Only curves are indexed here, keeping the snapshot object for diffing; null ids
                 // are skipped and a repeated id keeps the last curve.
                 foreach (dynamic curve in preApplySketch.curves.values())
                 {
                     string preId = (string)curve.id;
                     if (preId != null)
-                        preIds[preId] = curve;
+                        preCurves[preId] = curve;
                 }
 
-                // Despite the name, this holds the ids of pre-apply points and decides whether a
-                // live point is new.
-                var currentIds = new HashSet<string>();
+                // The ids of the pre-apply points decide whether a live point is new.
+                var prePointIds = new HashSet<string>();
                 foreach (dynamic point in preApplySketch.points.values())
                 {
                     string preId = (string)point.id;
                     if (preId != null)
-                        currentIds.Add(preId);
+                        prePointIds.Add(preId);
                 }
 
                 // Entity hues come from the actions' highlight styles.
@@ -152,7 +151,7 @@ namespace Fennetec.Addin.SW.Shadow
                 // Must run before the loops below, which look entities up by their document ids.
                 AliasCreatedEntities(highlightColors, applyCache, context);
                 // Passed unchanged to has_entity_changed for every compared curve.
-                dynamic max_bounded_len = sketch.get_max_bounded_len();
+                dynamic maxBoundedLen = sketch.get_max_bounded_len();
 
                 dynamic entityDiff = Py.Import("design.entity_diff");
                 var primaries = new List<GeometryGroup>();
@@ -170,13 +169,13 @@ namespace Fennetec.Addin.SW.Shadow
                         if (existing.Color.Equals(target))
                             return existing;
 
-                    var graph = new GeometryGroup { ShouldHighlight = true, Color = target };
-                    primaries.Add(graph);
-                    return graph;
+                    var group = new GeometryGroup { ShouldHighlight = true, Color = target };
+                    primaries.Add(group);
+                    return group;
                 }
 
                 // Id-less and modified curves share one unhighlighted group.
-                var iconGuiGroup = new GeometryGroup { ShouldHighlight = false };
+                var unhighlightedGroup = new GeometryGroup { ShouldHighlight = false };
 
                 // Checks run in order: created or added curves take a hue group, id-less curves go
                 // to the shared group, and existing curves are kept only if changed; unchanged
@@ -188,7 +187,7 @@ namespace Fennetec.Addin.SW.Shadow
                     dynamic preVersion = null;
                     // When the flow reaches the diff below, currentId is non-null and was found,
                     // so preVersion is always assigned there.
-                    bool existedBefore = currentId != null && preIds.TryGetValue(currentId, out preVersion);
+                    bool existedBefore = currentId != null && preCurves.TryGetValue(currentId, out preVersion);
                     bool isAddedEntity = currentId != null && !existedBefore;
 
                     if (isCreatedEntity || isAddedEntity)
@@ -200,14 +199,14 @@ namespace Fennetec.Addin.SW.Shadow
 
                     if (currentId == null)
                     {
-                        AddCurve(curve, readCache, iconGuiGroup, xform);
+                        AddCurve(curve, readCache, unhighlightedGroup, xform);
                         continue;
                     }
 
                     // The snapshot version and the live curve are compared; a true result draws
                     // the curve unhighlighted.
-                    if ((bool)entityDiff.has_entity_changed(preVersion, curve, max_bounded_len))
-                        AddCurve(curve, readCache, iconGuiGroup, xform);
+                    if ((bool)entityDiff.has_entity_changed(preVersion, curve, maxBoundedLen))
+                        AddCurve(curve, readCache, unhighlightedGroup, xform);
                 }
 
                 // Points are drawn only when created or new; id-less and moved points are not
@@ -216,7 +215,7 @@ namespace Fennetec.Addin.SW.Shadow
                 {
                     string currentId = (string)point.id;
                     bool isCreatedPoint = currentId != null && highlightColors.ContainsKey(currentId);
-                    bool isAddedPoint = currentId != null && !currentIds.Contains(currentId);
+                    bool isAddedPoint = currentId != null && !prePointIds.Contains(currentId);
 
                     if (isCreatedPoint || isAddedPoint)
                         AddPoint(point, PrimaryFor(currentId), xform);
@@ -225,8 +224,8 @@ namespace Fennetec.Addin.SW.Shadow
                 // Empty hue groups are dropped, and the rest keep the order in which their colours
                 // were first met.
                 groups.AddRange(primaries.Where(g => g.HasDrawable));
-                if (iconGuiGroup.HasDrawable)
-                    groups.Add(iconGuiGroup);
+                if (unhighlightedGroup.HasDrawable)
+                    groups.Add(unhighlightedGroup);
             }
         }
 
@@ -343,7 +342,7 @@ namespace Fennetec.Addin.SW.Shadow
         internal static (Point[] Points, bool Closed)? TessellateCurve(dynamic curve, SketchSegment seg)
         {
             // 3D sketches have no sketch plane: sample the live curve instead.
-            if (seg != null && (((ISketch)seg.GetSketch())?.Is3D() ?? false))
+            if (seg != null && (seg.GetSketch()?.Is3D() ?? false))
                 return SampleLiveCurve(seg);
 
             // Other curve types fall back to the live curve.
@@ -483,7 +482,7 @@ namespace Fennetec.Addin.SW.Shadow
         {
             // DoubleToInt64Bits reinterprets the raw bits rather than converting the number;
             // success requires the low 32 bits to equal 1.
-            return ((long)System.BitConverter.DoubleToInt64Bits(status) & 0xFFFFFFFF) == 1;
+            return (System.BitConverter.DoubleToInt64Bits(status) & 0xFFFFFFFF) == 1;
         }
 
         private static void AddPoint(dynamic point, GeometryGroup group, SketchToModel xform)
@@ -532,7 +531,7 @@ namespace Fennetec.Addin.SW.Shadow
             dynamic actions = actionGroup.actions;
             // Python sequences are walked by explicit length and index.
             int count = (int)actions.__len__();
-            GeometryGroup icon_gui_group = null;
+            GeometryGroup iconGroup = null;
             for (int i = 0; i < count; i++)
             {
                 dynamic action = actions[i];
@@ -570,13 +569,13 @@ namespace Fennetec.Addin.SW.Shadow
 
                     // Created lazily so that no empty icon group is returned; all icons share this
                     // one highlighted group.
-                    if (icon_gui_group == null)
+                    if (iconGroup == null)
                     {
-                        icon_gui_group = new GeometryGroup { ShouldHighlight = true };
-                        groups.Add(icon_gui_group);
+                        iconGroup = new GeometryGroup { ShouldHighlight = true };
+                        groups.Add(iconGroup);
                     }
 
-                    icon_gui_group.Icons.Add(new Icon(path, gx, gy, gz, iconAlpha));
+                    iconGroup.Icons.Add(new Icon(path, gx, gy, gz, iconAlpha));
                 }
             }
         }
