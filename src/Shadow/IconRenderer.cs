@@ -175,7 +175,7 @@ namespace Fennetec.Addin.SW.Shadow
 
             // gluProject returns nonzero on success. When it returns zero, the out values are
             // ignored.
-            return result != 0 ? (winX, winY) : ((double, double)? )null;
+            return result != 0 ? (winX, winY) : null;
         }
 
         // --- Texture loading / caching ---
@@ -205,8 +205,8 @@ namespace Fennetec.Addin.SW.Shadow
                         // RenderIcon binds the returned id itself right after, so this binding is
                         // not relied on.
                         GL.glGenTextures(1, textureIds);
-                        uint texturePtr = textureIds[0];
-                        GL.glBindTexture(GL.GL_TEXTURE_2D, texturePtr);
+                        uint textureId = textureIds[0];
+                        GL.glBindTexture(GL.GL_TEXTURE_2D, textureId);
 
                         // No mipmaps — icons are drawn 1:1 in screen space
                         // (RenderIcon above).
@@ -226,7 +226,7 @@ namespace Fennetec.Addin.SW.Shadow
                             GL.GL_UNSIGNED_BYTE,
                             bmpData.Scan0);
 
-                        return new IconTexture(texturePtr, width, height);
+                        return new IconTexture(textureId, width, height);
                     }
                     finally
                     {

@@ -305,7 +305,7 @@ namespace Fennetec.Addin.SW.Shadow
 
             int result = GL.gluProject(wx, wy, wz, modelview, projection, viewport, out double winX, out double winY, out double winZ);
 
-            return result != 0 ? (winX, winY) : ((double, double)?)null;
+            return result != 0 ? (winX, winY) : null;
         }
 
         /// <summary>
