@@ -77,41 +77,39 @@ namespace Fennetec.Addin.SW.Shadow
 
             foreach (GeometryGroup group in _groups)
             {
+                // An explicit group color wins; otherwise ShouldHighlight picks between the
+                // two shared colors. glColor4f takes floats on a 0 to 1 scale, the scale
+                // DofColor below uses.
+                Color geometryColor = group.Color ?? (group.ShouldHighlight ? ShadowColors.Primary : ShadowColors.Secondary);
+                GL.glColor4f(geometryColor.R, geometryColor.G, geometryColor.B, geometryColor.A);
+
+                // Within a group, lines, curves, markers and icons are drawn in that order,
+                // and with depth testing off each later group draws over the earlier ones.
+                foreach (Line line in group.Lines)
                 {
-                    // An explicit group color wins; otherwise ShouldHighlight picks between the
-                    // two shared colors. glColor4f takes floats on a 0 to 1 scale, the scale
-                    // DofColor below uses.
-                    Color geometryColor = group.Color ?? (group.ShouldHighlight ? ShadowColors.Primary : ShadowColors.Secondary);
-                    GL.glColor4f(geometryColor.R, geometryColor.G, geometryColor.B, geometryColor.A);
+                    RenderLine(line);
+                }
 
-                    // Within a group, lines, curves, markers and icons are drawn in that order,
-                    // and with depth testing off each later group draws over the earlier ones.
-                    foreach (Line line in group.Lines)
-                    {
-                        RenderLine(line);
-                    }
+                foreach (TessellatedCurve curve in group.Curves)
+                {
+                    RenderCurve(curve);
+                }
 
-                    foreach (TessellatedCurve curve in group.Curves)
+                // Point markers are currently disabled (RenderPointMarkers).
+                if (RenderPointMarkers)
+                {
+                    foreach (Point point in group.Points)
                     {
-                        RenderCurve(curve);
+                        RenderScreenSpacePointMarker(point.X, point.Y, point.Z, PointMarkerPixels);
                     }
+                }
 
-                    // Point markers are currently disabled (RenderPointMarkers).
-                    if (RenderPointMarkers)
-                    {
-                        foreach (Point point in group.Points)
-                        {
-                            RenderScreenSpacePointMarker(point.X, point.Y, point.Z, PointMarkerPixels);
-                        }
-                    }
-
-                    // IconRenderer sets the current color to white with the icon's alpha and
-                    // rebinds textures. The next group resets the color at the top of the loop,
-                    // and the DOF block sets its own.
-                    foreach (Icon icon in group.Icons)
-                    {
-                        _iconRenderer.RenderIcon(icon.FilePath, icon.X, icon.Y, icon.Z, icon.Opacity);
-                    }
+                // IconRenderer sets the current color to white with the icon's alpha and
+                // rebinds textures. The next group resets the color at the top of the loop,
+                // and the DOF block sets its own.
+                foreach (Icon icon in group.Icons)
+                {
+                    _iconRenderer.RenderIcon(icon.FilePath, icon.X, icon.Y, icon.Z, icon.Opacity);
                 }
             }
 
