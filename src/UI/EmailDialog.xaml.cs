@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using Fennetec.Addin.SW.UI;
 
 namespace Fennetec.Addin.SW.UI
 {
@@ -42,7 +41,7 @@ namespace Fennetec.Addin.SW.UI
             {
                 // Enter takes the same path as the Submit button; passing null event args works
                 // because SubmitBtn_Click never reads them.
-                if (e.Key == System.Windows.Input.Key.Return)
+                if (e.Key == Key.Return)
                     SubmitBtn_Click(s, null);
             };
 

@@ -616,7 +616,7 @@ namespace Fennetec.Addin.SW.UI
 
         private void OnEmailSubmit(object sender, string email)
         {
-            Log.Info($"User email submitted");
+            Log.Info("User email submitted");
             TelemetryBridge.SetUserEmail(email);
             (sender as EmailDialog)?.Close();
         }
