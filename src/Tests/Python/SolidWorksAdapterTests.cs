@@ -17,7 +17,7 @@ using NUnit.Framework;
 namespace Fennetec.Addin.SW.Tests.Python;
 
 /// <summary>
-/// LAW-NUM-09: the Python-facing facade. Covers the suggestion and shadow
+/// The Python-facing facade. Covers the suggestion and shadow
 /// callbacks, the restore cache, the safe defaults while `Ops` is unset, delegation
 /// to an injected `Ops` implementation, and `Reset`.
 /// </summary>
@@ -374,7 +374,7 @@ public class SolidWorksAdapterTests
         Assert.IsTrue(overconstrained, "IsOverconstrained returns the impl's result");
         Assert.AreEqual("cs", fake.LastCalcShadowsToken);
         Assert.IsNotNull(shadows, "CalculateShadows returns the impl's result");
-        Assert.AreEqual("pre-sketch", fake.LastPreApplySketch, "CalculateShadows forwards the pre-apply sketch (#983 changed-only highlight)");
+        Assert.AreEqual("pre-sketch", fake.LastPreApplySketch, "CalculateShadows forwards the pre-apply sketch (changed-only highlight)");
         Assert.AreSame(cache, fake.LastApplyCache, "CalculateShadows forwards the apply cache (created-entity highlights)");
         Assert.AreEqual("tok2", fake.LastTxStartToken);
         Assert.IsTrue(fake.LastTxStartTrial, "Start forwards the trial flag");

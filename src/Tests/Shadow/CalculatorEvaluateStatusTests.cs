@@ -10,7 +10,7 @@ using NUnit.Framework;
 namespace Fennetec.Addin.SW.Tests.Shadow;
 
 /// <summary>
-/// LAW-NUM-03: <see cref="Calculator.EvaluateSucceeded"/> reads the low word of the
+/// <see cref="Calculator.EvaluateSucceeded"/> reads the low word of the
 /// Evaluate status bits, never the IEEE double of those bits.
 /// </summary>
 [TestFixture]

@@ -462,7 +462,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         }
 
         [Test]
-        [Ignore("phase 2: source dedup (_lastDeliveredRevision) not yet implemented; phase 1 faithfully re-fires and lets Python's revision-dedup absorb it")]
+        [Ignore("source dedup (_lastDeliveredRevision) not yet implemented; the machine re-fires and lets Python's revision-dedup absorb it")]
         public void Solve_WhileIdle_AlreadyDeliveredRevision_None()
         {
             var sm = new SuggestionStateMachine();
@@ -633,7 +633,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
                 sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: false, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
-        // ---- phase 2: explicit state machine ----
+        // ---- Explicit states ----
 
         [Test]
         public void FreshMachine_IsOutOfSketch()
