@@ -56,12 +56,12 @@ namespace Fennetec.Addin.SW.Tests.Conversion
             var cache = new EntityCache();
             var swEntity = new object();
             var id = "test_id";
-            var DesignObj = new object();
+            var designObj = new object();
 
-            cache.Register(swEntity, id, DesignObj);
+            cache.Register(swEntity, id, designObj);
 
             // The design object is stored by reference and read back through the id.
-            Assert.AreSame(DesignObj, cache.GetDesignObject(id));
+            Assert.AreSame(designObj, cache.GetDesignObject(id));
         }
 
         [Test]
@@ -118,9 +118,9 @@ namespace Fennetec.Addin.SW.Tests.Conversion
         {
             var cache = new EntityCache();
 
-            var DesignObj = cache.GetDesignObject("unknown_id");
+            var designObj = cache.GetDesignObject("unknown_id");
 
-            Assert.IsNull(DesignObj);
+            Assert.IsNull(designObj);
         }
 
         [Test]
