@@ -21,9 +21,8 @@ namespace Fennetec.Addin.SW.Tests.Conversion
             var context = new SketchContext(null, null, null);
 
             Assert.AreEqual(0, context.Revision);
-            Guid parsed;
             // TryParse checks only the GUID format, not any particular value.
-            Assert.That(Guid.TryParse(context.CadId, out parsed), Is.True, "cad_id should be a parseable GUID");
+            Assert.That(Guid.TryParse(context.CadId, out _), Is.True, "cad_id should be a parseable GUID");
         }
 
         [Test]
@@ -37,8 +36,7 @@ namespace Fennetec.Addin.SW.Tests.Conversion
             Assert.AreEqual(1, context.Revision);
             // The new id is compared with the one read before the bump.
             Assert.AreNotEqual(firstCadId, context.CadId, "cad_id should roll to a new GUID on bump");
-            Guid parsed;
-            Assert.That(Guid.TryParse(context.CadId, out parsed), Is.True);
+            Assert.That(Guid.TryParse(context.CadId, out _), Is.True);
         }
 
         [Test]

@@ -23,7 +23,6 @@ namespace Fennetec.Addin.SW.Tests.Input {
     public void AKeyInTheSketchIsAShortcut() {
       // The reason out parameter is required by the signature, but it is only checked when the
       // verdict is a refusal.
-      string _;
       Assert.IsTrue(Keyboard.IsShortcut(InSketch(), out _));
     }
 
@@ -31,7 +30,6 @@ namespace Fennetec.Addin.SW.Tests.Input {
     public void AKeyOnThePanelIsAShortcut() {
       // The panel is not a SOLIDWORKS dialog, even though it is a window
       // of ours.
-      string _;
       Assert.IsTrue(Keyboard.IsShortcut(new KeyTarget { PanelInFront = true }, out _));
     }
 
@@ -40,7 +38,6 @@ namespace Fennetec.Addin.SW.Tests.Input {
       // Sweeping before a selector panel opens: the SOLIDWORKS Tools menu
       // is open, and a text box in the SOLIDWORKS ribbon holds focus. The
       // key belongs to the panel that is opening.
-      string _;
       // With the panel in front, InMenu and Typing are ignored, while the same flags refuse a key
       // in the sketch in the tests below.
       Assert.IsTrue(Keyboard.IsShortcut(

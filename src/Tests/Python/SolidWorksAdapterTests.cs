@@ -366,7 +366,7 @@ public class SolidWorksAdapterTests
         bool recover = SolidWorksAdapter.RecoverAbandoned();
 
         Assert.AreEqual("rt", fake.LastReadSketchToken);
-        Assert.AreEqual("sketch-data", (string) sketch);
+        Assert.AreEqual("sketch-data", sketch);
         Assert.AreEqual("at", fake.LastAddEntityToken);
         Assert.AreEqual("entity", entity);
         Assert.AreEqual("tok", fake.LastGetSketchNameToken);
