@@ -29,7 +29,7 @@ namespace Fennetec.Addin.SW.Tests.Unit.Core
                 Directory.CreateDirectory(installed);
                 // The file's content is irrelevant; an empty 16x16.png is enough to count as
                 // present.
-                File.WriteAllText(Path.Combine(installed, "16x16.png"), "");
+                File.WriteAllText(Path.Combine(installed, AddinPaths.StagedFolderCanary), "");
 
                 Assert.That(AddinPaths.ResolveGraphicsAssetsDir(), Is.EqualTo(installed));
             });
