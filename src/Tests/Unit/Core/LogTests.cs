@@ -4,7 +4,6 @@
  */
 using System;
 using NUnit.Framework;
-using Fennetec.Addin.SW.Tests;
 
 namespace Fennetec.Addin.SW.Tests.Unit.Core
 {

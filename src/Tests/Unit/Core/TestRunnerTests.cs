@@ -6,9 +6,9 @@
  * the second can catch anything the first leaves behind.
  */
 using System;
+using System.Collections.Generic;
 using System.Text;
 using NUnit.Framework;
-using Fennetec.Addin.SW.Tests.Unit.Core;
 
 namespace Fennetec.Addin.SW.Tests.Unit.Core
 {
@@ -155,7 +155,7 @@ namespace Fennetec.Addin.SW.Tests.Unit.Core
         [TestFixture]
         public class CaseHost
         {
-            public static readonly System.Collections.Generic.List<int> Seen = new System.Collections.Generic.List<int>();
+            public static readonly List<int> Seen = new List<int>();
 
             [TestCase(1)]
             [TestCase(2)]

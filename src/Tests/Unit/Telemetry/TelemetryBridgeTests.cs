@@ -4,7 +4,6 @@
  */
 using System;
 using Fennetec.Addin.SW.Telemetry;
-using Fennetec.Addin.SW.Tests;
 using NUnit.Framework;
 
 namespace Fennetec.Addin.SW.Tests.Unit.Telemetry {
