@@ -54,7 +54,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             var ctx = Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0);
 
             Assert.AreEqual(SuggestionAction.Recompute,
-                sm.Advance(SuggestionSignal.Activate, ctx).Action);
+                sm.Advance(SuggestionSignal.SketchActivated, ctx).Action);
         }
 
         [Test]
@@ -69,13 +69,13 @@ namespace Fennetec.Addin.SW.Tests.Sketch
 
             // This Activate already yields Recompute (see the previous test), so at that point
             // suggestions count as requested for revision 0.
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // The tick repeats the Activate snapshot field for field: selection goes 0 → 0,
             // revision 0 → 0, and no tool is active. With no edge to react to, the expected action
             // is None.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
         [Test]
@@ -87,7 +87,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             // A selection present at activation makes the context non-idle, so Activate is
             // expected to do nothing yet.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0)).Action);
         }
 
         [Test]
@@ -96,12 +96,12 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             var sm = new SuggestionStateMachine();
             // This Activate returns None (previous test), so the machine records selection 1 but
             // has delivered no suggestions.
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
 
             // Selection drops 1 → 0 at the same revision 0. Because nothing was computed before,
             // the result is Recompute rather than the Dismiss seen in Deselect_ToIdle_Dismisses.
             Assert.AreEqual(SuggestionAction.Recompute,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
         [Test]
@@ -110,12 +110,12 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             var sm = new SuggestionStateMachine();
             // A command is active at activation, so nothing is computed yet.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
 
             // The tool clears and the revision moves 0 → 1, so the first idle tick after
             // activation is expected to compute suggestions.
             Assert.AreEqual(SuggestionAction.Recompute,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 1)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 1)).Action);
         }
 
         // ----- Deactivate / reentry -------------------------------------
@@ -125,27 +125,27 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is entered normally so that there is something to clear.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // The Deactivate snapshot reports inSketch false. Leaving the sketch asks the host to
             // remove every suggestion.
             Assert.AreEqual(SuggestionAction.ClearAll,
-                sm.Advance(SuggestionSignal.Deactivate, Ctx(inSketch: false, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.SketchDeactivated, Ctx(inSketch: false, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
         [Test]
         public void Deactivate_ThenReactivate_Recomputes()
         {
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // Deactivate is expected to yield ClearAll, as tested above.
-            sm.Advance(SuggestionSignal.Deactivate, Ctx(inSketch: false, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchDeactivated, Ctx(inSketch: false, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // The re-entry happens at the same revision 0 as the first visit, yet Recompute is
             // still expected. Leaving the sketch leaves no record that would suppress a fresh
             // entry.
             Assert.AreEqual(SuggestionAction.Recompute,
-                sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
         [Test]
@@ -154,29 +154,29 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             var sm = new SuggestionStateMachine();
             // Activate while idle at revision 5 stores 5 as the last-known revision for the
             // tool-exit comparison below.
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
 
             // Enter tool, exit tool with unchanged revision → Dismiss.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
             // Tool exit at revision 5 against the stored 5 finds the revision unchanged, so the
             // result is Dismiss.
             Assert.AreEqual(SuggestionAction.Dismiss,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
 
             // Close/reopen sketch.
-            sm.Advance(SuggestionSignal.Deactivate, Ctx(inSketch: false, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchDeactivated, Ctx(inSketch: false, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // Re-entry at revision 5 recomputes. The later Dismiss shows that this idle Activate
             // stores 5 again, not the 0 seen on Deactivate.
             Assert.AreEqual(SuggestionAction.Recompute,
-                sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
+                sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
 
             // Tool cycle after reopen with unchanged revision dismisses again.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
             // The unchanged revision 5 → 5 across the second tool cycle gives Dismiss again. This
             // shows the stored revision survives the Deactivate/Activate round trip as it was
             // refreshed at re-entry.
             Assert.AreEqual(SuggestionAction.Dismiss,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
         }
 
         [Test]
@@ -185,15 +185,15 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             // Marked _hasLastKnownRevision = false in Activate-sans-idle.
             var sm = new SuggestionStateMachine();
             // Activate while idle at revision 7 first stores 7 as the last-known revision.
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 7));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 7));
 
             // Re-activate while a command is active (not idle).
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 7));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 7));
 
             // Exit nested tool with same revision. No last-known on record
             // (Activate-not-idle cleared it), so the policy says Recompute.
             Assert.AreEqual(SuggestionAction.Recompute,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 7)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 7)).Action);
         }
 
         // ----- Clean spurious tool-state cycles -------------------------
@@ -210,10 +210,10 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             var sm = new SuggestionStateMachine();
             // The machine is brought to Idle at revision 5 so that the next tick is an
             // Idle-to-tool transition.
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
 
             // Only commandActive changes (false → true). Selection and revision stay at 0 and 5.
-            var decision = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            var decision = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
 
             // ClearForTool is the action for the moment a tool starts, distinct from both ClearAll
             // and ClearStale.
@@ -231,12 +231,12 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             // No Activate precedes this tick, so the machine starts from OutOfSketch with a
             // command already active. This first call only sets up the state, and its action is
             // not checked.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
 
             // A second identical snapshot with the tool still active has no edge, so the expected
             // action is None.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
         }
 
         [Test]
@@ -247,13 +247,13 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             // ClearSuggestions+Recompute is replaced by a single no-op Dismiss.
             var sm = new SuggestionStateMachine();
             // Activate stores revision 5 before the tool cycle starts.
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
             // Entering the tool at revision 5 arms the machine and clears suggestions.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
 
             // Trace: the stored revision is 5, the current revision is 5 and the selection is 0,
             // so the suggestions shown before the tool are still valid.
-            var decision = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            var decision = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
 
             // Dismiss is expected here instead of Recompute.
             Assert.AreEqual(SuggestionAction.Dismiss, decision.Action);
@@ -268,12 +268,12 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             // advanced during the tool, so the policy must refresh.
             var sm = new SuggestionStateMachine();
             // Activate stores revision 5.
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
             // The tool is entered at revision 5.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
 
             // The revision moved 5 → 6 while the tool was active, meaning the geometry changed.
-            var decision = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 6));
+            var decision = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 6));
 
             // A changed revision on tool exit requires fresh suggestions.
             Assert.AreEqual(SuggestionAction.Recompute, decision.Action);
@@ -289,11 +289,11 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             var sm = new SuggestionStateMachine();
             // No Activate comes first, so nothing is stored, and the provider reports -1 for the
             // revision.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: -1));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: -1));
 
             // Both snapshots report -1. Even though -1 equals -1, a negative revision counts as
             // having nothing to compare, so the policy must not treat it as unchanged.
-            var decision = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: -1));
+            var decision = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: -1));
 
             // Recompute is expected despite the equal values.
             Assert.AreEqual(SuggestionAction.Recompute, decision.Action);
@@ -309,10 +309,10 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             // armed, no suppressed flag); the user's deselect drives Recompute.
             var sm = new SuggestionStateMachine();
             // The tool is active at revision 5, again without a prior Activate.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
 
             // The tool exits with one item still selected, and the revision is now 6.
-            var holdDecision = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 6));
+            var holdDecision = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 6));
             // The changed revision would normally recompute, but the remaining selection defers
             // the decision, so the action is None.
             Assert.AreEqual(SuggestionAction.None, holdDecision.Action);
@@ -321,7 +321,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
 
             // The revision is still 6, unchanged since the hold tick. Only the selection count
             // falls from 1 to 0.
-            var commitDecision = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 6));
+            var commitDecision = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 6));
             // The deselect completes the deferred tool exit with a recompute.
             Assert.AreEqual(SuggestionAction.Recompute, commitDecision.Action);
             // The arm is released once the held decision has run.
@@ -336,14 +336,14 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             // Recompute. This complements the unchanged-rev Dismiss case.
             var sm = new SuggestionStateMachine();
             // Activate stores revision 5.
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
             // Solved arrives with a tool active at revision 6. As
             // Solve_WhileToolActive_ClearsForTool shows, this is treated like entering the tool.
             sm.Advance(SuggestionSignal.Solved, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 6));
 
             // The tool exits at revision 6. If the Solved call had stored 6 as the last-known
             // revision, this would compare 6 with 6 and Dismiss instead.
-            var decision = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 6));
+            var decision = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 6));
 
             Assert.AreEqual(SuggestionAction.Recompute, decision.Action);
         }
@@ -355,14 +355,14 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Activate computes suggestions for revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A selection appears at the same revision 0.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
 
             // The selection clears with the revision still 0. The suggestions computed at Activate
             // still apply, so the result is Dismiss rather than Recompute.
             Assert.AreEqual(SuggestionAction.Dismiss,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
         [Test]
@@ -370,12 +370,12 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Activate with selection 1 returns None, so no suggestions exist for revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
 
             // The same deselect as in the previous test yields Recompute, because no computed
             // suggestions are on record to fall back to.
             Assert.AreEqual(SuggestionAction.Recompute,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
         [Test]
@@ -383,12 +383,12 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The panel is hidden from the start of this test.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: false, currentRevision: 0));
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: false, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: false, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: false, currentRevision: 0));
 
             // With panelVisible false, the deselect edge produces no action.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: false, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: false, currentRevision: 0)).Action);
         }
 
         [Test]
@@ -397,18 +397,18 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             // The sequence Activate, select, deselect ends in Dismiss (see
             // Deselect_ToIdle_Dismisses).
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // Repeated idle ticks after the Dismiss see no edge: the selection stays 0 → 0 and the
             // revision stays 0. Each of them yields None.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
             // A second quiet tick also yields None, so the Dismiss was a single event tied to the
             // deselect edge.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
         [Test]
@@ -416,19 +416,19 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Suggestions are computed for revision 0 at Activate.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
             // The first select/deselect cycle gives Dismiss.
             Assert.AreEqual(SuggestionAction.Dismiss,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
 
             // A second selection starts from the state that the Dismiss left behind.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
 
             // The second deselect also gives Dismiss, not Recompute, so the earlier Dismiss did
             // not discard the record of suggestions computed at revision 0.
             Assert.AreEqual(SuggestionAction.Dismiss,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
         // ----- Solved ---------------------------------------------------
@@ -440,7 +440,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
             // not linger while tooling.
             var sm = new SuggestionStateMachine();
             // The machine is Idle at revision 0.
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // Solved with commandActive true at revision 1 gives the same action as a tick that
             // starts a tool.
@@ -453,7 +453,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // Solved with no tool running and the revision moving 0 → 1 asks for fresh
             // suggestions.
@@ -466,7 +466,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         public void Solve_WhileIdle_AlreadyDeliveredRevision_None()
         {
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             sm.Advance(SuggestionSignal.Solved, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 1));
 
             Assert.AreEqual(SuggestionAction.None,
@@ -480,14 +480,14 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // Solved would normally recompute at the new revision 3, but suppressedNow blocks it.
             Assert.AreEqual(SuggestionAction.None,
                 sm.Advance(SuggestionSignal.Solved, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, suppressedNow: true, currentRevision: 3)).Action);
             // An idle tick under the same suppression is also inert.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, suppressedNow: true, currentRevision: 3)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, suppressedNow: true, currentRevision: 3)).Action);
         }
 
         [Test]
@@ -495,12 +495,12 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // undoRedoActive blocks the result even though both the selection (0 → 1) and the
             // revision (0 → 1) changed.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, undoRedoActive: true, currentRevision: 1)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, undoRedoActive: true, currentRevision: 1)).Action);
             // Solved is blocked under the same flag.
             Assert.AreEqual(SuggestionAction.None,
                 sm.Advance(SuggestionSignal.Solved, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, undoRedoActive: true, currentRevision: 1)).Action);
@@ -510,11 +510,11 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         public void FreezeClears_ThenSolved_Recomputes()
         {
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // A tick with undoRedoActive true at revision 0. Per the previous test it returns
             // None, and its result is not checked here.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, undoRedoActive: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, undoRedoActive: true, currentRevision: 0));
 
             // With both flags cleared, Solved at revision 1 recomputes, so the earlier blocked
             // tick left nothing that keeps blocking.
@@ -527,7 +527,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // No currentRevision is passed, so Ctx supplies 0. Completing an undo or redo asks for
             // stale suggestions to be cleared, not recomputed.
@@ -540,7 +540,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // undoRedoActive is still true on the completion signal, yet ClearStale is returned.
             // This signal is not blocked the way the signals in UndoRedoActive_AnySignal_None are.
@@ -552,23 +552,23 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         public void UndoRedoCompleted_ThenSelectDeselect_StaysInert()
         {
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // UndoRedoCompleted yields ClearStale with the revision defaulting to 0.
             sm.Advance(SuggestionSignal.UndoRedoCompleted, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, undoRedoActive: false));
 
             // A selection appears at revision 0.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, undoRedoActive: false));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, undoRedoActive: false));
 
             // The deselect at revision 0 gives Dismiss rather than Recompute.
             Assert.AreEqual(SuggestionAction.Dismiss,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, undoRedoActive: false)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, undoRedoActive: false)).Action);
         }
 
         [Test]
         public void UndoRedoCompleted_ThenEdit_Recomputes()
         {
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // Stale suggestions are cleared at revision 0.
             sm.Advance(SuggestionSignal.UndoRedoCompleted, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, undoRedoActive: false));
 
@@ -584,7 +584,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // Accepting a suggestion moved the revision 0 → 5, and a recompute follows.
             Assert.AreEqual(SuggestionAction.Recompute,
@@ -596,7 +596,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
 
             // The result is Recompute even with one item selected, unlike
             // Activate_WhileNotIdle_None, so acceptance is not gated on idleness.
@@ -608,16 +608,16 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         public void SuggestionAccepted_RecordsDeliveredRevision()
         {
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // The Recompute issued for the accept at revision 5 becomes the delivered result.
             sm.Advance(SuggestionSignal.SuggestionAccepted, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
             // A selection appears at revision 5.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 5));
 
             // The deselect at revision 5 gives Dismiss, because suggestions for 5 were already
             // requested when the accept happened.
             Assert.AreEqual(SuggestionAction.Dismiss,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5)).Action);
         }
 
         // ----- Outside sketch -------------------------------------------
@@ -630,7 +630,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
 
             // A tick outside a sketch yields no action.
             Assert.AreEqual(SuggestionAction.None,
-                sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: false, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
+                sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: false, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0)).Action);
         }
 
         // ---- Explicit states ----
@@ -647,7 +647,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // An idle activation at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // Activate from OutOfSketch with an idle snapshot lands in Idle.
             Assert.AreEqual(SuggestionState.Idle, sm.State);
         }
@@ -657,9 +657,9 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // Starting a tool moves the machine to ToolActive.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
             Assert.AreEqual(SuggestionState.ToolActive, sm.State);
             // ToolActive comes with the armed flag set.
             Assert.IsTrue(sm.IsArmed);
@@ -670,11 +670,11 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A tool starts, so the machine is ToolActive and armed.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // The tool exits with selection 1 at revision 1.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 1));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 1));
             // A remaining selection on tool exit moves the machine to Holding and keeps it armed.
             Assert.AreEqual(SuggestionState.Holding, sm.State);
             Assert.IsTrue(sm.IsArmed);
@@ -685,13 +685,13 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A tool starts, so the machine is ToolActive and armed.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // The tool exits with a selection, so the machine is Holding.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 1));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 1));
             // The deselect at revision 1 ends the hold.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 1));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 1));
             // The state returns to Idle and the arm is released.
             Assert.AreEqual(SuggestionState.Idle, sm.State);
             Assert.IsFalse(sm.IsArmed);
@@ -702,9 +702,9 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A selection appears with no tool involved.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
             // The machine enters Selecting, and only tool entry arms it.
             Assert.AreEqual(SuggestionState.Selecting, sm.State);
             Assert.IsFalse(sm.IsArmed);
@@ -715,9 +715,9 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // The Deactivate snapshot still says inSketch true.
-            sm.Advance(SuggestionSignal.Deactivate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchDeactivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // OutOfSketch is reached anyway, so the Deactivate signal itself, not the inSketch
             // flag, causes the exit.
             Assert.AreEqual(SuggestionState.OutOfSketch, sm.State);
@@ -730,12 +730,12 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // DetermineTransition returns the target state (To) and the action without applying
             // them.
-            var first = sm.DetermineTransition(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            var first = sm.DetermineTransition(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // The identical query is repeated.
-            var second = sm.DetermineTransition(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            var second = sm.DetermineTransition(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
             Assert.AreEqual(SuggestionState.ToolActive, first.To);
             Assert.AreEqual(SuggestionAction.ClearForTool, first.Action);
             // Both calls agree, so the first call left nothing behind that changes the second.
@@ -750,11 +750,11 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Activate stores revision 5.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
             // The tool is entered at revision 5.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 5));
             // The tool exits at revision 5 with no selection.
-            var d = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
+            var d = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 5));
             Assert.AreEqual(SuggestionAction.Dismiss, d.Action);
             // The Dismiss path has its own state, Dismissed, separate from Idle.
             Assert.AreEqual(SuggestionState.Dismissed, sm.State);
@@ -767,11 +767,11 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Suggestions are computed at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A selection appears, so the machine is Selecting.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
             // The deselect at the unchanged revision 0 gives Dismiss.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // The Dismiss leaves the machine in Dismissed.
             Assert.AreEqual(SuggestionState.Dismissed, sm.State);
         }
@@ -781,13 +781,13 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Suggestions are computed at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A selection appears.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
             // The deselect moves the machine into Dismissed.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A quiet tick with no change in selection or revision.
-            var d = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            var d = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             Assert.AreEqual(SuggestionAction.None, d.Action);
             // The machine stays in Dismissed, with no action.
             Assert.AreEqual(SuggestionState.Dismissed, sm.State);
@@ -798,11 +798,11 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Suggestions are computed at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A selection appears.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
             // The deselect moves the machine into Dismissed.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // Solved at revision 1 is an edit made while Dismissed.
             var d = sm.Advance(SuggestionSignal.Solved, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 1));
             Assert.AreEqual(SuggestionAction.Recompute, d.Action);
@@ -815,13 +815,13 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Suggestions are computed at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A selection appears.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
             // The deselect moves the machine into Dismissed.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A tool starts while the machine is Dismissed.
-            var d = sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            var d = sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: true, selectionCount: 0, panelVisible: true, currentRevision: 0));
             Assert.AreEqual(SuggestionAction.ClearForTool, d.Action);
             // The machine leaves Dismissed exactly as it would leave Idle for a tool.
             Assert.AreEqual(SuggestionState.ToolActive, sm.State);
@@ -832,13 +832,13 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Suggestions are computed at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A selection appears.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
             // The deselect moves the machine into Dismissed.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // A new selection appears while Dismissed.
-            sm.Advance(SuggestionSignal.IdleTick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.Tick, Ctx(inSketch: true, commandActive: false, selectionCount: 1, panelVisible: true, currentRevision: 0));
             // From Dismissed, a new selection moves the machine to Selecting, as it would from
             // Idle.
             Assert.AreEqual(SuggestionState.Selecting, sm.State);
@@ -849,7 +849,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // The machine is Idle at revision 0.
             var sm = new SuggestionStateMachine();
-            sm.Advance(SuggestionSignal.Activate, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
+            sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // Completing an undo or redo yields ClearStale.
             sm.Advance(SuggestionSignal.UndoRedoCompleted, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 0));
             // ClearStale ends in Idle, not Dismissed, even though no suggestions remain shown.
