@@ -182,7 +182,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         [Test]
         public void ActivateNonIdle_ForgetsCarriedRevision()
         {
-            // Marked _hasLastKnownRevision = false in Activate-sans-idle.
+            // Activate-sans-idle resets _lastDeliveredRevision.
             var sm = new SuggestionStateMachine();
             // Activate while idle at revision 7 first stores 7 as the last-known revision.
             sm.Advance(SuggestionSignal.SketchActivated, Ctx(inSketch: true, commandActive: false, selectionCount: 0, panelVisible: true, currentRevision: 7));
