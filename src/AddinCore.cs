@@ -314,10 +314,10 @@ namespace Fennetec.Addin.SW
             {
                 // The tab is removed before the group. A tab failure is logged, and group removal
                 // still runs below.
-                var tab = _cmdMgr.GetCommandTab(SupportedDocType, TabTitle) as ICommandTab;
+                CommandTab tab = _cmdMgr.GetCommandTab(SupportedDocType, TabTitle);
                 if (tab != null)
                 {
-                    _cmdMgr.RemoveCommandTab((CommandTab)tab);
+                    _cmdMgr.RemoveCommandTab(tab);
                 }
             }
             catch (Exception ex)
@@ -343,12 +343,12 @@ namespace Fennetec.Addin.SW
                 return;
             }
 
-            var tab = _cmdMgr.GetCommandTab(docType, title) as ICommandTab;
+            CommandTab tab = _cmdMgr.GetCommandTab(docType, title);
             // An existing tab is kept as it is unless a rebuild is forced; its contents are not
             // checked.
             if (tab != null && forceRebuild)
             {
-                _cmdMgr.RemoveCommandTab((CommandTab)tab);
+                _cmdMgr.RemoveCommandTab(tab);
                 tab = null;
             }
             if (tab != null)
@@ -360,7 +360,7 @@ namespace Fennetec.Addin.SW
             // the icon.
             tab = _cmdMgr.AddCommandTab(docType, title);
             CommandTabBox box = tab.AddCommandTabBox();
-            ((ICommandTabBox)box).AddCommands(new int[] { _fennetecCommandId },
+            box.AddCommands(new int[] { _fennetecCommandId },
                             new int[] { (int)swCommandTabButtonTextDisplayStyle_e.swCommandTabButton_TextBelow });
             Log.Info($"Core: Custom '{title}' tab established for workspace type: {docType}");
             }
