@@ -187,8 +187,8 @@ namespace Fennetec.Addin.SW
                 // the paths are assigned regardless.
                 string[] iconPaths =
                 {
-                    Path.Combine(graphicsDir, "32x32.png"),
-                    Path.Combine(graphicsDir, "64x64.png"),
+                    Path.Combine(graphicsDir, AddinPaths.MenuIcon32),
+                    Path.Combine(graphicsDir, AddinPaths.MenuIcon64),
                 };
                 foreach (string path in iconPaths)
                 {
@@ -246,7 +246,7 @@ namespace Fennetec.Addin.SW
                 // Runs only after a nonzero command id exists, because EnsureTabLayout returns
                 // early on 0. forceRebuild follows useID, so a tab left from a mismatched registry
                 // group is replaced.
-                EnsureTabLayout((int)swDocumentTypes_e.swDocPART, TabTitle, forceRebuild: useID);
+                EnsureTabLayout(SupportedDocType, TabTitle, forceRebuild: useID);
 
                 Log.Info("Core: Toolbar UI generated successfully for swDocPART environment.");
             }
