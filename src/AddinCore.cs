@@ -156,11 +156,11 @@ namespace Fennetec.Addin.SW
                 // missing entry leaves it false. For example, stored {0} matches and gives false,
                 // while stored {0, 1} differs in length and gives true. The same value later
                 // forces the tab to be rebuilt.
-                bool useID = false;
+                bool ignorePrevious = false;
                 if (_cmdMgr.GetGroupDataFromRegistry(CommandGroupId, out object stored)
                     && !CommandIdsMatch(stored as int[], knownIds))
                 {
-                    useID = true;
+                    ignorePrevious = true;
                 }
 
                 // Receives CreateCommandGroup2's error code; it is read only to log a null group.
@@ -171,7 +171,7 @@ namespace Fennetec.Addin.SW
                     CommandName,
                     "",
                     -1,
-                    useID,
+                    ignorePrevious,
                     ref status);
                 // This path returns without TryRemoveCommandGroup, since no group exists;
                 // _fennetecCommandId is still 0 from the start of the method.
@@ -244,9 +244,9 @@ namespace Fennetec.Addin.SW
                 }
 
                 // Runs only after a nonzero command id exists, because EnsureTabLayout returns
-                // early on 0. forceRebuild follows useID, so a tab left from a mismatched registry
-                // group is replaced.
-                EnsureTabLayout(SupportedDocType, TabTitle, forceRebuild: useID);
+                // early on 0. forceRebuild follows ignorePrevious, so a tab left from a mismatched
+                // registry group is replaced.
+                EnsureTabLayout(SupportedDocType, TabTitle, forceRebuild: ignorePrevious);
 
                 Log.Info("Core: Toolbar UI generated successfully for swDocPART environment.");
             }
