@@ -1044,9 +1044,7 @@ namespace Fennetec.Addin.SW
             }
 
             // Hop to the SW main thread before reading command state.
-            int cmd = command;
-            int rsn = reason;
-            MainThread.CallOnMain(() => ProcessCommandCloseDeferred(cmd, rsn));
+            MainThread.CallOnMain(() => ProcessCommandCloseDeferred(command, reason));
             return 0;
         }
 
@@ -1200,7 +1198,7 @@ namespace Fennetec.Addin.SW
             bool inSketch = sketch != null;
             // Command info is only queried while a sketch is active; outside one it is treated as
             // inactive.
-            bool commandActive = inSketch && GetRunningCommandInfo().Item3;
+            bool commandActive = inSketch && GetRunningCommandInfo().cmdActive;
             // Probe absent = panel treated as open.
             bool panelOpen = SketchEvents.PanelActiveProbe?.Invoke() ?? true;
             bool suppressed = SketchEvents.IsSuppressed;
