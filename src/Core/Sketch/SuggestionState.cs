@@ -5,7 +5,7 @@
 namespace Fennetec.Addin.SW.Core.Sketch
 {
     /// <summary>
-    /// UX-05-04: Where the suggestion queue stands for the sketch under edit.
+    /// Where the suggestion queue stands for the sketch under edit.
     /// </summary>
     public enum SuggestionState
     {

@@ -1,7 +1,7 @@
 namespace Fennetec.Addin.SW.Core.Sketch
 {
     /// <summary>
-    /// UX-05-04: Every event that might concern the constraint-suggestion
+    /// Every event that might concern the constraint-suggestion
     /// engine. The orchestrator translates each variant into a
     /// <see cref="SuggestionAction"/>.
     /// </summary>
@@ -32,7 +32,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
     }
 
     /// <summary>
-    /// UX-05-04: The orchestrator's action decision for a signal.
+    /// The orchestrator's action decision for a signal.
     /// </summary>
     public enum SuggestionAction
     {
