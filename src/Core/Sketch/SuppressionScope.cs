@@ -80,7 +80,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
         // Application toggles switched off while the scope is suppressed.
         private static readonly swUserPreferenceToggle_e[] MutedPreferences =
             {
-            (swUserPreferenceToggle_e)10,
+            swUserPreferenceToggle_e.swInputDimValOnCreate,
             (swUserPreferenceToggle_e)77,
             (swUserPreferenceToggle_e)249,
             (swUserPreferenceToggle_e)95,
