@@ -74,9 +74,9 @@ public static class UndoDiagnostics
     static string MouseButtons()
     {
         var down = new List<string>();
-        if (InputInterop.IsDown(VK_LBUTTON)) down.Add("L");
-        if (InputInterop.IsDown(VK_RBUTTON)) down.Add("R");
-        if (InputInterop.IsDown(VK_MBUTTON)) down.Add("M");
+        if (InputInterop.IsDown(InputInterop.VK_LBUTTON)) down.Add("L");
+        if (InputInterop.IsDown(InputInterop.VK_RBUTTON)) down.Add("R");
+        if (InputInterop.IsDown(InputInterop.VK_MBUTTON)) down.Add("M");
         return down.Count == 0 ? "up" : string.Join("+", down);
     }
 
@@ -110,10 +110,6 @@ public static class UndoDiagnostics
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int InternalGetWindowText(IntPtr hwnd, StringBuilder text, int max);
 
     delegate bool EnumThreadWndProc(IntPtr hwnd, IntPtr lParam);
-
-    const int VK_LBUTTON = 0x01;
-    const int VK_RBUTTON = 0x02;
-    const int VK_MBUTTON = 0x04;
 
     /// <summary>
     /// Times one call. While it keeps running, a report of the calling thread's GUI state and
