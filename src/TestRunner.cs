@@ -547,14 +547,14 @@ namespace Fennetec.Addin.SW
             object host;
             try
             {
-                host = CreateFixture(entry.Declaring, _swApp);
+                host = CreateFixture(entry.HostType, _swApp);
             }
             catch (Exception ex)
             {
                 // Constructor exceptions arrive wrapped, so the inner message is used when there
                 // is one.
                 var inner = ex.InnerException ?? ex;
-                return new object[] { 1, $"Failed to construct probe host {entry.Declaring.Name}: {inner.Message}" };
+                return new object[] { 1, $"Failed to construct probe host {entry.HostType.Name}: {inner.Message}" };
             }
 
             // Snapshot the document count: a probe that throws mid-build may leave a partial
@@ -693,13 +693,13 @@ namespace Fennetec.Addin.SW
         {
             public readonly SketchProbeAttribute Attr;
             public readonly MethodInfo Method;
-            public readonly Type Declaring;
+            public readonly Type HostType;
 
-            public ProbeInfo(SketchProbeAttribute attr, MethodInfo method, Type declaring)
+            public ProbeInfo(SketchProbeAttribute attr, MethodInfo method, Type hostType)
             {
                 Attr = attr;
                 Method = method;
-                Declaring = declaring;
+                HostType = hostType;
             }
         }
     }
