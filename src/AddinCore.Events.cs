@@ -25,7 +25,7 @@ namespace Fennetec.Addin.SW
 
             _swAppEvents.OnIdleNotify += OnIdlePoll;
             _swAppEvents.ActiveDocChangeNotify += OnActiveDocChange;
-            _swAppEvents.ActiveModelDocChangeNotify += OnActiveDocChanged;
+            _swAppEvents.ActiveModelDocChangeNotify += OnActiveModelDocChanged;
             _swAppEvents.DocumentLoadNotify2 += OnDocumentLoad;
             _swAppEvents.FileOpenNotify2 += OnFileOpenNotify2;
             _swAppEvents.FileOpenPostNotify += OnFileOpened;
@@ -49,7 +49,7 @@ namespace Fennetec.Addin.SW
             }
             _swAppEvents.OnIdleNotify -= OnIdlePoll;
             _swAppEvents.ActiveDocChangeNotify -= OnActiveDocChange;
-            _swAppEvents.ActiveModelDocChangeNotify -= OnActiveDocChanged;
+            _swAppEvents.ActiveModelDocChangeNotify -= OnActiveModelDocChanged;
             _swAppEvents.DocumentLoadNotify2 -= OnDocumentLoad;
             _swAppEvents.FileOpenNotify2 -= OnFileOpenNotify2;
             _swAppEvents.FileOpenPostNotify -= OnFileOpened;

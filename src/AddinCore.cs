@@ -884,7 +884,7 @@ namespace Fennetec.Addin.SW
         /// Per-document subscriptions are rebuilt each time the active document changes; the
         /// handler always returns 0.
         /// </summary>
-        private int OnActiveDocChanged()
+        private int OnActiveModelDocChanged()
         {
             Log.Info("Core: ActiveModelDocChangeNotify (active document changed)");
             // Re-subscribe per-document events now that a different (or new) document is active.
