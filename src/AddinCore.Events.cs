@@ -64,8 +64,7 @@ namespace Fennetec.Addin.SW
         /// </summary>
         private void SubscribeToActiveDocument()
         {
-            var doc = _swApp?.ActiveDoc as ModelDoc2;
-            var part = doc as PartDoc;
+            var part = _swApp?.ActiveDoc as PartDoc;
             if (part != null && ReferenceEquals(part, _partDocEvents))
             {
                 return;
