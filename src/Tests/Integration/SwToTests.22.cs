@@ -1,5 +1,0 @@
-namespace Fennetec.Addin.SW.Tests.Integration;
-
-public partial class SwToTests
-{
-}
