@@ -21,7 +21,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // Coordinates are in metres, so this line runs from the origin to 100 mm by 50 mm.
             SketchSegment ss = fixture.SketchMgr.CreateLine(0,0,0, 0.100,0.050,0);
 
-            Assert.That(HasRelationType(ss, 17), Is.False, "Line should not have fixed relation before sgFIXED");
+            Assert.That(HasRelationType(ss, (int)swSketchRelationType_e.swSketchREL_FIX), Is.False, "Line should not have fixed relation before sgFIXED");
 
             // The fixture also serves as the sketch context for every read below.
             SketchContext ctx = fixture;
@@ -48,7 +48,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // Clears the selection again so no selection is left over for the rest of the test.
             fixture.Doc.ClearSelection2(true);
 
-            Assert.That(HasRelationType(ss, 17), Is.True, "Line should have fixed relation after sgFIXED");
+            Assert.That(HasRelationType(ss, (int)swSketchRelationType_e.swSketchREL_FIX), Is.True, "Line should have fixed relation after sgFIXED");
 
             // --- Round 2: After fix ---
             {

@@ -11,6 +11,7 @@ using System.Linq;
 using Fennetec.Addin.SW.Conversion;
 using NUnit.Framework;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Fennetec.Addin.SW.Tests.Integration
 {
@@ -27,7 +28,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // Sorting by copy count, largest first, makes groups[0] the two-copy group and
             // groups[1] the one-copy group. The destructuring and the assertions below rely on
             // this order.
-            var groups = SwFrom.GroupCopiesBySource(context, relations, 57)
+            var groups = SwFrom.GroupCopiesBySource(context, relations, (int)swSketchRelationType_e.swSketchREL_PATTERNED)
                 .OrderByDescending(g => g.Value.Item2.Count).ToList();
             Assert.That(groups.Count, Is.EqualTo(2), "Each pattern forms a group");
             var (largerSource, largerCopies, largerMembers) = groups[0].Value;

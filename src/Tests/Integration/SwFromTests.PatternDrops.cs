@@ -19,6 +19,7 @@ using NUnit.Framework;
 using Python.Runtime;
 
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Fennetec.Addin.SW.Tests.Integration
 {
@@ -289,7 +290,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
 			var context = (SketchContext)fixture;
 			List<SketchRelation> relations = SwFrom.SketchRelations(fixture.ActiveSketch);
 			Dictionary<string, (object seed, List<object> copies, HashSet<string> curves)> groups =
-				SwFrom.GroupCopiesBySource(context, relations, 57);
+				SwFrom.GroupCopiesBySource(context, relations,
+					(int)swSketchRelationType_e.swSketchREL_PATTERNED);
 
 			// Copies are keyed by their source, so a single pattern yields one group.
 			Assert.That(groups.Count, Is.EqualTo(1), "The pattern forms one group");
@@ -320,7 +322,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
 			var context = (SketchContext)fixture;
 			List<SketchRelation> relations = SwFrom.SketchRelations(fixture.ActiveSketch);
 			Dictionary<string, (object seed, List<object> copies, HashSet<string> curves)> groups =
-				SwFrom.GroupCopiesBySource(context, relations, 57);
+				SwFrom.GroupCopiesBySource(context, relations,
+					(int)swSketchRelationType_e.swSketchREL_PATTERNED);
 
 			(object seed, List<object> copies, HashSet<string> curves) seedGroup =
 				(from patternGroup in groups.Values orderby patternGroup.copies.Count descending select patternGroup).First();

@@ -138,7 +138,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
             // Arrange -- the copies the real offset chain tied, in creation order, and how far each sits.
             var copiesBySource = SwFrom.GroupCopiesBySource(
-                fixture, SwFrom.SketchRelations(fixture.ActiveSketch), 47);
+                fixture, SwFrom.SketchRelations(fixture.ActiveSketch),
+                (int)SolidWorks.Interop.swconst.swSketchRelationType_e.swSketchREL_OFFSET);
             Assert.That(copiesBySource, Has.Count.EqualTo(1), "Both offsets tie a copy to the one circle");
             var copies = copiesBySource.Values.Single().Item2;
             Assert.That(copies, Has.Count.EqualTo(2), "The circle has two offset copies");

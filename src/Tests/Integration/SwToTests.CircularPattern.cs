@@ -83,7 +83,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
                     var suppressed = new PyList();
                     // Holds one false entry for each of the three pattern instances.
-                    for (int i = 0; i < 3; i++)
+                    for (int i = 0; i < count; i++)
                     {
                         suppressed.Append(false.ToPython());
                     }

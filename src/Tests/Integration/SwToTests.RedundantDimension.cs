@@ -44,10 +44,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
         [Test]
         public void AddEntity_RedundantDimension_ReturnsNull_AndTheRollbackRemovesIt()
         {
-            // Saves the current value of preference toggle 10 before turning it off, so the outer
-            // finally can put back whatever the user had.
-            bool toggleBefore = _swApp.GetUserPreferenceToggle(10);
-            _swApp.SetUserPreferenceToggle(10, false);
+            // Saves the current value of the dimension-input preference toggle before turning it
+            // off, so the outer finally can put back whatever the user had.
+            bool toggleBefore = _swApp.GetUserPreferenceToggle((int)swUserPreferenceToggle_e.swInputDimValOnCreate);
+            _swApp.SetUserPreferenceToggle((int)swUserPreferenceToggle_e.swInputDimValOnCreate, false);
             try
             {
                 using (var fixture = new SketchFixture(_swApp))
@@ -106,7 +106,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             finally
             {
                 // Restores the saved toggle value whether or not the fixture or the asserts fail.
-                _swApp.SetUserPreferenceToggle(10, toggleBefore);
+                _swApp.SetUserPreferenceToggle((int)swUserPreferenceToggle_e.swInputDimValOnCreate, toggleBefore);
             }
         }
 

@@ -206,7 +206,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                 Is.Not.Null, "BufferSwap should run the probe frame");
 
             // The window shift that puts the icon's corner OffGrid past the grid line below it.
-            double frameX0 = s0.X - 11.5;
+            double frameX0 = s0.X - (IconW / 2.0);
             // frameX0 and frameY0 are the icon's lower-left window corner, 11.5 and 7.5 pixels
             // left of and below the anchor.
             double frameY0 = s0.Y - (IconH / 2.0);
