@@ -31,20 +31,20 @@ namespace Fennetec.Addin.SW.Tests.Integration
         public void ReadSketch_Centerline_HasCenterlineButNotConstruction()
         {
             // The using block disposes the fixture when the test ends, whether it passes or fails.
-            using (var fix = new SketchFixture(_swApp))
+            using (var fixture = new SketchFixture(_swApp))
             {
                 // Create centerline: first call on fresh sketch — verify raw API contract
-                SketchSegment cl = fix.SketchMgr.CreateCenterLine(0, 0, 0, 0.1, 0, 0);
+                SketchSegment centerline = fixture.SketchMgr.CreateCenterLine(0, 0, 0, 0.1, 0, 0);
                 // Together the two raw checks pin down the converter's input: ConstructionGeometry
                 // is set and Style is not the centre style. The later asserts require centerline
                 // true and construction false from that same input.
-                Assert.That(cl.ConstructionGeometry, Is.True,
+                Assert.That(centerline.ConstructionGeometry, Is.True,
                     "RAW: CreateCenterLine should produce ConstructionGeometry=true");
-                Assert.That(cl.Style, Is.Not.EqualTo((int)swLineStyles_e.swLineCENTER),
+                Assert.That(centerline.Style, Is.Not.EqualTo((int)swLineStyles_e.swLineCENTER),
                     "RAW: CreateCenterLine should NOT produce Style=LINESTYLE_CENTER (that value marks construction lines in part sketches)");
 
                 // Read through converter and verify design-ready output
-                var ctx = (SketchContext)fix;
+                var ctx = (SketchContext)fixture;
                 // A new cache per test keeps entities from other readings out of this one.
                 var cache = new EntityCache();
 
@@ -52,15 +52,15 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 // is held.
                 using (Py.GIL())
                 {
-                    dynamic reading = SwFrom.Read(fix.ActiveSketch, ctx, cache);
+                    dynamic reading = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
                     // The centerline is the only segment drawn, so the first curve read is taken
                     // as it.
-                    dynamic clPy = GetFirstCurve(reading);
+                    dynamic curve = GetFirstCurve(reading);
 
                     // A flag that reads back as null counts as false instead of reaching the bool
                     // cast.
-                    bool isConstruction = clPy.construction != null && (bool)clPy.construction;
-                    bool isCenterline = clPy.centerline != null && (bool)clPy.centerline;
+                    bool isConstruction = curve.construction != null && (bool)curve.construction;
+                    bool isCenterline = curve.centerline != null && (bool)curve.centerline;
 
                     Assert.That(isCenterline, Is.True, "Centerline should have centerline = true");
                     Assert.That(isConstruction, Is.False, "Centerline should have construction = false");

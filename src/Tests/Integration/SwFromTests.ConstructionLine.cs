@@ -27,9 +27,8 @@ public partial class SwFromTests
     {
         // The using declaration disposes the fixture when the method returns.
         using var fixture = new SketchFixture(_swApp);
-            var sketchMgr = fixture.SketchMgr;
-        var segment = sketchMgr.CreateLine(0, 0, 0, 0.1, 0, 0);
-        var seg = (ISketchSegment)segment;
+        var sketchMgr = fixture.SketchMgr;
+        var seg = sketchMgr.CreateLine(0, 0, 0, 0.1, 0, 0);
         seg.ConstructionGeometry = true;
         seg.Style = (int)swLineStyles_e.swLineCENTER;
 
@@ -43,12 +42,12 @@ public partial class SwFromTests
         // Every access to the dynamic Python objects must stay inside this GIL block.
         using (Py.GIL())
         {
-            dynamic dict = SwFrom.Read(fixture.ActiveSketch, sketchCtx, cache);
-            dynamic curves = GetFirstCurve(dict);
+            dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, sketchCtx, cache);
+            dynamic firstLine = GetFirstCurve(designSketch);
             // construction
-            bool isConstruction = curves.construction != null && (bool)curves.construction;
+            bool isConstruction = firstLine.construction != null && (bool)firstLine.construction;
             // centerline
-            bool isCenterline = curves.centerline != null && (bool)curves.centerline;
+            bool isCenterline = firstLine.centerline != null && (bool)firstLine.centerline;
             // Because of the null checks, a missing key counts as false, so the centerline
             // assertion also passes when that key is absent.
             Assert.That(isConstruction, Is.True,

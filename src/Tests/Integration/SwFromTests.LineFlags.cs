@@ -19,9 +19,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
         {
             using var fixture = new SketchFixture(_swApp);
             // Coordinates are in metres, so this line runs from the origin to 100 mm by 50 mm.
-            SketchSegment ss = fixture.SketchMgr.CreateLine(0,0,0, 0.100,0.050,0);
+            SketchSegment line = fixture.SketchMgr.CreateLine(0,0,0, 0.100,0.050,0);
 
-            Assert.That(HasRelationType(ss, (int)swSketchRelationType_e.swSketchREL_FIX), Is.False, "Line should not have fixed relation before sgFIXED");
+            Assert.That(HasRelationType(line, (int)swSketchRelationType_e.swSketchREL_FIX), Is.False, "Line should not have fixed relation before sgFIXED");
 
             // The fixture also serves as the sketch context for every read below.
             SketchContext ctx = fixture;
@@ -43,19 +43,19 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // Clearing first and selecting without append leaves only this line selected when the
             // constraint is added.
             fixture.Doc.ClearSelection2(true);
-            ss.Select4(false, null);
+            line.Select4(false, null);
             fixture.Doc.SketchAddConstraints("sgFIXED");
             // Clears the selection again so no selection is left over for the rest of the test.
             fixture.Doc.ClearSelection2(true);
 
-            Assert.That(HasRelationType(ss, (int)swSketchRelationType_e.swSketchREL_FIX), Is.True, "Line should have fixed relation after sgFIXED");
+            Assert.That(HasRelationType(line, (int)swSketchRelationType_e.swSketchREL_FIX), Is.True, "Line should have fixed relation after sgFIXED");
 
             // --- Round 2: After fix ---
             {
-                EntityCache cache3 = new EntityCache();
+                EntityCache cache2 = new EntityCache();
                 using (Py.GIL())
                 {
-                    dynamic design2 = SwFrom.Read(fixture.ActiveSketch, ctx, cache3);
+                    dynamic design2 = SwFrom.Read(fixture.ActiveSketch, ctx, cache2);
                     dynamic firstLine = GetFirstCurve(design2);
                     // The cast has no None guard here, so a missing value fails the test.
                     Assert.That((bool)firstLine.@fixed, Is.True, "design.Line.fixed should be true after sgFIXED");

@@ -32,17 +32,17 @@ namespace Fennetec.Addin.SW.Tests.Integration
         public void CoincidentWithOrigin_AppliesAndReadsBack()
         {
             // The using block disposes the fixture even when an assertion throws.
-            using (var s = new SketchFixture(_swApp))
+            using (var fixture = new SketchFixture(_swApp))
             {
                 // A real point via the public SketchManager path.
-                s.SketchMgr.CreatePoint(0.010, 0.005, 0.0);
+                fixture.SketchMgr.CreatePoint(0.010, 0.005, 0.0);
 
                 // The delegate gets design, point and origin as plain objects and calls the
                 // constraint through dynamic, passing named arguments.
                 Func<object, object, object, object> apply = (design, point, origin) =>
                     ((dynamic)design).CoincidentPointConstraint(first: point, second: origin);
 
-                AssertOriginRoundTrip(s, apply, "CoincidentPointConstraint", 0.0, 0.0, null);
+                AssertOriginRoundTrip(fixture, apply, "CoincidentPointConstraint", 0.0, 0.0, null);
             }
         }
 

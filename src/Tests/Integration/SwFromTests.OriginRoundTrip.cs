@@ -86,13 +86,13 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     (double)pointBack.y,
                     Is.EqualTo(expectedY).Within(1e-6));
 
-                var swRestrictions = RestrictionsToOrigin(
+                var restrictions = RestrictionsToOrigin(
                     sketchBack,
                     restrictionClass,
                     originId);
 
                 Assert.That(
-                    swRestrictions.Count,
+                    restrictions.Count,
                     Is.EqualTo(1),
                     $"The {restrictionClass} to the origin is read back");
 
@@ -101,7 +101,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 if (expectedValue != null)
                 {
                     Assert.That(
-                        (double)swRestrictions[0].value,
+                        (double)restrictions[0].value,
                         Is.EqualTo((double)expectedValue).Within(1e-6));
                 }
             }

@@ -24,15 +24,15 @@ public partial class SwFromTests
         using var fixture = new SketchFixture(_swApp);
         CreateCircularCirclePattern(fixture);
 
-        var patterns = GetCircularPatternInfo(SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache()));
+        var info = GetCircularPatternInfo(SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache()));
 
-        Assert.That(patterns, Is.Not.Null, "Should detect a CircularPatternConstraint");
-        Assert.That(patterns!.Value.instances, Is.EqualTo(4));
+        Assert.That(info, Is.Not.Null, "Should detect a CircularPatternConstraint");
+        Assert.That(info!.Value.instances, Is.EqualTo(4));
         // A tolerance of 0.05 rad around 2π (about 6.283) accepts spans from roughly 6.233 to
         // 6.333.
-        Assert.That(patterns.Value.spanAngle, Is.EqualTo(Math.PI * 2).Within(0.05),
+        Assert.That(info.Value.spanAngle, Is.EqualTo(Math.PI * 2).Within(0.05),
             "Full circle should be 2π");
-        Assert.That(patterns.Value.symmetric, Is.True,
+        Assert.That(info.Value.symmetric, Is.True,
             "Evenly spaced full circle should be symmetric");
     }
 
@@ -49,15 +49,15 @@ public partial class SwFromTests
         {
             // A new EntityCache is created on every iteration, so no cache instance is shared
             // between the 20 reads.
-            var reads = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
+            var sketch = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
             // The nested tuple count must stay exactly 1 on every read.
-            Assert.That(CountPatternConstraints(reads).Item2.Item2, Is.EqualTo(1), $"read {i + 1}");
+            Assert.That(CountPatternConstraints(sketch).Item2.Item2, Is.EqualTo(1), $"read {i + 1}");
 
-            var patterns = GetLinearPatternInfo(reads);
+            var info = GetLinearPatternInfo(sketch);
 
-            Assert.That(patterns!.Value.instances, Is.EqualTo(3), $"read {i + 1}: instances");
+            Assert.That(info!.Value.instances, Is.EqualTo(3), $"read {i + 1}: instances");
             // 25 mm spacing, read back in mm.
-            Assert.That(patterns.Value.spacing, Is.EqualTo(25.0).Within(1e-6), $"read {i + 1}: spacing (mm)");
+            Assert.That(info.Value.spacing, Is.EqualTo(25.0).Within(1e-6), $"read {i + 1}: spacing (mm)");
         }
     }
 
@@ -69,19 +69,19 @@ public partial class SwFromTests
     private static void AssertPicklesUnsuppressed(object designSketchObj, string patternType, int instances)
     {
         using (Py.GIL())
-        using (var keepConstruction = false.ToPython())
+        using (var pythonFalse = false.ToPython())
         {
             dynamic builtins = Py.Import("builtins");
             dynamic @operator = Py.Import("operator");
             // Copying values() into a list allows indexing and len.
-            dynamic patterns = builtins.list(((dynamic)designSketchObj).constraints.values());
-            int count = (int)builtins.len(patterns);
+            dynamic constraints = builtins.list(((dynamic)designSketchObj).constraints.values());
+            int count = (int)builtins.len(constraints);
             PyObject pattern = null;
             for (int i = 0; i < count; i++)
             {
-                if ((string)patterns[i].__class__.__name__ != patternType)
+                if ((string)constraints[i].__class__.__name__ != patternType)
                     continue;
-                pattern = patterns[i];
+                pattern = constraints[i];
                 break;
             }
             Assert.That(pattern, Is.Not.Null, $"Should produce a {patternType}");
@@ -90,7 +90,7 @@ public partial class SwFromTests
             for (int i = 0; i < instances; i++)
             {
                 Assert.That(
-                    (bool)@operator.is_(suppressed[i], keepConstruction),
+                    (bool)@operator.is_(suppressed[i], pythonFalse),
                     Is.True,
                     $"Suppressed flag {i} should be Python's False");
             }

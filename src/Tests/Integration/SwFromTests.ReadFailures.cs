@@ -84,7 +84,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             using var _ = Py.GIL();
 
             // Act
-            var (model, bodies, errorCount) = ReadSketchWithFailingConstructor(
+            var (model, logged, buildCalls) = ReadSketchWithFailingConstructor(
                 fixture, "Circle", false, true);
 
             // Assert
@@ -95,11 +95,11 @@ namespace Fennetec.Addin.SW.Tests.Integration
             int patternConstraints = CountPatternConstraints(model).Item2.Item2;
             Assert.That(patternConstraints, Is.EqualTo(0),
                 "The short pattern should not be rebuilt");
-            Assert.That(bodies.Count(line => line.Contains("Dropped a native linear sketch pattern with 2 copies")), Is.EqualTo(1),
+            Assert.That(logged.Count(line => line.Contains("Dropped a native linear sketch pattern with 2 copies")), Is.EqualTo(1),
                 "The dropped pattern should log one ERROR line");
             // Three is the count the read is expected to reach when it carries on past the raising
             // circle.
-            Assert.That(errorCount, Is.EqualTo(3), "The read should go past the raising circle to the other two");
+            Assert.That(buildCalls, Is.EqualTo(3), "The read should go past the raising circle to the other two");
 
             // A read that skips an entity — one whose own read threw, and one the drop took with it —
             // must say so in the model's OMISSIONS. Absent OMISSIONS is the signal that every entity
@@ -153,18 +153,18 @@ namespace Fennetec.Addin.SW.Tests.Integration
             using var __ = Py.GIL();
             PyObject design = (PyObject)DesignModule.Design;
             using PyObject original = design.GetAttr("Circle");
-            using PyModule __scope = Py.CreateScope();
-            __scope.Set("original", original);
-            __scope.Set("faulted_radius", firstRadius);
+            using PyModule scope = Py.CreateScope();
+            scope.Set("original", original);
+            scope.Set("faulted_radius", firstRadius);
             // The wrapper compares kwargs['radius'] to the first copy's radius within 1e-6 and
             // raises only for that copy, passing every other call to the original constructor. It
             // therefore relies on the reader passing radius by keyword.
-            __scope.Exec(
+            scope.Exec(
                 "def raise_faulted_copy(*args, **kwargs):\n" +
                 "  if abs(kwargs['radius'] - faulted_radius) < 1e-6:\n" +
                 "    raise RuntimeError('Circle fails on purpose')\n" +
                 "  return original(*args, **kwargs)\n");
-            using PyObject raisingConstructor = __scope.Get("raise_faulted_copy");
+            using PyObject raisingConstructor = scope.Get("raise_faulted_copy");
             // The patch replaces Circle on the shared design module, so the finally block must
             // restore it, or later tests would construct through the raising wrapper.
             design.SetAttr("Circle", raisingConstructor);
@@ -174,24 +174,24 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 var model = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
 
                 Assert.That(model, Is.Not.Null, "The sketch should read");
-                var survivingCopies = new List<dynamic>();
+                var offsetConstraints = new List<dynamic>();
                 // Constraints are picked out by Python class name, so each collected item is an
                 // OffsetConstraint rather than a circle.
                 foreach (dynamic constraint in ((dynamic)model).constraints.values())
                     if ((string)constraint.__class__.__name__ == "OffsetConstraint")
-                        survivingCopies.Add(constraint);
+                        offsetConstraints.Add(constraint);
                 // Assert -- the constraint and the measurement follow the copy that read.
-                Assert.That(survivingCopies, Has.Count.EqualTo(1),
+                Assert.That(offsetConstraints, Has.Count.EqualTo(1),
                     "The surviving copy keeps its offset constraint");
                 dynamic builtins = Py.Import("builtins");
                 // len is called through the Python builtins because children is a Python sequence.
-                Assert.That((int)builtins.len(survivingCopies[0].children), Is.EqualTo(1),
+                Assert.That((int)builtins.len(offsetConstraints[0].children), Is.EqualTo(1),
                     "Only the copy that read is a child");
-                Assert.That((double)survivingCopies[0].children[0].radius, Is.EqualTo(newestRadius).Within(1e-6),
+                Assert.That((double)offsetConstraints[0].children[0].radius, Is.EqualTo(newestRadius).Within(1e-6),
                     "The child is the surviving copy");
                 // The distance is derived from the newest copy's radius. If it had been measured
                 // to the skipped first copy, it would be off by that copy's radius difference.
-                Assert.That((double)survivingCopies[0].distance, Is.EqualTo(expectedDistance).Within(1e-6),
+                Assert.That((double)offsetConstraints[0].distance, Is.EqualTo(expectedDistance).Within(1e-6),
                     "The distance is the surviving copy's, not the skipped copy's");
             }
             finally

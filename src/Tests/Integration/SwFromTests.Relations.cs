@@ -47,10 +47,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             
             // Read back
-            dynamic sketchCfg = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
+            dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
             
             // Verify constraint was captured
-            int equalCount = CountConstraintsByType(sketchCfg, "EqualConstraint");
+            int equalCount = CountConstraintsByType(designSketch, "EqualConstraint");
             // The count must be at least one, not exactly one, so extra relations of the same type
             // do not fail the test.
             Assert.That(equalCount, 
@@ -82,10 +82,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             
             // Read back
-            dynamic sketchCfg = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
+            dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
             
             // Verify constraint was captured
-            int parallelCount = CountConstraintsByType(sketchCfg, "ParallelConstraint");
+            int parallelCount = CountConstraintsByType(designSketch, "ParallelConstraint");
             // As in the equal-length test, any number of parallel relations from one upward
             // passes.
             Assert.That(parallelCount, 
@@ -120,10 +120,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             
             // Read back
-            dynamic sketchCfg = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
+            dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
             
             // Verify constraint was captured
-            int tangentCount = CountConstraintsByType(sketchCfg, "TangentConstraint");
+            int tangentCount = CountConstraintsByType(designSketch, "TangentConstraint");
             Assert.That(tangentCount, 
                 Is.GreaterThanOrEqualTo(1), "Should read back TangentConstraint");
         }
@@ -153,10 +153,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             
             // Read back
-            dynamic sketchCfg = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
+            dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
             
             // Verify constraint was captured
-            int perpendicularCount = CountConstraintsByType(sketchCfg, "PerpendicularConstraint");
+            int perpendicularCount = CountConstraintsByType(designSketch, "PerpendicularConstraint");
             Assert.That(perpendicularCount, 
                 Is.GreaterThanOrEqualTo(1), "Should read back PerpendicularConstraint");
         }
@@ -194,10 +194,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             
             // Read back
-            dynamic sketchCfg = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
+            dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
             
             // Verify constraint was captured
-            int concentricCount = CountConstraintsByType(sketchCfg, "ConcentricConstraint");
+            int concentricCount = CountConstraintsByType(designSketch, "ConcentricConstraint");
             // Passes when at least one concentric relation is read back.
             Assert.That(concentricCount, 
                 Is.GreaterThanOrEqualTo(1), "Should read back ConcentricConstraint");
@@ -221,10 +221,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             
             // Read back
-            dynamic sketchCfg = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
+            dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
             
             // Get point and curve counts from the sketch
-            var counts = GetSketchCounts(sketchCfg);
+            var counts = GetSketchCounts(designSketch);
             
             // Item2 holds the curve count, which must be exactly 2 because no extra geometry was
             // drawn. Item1 holds the point count, which may be 3 or more depending on whether the

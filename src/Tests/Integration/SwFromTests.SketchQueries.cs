@@ -34,22 +34,22 @@ namespace Fennetec.Addin.SW.Tests.Integration
 		{
 			var restrictions = new List<dynamic>();
 			// Constraints are scanned before dimensions, so matching constraints come first.
-			foreach (var r in new[] { sketch.constraints, sketch.dimensions })
+			foreach (var collection in new[] { sketch.constraints, sketch.dimensions })
 			{
-				foreach (var x in r.values())
+				foreach (var restriction in collection.values())
 				{
-					if ((string)x.__class__.__name__ != restrictionClass)
+					if ((string)restriction.__class__.__name__ != restrictionClass)
 					{
 						continue;
 					}
 
 					// Either end referring to the origin qualifies.
-					if ((string)x.first.id != originId && (string)x.second.id != originId)
+					if ((string)restriction.first.id != originId && (string)restriction.second.id != originId)
 					{
 						continue;
 					}
 
-					restrictions.Add(x);
+					restrictions.Add(restriction);
 				}
 			}
 

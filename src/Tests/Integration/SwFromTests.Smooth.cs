@@ -105,12 +105,12 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 dynamic constraints = designSketch.constraints;
                 // Iterates the dictionary's values, so each loop variable holds a constraint
                 // object rather than its key.
-                foreach (var key in constraints.values())
+                foreach (var constraint in constraints.values())
                 {
                     // Matching on the exact class name means an object of a subclass with another
                     // name is not counted.
-                    string cType = key.__class__.__name__;
-                    if (cType == typeName)
+                    string className = constraint.__class__.__name__;
+                    if (className == typeName)
                         count++;
                 }
             }
@@ -122,13 +122,13 @@ namespace Fennetec.Addin.SW.Tests.Integration
             using (Py.GIL())
             {
                 dynamic constraints = designSketch.constraints;
-                foreach (var key in constraints.values())
+                foreach (var constraint in constraints.values())
                 {
-                    string cType = key.__class__.__name__;
+                    string className = constraint.__class__.__name__;
                     // Only the first SmoothConstraint found is inspected.
-                    if (cType == "SmoothConstraint")
+                    if (className == "SmoothConstraint")
                     {
-                        dynamic smooth = key.smooth_type;
+                        dynamic smooth = constraint.smooth_type;
                         // The "null" and "not found" strings make a failed assertion show whether
                         // the type was missing or no smooth constraint existed.
                         if (smooth == null)

@@ -135,8 +135,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
       dynamic result = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
 
       // Constraints are matched by their type name string.
-      int countC = CountConstraintsByType(result, "CoincidentCurveConstraint");
-      Assert.That(countC, Is.GreaterThanOrEqualTo(1), "Should read back CoincidentCurveConstraint");
+      int coincidentCount = CountConstraintsByType(result, "CoincidentCurveConstraint");
+      Assert.That(coincidentCount, Is.GreaterThanOrEqualTo(1), "Should read back CoincidentCurveConstraint");
     }
   }
 }
