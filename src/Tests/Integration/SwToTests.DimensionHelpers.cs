@@ -100,8 +100,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
         {
             // The fixture is converted once, so the same context object is both registered and
             // passed to the reader.
-            var sketch = (SketchContext)fixture;
-            string token = SketchContextRegistry.Register(sketch);
+            var context = (SketchContext)fixture;
+            string token = SketchContextRegistry.Register(context);
             try
             {
                 // Both scopes close in reverse order when the block exits, before the finally
@@ -113,7 +113,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     // One cache instance is shared by Read and AddEntity for the sketch objects
                     // that build works with.
                     var cache = new EntityCache();
-                    dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, sketch, cache);
+                    dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, context, cache);
 
                     var dimension = build(design, designSketch);
 

@@ -37,10 +37,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     // Curved path
                     using (Py.GIL())
                     {
-                        var cp_nurbs = new PyList();
-                        cp_nurbs.Append((PyObject)cp0);
-                        cp_nurbs.Append((PyObject)cp1);
-                        cp_nurbs.Append((PyObject)cp2);
+                        var controlPoints = new PyList();
+                        controlPoints.Append((PyObject)cp0);
+                        controlPoints.Append((PyObject)cp1);
+                        controlPoints.Append((PyObject)cp2);
 
                         // Six knots for three control points at degree 2 (3 + 2 + 1). The triple 0
                         // and triple 1 clamp the curve so it starts at cp0 and ends at cp2, while
@@ -54,10 +54,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
                         knots.Append((PyObject)new PyFloat(1.0));
 
                         // The curve is non-rational, so no weights are passed.
-                        var nurbs = design.Module.NurbsCurve(id: "nurbs_inner", control_points: cp_nurbs, degree: 2, knots: knots, is_periodic: false, is_rational: false, weights: null);
-                        var fixedExpr = design.Module.FixedSpline(id: "fixed1", nurbs_geometry: nurbs);
+                        var nurbs = design.Module.NurbsCurve(id: "nurbs_inner", control_points: controlPoints, degree: 2, knots: knots, is_periodic: false, is_rational: false, weights: null);
+                        var fixedSpline = design.Module.FixedSpline(id: "fixed1", nurbs_geometry: nurbs);
 
-                        sketch.add(fixedExpr);
+                        sketch.add(fixedSpline);
                     }
                 }
 
@@ -83,7 +83,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 }
                 
                 // Zero means the spline was not converted; more than one means it was split.
-                Assert.That(splineCount, Is.EqualTo(1), $"Expected 1 spline from FixedSpline");
+                Assert.That(splineCount, Is.EqualTo(1), "Expected 1 spline from FixedSpline");
             }
         }
     }

@@ -26,15 +26,15 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // read-and-add sequence stays inside this block.
             using (Py.GIL())
             {
-                dynamic py = Py.Import("design.design");
+                dynamic design = Py.Import("design.design");
                 // The same cache goes to both Read and AddEntity, so a new line can start at the
                 // centre point object returned by the read.
                 EntityCache entityCache = new EntityCache();
-                dynamic segment = SwFrom.Read(fixture.ActiveSketch, fixture, entityCache);
+                dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, fixture, entityCache);
                 dynamic center = null;
 
                 // If the sketch holds several circles, the last one found supplies the centre.
-                foreach (dynamic entity in segment.curves.values())
+                foreach (dynamic entity in designSketch.curves.values())
                     if ((string) entity.__class__.__name__ == "Circle")
                         center = entity.center;
 
@@ -42,14 +42,14 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
                 // Two lines are drawn from the centre, ending at (70, 30) and (30, 70), with end
                 // point ids "right-end" and "up-end".
-                foreach (var each in new[] { new { name = "right", x = 70.0, y = 30.0 },
+                foreach (var end in new[] { new { name = "right", x = 70.0, y = 30.0 },
                                               new { name = "up", x = 30.0, y = 70.0 }})
                 {
-                    dynamic design = py.Line(id: each.name,
-                        start: center, end: py.Point(id: each.name + "-end", x: each.x, y: each.y, z: 0));
+                    dynamic line = design.Line(id: end.name,
+                        start: center, end: design.Point(id: end.name + "-end", x: end.x, y: end.y, z: 0));
 
-                    Assert.That(SketchIO.AddEntity(design, token, entityCache),
-                        Is.Not.Null, "The " + each.name + " line should be added");
+                    Assert.That(SketchIO.AddEntity(line, token, entityCache),
+                        Is.Not.Null, "The " + end.name + " line should be added");
                 }
             }
         }

@@ -19,36 +19,36 @@ namespace Fennetec.Addin.SW.Tests.Integration
         {
             using (var fixture = new SketchFixture(_swApp))
             {
-                // Declared outside the inner using block so the manager stays reachable after the
+                // Declared outside the inner using block so the sketch stays reachable after the
                 // acquired module is disposed, when SwTo.Add runs.
-                dynamic skManager;
+                dynamic designSketch;
 
                 // Create points and lines using dynamic to avoid BindingFlags wrapper issues
                 using (var acquired = DesignModule.Acquire())
                 {
                     dynamic module = acquired.Module;
-                    skManager = module.Sketch();
+                    designSketch = module.Sketch();
 
                     dynamic p1 = module.Point(id: "p1", x: 0, y: 0, z: 0);
                     // With y 17.45 against p1's 0, the line starts out sloped, so the assertion
                     // passes only if conversion applies hc1.
                     dynamic p2 = module.Point(id: "p2", x: 100, y: 17.45, z: 0);
 
-                    skManager.add(p1);
-                    skManager.add(p2);
+                    designSketch.add(p1);
+                    designSketch.add(p2);
 
                     dynamic line1 = module.Line(id: "line1", start: p1, end: p2);
-                    skManager.add(line1);
+                    designSketch.add(line1);
 
                     // hc1 = horizontal constraint on line1
                     dynamic hc1 = module.HorizontalConstraint(id: "hc1", line: line1);
                     // Added after line1, which it references.
-                    skManager.add(hc1);
+                    designSketch.add(hc1);
                 }
 
                 var cache = new EntityCache();
-                // Pass dynamic sketch manager to bridge (runtime dispatch)
-                SwTo.Add(skManager, fixture, cache);
+                // Pass the dynamic sketch to the bridge (runtime dispatch)
+                SwTo.Add(designSketch, fixture, cache);
 
                 // Verify in SW: the line (first sketch segment) must have equal Y for start & end
                 var sketch = fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch;

@@ -22,15 +22,15 @@ public partial class SwToTests
     [Test]
     public void CreateNurbsCurve_CreatesApproximateSpline()
     {
-        using var sketch = new SketchFixture(_swApp);
+        using var fixture = new SketchFixture(_swApp);
 
-        dynamic sk;
+        dynamic sketch;
 
         using (var dm = DesignModule.Acquire())
         {
             // The sketch is declared outside the using block so it can be handed to SwTo.Add after
             // the module is released.
-            sk = dm.Module.Sketch();
+            sketch = dm.Module.Sketch();
 
             // Create control points
             dynamic cp0 = dm.Module.Point(id: "cp0", x: 0, y: 0, z: 0);
@@ -38,10 +38,10 @@ public partial class SwToTests
             dynamic cp2 = dm.Module.Point(id: "cp2", x: 75, y: 50, z: 0);
             dynamic cp3 = dm.Module.Point(id: "cp3", x: 100, y: 0, z: 0);
 
-            sk.add(cp0);
-            sk.add(cp1);
-            sk.add(cp2);
-            sk.add(cp3);
+            sketch.add(cp0);
+            sketch.add(cp1);
+            sketch.add(cp2);
+            sketch.add(cp3);
 
             // Building PyList and PyFloat objects and casting to PyObject need the Python global
             // interpreter lock held.
@@ -76,17 +76,17 @@ public partial class SwToTests
                     is_rational: false,
                     weights: null
                 );
-                sk.add(nurbs1);
+                sketch.add(nurbs1);
             }
         }
 
         var cache = new EntityCache();
 
-        SwTo.Add(sk, sketch, cache);
+        SwTo.Add(sketch, fixture, cache);
 
         // The cast yields null when there are no segments, which leaves the count at zero and
         // fails the assertion.
-        var segments = (sketch.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
+        var segments = (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
         int splineCount = 0;
         if (segments != null)
         {

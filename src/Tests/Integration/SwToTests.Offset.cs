@@ -47,8 +47,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     dynamic p4 = m.Module.Point(id: "p4", x: 100, y: -25, z: 0);
                     sketch.add(p3);
                     sketch.add(p4);
-                    dynamic cp = m.Module.Line(id: "child_line", start: p3, end: p4);
-                    sketch.add(cp);
+                    dynamic childLine = m.Module.Line(id: "child_line", start: p3, end: p4);
+                    sketch.add(childLine);
 
                     // PyList construction and Append act directly on Python objects, so they run
                     // while holding the interpreter lock.
@@ -59,7 +59,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                         var parents = new PyList();
                         parents.Append((PyObject)sourceLine);
                         var children = new PyList();
-                        children.Append((PyObject)cp);
+                        children.Append((PyObject)childLine);
                         var offset = m.Module.OffsetConstraint(
                             id: "offset1",
                             parents: parents,
@@ -73,8 +73,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
                 // Writing uses a fresh cache, and the read-back below gets its own new cache, so
                 // the two do not share one.
-                var ctx = new EntityCache();
-                SwTo.Add(sketch, fixture, ctx);
+                var cache = new EntityCache();
+                SwTo.Add(sketch, fixture, cache);
 
                 var segs = ((ISketch)(fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch)).GetSketchSegments() as object[];
                 int lines = 0;
@@ -108,31 +108,30 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 Assert.That(offsetRelCount, Is.EqualTo(1), "Offset creates 1 offset relation between source and offset lines");
 
                 // Read back and verify we can see the offset pair.
-                dynamic backIv = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
+                dynamic readBack = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
                 using (Py.GIL())
                 {
-                    dynamic mod = backIv;
                     dynamic builtins = Py.Import("builtins");
                     // constraints is read as a mapping, so its values are copied into a Python
                     // list to index them by position.
-                    dynamic ivList = builtins.list(mod.constraints.values());
+                    dynamic constraints = builtins.list(readBack.constraints.values());
                     var offsets = new List<object>();
-                    for (int i = 0; i < (int)builtins.len(ivList); i++)
+                    for (int i = 0; i < (int)builtins.len(constraints); i++)
                     {
                         // Matching is by Python class name, so only objects whose class is named
                         // exactly OffsetConstraint are kept.
-                        if ((string)ivList[i].__class__.__name__ == "OffsetConstraint")
-                            offsets.Add(ivList[i]);
+                        if ((string)constraints[i].__class__.__name__ == "OffsetConstraint")
+                            offsets.Add(constraints[i]);
                     }
                     Assert.That(offsets.Count, Is.EqualTo(1), "Read back as one OffsetConstraint");
-                    dynamic oc = offsets[0];
-                    Assert.That((int)builtins.len(oc.parents), Is.EqualTo(1));
-                    Assert.That((int)builtins.len(oc.children), Is.EqualTo(1));
-                    Assert.That((double)oc.distance, Is.EqualTo(25.0).Within(1e-6));
-                    Assert.That((double)oc.parents[0].start.y, Is.EqualTo(0.0).Within(1e-6), "The source line is the parent");
+                    dynamic offsetConstraint = offsets[0];
+                    Assert.That((int)builtins.len(offsetConstraint.parents), Is.EqualTo(1));
+                    Assert.That((int)builtins.len(offsetConstraint.children), Is.EqualTo(1));
+                    Assert.That((double)offsetConstraint.distance, Is.EqualTo(25.0).Within(1e-6));
+                    Assert.That((double)offsetConstraint.parents[0].start.y, Is.EqualTo(0.0).Within(1e-6), "The source line is the parent");
                     // Math.Abs accepts the child at y = 25 or y = -25, so only its distance from
                     // the parent at y = 0 is fixed, not its side.
-                    Assert.That(Math.Abs((double)oc.children[0].start.y), Is.EqualTo(25.0).Within(1e-6), "The offset line is the child");
+                    Assert.That(Math.Abs((double)offsetConstraint.children[0].start.y), Is.EqualTo(25.0).Within(1e-6), "The offset line is the child");
                 }
             }
         }

@@ -22,15 +22,15 @@ public partial class SwToTests
         using var fixture = new SketchFixture(_swApp);
 
         // Create hexagon using PythonNET
-        dynamic swSketch;
+        dynamic designSketch;
 
         using (var module = DesignModule.Acquire())
         {
             dynamic mod = module.Module;
-            swSketch = mod.Sketch();
+            designSketch = mod.Sketch();
             dynamic center = mod.Point(id: "center", x: 0, y: 0, z: 0);
 
-            swSketch.add(center);
+            designSketch.add(center);
 
             double radius = 50.0;
             var points = new List<object>();
@@ -46,7 +46,7 @@ public partial class SwToTests
                 double y = radius * Math.Sin(angle);
 
                 dynamic p = mod.Point(id: $"p{i}", x: x, y: y, z: 0);
-                swSketch.add(p);
+                designSketch.add(p);
                 points.Add(p);
             }
 
@@ -57,7 +57,7 @@ public partial class SwToTests
                 // p0 and closes the hexagon.
                 int next = (i + 1) % 6;
                 dynamic line = mod.Line(id: $"line{i}", start: points[i], end: points[next]);
-                swSketch.add(line);
+                designSketch.add(line);
                 lines.Add(line);
             }
 
@@ -84,13 +84,13 @@ public partial class SwToTests
                     points: pyPoints,
                     lines: pyLines
                 );
-                swSketch.add(polygon);
+                designSketch.add(polygon);
             }
         }
 
         // Convert to SW
         var entityCache = new EntityCache();
-        SwTo.Add(swSketch, fixture, entityCache);
+        SwTo.Add(designSketch, fixture, entityCache);
 
         // Assert - verify polygon was created (6 lines)
         var sketch = (ISketch)(fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch);
@@ -105,7 +105,7 @@ public partial class SwToTests
             {
                 // Only straight-line segments are counted, so arcs or other segment types in the
                 // sketch do not affect the expected count of six.
-                if (seg is SketchSegment segSeg && ((ISketchSegment)segSeg).GetType() == (int)swSketchSegments_e.swSketchLINE)
+                if (seg is SketchSegment segment && ((ISketchSegment)segment).GetType() == (int)swSketchSegments_e.swSketchLINE)
                 {
                     lineCount++;
                 }

@@ -21,79 +21,79 @@ namespace Fennetec.Addin.SW.Tests.Integration
         {
             // Expected centres in model units; each step is (15, 20), whose length is 25, matching
             // the spacing given to the pattern spec below.
-            var copies = new[] { (0.0, 0.0), (15.0, 20.0), (30.0, 40.0) };
+            var expectedCenters = new[] { (0.0, 0.0), (15.0, 20.0), (30.0, 40.0) };
 
             // The fixture supplies the active sketch and its distinct relations for the later
             // checks and is disposed at the end of the test.
-            using (var scope = new SketchFixture(_swApp))
+            using (var fixture = new SketchFixture(_swApp))
             {
                 // Declared outside the inner block so the built sketch stays reachable after dm is
                 // disposed at that block's closing brace.
-                dynamic sk;
+                dynamic sketch;
                 {
                     using var dm = DesignModule.Acquire();
-                    sk = dm.Module.Sketch();
+                    sketch = dm.Module.Sketch();
                     dynamic p1 = dm.Module.Point(
                         id: "center1", x: 0, y: 0, z: 0);
-                    sk.add(p1);
+                    sketch.add(p1);
                     dynamic c1 = dm.Module.Circle(id: "circle1", center: p1, radius: 10);
-                    sk.add(c1);
+                    sketch.add(c1);
                     dynamic p2 = dm.Module.Point(
                         id: "center2", x: 15, y: 20, z: 0);
-                    sk.add(p2);
+                    sketch.add(p2);
                     dynamic c2 = dm.Module.Circle(id: "circle2", center: p2, radius: 10);
-                    sk.add(c2);
+                    sketch.add(c2);
                     dynamic p3 = dm.Module.Point(
                         id: "center3", x: 30, y: 40, z: 0);
-                    sk.add(p3);
+                    sketch.add(p3);
                     dynamic c3 = dm.Module.Circle(id: "circle3", center: p3, radius: 10);
-                    sk.add(c3);
+                    sketch.add(c3);
 
                     dynamic directionStart = dm.Module.Point(
                         id: "dir_start", x: 0, y: 0, z: 0);
                     dynamic directionEnd = dm.Module.Point(
                         id: "dir_end", x: 15, y: 20, z: 0);
                     // The direction line is passed only to the pattern spec and is never added to
-                    // sk, which is why zero lines are expected later.
+                    // sketch, which is why zero lines are expected later.
                     dynamic directionLine = dm.Module.Line(
                         id: "dir_line", start: directionStart, end: directionEnd, construction: true);
 
                     // Python.NET lists carry the parents, the children and one suppressed flag per
                     // instance: three flags for one parent plus two children.
-                    var pr = new PyList();
-                    pr.Append((PyObject)c1);
-                    var ch = new PyList();
-                    ch.Append((PyObject)c2);
-                    ch.Append((PyObject)c3);
-                    var su = new PyList();
-                    su.Append(false.ToPython());
-                    su.Append(false.ToPython());
-                    su.Append(false.ToPython());
+                    var parents = new PyList();
+                    parents.Append((PyObject)c1);
+                    var children = new PyList();
+                    children.Append((PyObject)c2);
+                    children.Append((PyObject)c3);
+                    var suppressed = new PyList();
+                    suppressed.Append(false.ToPython());
+                    suppressed.Append(false.ToPython());
+                    suppressed.Append(false.ToPython());
 
                     // With spacing 25 along direction (15, 20), the unit step is (0.6, 0.8), so
                     // copies land at (15, 20) and (30, 40), matching the circles already added.
-                    dynamic dist = dm.Module.LinearPatternSpec(quantity: 3, distance: 25.0, symmetric: false, direction: directionLine);
+                    dynamic firstSpec = dm.Module.LinearPatternSpec(quantity: 3, distance: 25.0, symmetric: false, direction: directionLine);
                     // A second direction with a single instance, zero distance and no direction
                     // line keeps the pattern one-dimensional.
-                    dynamic dist2 = dm.Module.LinearPatternSpec(quantity: 1, distance: 0.0, symmetric: false, direction: null);
+                    dynamic secondSpec = dm.Module.LinearPatternSpec(quantity: 1, distance: 0.0, symmetric: false, direction: null);
 
                     dynamic pattern = dm.Module.RectangularPatternConstraint(
                         id: "pattern1",
-                        parents: pr,
-                        children: ch,
-                        suppressed: su,
+                        parents: parents,
+                        children: children,
+                        suppressed: suppressed,
                         distance_type: dm.Module.PatternDistanceType.SPACING,
-                        first: dist,
-                        second: dist2);
+                        first: firstSpec,
+                        second: secondSpec);
 
-                    sk.add(pattern);
+                    sketch.add(pattern);
                 }
 
-                var state = new EntityCache();
-                SwTo.Add(sk, scope, state);
+                var cache = new EntityCache();
+                SwTo.Add(sketch, fixture, cache);
 
                 // Count circles — should have 3 (parent + 2 pattern copies)
-                var segments = (scope.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
+                var segments = (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
                 int circleCount = 0;
                 int lineCount = 0;
                 // If no segments come back, both counts stay 0, so the circle assertion fails
@@ -128,12 +128,12 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 // The expected X values 0, 15 and 30 already rise, so after the sort index i pairs
                 // each arc with its copy; expected values go through the same ToMeters conversion
                 // as the tolerance.
-                for (int i = 0; i < copies.Length; i++)
+                for (int i = 0; i < expectedCenters.Length; i++)
                 {
-                    Assert.That(positions[i].X, Is.EqualTo(UnitConverter.ToMeters(copies[i].Item1))
+                    Assert.That(positions[i].X, Is.EqualTo(UnitConverter.ToMeters(expectedCenters[i].Item1))
                         .Within(tol),
                         $"Circle {i} should lie along the angled direction");
-                    Assert.That(positions[i].Y, Is.EqualTo(UnitConverter.ToMeters(copies[i].Item2))
+                    Assert.That(positions[i].Y, Is.EqualTo(UnitConverter.ToMeters(expectedCenters[i].Item2))
                         .Within(tol), 
                         $"Circle {i} should lie along the angled direction");
                 }
@@ -141,7 +141,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 // ---- Verify the data structure has the pattern ----
                 // Use distinct relations instead of visual relations
                 const int patternRelationType = 57;
-                var distinctRels = scope.GetDistinctRelations();
+                var distinctRels = fixture.GetDistinctRelations();
                 int patternRelationCount = 0;
                 // Each distinct relation is compared by its type code against the constant above.
                 foreach (SketchRelation rel in distinctRels)

@@ -118,18 +118,18 @@ namespace Fennetec.Addin.SW.Tests.Integration
             {
                 dynamic design = Py.Import("design.design");
                 var cache = new EntityCache();
-                dynamic readState = SwFrom.Read(fixture.ActiveSketch, fixture, cache);
+                dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, fixture, cache);
                 dynamic bottom = null;
-                double score = double.MaxValue;
+                double lowestCenter = double.MaxValue;
                 // Picks the line with the lowest mean y. For this rectangle the centres are 0.05,
                 // 0.025, 0 and 0.025, so the third line wins. A strict less-than keeps the first
                 // line on a tie.
-                foreach (dynamic line in Lines(readState))
+                foreach (dynamic line in Lines(designSketch))
                 {
                     double center = ((double)line.start.y + (double)line.end.y) / 2.0;
-                    if (center < score)
+                    if (center < lowestCenter)
                     {
-                        score = center;
+                        lowestCenter = center;
                         bottom = line;
                     }
                 }

@@ -28,11 +28,11 @@ namespace Fennetec.Addin.SW.Tests.Integration
             {
                 // Declared outside the DesignModule scope so the finished model can still be
                 // passed to SwTo.Add after that scope is disposed.
-                dynamic sm;
+                dynamic sketch;
                 using (DesignModule d = DesignModule.Acquire())
                 {
                     dynamic module = d.Module;
-                    sm = module.Sketch();
+                    sketch = module.Sketch();
                     dynamic p1 = module.Point(id: "p1", x: 0, y: 0, z: 0);
                     dynamic p2 = module.Point(id: "p2", x: 20, y: 30, z: 0);
                     dynamic p3 = module.Point(id: "p3", x: 50, y: 20, z: 0);
@@ -44,7 +44,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     dynamic sc3 = module.SplineControl(point: p3);
 
                     dynamic s1 = module.FittedSpline(id: "s1", controls: new object[] { sc1, sc2, sc3 });
-                    sm.add(s1);
+                    sketch.add(s1);
 
                     // Reusing p3, the last control of s1, makes s2 start exactly where s1 ends,
                     // giving the two splines the shared joint that the smooth constraint acts on.
@@ -53,15 +53,15 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     dynamic sc6 = module.SplineControl(point: p5);
 
                     dynamic s2 = module.FittedSpline(id: "s2", controls: new object[] { sc4, sc5, sc6 });
-                    sm.add(s2);
+                    sketch.add(s2);
 
-                    dynamic relationSm = module.SmoothConstraint(id: "sm1", first: s1, second: s2,
+                    dynamic smooth = module.SmoothConstraint(id: "sm1", first: s1, second: s2,
                         smooth_type: module.SmoothType.G2);
-                    sm.add(relationSm);
+                    sketch.add(smooth);
                 }
 
-                var appliedRelationTypes = new EntityCache();
-                SwTo.Add(sm, fixture, appliedRelationTypes);
+                var cache = new EntityCache();
+                SwTo.Add(sketch, fixture, cache);
                 // Both containment assertions below work on the relation type codes gathered from
                 // the fixture after the write.
                 var types = GetRelationTypes(fixture);
@@ -71,13 +71,13 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     "G2 should NOT create C3TOUCH (83)");
 
                 // And the same physical relation must read back as G2.
-                dynamic sketchDem = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
+                dynamic readBack = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
                 // Attribute access on the returned Python objects, such as constraints, __class__
                 // and smooth_type, happens while the GIL is held.
                 using (Py.GIL())
                 {
                     bool found = false;
-                    foreach (dynamic c in sketchDem.constraints.values())
+                    foreach (dynamic c in readBack.constraints.values())
                     {
                         // Constraints are matched by Python class name, so other kinds of
                         // constraint read back from the sketch are skipped.

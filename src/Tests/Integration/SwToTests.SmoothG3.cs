@@ -25,11 +25,11 @@ namespace Fennetec.Addin.SW.Tests.Integration
             {
                 // Declared outside the using block so the built sketch can still be passed to
                 // SwTo.Add after the module scope closes.
-                dynamic sk;
+                dynamic sketch;
                 using (var design = DesignModule.Acquire())
                 {
                     dynamic model = design.Module;
-                    sk = model.Sketch();
+                    sketch = model.Sketch();
                     dynamic p1 = model.Point(id: "p1", x: 0, y: 0, z: 0);
                     dynamic p2 = model.Point(id: "p2", x: 20, y: 30, z: 0);
                     dynamic p3 = model.Point(id: "p3", x: 50, y: 20, z: 0);
@@ -39,25 +39,25 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     dynamic h2 = model.SplineControl(point: p2);
                     dynamic h3 = model.SplineControl(point: p3);
                     dynamic sp1 = model.FittedSpline(id: "s1", controls: new object[] { h1, h2, h3 });
-                    sk.add(sp1);
+                    sketch.add(sp1);
                     // A second control on the same point p3 makes the first spline end where the
                     // second begins, giving the smooth constraint a shared joint.
                     dynamic h3b = model.SplineControl(point: p3);
                     dynamic h4 = model.SplineControl(point: p4);
                     dynamic h5 = model.SplineControl(point: p5);
                     dynamic sp2 = model.FittedSpline(id: "s2", controls: new object[] { h3b, h4, h5 });
-                    sk.add(sp2);
+                    sketch.add(sp2);
                     dynamic sm1 = model.SmoothConstraint(
                         id: "sm1",
                         first: sp1,
                         second: sp2,
                         smooth_type: model.SmoothType.G3);
-                    sk.add(sm1);
+                    sketch.add(sm1);
                 }
 
                 // Write
                 var cache = new EntityCache();
-                SwTo.Add(sk, fx, cache);
+                SwTo.Add(sketch, fx, cache);
 
                 // Verify native state
                 var types = GetRelationTypes(fx);

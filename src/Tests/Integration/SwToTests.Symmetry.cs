@@ -16,43 +16,43 @@ namespace Fennetec.Addin.SW.Tests.Integration
         [Test]
         public void CreateSymmetryConstraint_CreatesSymmetricRelation()
         {
-            using (var fix = new SketchFixture(_swApp))
+            using (var fixture = new SketchFixture(_swApp))
             {
                 // Declared outside the module scope so the finished sketch can still be converted
                 // after that scope ends.
-                dynamic sm;
+                dynamic sketch;
                 using (var dm = DesignModule.Acquire())
                 {
                     dynamic module = dm.Module;
-                    sm = module.Sketch();
+                    sketch = module.Sketch();
 
                     var pa = module.Point(id: "a1", x: 10, y: 0, z: 0);
                     var pa2 = module.Point(id: "a2", x: 30, y: 0, z: 0);
                     var lineA = module.Line(id: "lineA", start: pa, end: pa2);
-                    sm.add(lineA);
+                    sketch.add(lineA);
 
                     // Line B mirrors line A across x=0, running from x=-10 to x=-30 against 10 to
                     // 30.
                     var pb = module.Point(id: "b1", x: -10, y: 0, z: 0);
                     var pb2 = module.Point(id: "b2", x: -30, y: 0, z: 0);
                     var lineB = module.Line(id: "lineB", start: pb, end: pb2);
-                    sm.add(lineB);
+                    sketch.add(lineB);
 
                     var s1 = module.Point(id: "s1", x: 0, y: -20, z: 0);
                     var s2 = module.Point(id: "s2", x: 0, y: 20, z: 0);
                     // The axis lies on x=0, which is the mirror line between the two lines.
                     var axis = module.Line(id: "axis", start: s1, end: s2, centerline: true);
-                    sm.add(axis);
+                    sketch.add(axis);
 
                     var sym1 = module.SymmetryConstraint(id: "sym1", first: lineA, second: lineB, symmetry_line: axis);
-                    sm.add(sym1);
+                    sketch.add(sym1);
                 }
 
                 var cache = new EntityCache();
-                SwTo.Add(sm, fix, cache);
+                SwTo.Add(sketch, fixture, cache);
 
                 // Passes if any relation in the sketch reports type 11.
-                Assert.That(GetRelationTypes(fix), Does.Contain(11), "Should create a symmetric relation (type 11)");
+                Assert.That(GetRelationTypes(fixture), Does.Contain(11), "Should create a symmetric relation (type 11)");
             }
         }
     }

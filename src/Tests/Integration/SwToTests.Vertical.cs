@@ -37,13 +37,13 @@ namespace Fennetec.Addin.SW.Tests.Integration {
                 SwTo.Add(sketch, fixture, cache);
 
                 // Points are not sketch segments, so the single line is expected at index 0.
-                var line_sw = ((fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch)
+                var swLine = ((fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch)
                     .GetSketchSegments() as object[])[0] as SketchLine;
 
-                var p1_sw = line_sw.GetStartPoint2() as SketchPoint;
-                var p2_sw = line_sw.GetEndPoint2() as SketchPoint;
+                var swStart = swLine.GetStartPoint2() as SketchPoint;
+                var swEnd = swLine.GetEndPoint2() as SketchPoint;
                 // The 1e-6 tolerance absorbs floating-point error in the converted coordinates.
-                Assert.That(p2_sw.X, Is.EqualTo(p1_sw.X).Within(1e-6), 
+                Assert.That(swEnd.X, Is.EqualTo(swStart.X).Within(1e-6), 
                     "Line should be vertical (same X)");
             }
         }
