@@ -62,7 +62,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             // Top: a sketch Y becomes a negative world Z, so the quarter must span world Z.
             using var fixture = new SketchFixture(_swApp, Plane.Top);
             // Indexing takes the first group as returned, whether or not it holds curves.
-            var curve = Solve(
+            var group = Solve(
                 fixture,
                 d => d.Arc(
                     id: "arc1",
@@ -72,9 +72,9 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                     radius: 50.0),
                 "test-arc-top")[0];
 
-            Assert.That(curve.Curves.Count, Is.EqualTo(1), "Arc should render as a tessellated curve");
+            Assert.That(group.Curves.Count, Is.EqualTo(1), "Arc should render as a tessellated curve");
 
-            var points = curve.Curves[0].Points;
+            var points = group.Curves[0].Points;
 
             foreach (var point in points)
             {
@@ -83,7 +83,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                 TestContext.WriteLine($"({point.X:F4}, {point.Y:F4}, {point.Z:F4})");
             }
 
-            Assert.That(curve.Curves[0].IsClosed, Is.False, "An arc should draw open");
+            Assert.That(group.Curves[0].IsClosed, Is.False, "An arc should draw open");
 
             foreach (var point in points)
             {

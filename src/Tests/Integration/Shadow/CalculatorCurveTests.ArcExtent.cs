@@ -26,18 +26,18 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             // The using block disposes the fixture even when an assertion throws.
             using (var fixture = new SketchFixture(_swApp))
             {
-                var env = Solve(
+                var groups = Solve(
                     fixture,
-                    (dynamic createRef) => createRef.Arc(
+                    (dynamic design) => design.Arc(
                         id: "arc1",
-                        center: createRef.Point(id: "c1", x: 0.0, y: 0.0, z: 0.0),
-                        start: createRef.Point(id: "s1", x: 50.0, y: 0.0, z: 0.0),
-                        end: createRef.Point(id: "e1", x: 0.0, y: 50.0, z: 0.0),
+                        center: design.Point(id: "c1", x: 0.0, y: 0.0, z: 0.0),
+                        start: design.Point(id: "s1", x: 50.0, y: 0.0, z: 0.0),
+                        end: design.Point(id: "e1", x: 0.0, y: 50.0, z: 0.0),
                         radius: 50.0),
                     "test-arc-extent");
 
                 // A quarter of r=50 in the front plane: 50x50 at the far corner.
-                AssertDrawsQuarter(env, 50.0, 50.0);
+                AssertDrawsQuarter(groups, 50.0, 50.0);
             }
         }
 
@@ -52,20 +52,20 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             {
                 // The major axis points along +x, so the major radius 50 runs along x and the
                 // minor radius 25 along y.
-                var env = Solve(
+                var groups = Solve(
                     fixture,
-                    (dynamic createRef) => createRef.EllipticalArc(
+                    (dynamic design) => design.EllipticalArc(
                         id: "earc1",
-                        center: createRef.Point(id: "c1", x: 0.0, y: 0.0, z: 0.0),
-                        major_axis: createRef.Vector(x: 1.0, y: 0.0, z: 0.0),
+                        center: design.Point(id: "c1", x: 0.0, y: 0.0, z: 0.0),
+                        major_axis: design.Vector(x: 1.0, y: 0.0, z: 0.0),
                         major_radius: 50.0,
                         minor_radius: 25.0,
-                        start: createRef.Point(id: "s1", x: 50.0, y: 0.0, z: 0.0),
-                        end: createRef.Point(id: "e1", x: 0.0, y: 25.0, z: 0.0)),
+                        start: design.Point(id: "s1", x: 50.0, y: 0.0, z: 0.0),
+                        end: design.Point(id: "e1", x: 0.0, y: 25.0, z: 0.0)),
                     "test-elliptical-arc");
 
                 // A quarter of a=50 b=25 in the front plane: 50x25.
-                AssertDrawsQuarter(env, 50.0, 25.0);
+                AssertDrawsQuarter(groups, 50.0, 25.0);
             }
         }
     }

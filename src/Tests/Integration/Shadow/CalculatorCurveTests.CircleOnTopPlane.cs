@@ -33,12 +33,12 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 
                 // Declared outside the GIL block so the Python action group outlives it; reading
                 // it later needs the GIL again.
-                dynamic curveObj;
-                using (var script = Py.GIL())
+                dynamic actionGroup;
+                using (Py.GIL())
                 using (var module = DesignModule.Acquire())
                 {
                     dynamic mod = module.Module;
-                    dynamic py = Py.Import("design.cad_action");
+                    dynamic cad = Py.Import("design.cad_action");
 
                     dynamic center = mod.Point(id: "c1", x: 0.0, y: 0.0, z: 0.0);
                     object circle = mod.Circle(id: "circ1", center: center, radius: 30.0);
@@ -47,10 +47,10 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 
                     // The single action goes into a one-element list, which is why the entity is
                     // later read back as actions[0].entity.
-                    dynamic guiResult = py.AddEntityAction(entity: circle, gui_actions: new PyList());
-                    var guiActions = new PyList();
-                    guiActions.Append((PyObject)guiResult);
-                    curveObj = py.ActionGroup(id: "test-circle-top", actions: guiActions);
+                    dynamic addAction = cad.AddEntityAction(entity: circle, gui_actions: new PyList());
+                    var actionList = new PyList();
+                    actionList.Append((PyObject)addAction);
+                    actionGroup = cad.ActionGroup(id: "test-circle-top", actions: actionList);
                 }
 
                 List<GeometryGroup> shadows;
@@ -62,12 +62,11 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 
                     using (var gil = Py.GIL())
                     {
-                        dynamic actions = curveObj.actions;
+                        dynamic actions = actionGroup.actions;
                         SwTo.Add(actions[0].entity, (SketchContext)sketchFixture, cache);
                     }
 
-                    var result = Calculator.CalculateGeometry(curveObj, (SketchContext)sketchFixture);
-                    shadows = result;
+                    shadows = Calculator.CalculateGeometry(actionGroup, (SketchContext)sketchFixture);
                 }
 
                 // An empty result list would throw here rather than fail an assertion.

@@ -25,7 +25,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             // The using block disposes the fixture even when an assertion throws part way through.
             using (var fixture = new SketchFixture(_swApp, Plane.Top))
             {
-                var group = Solve(fixture, c1 => c1.Circle(id: "circ1", center: c1.Point(id: "c1", x: 30.0, y: 40.0, z: 0.0), radius: 20.0), "test-circle-top")[0];
+                var group = Solve(fixture, d => d.Circle(id: "circ1", center: d.Point(id: "c1", x: 30.0, y: 40.0, z: 0.0), radius: 20.0), "test-circle-top")[0];
 
                 AssertTessellatedCircle(group, 20);
 
@@ -57,22 +57,22 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             using (var fixture = new SketchFixture(_swApp))
             {
                 fixture.SwitchToOffsetPlane(Plane.Top, UnitConverter.ToMeters(50));
-                var group = Solve(fixture, c1 => c1.Circle(id: "circ1", center: c1.Point(id: "c1", x: 30.0, y: 40.0, z: 0.0), radius: 20.0), "test-circle-offset")[0];
+                var group = Solve(fixture, d => d.Circle(id: "circ1", center: d.Point(id: "c1", x: 30.0, y: 40.0, z: 0.0), radius: 20.0), "test-circle-offset")[0];
 
                 AssertTessellatedCircle(group, 20);
 
                 var points = group.Curves[0].Points;
                 // ySum holds the mean world Y of all points and serves as the reference level for
                 // the 1e-6 coplanarity check, since the offset plane's Y is not hard-coded.
-                var ySum = points.Average(p => p.Y);
+                var yMean = points.Average(p => p.Y);
                 foreach (var p in points)
                 {
-                    Assert.That(p.Y, Is.EqualTo(ySum).Within(1e-6),
+                    Assert.That(p.Y, Is.EqualTo(yMean).Within(1e-6),
                         "Offset-plane circle must be coplanar (constant world Y), not spread across world Y as the raw sketch-local points would be");
                 }
                 // Math.Abs accepts the offset on either side of the origin, so only its magnitude
                 // of 50 is checked.
-                Assert.That(Math.Abs(ySum), Is.EqualTo(UnitConverter.ToMeters(50)).Within(1e-4),
+                Assert.That(Math.Abs(yMean), Is.EqualTo(UnitConverter.ToMeters(50)).Within(1e-4),
                     "Circle should sit at the plane's offset distance from the origin (proves the translation term is applied)");
 
                 var cx = (points.Max(p => p.X) + points.Min(p => p.X)) / 2.0;
@@ -90,19 +90,19 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             using (var fixture = new SketchFixture(_swApp))
             {
                 fixture.SwitchToOffsetPlane(Plane.Right, UnitConverter.ToMeters(50));
-                var group = Solve(fixture, c1 => c1.Circle(id: "circ1", center: c1.Point(id: "c1", x: 30.0, y: 40.0, z: 0.0), radius: 20.0), "test-circle-offset-right")[0];
+                var group = Solve(fixture, d => d.Circle(id: "circ1", center: d.Point(id: "c1", x: 30.0, y: 40.0, z: 0.0), radius: 20.0), "test-circle-offset-right")[0];
 
                 AssertTessellatedCircle(group, 20);
 
                 var points = group.Curves[0].Points;
                 // The mean world X is the reference here because a Right-plane offset moves the
                 // circle along X.
-                var xSum = points.Average(p => p.X);
+                var xMean = points.Average(p => p.X);
                 foreach (var p in points)
                 {
-                    Assert.That(p.X, Is.EqualTo(xSum).Within(1e-6), "Offset-Right circle must be coplanar (constant world X)");
+                    Assert.That(p.X, Is.EqualTo(xMean).Within(1e-6), "Offset-Right circle must be coplanar (constant world X)");
                 }
-                Assert.That(Math.Abs(xSum), Is.EqualTo(UnitConverter.ToMeters(50)).Within(1e-4),
+                Assert.That(Math.Abs(xMean), Is.EqualTo(UnitConverter.ToMeters(50)).Within(1e-4),
                     "Circle should sit at the plane's offset distance along world X (proves the X translation term is applied)");
 
                 // On the offset Right plane the centre is expected at world (±50, 40, -30): sketch

@@ -50,11 +50,11 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                 dynamic cadAction = Py.Import("design.cad_action");
                 object entity = buildEntity(module.Module);
                 SwTo.Add(entity, fixture, cache);
-                dynamic actions = cadAction.AddEntityAction(entity: entity,
+                dynamic addAction = cadAction.AddEntityAction(entity: entity,
                                                             gui_actions: new PyList());
                 var actionList = new PyList();
                 // Append takes a PyObject, so the dynamic result is cast first.
-                actionList.Append((PyObject)actions);
+                actionList.Append((PyObject)addAction);
                 actionGroup = cadAction.ActionGroup(id: id, actions: actionList);
             }
 

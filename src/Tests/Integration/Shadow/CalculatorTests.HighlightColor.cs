@@ -26,7 +26,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                 // forwardApplyCache set.
                 var cache = new EntityCache();
 
-                dynamic action;
+                dynamic actionGroup;
                 // Python objects are built only while the interpreter lock is held; the design
                 // module handle is released when this block ends.
                 using (Py.GIL())
@@ -36,9 +36,9 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                     dynamic cadAction = Py.Import("design.cad_action");
 
                     // A new axis, the action that creates an entity.
-                    dynamic axis = module.Point(id: "a1", x: 0.0, y: -50.0, z: 0.0);
+                    dynamic start = module.Point(id: "a1", x: 0.0, y: -50.0, z: 0.0);
                     dynamic end = module.Point(id: "a2", x: 0.0, y: 50.0, z: 0.0);
-                    dynamic newAxis = module.Line(id: "new-axis", start: axis, end: end);
+                    dynamic newAxis = module.Line(id: "new-axis", start: start, end: end);
 
                     var guiActions = new PyList();
                     // PyList.Append takes a PyObject, so the dynamic result is cast explicitly.
@@ -54,11 +54,11 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 
                     var actions = new PyList();
                     actions.Append((PyObject)addAction);
-                    action = cadAction.ActionGroup(id: "axis-group", actions: actions);
+                    actionGroup = cadAction.ActionGroup(id: "axis-group", actions: actions);
                 }
 
                 // ACT 
-                List<GeometryGroup> groups = SolveDiff(fixture, action, cache, forwardApplyCache: true);
+                List<GeometryGroup> groups = SolveDiff(fixture, actionGroup, cache, forwardApplyCache: true);
 
                 // ASSERT 
                 // The diff keeps the new axis as a geometry group, and the group

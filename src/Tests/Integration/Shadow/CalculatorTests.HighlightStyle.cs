@@ -23,27 +23,27 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             using (var fixture = new SketchFixture(_swApp))
             {
                 // The same cache passed to SwTo.Add is later handed to SolveDiff as the baseline.
-                var previousGeometry = new EntityCache();
+                var cache = new EntityCache();
 
                 // Declared outside the using blocks so the action group outlives the GIL and
                 // module scope.
-                dynamic result;
+                dynamic actionGroup;
                 using (Py.GIL())
                 using (var module = DesignModule.Acquire())
                 {
                     dynamic m = module.Module;
-                    dynamic actions = Py.Import("design.cad_action");
+                    dynamic cad = Py.Import("design.cad_action");
 
                     dynamic axisA = m.Point(id: "a1", x: 0.0, y: -50.0, z: 0.0);
                     dynamic axisB = m.Point(id: "a2", x: 0.0, y: 50.0, z: 0.0);
                     object axis = m.Line(id: "axis", start: axisA, end: axisB);
-                    SwTo.Add(axis, fixture, previousGeometry);
+                    SwTo.Add(axis, fixture, cache);
 
                     // Reading with a fresh cache returns the sketch's curves, and the loop keeps
                     // the last one as the axis curve.
-                    dynamic sent = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
+                    dynamic readSketch = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
                     dynamic axisCurve = null;
-                    foreach (var curve in sent.curves.values())
+                    foreach (var curve in readSketch.curves.values())
                     {
                         axisCurve = curve;
                     }
@@ -52,19 +52,18 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                     dynamic point2 = m.Point(id: "m2", x: 30.0, y: 40.0, z: 0.0);
                     dynamic mirrored = m.Line(id: "mirrored", start: point1, end: point2);
 
-                    PyList actionList = new PyList();
-                    actionList.Append((PyObject)actions.HighlightGuiAction(entity: mirrored));
-                    actionList.Append((PyObject)actions.HighlightGuiAction(
+                    PyList guiActions = new PyList();
+                    guiActions.Append((PyObject)cad.HighlightGuiAction(entity: mirrored));
+                    guiActions.Append((PyObject)cad.HighlightGuiAction(
                         entity: axisCurve,
-                        highlight_style: actions.HighlightStyle(color: actions.Colors.GREEN, transparency: 0.6)));
-                    dynamic addAction = actions.AddEntityAction(entity: mirrored, gui_actions: actionList);
-                    PyList py = new PyList();
-                    py.Append((PyObject)addAction);
-                    dynamic groupedAction = actions.ActionGroup(id: "symmetry-group", actions: py);
-                    result = groupedAction;
+                        highlight_style: cad.HighlightStyle(color: cad.Colors.GREEN, transparency: 0.6)));
+                    dynamic addAction = cad.AddEntityAction(entity: mirrored, gui_actions: guiActions);
+                    PyList actions = new PyList();
+                    actions.Append((PyObject)addAction);
+                    actionGroup = cad.ActionGroup(id: "symmetry-group", actions: actions);
                 }
 
-                List<GeometryGroup> groups = SolveDiff(fixture, result, previousGeometry);
+                List<GeometryGroup> groups = SolveDiff(fixture, actionGroup, cache);
 
                 // The axis is matched by both X values being zero. The mirrored line is matched by
                 // an X1 of 0.03, its x of 30 scaled by 1/1000. Single throws if no group or more

@@ -25,7 +25,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             using var fixture = new SketchFixture(_swApp);
             var cache = new EntityCache();
 
-            dynamic row;
+            dynamic actionGroup;
             // Python objects may only be used while the GIL is held; row is declared outside the
             // block so the group survives it.
             using (Py.GIL())
@@ -52,16 +52,16 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                 dynamic entityAction = cad.AddEntityAction(entity: hc1, gui_actions: guiActions);
                 var actions = new PyList();
                 actions.Append((PyObject)entityAction);
-                row = cad.ActionGroup(id: "test-group", actions: actions);
+                actionGroup = cad.ActionGroup(id: "test-group", actions: actions);
             }
 
             // There should be no GUI geometry on the sketch before we ever calculate
             var sketch = fixture.ActiveSketch as Sketch;
-            var lines = (sketch as ISketch)?.GetSketchSegments() as object[];
-            Assert.That(lines, Is.Not.Null);
-            Assert.That(lines.Length, Is.EqualTo(1), "Should have one line before calculation");
+            var segments = (sketch as ISketch)?.GetSketchSegments() as object[];
+            Assert.That(segments, Is.Not.Null);
+            Assert.That(segments.Length, Is.EqualTo(1), "Should have one line before calculation");
 
-            List<GeometryGroup> results = SolveDiff(fixture, row, cache);
+            List<GeometryGroup> results = SolveDiff(fixture, actionGroup, cache);
 
             // Only the constraint-changed line is drawn on canvas; the untouched line is dropped.
             var drawn = results.SelectMany(g => g.Lines).ToList();

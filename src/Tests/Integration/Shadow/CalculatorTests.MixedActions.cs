@@ -40,7 +40,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
         {
             // Disposing the fixture at the end of this block ends the sketch used by every step
             // below.
-            using (var f = new SketchFixture(_swApp))
+            using (var fixture = new SketchFixture(_swApp))
             {
                 // The cache maps Python entity ids to SolidWorks objects, which lets the segment
                 // for line2 be looked up after it was added.
@@ -61,20 +61,20 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 
                     // Adding line2 to the cache by id is what makes the lookup in the apply step
                     // succeed.
-                    SwTo.Add(line1, (SketchContext)f, cache);
+                    SwTo.Add(line1, (SketchContext)fixture, cache);
 
                     dynamic p3 = pyModule.Point(id: "p3", x: 0.0, y: 50.0, z: 0.0);
                     dynamic p4 = pyModule.Point(id: "p4", x: 80.0, y: 50.0, z: 0.0);
                     dynamic line2 = pyModule.Line(id: "line2", start: p3, end: p4);
 
-                    SwTo.Add(line2, (SketchContext)f, cache);
+                    SwTo.Add(line2, (SketchContext)fixture, cache);
 
                     dynamic cc = pyModule.Point(id: "cc", x: 50.0, y: 80.0, z: 0.0);
                     dynamic circ1 = pyModule.Circle(id: "circ1", center: cc, radius: 20.0);
 
                     // The circle brings the sketch to its three starting segments: two lines and
                     // one circle.
-                    SwTo.Add(circ1, (SketchContext)f, cache);
+                    SwTo.Add(circ1, (SketchContext)fixture, cache);
 
                     dynamic cadAction = Py.Import("design.cad_action");
 
@@ -107,7 +107,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                 }
 
                 // Capture initial segment count so we can verify rollback later.
-                var sketch = f.ActiveSketch as Sketch;
+                var sketch = fixture.ActiveSketch as Sketch;
                 // This count is taken before the Transaction starts, giving the baseline that the
                 // rollback check compares against.
                 Assert.That(((sketch?.GetSketchSegments()) as object[]).Length,
@@ -116,11 +116,11 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                 System.Collections.Generic.List<GeometryGroup> results;
 
                 // ── 2. Apply actions and verify modify/remove/create ────
-                using (var backup = new Transaction((SketchContext)f))
+                using (var transaction = new Transaction((SketchContext)fixture))
                 {
                     // Start runs before any edit so that every change below belongs to the
                     // transaction.
-                    backup.Start();
+                    transaction.Start();
 
                     // Apply all actions: modify, remove, create
                     using (Py.GIL())
@@ -128,24 +128,24 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                         dynamic listOfActions = actionGroup.actions;
                         // Index 0 holds the horizontal constraint's entity, which is added to the
                         // sketch.
-                        SwTo.Add(listOfActions[0].entity, (SketchContext)f, cache);
+                        SwTo.Add(listOfActions[0].entity, (SketchContext)fixture, cache);
 
                         var line2Sw = cache.GetSwEntity("line2") as SketchSegment;
                         Assert.That(line2Sw, Is.Not.Null, "line2 should be in cache");
                         // Clearing the selection first means only line2 is selected when the
                         // delete runs.
-                        f.Doc.ClearSelection2(true);
-                        ((SketchSegment)line2Sw).Select4(false, null);
+                        fixture.Doc.ClearSelection2(true);
+                        line2Sw.Select4(false, null);
                         // swDelete_Children also removes objects that depend on line2.
-                        f.Doc.Extension.DeleteSelection2((int)swDeleteSelectionOptions_e.swDelete_Children);
+                        fixture.Doc.Extension.DeleteSelection2((int)swDeleteSelectionOptions_e.swDelete_Children);
 
                         // Index 2 is the vertical line; the removal at index 1 was carried out
                         // directly above instead of through SwTo.
-                        SwTo.Add(listOfActions[2].entity, (SketchContext)f, cache);
+                        SwTo.Add(listOfActions[2].entity, (SketchContext)fixture, cache);
                     }
 
                     // ── 3. Run geometry calculation ─────────────────────
-                    results = Calculator.CalculateGeometry(actionGroup, (SketchContext)f);
+                    results = Calculator.CalculateGeometry(actionGroup, (SketchContext)fixture);
                 }
 
                 // ── 4. Verify results ───────────────────────────────

@@ -23,34 +23,34 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 
                 // Declared outside the GIL block so the group built there can reach SolveDiff
                 // after the lock and module are released.
-                dynamic swAction;
+                dynamic actionGroup;
                 using (Py.GIL())
                 using (var mod = DesignModule.Acquire())
                 {
                     dynamic m = mod.Module;
-                    dynamic py = Py.Import("design.cad_action");
+                    dynamic cad = Py.Import("design.cad_action");
 
                     // Both points have x = -30, so the line is vertical and 100 units long,
                     // running from y = -20 to y = 80.
-                    dynamic baseAction = m.Point(id: "np1", x: -30.0, y: -20.0, z: 0.0);
-                    dynamic newSketch = m.Point(id: "np2", x: -30.0, y: 80.0, z: 0.0);
-                    dynamic newLine = m.Line(id: "newline", start: baseAction, end: newSketch);
+                    dynamic start = m.Point(id: "np1", x: -30.0, y: -20.0, z: 0.0);
+                    dynamic end = m.Point(id: "np2", x: -30.0, y: 80.0, z: 0.0);
+                    dynamic newLine = m.Line(id: "newline", start: start, end: end);
                     var guiActions = new PyList();
                     // Cast to PyObject because PyList.Append takes a PyObject.
-                    guiActions.Append((PyObject)py.HighlightGuiAction(entity: newLine));
-                    dynamic withNewLine = py.AddEntityAction(entity: newLine, gui_actions: guiActions);
+                    guiActions.Append((PyObject)cad.HighlightGuiAction(entity: newLine));
+                    dynamic addAction = cad.AddEntityAction(entity: newLine, gui_actions: guiActions);
                     var actions = new PyList();
-                    actions.Append((PyObject)withNewLine);
-                    swAction = py.ActionGroup(id: "new-group", actions: actions);
+                    actions.Append((PyObject)addAction);
+                    actionGroup = cad.ActionGroup(id: "new-group", actions: actions);
                 }
 
-                List<GeometryGroup> updated = SolveDiff(fixture, swAction, cache);
+                List<GeometryGroup> groups = SolveDiff(fixture, actionGroup, cache);
 
-                var newLines = updated.SelectMany(g => g.Lines).ToList();
+                var newLines = groups.SelectMany(g => g.Lines).ToList();
                 Assert.That(newLines.Count, Is.EqualTo(1), "The new line should be drawn");
                 // With exactly one line in total, the first group holding any line is the group
                 // that carries it.
-                Assert.That(updated.First(g => g.Lines.Count > 0).ShouldHighlight, Is.True,
+                Assert.That(groups.First(g => g.Lines.Count > 0).ShouldHighlight, Is.True,
                     "A newly-added entity is drawn bright (primary)");
             }
         }

@@ -32,14 +32,12 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             using var transaction = new Core.Sketch.Transaction((Conversion.SketchContext)fixture);
             transaction.Start();
 
-            var rawGroup = fixture.ActiveSketch;
-
             dynamic rawData;
             using (global::Python.Runtime.Py.GIL())
             {
                 // The read gets its own new cache, so whatever it records stays out of the
                 // caller's cache.
-                rawData = Conversion.SwFrom.Read(rawGroup, (Conversion.SketchContext)fixture, new Conversion.EntityCache());
+                rawData = Conversion.SwFrom.Read(fixture.ActiveSketch, (Conversion.SketchContext)fixture, new Conversion.EntityCache());
 
                 Conversion.SwTo.Add(actionGroup.actions[0].entity, (Conversion.SketchContext)fixture, cache);
             }

@@ -377,12 +377,12 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                     ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                 for (int y = 0; y < h; y++)
                 {
-                    int dstRow = (h - 1 - y) * w * 4; // glReadPixels rows run bottom-up
-                    int srcRow = y * locked.Stride;
+                    int srcRow = (h - 1 - y) * w * 4; // glReadPixels rows run bottom-up
+                    int dstRow = y * locked.Stride;
                     for (int x = 0; x < w; x++)
                     {
-                        int si = dstRow + x * 4;
-                        int di = srcRow + x * 4;
+                        int si = srcRow + x * 4;
+                        int di = dstRow + x * 4;
                         // Bytes are read in red, green, blue, alpha order and written in blue,
                         // green, red, alpha order, the memory layout of Format32bppArgb.
                         Marshal.WriteByte(locked.Scan0, di, pixels[si + 2]);     // BGRA
