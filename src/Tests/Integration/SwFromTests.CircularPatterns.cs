@@ -99,7 +99,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             {
                 var circle = fixture.SketchMgr.CreateCircleByRadius(0.05, 0, 0, 0.01);
                 fixture.Doc.ClearSelection2(true);
-                ((ISketchSegment)circle).Select4(false, null);
+                circle.Select4(false, null);
 
                 // Two instances half a turn apart could also pass for a two-step straight line, so
                 // the check below also requires that no rectangular pattern is reported.
@@ -120,7 +120,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             {
                 var circle = fixture.SketchMgr.CreateCircleByRadius(0.05, 0, 0, 0.01);
                 fixture.Doc.ClearSelection2(true);
-                ((ISketchSegment)circle).Select4(false, null);
+                circle.Select4(false, null);
                 // 60° apart: the gaps are 60° and 300°, and the pattern spans the 60° one.
                 fixture.SketchMgr.CreateCircularSketchStepAndRepeat(0.05, Math.PI, 2, Math.PI / 3, true, "",
                     false, false, false);
@@ -139,7 +139,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             {
                 var circle = fixture.SketchMgr.CreateCircleByRadius(-0.05, 0, 0, 0.01);
                 fixture.Doc.ClearSelection2(true);
-                ((ISketchSegment)circle).Select4(false, null);
+                circle.Select4(false, null);
 
                 // 40° between instances.
                 double spacing = 0.6981317007977318;
@@ -166,13 +166,13 @@ namespace Fennetec.Addin.SW.Tests.Integration
             {
                 var circle = fixture.SketchMgr.CreateCircleByRadius(0.05, 0, 0, 0.01);
                 fixture.Doc.ClearSelection2(true);
-                ((ISketchSegment)circle).Select4(false, null);
+                circle.Select4(false, null);
 
                 double spacing = 2.030399696486737;
                 fixture.SketchMgr.CreateCircularSketchStepAndRepeat(0.07, 0, 4, spacing, true, "",
                     false, false, false);
 
-                string name = ((ISketchSegment)circle).GetName();
+                string name = circle.GetName();
                 fixture.SketchMgr.EditCircularSketchStepAndRepeat(0.07, 0, -4, spacing, true, "",
                     false, false, true, name + "_");
                 fixture.Doc.ClearSelection2(true);

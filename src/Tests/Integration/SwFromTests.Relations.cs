@@ -32,8 +32,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
             
             // Add equal constraint
             fixture.Doc.ClearSelection2(true);
-            ((SolidWorks.Interop.sldworks.ISketchSegment)line1).Select4(false, null);
-            ((SolidWorks.Interop.sldworks.ISketchSegment)line2).Select4(true, null);
+            line1.Select4(false, null);
+            line2.Select4(true, null);
             // The relation applies to whatever is selected, so line1 is selected with append false
             // to replace any earlier selection, and line2 is selected with append true to join it.
             fixture.Doc.SketchAddConstraints("sgSAMELENGTH");
@@ -73,8 +73,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
             
             // Add parallel constraint
             fixture.Doc.ClearSelection2(true);
-            ((SolidWorks.Interop.sldworks.ISketchSegment)line1).Select4(false, null);
-            ((SolidWorks.Interop.sldworks.ISketchSegment)line2).Select4(true, null);
+            line1.Select4(false, null);
+            line2.Select4(true, null);
             fixture.Doc.SketchAddConstraints("sgPARALLEL");
             fixture.Doc.ClearSelection2(true);
             
@@ -109,8 +109,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
             
             // Add tangent constraint
             fixture.Doc.ClearSelection2(true);
-            ((SolidWorks.Interop.sldworks.ISketchSegment)line).Select4(false, null);
-            ((SolidWorks.Interop.sldworks.ISketchSegment)arc).Select4(true, null);
+            line.Select4(false, null);
+            arc.Select4(true, null);
             // Where they meet at (0.05, 0), the line is horizontal but the arc's tangent is
             // vertical, so the tangent relation has to move the geometry.
             fixture.Doc.SketchAddConstraints("sgTANGENT");
@@ -144,8 +144,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
             
             // Add perpendicular constraint
             fixture.Doc.ClearSelection2(true);
-            ((SolidWorks.Interop.sldworks.ISketchSegment)line1).Select4(false, null);
-            ((SolidWorks.Interop.sldworks.ISketchSegment)line2).Select4(true, null);
+            line1.Select4(false, null);
+            line2.Select4(true, null);
             fixture.Doc.SketchAddConstraints("sgPERPENDICULAR");
             fixture.Doc.ClearSelection2(true);
             

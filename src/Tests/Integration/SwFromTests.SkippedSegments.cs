@@ -190,9 +190,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     0, 0, 0, 100, 100) as SketchText;
                 Assert.That(textFeature, Is.Not.Null, "SOLIDWORKS should insert the text");
                 // Bigger text, so the pattern copies have room to make.
-                var textFormat = (TextFormat)((SketchText)textFeature).GetTextFormat();
+                var textFormat = (TextFormat)textFeature.GetTextFormat();
                 textFormat.CharHeight = 0.010;
-                ((SketchText)textFeature).SetTextFormat(false, textFormat);
+                textFeature.SetTextFormat(false, textFormat);
 
                 var seed = GetTextSegments(fixture).FirstOrDefault();
                 Assert.That(seed, Is.Not.Null, "The text should be one of the sketch's segments");

@@ -25,13 +25,13 @@ namespace Fennetec.Addin.SW.Tests.Integration
             double[] pts1 = new double[] { 0, 0, 0,  0.02, 0.03, 0,  0.05, 0.02, 0 };
             double[] pts2 = new double[] { 0.05, 0.02, 0,  0.08, 0.04, 0,  0.10, 0.03, 0 };
 
-            var spline1 = (SketchSegment)fixture.SketchMgr.CreateSpline((object)pts1);
-            var spline2 = (SketchSegment)fixture.SketchMgr.CreateSpline((object)pts2);
+            var spline1 = fixture.SketchMgr.CreateSpline(pts1);
+            var spline2 = fixture.SketchMgr.CreateSpline(pts2);
 
             // Select and apply equal curvature constraint
             fixture.Doc.ClearSelection2(true);
-            ((ISketchSegment)spline1).Select4(false, null);
-            ((ISketchSegment)spline2).Select4(true, null);
+            spline1.Select4(false, null);
+            spline2.Select4(true, null);
             // The relation applies to the current selection: the first Select4 replaces it (append
             // false) and the second adds to it (append true).
             fixture.Doc.SketchAddConstraints("sgEQUALCURVATURE");
@@ -61,21 +61,21 @@ namespace Fennetec.Addin.SW.Tests.Integration
             double[] pts1 = new double[] { 0, 0, 0,  0.02, 0.03, 0,  0.05, 0.02, 0 };
             double[] pts2 = new double[] { 0.05, 0.02, 0,  0.08, 0.04, 0,  0.10, 0.03, 0 };
 
-            var spline1 = (SketchSegment)fixture.SketchMgr.CreateSpline((object)pts1);
-            var spline2 = (SketchSegment)fixture.SketchMgr.CreateSpline((object)pts2);
+            var spline1 = fixture.SketchMgr.CreateSpline(pts1);
+            var spline2 = fixture.SketchMgr.CreateSpline(pts2);
 
             // Apply equal curvature constraint first
             fixture.Doc.ClearSelection2(true);
-            ((ISketchSegment)spline1).Select4(false, null);
-            ((ISketchSegment)spline2).Select4(true, null);
+            spline1.Select4(false, null);
+            spline2.Select4(true, null);
             // A curvature relation is applied first, then G3 is added to the same pair.
             fixture.Doc.SketchAddConstraints("sgEQUALCURVATURE");
             fixture.Doc.ClearSelection2(true);
 
             // Now select same segments and apply G3
             fixture.Doc.ClearSelection2(true);
-            ((ISketchSegment)spline1).Select4(false, null);
-            ((ISketchSegment)spline2).Select4(true, null);
+            spline1.Select4(false, null);
+            spline2.Select4(true, null);
             // With both relations on one joint, the test expects a single SmoothConstraint
             // reported as G3, not a G2 and a G3 side by side.
             fixture.Doc.SketchAddConstraints("sgG3TOUCH");

@@ -71,7 +71,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
       
       // Select and add horizontal constraint
       fixture.Doc.ClearSelection2(true);
-      ((ISketchSegment)line).Select4(false, null);
+      line.Select4(false, null);
       // The relation applies to the current selection, which is just the line after the clear and
       // the replacing select.
       fixture.Doc.SketchAddConstraints("sgHORIZONTAL");
@@ -97,8 +97,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
       var point = fixture.SketchMgr.CreatePoint(0.05, 0, 0); // Midpoint roughly
       
       fixture.Doc.ClearSelection2(true);
-      ((ISketchPoint)point).Select4(false, null);
-      ((ISketchSegment)line).Select4(true, null);
+      point.Select4(false, null);
+      line.Select4(true, null);
       // The point is selected first and the line appended with true, so the relation ties these
       // two entities.
       fixture.Doc.SketchAddConstraints("sgATMIDDLE");
@@ -122,8 +122,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
       var point = fixture.SketchMgr.CreatePoint(0.05, 0, 0);
 
       fixture.Doc.ClearSelection2(true);
-      ((ISketchPoint)point).Select4(false, null);
-      ((ISketchSegment)line).Select4(true, null);
+      point.Select4(false, null);
+      line.Select4(true, null);
       // This uses the same point-then-line selection as the midpoint test, but adds a coincident
       // relation.
       fixture.Doc.SketchAddConstraints("sgCOINCIDENT");

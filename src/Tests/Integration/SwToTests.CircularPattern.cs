@@ -107,7 +107,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 // Convert the Python sketch into the SolidWorks sketch
                 SwTo.Add(sketch, sketchFixture, entityCache);
 
-                var activeSketch = sketchFixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch;
+                var activeSketch = sketchFixture.ActiveSketch;
                 var sketchSegments = activeSketch.GetSketchSegments() as object[];
                 Assert.That(sketchSegments, Is.Not.Null);
 

@@ -46,12 +46,12 @@ namespace Fennetec.Addin.SW.Tests.Integration
                         // and triple 1 clamp the curve so it starts at cp0 and ends at cp2, while
                         // cp1 pulls it toward y = 75 without passing through it.
                         var knots = new PyList();
-                        knots.Append((PyObject)new PyFloat(0.0));
-                        knots.Append((PyObject)new PyFloat(0.0));
-                        knots.Append((PyObject)new PyFloat(0.0));
-                        knots.Append((PyObject)new PyFloat(1.0));
-                        knots.Append((PyObject)new PyFloat(1.0));
-                        knots.Append((PyObject)new PyFloat(1.0));
+                        knots.Append(new PyFloat(0.0));
+                        knots.Append(new PyFloat(0.0));
+                        knots.Append(new PyFloat(0.0));
+                        knots.Append(new PyFloat(1.0));
+                        knots.Append(new PyFloat(1.0));
+                        knots.Append(new PyFloat(1.0));
 
                         // The curve is non-rational, so no weights are passed.
                         var nurbs = design.Module.NurbsCurve(id: "nurbs_inner", control_points: controlPoints, degree: 2, knots: knots, is_periodic: false, is_rational: false, weights: null);
@@ -65,7 +65,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 SwTo.Add(sketch, fixture, new EntityCache());
 
                 // Check if it successfully created the approximate curve (usually 1 spline segment)
-                var segments = (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
+                var segments = fixture.ActiveSketch.GetSketchSegments() as object[];
                 int splineCount = 0;
                 if (segments != null)
                 {

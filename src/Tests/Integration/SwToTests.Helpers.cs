@@ -60,17 +60,17 @@ namespace Fennetec.Addin.SW.Tests.Integration
         static SketchLine LineEndingAt(SketchFixture fixture, double x, double y)
         {
             // A null segment array becomes an empty loop, so the method returns null.
-            foreach (object item in ((ISketch) (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch)).GetSketchSegments() as object[] ?? new object[] {})
+            foreach (object item in fixture.ActiveSketch.GetSketchSegments() as object[] ?? new object[] {})
             {
                 SketchLine line = item as SketchLine;
                 if (line == null)
                     continue;
 
-                SketchPoint end = ((ISketchLine) line).GetEndPoint2() as SketchPoint;
+                SketchPoint end = line.GetEndPoint2() as SketchPoint;
                 // X and Y must each match within 1e-9, and Z is not compared; the first matching
                 // line is returned.
-                if (end != null && Math.Abs(((ISketchPoint) end).X - x) < 1e-9 &&
-                    Math.Abs(((ISketchPoint) end).Y - y) < 1e-9)
+                if (end != null && Math.Abs(end.X - x) < 1e-9 &&
+                    Math.Abs(end.Y - y) < 1e-9)
                     return line;
             }
             return null;
@@ -84,14 +84,14 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
             foreach (SketchRelation relation in fixture.GetDistinctRelations())
             {
-                int type = ((ISketchRelation) relation).GetRelationType();
+                int type = relation.GetRelationType();
                 // Only relations whose type code is 9 or 42 can join two points; all others are
                 // skipped.
                 if (type != 9 && type != 42)
                     continue;
 
                 HashSet<string> ids = new HashSet<string>();
-                foreach (object entity in ((ISketchRelation) relation).GetEntities() as object[] ?? new object[] {})
+                foreach (object entity in relation.GetEntities() as object[] ?? new object[] {})
                 {
                     SketchPoint point = entity as SketchPoint;
                     if (point != null)
@@ -109,7 +109,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
         static string PointId(SketchPoint point)
         {
             // The ID's first two elements are joined with a hyphen, so {3, 7} gives "3-7".
-            Array id = (Array) ((ISketchPoint) point).GetID();
+            Array id = (Array) point.GetID();
             return string.Format("{0}-{1}", id.GetValue(0), id.GetValue(1));
         }
 
@@ -119,10 +119,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
             foreach (SketchRelation relation in fixture.GetDistinctRelations())
             {
                 List<string> entities = new List<string>();
-                foreach (object entity in ((ISketchRelation) relation).GetEntities() as object[] ?? new object[] {})
+                foreach (object entity in relation.GetEntities() as object[] ?? new object[] {})
                     entities.Add(entity is SketchPoint ? "point " + PointId((SketchPoint) entity)
                                                       : entity?.GetType().Name ?? "null");
-                rows.Add(string.Format("type {0} [{1}]", ((ISketchRelation) relation).GetRelationType(),
+                rows.Add(string.Format("type {0} [{1}]", relation.GetRelationType(),
                     string.Join(", ", entities)));
             }
             // Returns "none" when there are no relations, so a failure message always has text

@@ -51,7 +51,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 SwTo.Add(designSketch, fixture, cache);
 
                 // Verify in SW: the line (first sketch segment) must have equal Y for start & end
-                var sketch = fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch;
+                var sketch = fixture.ActiveSketch;
                 // Only one segment is created, so index 0 should be line1.
                 var segments = sketch.GetSketchSegments() as object[];
                 var lineSw = segments[0] as SketchLine;

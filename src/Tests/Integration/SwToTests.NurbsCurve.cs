@@ -86,7 +86,7 @@ public partial class SwToTests
 
         // The cast yields null when there are no segments, which leaves the count at zero and
         // fails the assertion.
-        var segments = (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
+        var segments = fixture.ActiveSketch.GetSketchSegments() as object[];
         int splineCount = 0;
         if (segments != null)
         {

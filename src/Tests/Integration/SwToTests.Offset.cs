@@ -76,7 +76,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 var cache = new EntityCache();
                 SwTo.Add(sketch, fixture, cache);
 
-                var segs = ((ISketch)(fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch)).GetSketchSegments() as object[];
+                var segs = fixture.ActiveSketch.GetSketchSegments() as object[];
                 int lines = 0;
                 // If the sketch returns no segment array, the count stays 0 and the assertion
                 // below fails.
@@ -100,7 +100,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 int offsetRelCount = 0;
                 foreach (SketchRelation r in rels)
                 {
-                    if (((ISketchRelation)r).GetRelationType() == OffsetRelationType)
+                    if (r.GetRelationType() == OffsetRelationType)
                     {
                         offsetRelCount++;
                     }

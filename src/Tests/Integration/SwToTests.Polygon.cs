@@ -93,7 +93,7 @@ public partial class SwToTests
         SwTo.Add(designSketch, fixture, entityCache);
 
         // Assert - verify polygon was created (6 lines)
-        var sketch = (ISketch)(fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch);
+        var sketch = fixture.ActiveSketch;
         var segments = sketch.GetSketchSegments() as object[];
         int lineCount = 0;
 

@@ -69,7 +69,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
             // Exactly one segment is expected, so the centre point must not be counted among the
             // segments; a null array counts as zero.
-            var segments = (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
+            var segments = fixture.ActiveSketch.GetSketchSegments() as object[];
             Assert.That(segments?.Length ?? 0, Is.EqualTo(1), 
                 "Expected 1 segment (circle)");
         }

@@ -50,7 +50,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 var cache = new EntityCache();
                 SwTo.Add(designSketch, fixture, cache);
 
-                var sketch = fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch;
+                var sketch = fixture.ActiveSketch;
                 var segs = (sketch.GetSketchSegments() as object[]);
                 // A null array from GetSketchSegments counts as zero segments, so the assertion
                 // reports a count instead of throwing.

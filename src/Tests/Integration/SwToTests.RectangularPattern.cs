@@ -93,7 +93,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 SwTo.Add(sketch, fixture, cache);
 
                 // Count circles — should have 3 (parent + 2 pattern copies)
-                var segments = (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
+                var segments = fixture.ActiveSketch.GetSketchSegments() as object[];
                 int circleCount = 0;
                 int lineCount = 0;
                 // If no segments come back, both counts stay 0, so the circle assertion fails

@@ -25,7 +25,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
         private static HashSet<int> GetRelationTypes(SketchFixture fixture)
         {
             var types = new HashSet<int>();
-            var sketch = fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch;
+            var sketch = fixture.ActiveSketch;
             var segs = sketch?.GetSketchSegments() as object[];
             if (segs == null) return types;
             foreach (var s in segs)
@@ -172,7 +172,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
         /// </summary>
         private static int SketchLineCount(SketchFixture fixture)
         {
-            var sketch = fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch;
+            var sketch = fixture.ActiveSketch;
             var segs = sketch.GetSketchSegments() as object[] ?? new object[0];
             int count = 0;
             foreach (var s in segs)

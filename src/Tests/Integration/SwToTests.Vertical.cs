@@ -37,8 +37,7 @@ namespace Fennetec.Addin.SW.Tests.Integration {
                 SwTo.Add(sketch, fixture, cache);
 
                 // Points are not sketch segments, so the single line is expected at index 0.
-                var swLine = ((fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch)
-                    .GetSketchSegments() as object[])[0] as SketchLine;
+                var swLine = (fixture.ActiveSketch.GetSketchSegments() as object[])[0] as SketchLine;
 
                 var swStart = swLine.GetStartPoint2() as SketchPoint;
                 var swEnd = swLine.GetEndPoint2() as SketchPoint;

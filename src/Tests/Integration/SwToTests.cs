@@ -62,7 +62,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // Cache should contain the line entity
             Assert.That(cache.Count, Is.GreaterThanOrEqualTo(1), "Expected at least 1 entity in cache");
 
-            var sketchSegments = (fixture.ActiveSketch as SolidWorks.Interop.sldworks.Sketch).GetSketchSegments() as object[];
+            var sketchSegments = fixture.ActiveSketch.GetSketchSegments() as object[];
             // If the cast or the call gives null, ?? 0 turns it into a length of 0, so the
             // assertion fails with its message instead of throwing.
             Assert.That(sketchSegments?.Length ?? 0, Is.EqualTo(1), "Expected 1 segment");

@@ -15,8 +15,6 @@ using SolidWorks.Interop.sldworks;
 
 namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 {
-    using Sketch = SolidWorks.Interop.sldworks.Sketch;
-
     public partial class CalculatorTests
     {
         [Test]
@@ -56,8 +54,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             }
 
             // There should be no GUI geometry on the sketch before we ever calculate
-            var sketch = fixture.ActiveSketch as Sketch;
-            var segments = (sketch as ISketch)?.GetSketchSegments() as object[];
+            var segments = fixture.ActiveSketch.GetSketchSegments() as object[];
             Assert.That(segments, Is.Not.Null);
             Assert.That(segments.Length, Is.EqualTo(1), "Should have one line before calculation");
 

@@ -18,8 +18,6 @@ using System.Linq;
 
 namespace Fennetec.Addin.SW.Tests.Integration.Shadow
 {
-    using Sketch = SolidWorks.Interop.sldworks.Sketch;
-
     /// <summary>
     /// Verifies that the Python shadow engine correctly computes updated geometry
     /// after an ActionGroup modifies, removes and creates sketch entities.
@@ -107,7 +105,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
                 }
 
                 // Capture initial segment count so we can verify rollback later.
-                var sketch = fixture.ActiveSketch as Sketch;
+                var sketch = fixture.ActiveSketch;
                 // This count is taken before the Transaction starts, giving the baseline that the
                 // rollback check compares against.
                 Assert.That(((sketch?.GetSketchSegments()) as object[]).Length,
