@@ -411,12 +411,10 @@ public class FeasibilityTests
             Log.Info($"Multi-entity test - line2 solved: ({solved_2_x1:F6},{solved_2_y1:F6})-({solved_2_x2:F6},{solved_2_y2:F6})");
             
             // Check whether each line's end point has moved
-            var changed_1_end = Math.Abs(solved_1_x2 - init_1_x2) > 0.0001 || Math.Abs(solved_1_y2 - init_1_y2) > 0.0001;
-            var changed_2_end = Math.Abs(solved_2_x2 - init_2_x2) > 0.0001 || Math.Abs(solved_2_y2 - init_2_y2) > 0.0001;
+            var line1Changed = Math.Abs(solved_1_x2 - init_1_x2) > 0.0001 || Math.Abs(solved_1_y2 - init_1_y2) > 0.0001;
+            var line2Changed = Math.Abs(solved_2_x2 - init_2_x2) > 0.0001 || Math.Abs(solved_2_y2 - init_2_y2) > 0.0001;
             
             // At least one line should change geometry with equal-length constraint
-            var line1Changed = changed_1_end;
-            var line2Changed = changed_2_end;
             Assert.That(line1Changed || line2Changed, Is.True,
                 "At least one line should change geometry after equal length constraint");
             

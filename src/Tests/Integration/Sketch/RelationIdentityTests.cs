@@ -45,18 +45,18 @@ public class RelationIdentityTests
     [Test]
     public void HorizontalConstraint_RelationIdentity()
     {
-        using var sketch = new SketchFixture(_swApp);
+        using var fixture = new SketchFixture(_swApp);
         // The line runs from the origin to (0.1, 0.05), so it starts out slanted and the
         // horizontal constraint has something to change.
-        var seg = sketch.SketchMgr.CreateLine(0, 0, 0, 0.1, 0.05, 0) as ISketchSegment;
+        var seg = fixture.SketchMgr.CreateLine(0, 0, 0, 0.1, 0.05, 0) as ISketchSegment;
         // Select the line, then add a horizontal constraint
         seg!.Select4(false, null);
         // SketchAddConstraints acts on the current selection, so the Select4 call above must run
         // first; its false argument replaces any earlier selection instead of adding to it.
-        sketch.Doc.SketchAddConstraints("sgHORIZONTAL");
+        fixture.Doc.SketchAddConstraints("sgHORIZONTAL");
 
         Log.Info("=== HorizontalConstraint_RelationIdentity ===");
-        DumpAllRelations(sketch);
+        DumpAllRelations(fixture);
     }
 
     /// <summary>
@@ -65,13 +65,13 @@ public class RelationIdentityTests
     [Test]
     public void ConnectedLines_RelationIdentity()
     {
-        using var sketch = new SketchFixture(_swApp);
-        sketch.SketchMgr.CreateLine(0, 0, 0, 0.05, 0, 0);
+        using var fixture = new SketchFixture(_swApp);
+        fixture.SketchMgr.CreateLine(0, 0, 0, 0.05, 0, 0);
         // This line starts at (0.05, 0), the end of the first one, so the two share an endpoint
         // and any relations added automatically there show up in the dump.
-        sketch.SketchMgr.CreateLine(0.05, 0, 0, 0.1, 0.05, 0);
+        fixture.SketchMgr.CreateLine(0.05, 0, 0, 0.1, 0.05, 0);
         Log.Info("=== ConnectedLines_RelationIdentity ===");
-        DumpAllRelations(sketch);
+        DumpAllRelations(fixture);
     }
 
     /// <summary>
@@ -80,16 +80,16 @@ public class RelationIdentityTests
     [Test]
     public void OffsetConstraint_RelationIdentity()
     {
-        using var sketch = new SketchFixture(_swApp);
-        var seg = sketch.SketchMgr.CreateLine(0, 0, 0, 0.1, 0, 0) as ISketchSegment;
+        using var fixture = new SketchFixture(_swApp);
+        var seg = fixture.SketchMgr.CreateLine(0, 0, 0, 0.1, 0, 0) as ISketchSegment;
         // Select the line then apply offset
         seg!.Select4(false, null);
         // Offsets the line selected just above by 0.025; the relations this produces are what the
         // dump then reports.
-        sketch.SketchMgr.SketchOffset2(0.025, false, true, 0, 0, false);
+        fixture.SketchMgr.SketchOffset2(0.025, false, true, 0, 0, false);
 
         Log.Info("=== OffsetConstraint_RelationIdentity ===");
-        DumpAllRelations(sketch);
+        DumpAllRelations(fixture);
     }
 
     /// <summary>
@@ -99,18 +99,18 @@ public class RelationIdentityTests
     [Test]
     public void OffsetConstraint_SuppressRelation_NoneRemain()
     {
-        using var sketch = new SketchFixture(_swApp);
-        var seg = sketch.SketchMgr.CreateLine(0, 0, 0, 0.1, 0, 0) as ISketchSegment;
+        using var fixture = new SketchFixture(_swApp);
+        var seg = fixture.SketchMgr.CreateLine(0, 0, 0, 0.1, 0, 0) as ISketchSegment;
         seg!.Select4(false, null);
-        sketch.SketchMgr.SketchOffset2(0.025, false, true, 0, 0, false);
+        fixture.SketchMgr.SketchOffset2(0.025, false, true, 0, 0, false);
 
         Log.Info("=== OffsetConstraint_SuppressRelation ===");
 
         // Find all offset relations before suppression
-        var skArg = sketch.ActiveSketch as ISketch;
+        var activeSketch = fixture.ActiveSketch as ISketch;
         // Relations are gathered per segment, so a relation returned by more than one segment is
         // added once for each, which is why the count below is logged as raw.
-        var segments = skArg!.GetSketchSegments() as object[];
+        var segments = activeSketch!.GetSketchSegments() as object[];
         var offsetRelations = new List<SketchRelation>();
         foreach (var segObj in segments!)
         {
@@ -130,16 +130,16 @@ public class RelationIdentityTests
         // Suppress one
         if (offsetRelations.Count > 0)
         {
-            ((ISketchRelation)offsetRelations[0]).Suppressed = true;
-            Log.Info($"Suppressed offsetRelations[0], Suppressed={((ISketchRelation)offsetRelations[0]).Suppressed}");
+            offsetRelations[0].Suppressed = true;
+            Log.Info($"Suppressed offsetRelations[0], Suppressed={offsetRelations[0].Suppressed}");
         }
 
         // Verify suppressed set
-        var afterSuppressCount = new List<SketchRelation>();
+        var unsuppressed = new List<SketchRelation>();
         // Segments and relations are fetched again instead of reusing offsetRelations, so
         // Suppressed is read from each relation returned now rather than only from the one just
         // set.
-        foreach (var segObj in skArg.GetSketchSegments() as object[])
+        foreach (var segObj in activeSketch.GetSketchSegments() as object[])
         {
             if (!(segObj is ISketchSegment segment)) continue;
             var rels = segment.GetRelations() as object[];
@@ -151,25 +151,25 @@ public class RelationIdentityTests
                 if (rel.GetRelationType() == OffsetRelationType)
                 {
                     // Mimic dedup unsuppressed count logic
-                    if (!rel.Suppressed) afterSuppressCount.Add(r);
+                    if (!rel.Suppressed) unsuppressed.Add(r);
                 }
             }
         }
-        Log.Info($"offset relation raw count after suppressing one (excluding suppressed): {afterSuppressCount.Count}");
+        Log.Info($"offset relation raw count after suppressing one (excluding suppressed): {unsuppressed.Count}");
     }
 
     /// <summary>
     /// Dumps all relations found via both segment-level and point-level queries,
     /// comparing COM object references, persistent IDs, definition entities, etc.
     /// </summary>
-    private void DumpAllRelations(SketchFixture sketch)
+    private void DumpAllRelations(SketchFixture fixture)
     {
-        var doc = sketch.Doc;
+        var doc = fixture.Doc;
         var ext = doc.Extension;
-        var skArg = sketch.ActiveSketch as ISketch;
+        var activeSketch = fixture.ActiveSketch as ISketch;
 
         // Collect segment-level relations
-        var segments = skArg?.GetSketchSegments() as object[];
+        var segments = activeSketch?.GetSketchSegments() as object[];
         // With no segment array nothing is logged beyond this message, point-level relations
         // included.
         if (segments == null)
@@ -202,7 +202,7 @@ public class RelationIdentityTests
         }
 
         // Collect point-level relations
-        var points = skArg!.GetSketchPoints2() as object[];
+        var points = activeSketch!.GetSketchPoints2() as object[];
         var pointRelations = new List<(string fromLabel, SketchRelation rel)>();
         if (points != null)
         {
@@ -265,7 +265,7 @@ public class RelationIdentityTests
             {
                 var ri = allRelations[i].rel;
                 var rj = allRelations[j].rel;
-                if (((ISketchRelation)ri).GetRelationType() != ((ISketchRelation)rj).GetRelationType()) continue;
+                if (ri.GetRelationType() != rj.GetRelationType()) continue;
 
                 // Plain reference equality on the wrappers: true only when both queries handed
                 // back the same .NET object.

@@ -46,11 +46,11 @@ namespace Fennetec.Addin.SW.Tests.Integration.Sketch
                 sketch.add(mc);
                 dynamic ml = mod.Point(id: "ml", x: -24, y: 2, z: 0);
                 sketch.add(ml);
-                dynamic mrr = mod.Point(id: "mr", x: 24, y: 2, z: 0);
-                sketch.add(mrr);
+                dynamic mr = mod.Point(id: "mr", x: 24, y: 2, z: 0);
+                sketch.add(mr);
                 // The start and end points lie on the radius: the distance from (0,20) to (-24,2)
                 // is sqrt(24² + 18²) = 30.
-                sketch.add(mod.Arc(id: "smile", center: mc, start: ml, end: mrr, radius: 30));
+                sketch.add(mod.Arc(id: "smile", center: mc, start: ml, end: mr, radius: 30));
 
                 design = sketch;
             }
@@ -76,42 +76,42 @@ namespace Fennetec.Addin.SW.Tests.Integration.Sketch
 
             // Coordinates are in metres. Starting at (1,1), the first leg runs 0.1 along x and the
             // second 0.1 along y, then the hypotenuse returns to the start.
-            var lzx = (SketchLine)fx.SketchMgr.CreateLine(1.000000, 1.000000, 0, 1.100000, 1.000000, 0);
-            var lyz = (SketchLine)fx.SketchMgr.CreateLine(1.100000, 1.000000, 0, 1.100000, 1.100000, 0);
-            var lyx = (SketchLine)fx.SketchMgr.CreateLine(1.100000, 1.100000, 0, 1.000000, 1.000000, 0);
+            var bottom = (SketchLine)fx.SketchMgr.CreateLine(1.000000, 1.000000, 0, 1.100000, 1.000000, 0);
+            var side = (SketchLine)fx.SketchMgr.CreateLine(1.100000, 1.000000, 0, 1.100000, 1.100000, 0);
+            var hypotenuse = (SketchLine)fx.SketchMgr.CreateLine(1.100000, 1.100000, 0, 1.000000, 1.000000, 0);
 
             // Relations act on the current selection, so it is cleared first. Select4 with false
             // starts a new selection, and with true adds to it.
             doc.ClearSelection2(true);
 
 
-            ((SketchPoint)lzx.GetEndPoint2()).Select4(false, null);
-            ((SketchPoint)lyz.GetStartPoint2()).Select4(true, null);
+            ((SketchPoint)bottom.GetEndPoint2()).Select4(false, null);
+            ((SketchPoint)side.GetStartPoint2()).Select4(true, null);
             // Each corner joins the end of one line to the start of the next, which closes the
             // loop.
             doc.SketchAddConstraints("sgCOINCIDENT");
             doc.ClearSelection2(true);
 
 
-            ((SketchPoint)lyz.GetEndPoint2()).Select4(false, null);
-            ((SketchPoint)lyx.GetStartPoint2()).Select4(true, null);
+            ((SketchPoint)side.GetEndPoint2()).Select4(false, null);
+            ((SketchPoint)hypotenuse.GetStartPoint2()).Select4(true, null);
 
 
             doc.SketchAddConstraints("sgCOINCIDENT");
             doc.ClearSelection2(true);
 
-            ((SketchPoint)lyx.GetEndPoint2()).Select4(false, null);
-            ((SketchPoint)lzx.GetStartPoint2()).Select4(true, null);
+            ((SketchPoint)hypotenuse.GetEndPoint2()).Select4(false, null);
+            ((SketchPoint)bottom.GetStartPoint2()).Select4(true, null);
             doc.SketchAddConstraints("sgCOINCIDENT");
             doc.ClearSelection2(true);
 
-            ((SketchSegment)lyz).Select4(false, null);
+            ((SketchSegment)side).Select4(false, null);
             // Dimensions the vertical leg and then the horizontal one; the coordinates only place
             // the dimension text.
             doc.AddDimension2(0.120000, 0.050000, 0);
             doc.ClearSelection2(true);
 
-            ((SketchSegment)lzx).Select4(false, null);
+            ((SketchSegment)bottom).Select4(false, null);
             doc.AddDimension2(0.050000, -0.020000, 0);
             
             // The status is logged before and after the parallel relation so that the two states
@@ -119,8 +119,8 @@ namespace Fennetec.Addin.SW.Tests.Integration.Sketch
             Log.Info($"[Sketch Status] {sk.GetConstrainedStatus()}");
 
             doc.ClearSelection2(true);
-            ((SketchSegment)lzx).Select4(false, null);
-            ((SketchSegment)lyx).Select4(true, null);
+            ((SketchSegment)bottom).Select4(false, null);
+            ((SketchSegment)hypotenuse).Select4(true, null);
             doc.SketchAddConstraints("sgPARALLEL");
             Log.Info($"[Sketch Status] {sk.GetConstrainedStatus()}");
             return fx;
