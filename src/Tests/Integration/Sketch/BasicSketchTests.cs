@@ -39,13 +39,14 @@ namespace Fennetec.Addin.SW.Tests.Integration.Sketch
         [Test]
         public void CreatePart_Succeeds()
         {
-            // Preference 8 is read as a string and passed unchanged as the template path for the
-            // new document.
-            var templatePath = _swApp.GetUserPreferenceStringValue(8);
+            // The default part template preference is read as a string and passed unchanged as the
+            // template path for the new document.
+            var templatePath = _swApp.GetUserPreferenceStringValue(
+                (int)swUserPreferenceStringValue_e.swDefaultTemplatePart);
 
             // The as cast yields null instead of throwing when the result is not an IModelDoc2,
             // and the assertion below reports that case.
-            IModelDoc2 doc = _swApp.NewDocument(templatePath, 0, 0, 0) as IModelDoc2;
+            IModelDoc2 doc = _swApp.NewDocument(templatePath, (int)swDwgPaperSizes_e.swDwgPaperAsize, 0, 0) as IModelDoc2;
             Assert.That(doc, Is.Not.Null, "Should create new part document");
 
             try
