@@ -24,11 +24,11 @@ public class SketchPointTests
     [Test]
     public void SketchPoint_OnFrontPlane_HasCorrectSketchCoordinates()
     {
-        using var sketch = new SketchFixture(_swApp, Plane.Front);
+        using var fixture = new SketchFixture(_swApp, Plane.Front);
 
         // Coordinates passed to CreatePoint are sketch-local, so the sketch X, Y and Z asserts
         // below expect the same three numbers back within 0.0001.
-        var point = sketch.SketchMgr.CreatePoint(0.05, 0.03, 0.0);
+        var point = fixture.SketchMgr.CreatePoint(0.05, 0.03, 0.0);
         Assert.That(point, Is.Not.Null, "Should create point");
 
         var skPt = point as ISketchPoint;
@@ -36,7 +36,7 @@ public class SketchPointTests
         Assert.That(skPt.Y, Is.EqualTo(0.03).Within(0.0001), "Sketch Y");
         Assert.That(skPt.Z, Is.EqualTo(0.0).Within(0.0001), "Sketch Z");
 
-        var sk = sketch.ActiveSketch as ISketch;
+        var sk = fixture.ActiveSketch as ISketch;
         // On the front plane sketch and model axes line up, so (0.05, 0.03, 0) is expected to come
         // back unchanged.
         var modelCoords = GetModelCoordinates(skPt, sk!);
@@ -48,9 +48,9 @@ public class SketchPointTests
     [Test]
     public void SketchPoint_OnTopPlane_HasCorrectSketchCoordinates()
     {
-        using var sketch = new SketchFixture(_swApp, Plane.Top);
+        using var fixture = new SketchFixture(_swApp, Plane.Top);
 
-        var point = sketch.SketchMgr.CreatePoint(0.05, 0.03, 0.0);
+        var point = fixture.SketchMgr.CreatePoint(0.05, 0.03, 0.0);
         Assert.That(point, Is.Not.Null, "Should create point");
 
         var skPt = point as ISketchPoint;
@@ -60,7 +60,7 @@ public class SketchPointTests
 
         // Top plane: sketch X → model X, sketch Y → model -Z
         // Transform sketch point to model coords using inverse of ModelToSketchTransform
-        var sk = sketch.ActiveSketch as ISketch;
+        var sk = fixture.ActiveSketch as ISketch;
         // Traced: sketch (0.05, 0.03, 0) becomes model (0.05, 0, -0.03) under the mapping stated
         // above.
         var modelCoords = GetModelCoordinates(skPt, sk!);
@@ -72,9 +72,9 @@ public class SketchPointTests
     [Test]
     public void SketchPoint_OnRightPlane_HasCorrectSketchCoordinates()
     {
-        using var sketch = new SketchFixture(_swApp, Plane.Right);
+        using var fixture = new SketchFixture(_swApp, Plane.Right);
 
-        var point = sketch.SketchMgr.CreatePoint(0.05, 0.03, 0.0);
+        var point = fixture.SketchMgr.CreatePoint(0.05, 0.03, 0.0);
         Assert.That(point, Is.Not.Null, "Should create point");
 
         var skPt = point as ISketchPoint;
@@ -83,7 +83,7 @@ public class SketchPointTests
         Assert.That(skPt.Z, Is.EqualTo(0.0).Within(0.0001), "Sketch Z");
 
         // Right plane: sketch X → model -Z, sketch Y → model Y
-        var sk = sketch.ActiveSketch as ISketch;
+        var sk = fixture.ActiveSketch as ISketch;
         // Traced: sketch (0.05, 0.03, 0) becomes model (0, 0.03, -0.05).
         var modelCoords = GetModelCoordinates(skPt, sk!);
         Assert.That(modelCoords[0], Is.EqualTo(0.0).Within(0.0001), "Model X");
@@ -101,9 +101,9 @@ public class SketchPointTests
     {
         // ModelToSketchTransform maps model space into the sketch, so its inverse carries
         // sketch-local values out to model space.
-        var skToModel = sketch.ModelToSketchTransform.Inverse() as object;
+        var skToModel = sketch.ModelToSketchTransform.Inverse();
         var math = _swApp.GetMathUtility() as IMathUtility;
-        var skVec = (double[])new double[] { skPoint.X, skPoint.Y, skPoint.Z };
+        var skVec = new double[] { skPoint.X, skPoint.Y, skPoint.Z };
         // Wrapping the three doubles in an IMathPoint is what lets MultiplyTransform apply the
         // transform.
         var skPt = math!.CreatePoint(skVec) as IMathPoint;
