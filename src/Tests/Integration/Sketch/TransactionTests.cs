@@ -56,7 +56,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Sketch
         /// </summary>
         private static readonly swUserPreferenceToggle_e[] MutedPreferences =
         {
-            (swUserPreferenceToggle_e)10,
+            swUserPreferenceToggle_e.swInputDimValOnCreate,
             (swUserPreferenceToggle_e)77,
             (swUserPreferenceToggle_e)249,
             (swUserPreferenceToggle_e)95,
@@ -260,13 +260,13 @@ namespace Fennetec.Addin.SW.Tests.Integration.Sketch
                     seg3.Select4(false, null);
                     // The deletion acts on the current selection, which the two lines above set to
                     // seg3 alone.
-                    fixture.Doc.Extension.DeleteSelection2(2);
+                    fixture.Doc.Extension.DeleteSelection2((int)swDeleteSelectionOptions_e.swDelete_Children);
 
                     // Check: 2 lines
                     Assert.That(GetAllLines(fixture).Count, Is.EqualTo(2), "Should have 2 lines after deleting line 3");
                     // Check: 2 constraints
                     var relationTypes = fixture.GetDistinctRelations()
-                        .Select(r => (int)r.GetRelationType()).ToList();
+                        .Select(r => r.GetRelationType()).ToList();
                     // Relation types are compared as ints; Has.Some passes when at least one
                     // relation of that type exists, so other relations in the list do not fail it.
                     Assert.That(relationTypes, Has.Some.EqualTo((int)swConstraintType_e.swConstraintType_HORIZONTAL),
@@ -978,30 +978,30 @@ namespace Fennetec.Addin.SW.Tests.Integration.Sketch
 
             using (Py.GIL())
             {
-                dynamic models = Py.Import("design.design");
+                dynamic design = Py.Import("design.design");
 
                 // The same EntityCache instance is handed to SwFrom.Read and to AddEntity.
                 var cache = new EntityCache();
-                dynamic sketchArgs = SwFrom.Read(fixture.ActiveSketch, SketchContextRegistry.Get(token), cache);
+                dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, SketchContextRegistry.Get(token), cache);
 
                 // The line from (10, 10) to (40, 50) mm is the sketch's only line.
                 dynamic line = null;
                 // The loop keeps the last curve whose class is Line; the sketch holds one line,
                 // and if it held none, line would stay null and line.start would fail.
-                foreach (dynamic curve in sketchArgs.curves.values())
+                foreach (dynamic curve in designSketch.curves.values())
                 {
                     if ((string)curve.__class__.__name__ == "Line") line = curve;
                 }
 
                 // An aligned driving dimension of 80 mm between the line's own
                 // endpoints, with its text placed at (40, 20, 0).
-                dynamic dimension = models.LinearDimension(
+                dynamic dimension = design.LinearDimension(
                     first: line.start,
                     second: line.end,
-                    orientation: models.LinearOrientation.ALIGNED,
+                    orientation: design.LinearOrientation.ALIGNED,
                     value: 80.0,
                     is_driving: true,
-                    text_position: models.EphemeralPoint(x: 40, y: 20, z: 0));
+                    text_position: design.EphemeralPoint(x: 40, y: 20, z: 0));
                 // AddEntity is called with the same token that started the transaction above.
                 object result = SolidWorksAdapter.SketchIO.AddEntity(dimension, token, cache);
                 Assert.That(result, Is.Not.Null, "The driving dimension should be added");
