@@ -85,7 +85,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 {
                     fixture.SketchMgr.CreateLine(0, 0, 0, 0.05, 0.0004, 0);
                     fixture.SketchMgr.CreateLine(0.05, 0.0004, 0, 0.0502, 0.03, 0);
-                    var relations = ((SolidWorks.Interop.sldworks.Sketch)fixture.ActiveSketch).RelationManager;
+                    var relations = fixture.ActiveSketch.RelationManager;
                     int before = relations.GetRelationsCount(0);
 
                     Assert.That(IdleUntil(app, () => shown != null && shown.Count > 0), Is.True, "suggestions offered");

@@ -5,9 +5,6 @@
  * Python objects are built in one scope, and the read-back results are walked while holding the
  * Python lock.
  */
-using System.Drawing;
-using System.Windows.Threading;
-using System.Windows.Controls;
 using Fennetec.Addin.SW.Conversion;
 using NUnit.Framework;
 using Python.Runtime;
