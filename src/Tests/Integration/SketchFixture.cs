@@ -216,8 +216,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 var ids = new List<string>(entities.Length);
                 foreach (object entity in entities)
                 {
-                    object entityPin = ext.GetPersistReference3(entity);
-                    ids.Add(entityPin is byte[] b ? BitConverter.ToString(b) : "?");
+                    object entityRef = ext.GetPersistReference3(entity);
+                    ids.Add(entityRef is byte[] b ? BitConverter.ToString(b) : "?");
                 }
                 // Sorting makes the key independent of the order the entities come back in: entity
                 // ids A and B give "A,B" in either order, and entities without a persistent

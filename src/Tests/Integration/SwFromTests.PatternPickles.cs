@@ -62,7 +62,7 @@ public partial class SwFromTests
     }
 
     /// <summary>
-    /// Returns the first constraint whose Python class name equals patternType and requires one
+    /// Finds the first constraint whose Python class name equals patternType and requires one
     /// suppressed entry per instance. Every entry must be Python's False itself, and the sketch
     /// must then serialize.
     /// </summary>

@@ -121,7 +121,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
             using var fixture = new SketchFixture(_swApp);
             // Radii that round to distinct sketch values, so the fault can single out one copy.
-            var circle = (SolidWorks.Interop.sldworks.ISketchSegment)fixture.SketchMgr.CreateCircleByRadius(
+            var circle = fixture.SketchMgr.CreateCircleByRadius(
                 0, 0, 0, 0.020);
             // Each pass offsets the original circle, so it ends with two copies tied to the same
             // source.
@@ -150,7 +150,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // distance of 10 mm.
             double expectedDistance = Math.Abs(newestRadius - Fennetec.Addin.SW.Conversion.UnitConverter.ToMm(0.020));
 
-            using var __ = Py.GIL();
+            using var gil = Py.GIL();
             PyObject design = (PyObject)DesignModule.Design;
             using PyObject original = design.GetAttr("Circle");
             using PyModule scope = Py.CreateScope();

@@ -30,21 +30,20 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
         {
             using (var fixture = new SketchFixture(_swApp, Plane.Top))
             {
-                // The callback builds the spline in the given Python scope from controls that wrap
-                // points p0 to p3, and the returned groups are flattened into their curves.
-                var curves = Solve(fixture, scope =>
+                // The callback builds the spline with the given design module from controls that
+                // wrap points p0 to p3, and the returned groups are flattened into their curves.
+                var curves = Solve(fixture, design =>
                 {
-                    dynamic self = scope;
                     var controls = new PyList();
                     var coords = new[] { (0.0, 0.0), (20.0, 15.0), (40.0, -10.0), (60.0, 5.0) };
                     for (int i = 0; i < coords.Length; i++)
                     {
-                        dynamic point = self.Point(id: $"p{i}", x: coords[i].Item1, y: coords[i].Item2, z: 0.0);
+                        dynamic point = design.Point(id: $"p{i}", x: coords[i].Item1, y: coords[i].Item2, z: 0.0);
                         // The dynamic result is cast to PyObject, the type that PyList.Append
                         // takes.
-                        controls.Append((PyObject)self.SplineControl(point: point));
+                        controls.Append((PyObject)design.SplineControl(point: point));
                     }
-                    return self.FittedSpline(id: "spl1", controls: controls);
+                    return design.FittedSpline(id: "spl1", controls: controls);
                 }, "test-spline-top").SelectMany(g => g.Curves).ToList();
 
                 Assert.That(curves.Count, Is.EqualTo(1), "The spline should draw as one curve");
