@@ -176,7 +176,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var circle2 = fixture.SketchMgr.CreateCircle(0.01, 0, 0, 0.03, 0, 0);
             
             // Get the circle segments for constraint
-            var sketch = (SolidWorks.Interop.sldworks.ISketch)fixture.ActiveSketch;
+            var sketch = fixture.ActiveSketch;
             // The circles are selected through the segment array that the sketch returns, not
             // through the values from CreateCircle.
             var segments = sketch.GetSketchSegments() as object[];

@@ -241,7 +241,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 using (Py.GIL()) {
                     dynamic designSketchObj = null;
                     List<string> warnings = null;
-                    var splinesConverted = DesignStubs.WithFailingConstructor("SplineControl", () => {
+                    var controlCalls = DesignStubs.WithFailingConstructor("SplineControl", () => {
                         warnings = CaptureLog(LogLevel.Warn,
                             () => designSketchObj = SwFrom.Read(fixture.ActiveSketch,
                                 fixture, new EntityCache()));
@@ -253,7 +253,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     Assert.That(warnings.Any(line => line.StartsWith("WARN " + skipMessage) &&
                             line.Contains("SplineControl fails on purpose")), Is.True,
                         "The skip should log a WARN line naming the spline type and the error");
-                    Assert.That(splinesConverted, Is.EqualTo(4), "One spline stops at its raise; the other builds all 3 controls");
+                    Assert.That(controlCalls, Is.EqualTo(4), "One spline stops at its raise; the other builds all 3 controls");
                     Assert.That(GetCurveTypes(designSketchObj),
                         Is.EquivalentTo(new[] { "Line", "FittedSpline",
                             "Circle", "Circle", "Circle" }),

@@ -48,9 +48,9 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             // objects.
             using (Py.GIL())
             {
-                using (var c = DesignModule.Acquire())
+                using (var module = DesignModule.Acquire())
                 {
-                    dynamic design = c.Module;
+                    dynamic design = module.Module;
                     dynamic cad = Py.Import("design.cad_action");
                     dynamic icons = Py.Import("design.icons");
 
