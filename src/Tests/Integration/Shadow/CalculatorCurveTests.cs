@@ -22,7 +22,7 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
     public partial class CalculatorCurveTests
     {
         /// <summary>
-        /// Kept for the fixture's lifetime; the methods shown here do not read it.
+        /// Each test builds its SketchFixture from this application instance.
         /// </summary>
         private readonly ISldWorks _swApp;
 
