@@ -1,6 +1,0 @@
-namespace Fennetec.Addin.SW.Conversion
-{
-    public static partial class SwTo
-    {
-    }
-}
