@@ -5,12 +5,13 @@
  * argument.
  */
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Fennetec.Addin.SW.Conversion;
 
 public static partial class SwFrom
 {
-    [SwFrom(typeof(SketchRelation), 9)]
+    [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_COINCIDENT)]
     static object? ReadCoincidentConstraint(object swObj, SketchContext context, EntityCache cache)
     {
         (object[]? entities, string? id) info = GetRelationInfo((SketchRelation)swObj);

@@ -7,6 +7,7 @@
  * a constraint.
  */
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 using System;
 
 namespace Fennetec.Addin.SW.Conversion
@@ -47,7 +48,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// <summary>
         /// Reads a TangentConstraint: "TangentConstraint(first: Line|Arc, second: Line|Arc|Circle)"
         /// </summary>
-        [SwFrom(typeof(SketchRelation), 6)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_TANGENT)]
         private static object ReadTangentConstraint(object swObj, SketchContext context, EntityCache cache)
         {
             // SketchSegment admits any segment kind, so lines, arcs and circles all pass the type
@@ -59,7 +60,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// <summary>
         /// Reads a ParallelConstraint: "ParallelConstraint(first: Line, second: Line)"
         /// </summary>
-        [SwFrom(typeof(SketchRelation), 7)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_PARALLEL)]
         private static object ReadParallelConstraint(object swObj, SketchContext context, EntityCache cache)
         {
             // SketchLine restricts both members to lines. A relation involving an arc fails the
@@ -71,7 +72,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// <summary>
         /// Reads a ConcentricConstraint: "ConcentricConstraint(first: Arc|Circle, second: Arc|Circle)"
         /// </summary>
-        [SwFrom(typeof(SketchRelation), 10)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_CONCENTRIC)]
         private static object ReadConcentricConstraint(object swObj, SketchContext context, EntityCache cache)
         {
             // As with tangent, the SketchSegment check accepts any segment kind.
@@ -82,7 +83,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// <summary>
         /// Reads a PerpendicularConstraint: "PerpendicularConstraint(first: Line, second: Line)"
         /// </summary>
-        [SwFrom(typeof(SketchRelation), 8)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_PERPENDICULAR)]
         private static object ReadPerpendicularConstraint(object swObj, SketchContext context, EntityCache cache)
         {
             // Both members must be SketchLine, as for parallel.

@@ -101,7 +101,7 @@ namespace Fennetec.Addin.SW.Conversion
 			{
 				// When GetRotationDir returns -1, start and end are swapped before conversion. The
 				// kernel therefore receives the reverse order of what SolidWorks reports.
-				bool ccw = swObj.GetRotationDir() == -1;
+				bool ccw = swObj.GetRotationDir() == SwConstants.ROTATION_DIR_CW;
 				result = _design.EllipticalArc(
 					center: center,
 					major_axis: result,
@@ -219,9 +219,9 @@ namespace Fennetec.Addin.SW.Conversion
 		{
 			// The tolerance is 1e-6 per coordinate in SolidWorks units, so the match region is a
 			// small box rather than a sphere.
-			return System.Math.Abs(a.X - x) <= 1e-6
-				&& System.Math.Abs(a.Y - y) <= 1e-6
-				&& System.Math.Abs(a.Z - z) <= 1e-6;
+			return System.Math.Abs(a.X - x) <= SwConstants.COORD_EPSILON_M
+				&& System.Math.Abs(a.Y - y) <= SwConstants.COORD_EPSILON_M
+				&& System.Math.Abs(a.Z - z) <= SwConstants.COORD_EPSILON_M;
 		}
 
 		/// <summary>

@@ -26,8 +26,6 @@ namespace Fennetec.Addin.SW.Conversion
             bool isDriving,
             string id)
         {
-            const int linearDiameterDimensionType = 15;
-
             object[] ents = GetDimensionEntities(dispDim);
 
             // A missing or empty entity list ends the read with only a debug log, so callers must
@@ -90,7 +88,7 @@ namespace Fennetec.Addin.SW.Conversion
             }
 
             // Re-detect diametric based on actual geometry
-            if (dispDim.Diametric || dispDim.Type2 == linearDiameterDimensionType) {
+            if (dispDim.Diametric || dispDim.Type2 == (int)swconst.swDimensionType_e.swDimensionTypeDiametricLinear) {
                 // Types are read from the Python class names of the resolved design objects.
                 string type0 = design0.__class__.__name__;
                 string type1 = design1.__class__.__name__;

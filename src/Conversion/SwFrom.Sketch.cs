@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Fennetec.Addin.SW.Conversion {
 
@@ -51,7 +52,7 @@ namespace Fennetec.Addin.SW.Conversion {
         /// Registers this reader for IDisplayDimension and hands the shared ReadDimension the
         /// diameter core.
         /// </summary>
-        [SwFrom(typeof(IDisplayDimension), 6)]
+        [SwFrom(typeof(IDisplayDimension), (int)swDimensionType_e.swDiameterDimension)]
         private static object ReadDiameterDimension(object swObj, SketchContext context, EntityCache cache) {
             return ReadDimension(swObj, context, cache, ReadDiameterDimensionCore);
         }

@@ -138,10 +138,8 @@ namespace Fennetec.Addin.SW.Conversion
 
         private static void ReadOffsetConstraints(SketchContext context, IReadOnlyList<SketchRelation> relations, dynamic designSketch, EntityCache cache)
         {
-            const int offsetRelationType = 47;
-
             // Group offset copies by source sketch
-            var offsetGroups = GroupCopiesBySource(context, relations, offsetRelationType);
+            var offsetGroups = GroupCopiesBySource(context, relations, (int)swConstraintType_e.swConstraintType_SKETCHOFFSET);
 
             if (offsetGroups.Count == 0) return;
 

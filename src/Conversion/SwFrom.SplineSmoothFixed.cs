@@ -155,13 +155,13 @@ namespace Fennetec.Addin.SW.Conversion
         /// The relation type codes listed here route to this handler, which returns null, so no
         /// design object is produced for them.
         /// </summary>
-        [SwFrom(typeof(SketchRelation), 17)]
-        [SwFrom(typeof(SketchRelation), 1)]
-        [SwFrom(typeof(SketchRelation), 57)]
-        [SwFrom(typeof(SketchRelation), 47)]
-        [SwFrom(typeof(SketchRelation), 62)]
-        [SwFrom(typeof(SketchRelation), 80)]
-        [SwFrom(typeof(SketchRelation), 83)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_FIXED)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_DISTANCE)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_PATTERNED)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_SKETCHOFFSET)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_EQUALCURVATURE)]
+        [SwFrom(typeof(SketchRelation), SwConstants.CONSTRAINT_EQUALCURV3DALIGN)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_SMOOTH)]
         private static dynamic? SkipRelation(dynamic swObj, SketchContext context, EntityCache cache)
         {
             return null;

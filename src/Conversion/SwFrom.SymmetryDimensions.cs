@@ -170,7 +170,7 @@ namespace Fennetec.Addin.SW.Conversion
             if (dim == null) return null;
 
             double value = dim.SystemValue;
-            bool isDriven = dim.DrivenState == 2;
+            bool isDriven = dim.DrivenState == (int)SolidWorks.Interop.swconst.swDimensionDrivenState_e.swDimensionDriving;
             string name = dim.FullName;
             // The text position may be null; it is passed on unchanged to the core function.
             dynamic? position = ReadTextPosition(dispDim);
@@ -199,8 +199,8 @@ namespace Fennetec.Addin.SW.Conversion
         [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swLinearDimension)]
         [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swHorLinearDimension)]
         [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swVertLinearDimension)]
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), 14)]
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), 15)]
+        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swDimensionTypeRadialLinear)]
+        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swDimensionTypeDiametricLinear)]
         private static dynamic? ReadLinearDimension(object swObj, SketchContext context, EntityCache cache)
             => ReadDimension(swObj, context, cache, ReadLinearDimensionCore);
 

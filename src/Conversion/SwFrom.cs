@@ -10,6 +10,7 @@
 using System;
 using Fennetec.Addin.SW.Common;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Fennetec.Addin.SW.Conversion
 {
@@ -142,7 +143,7 @@ namespace Fennetec.Addin.SW.Conversion
 
             // The centre style (4) marks a construction line; a centerline is construction
             // geometry drawn without it (as CreateCenterLine leaves it).
-            bool isConstruction = style == 4;
+            bool isConstruction = style == (int)swLineStyles_e.swLineCENTER;
             // Centerline is only checked when the segment is not a construction line, so the two
             // flags are never both true.
             bool isCenterline = !isConstruction && sketchSegment.ConstructionGeometry;
@@ -225,7 +226,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// <param name="sketchArc">a SolidWorks SketchArc</param>
         private static bool IsArcClockwise(SketchArc sketchArc)
         {
-            return sketchArc.GetRotationDir() == -1;
+            return sketchArc.GetRotationDir() == SwConstants.ROTATION_DIR_CW;
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace Fennetec.Addin.SW.Conversion
 
             // Each entry is keyed by the source id and carries the source entity, its copies and
             // the ids of its members.
-            var patternGroups = GroupCopies(context, relations, 57);
+            var patternGroups = GroupCopies(context, relations, (int)SolidWorks.Interop.swconst.swConstraintType_e.swConstraintType_PATTERNED);
 
             if (patternGroups.Count == 0)
                 return;

@@ -250,7 +250,7 @@ namespace Fennetec.Addin.SW.Conversion
 
             // Sketch text is not yet supported — skip silently with an info note
             if (swObj is SolidWorks.Interop.sldworks.SketchSegment seg &&
-                ((SolidWorks.Interop.sldworks.ISketchSegment)seg).GetType() == 4)
+                ((SolidWorks.Interop.sldworks.ISketchSegment)seg).GetType() == (int)SolidWorks.Interop.swconst.swSketchSegments_e.swSketchTEXT)
             {
                 // A segment whose GetType returns 4 is treated as text and yields null instead of
                 // an exception.
