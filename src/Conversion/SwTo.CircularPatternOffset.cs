@@ -126,8 +126,8 @@ namespace Fennetec.Addin.SW.Conversion
                 }
 
                 Log.Debug($"Applying circular pattern: quantity={quantity}, totalAngle={totalAngle * 180 / Math.PI}°, " +
-                              $"spacing={spacing * 180 / Math.PI}°, center=({cx * 1000:F2}, {cy * 1000:F2})mm, " +
-                              $"radius={arcRadius * 1000:F2}mm, {parentCount} parents");
+                              $"spacing={spacing * 180 / Math.PI}°, center=({UnitConverter.ToMm(cx):F2}, {UnitConverter.ToMm(cy):F2})mm, " +
+                              $"radius={UnitConverter.ToMm(arcRadius):F2}mm, {parentCount} parents");
 
                 // Select parent entities for the pattern
                 if (!SelectParents(parents, context, cache))

@@ -49,7 +49,7 @@ namespace Fennetec.Addin.SW.Conversion
                     axes.minorX, axes.minorY, axes.minorZ,
                     start.x, start.y, start.z,
                     end.x, end.y, end.z,
-                    1);  // direction: counterclockwise
+                    SwConstants.ROTATION_DIR_CCW);
 
                 // A null result means SolidWorks did not create the geometry; returning before
                 // SetConstruction and caching keeps the cache free of entries for a segment that

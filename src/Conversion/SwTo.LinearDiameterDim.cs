@@ -54,7 +54,7 @@ namespace Fennetec.Addin.SW.Conversion
                 // Log the API limitation
                 Fennetec.Addin.SW.Log.Debug(
                     $"CreateLinearDiameterDimension: API limitation - creating LinearDimension " +
-                    $"with half value ({halfDistanceMeters * 1000.0}mm instead of {distanceInMeters * 1000.0}mm diameter)"
+                    $"with half value ({UnitConverter.ToMm(halfDistanceMeters)}mm instead of {UnitConverter.ToMm(distanceInMeters)}mm diameter)"
                 );
                 
                 // Create linear dimension with half the diameter value at text position

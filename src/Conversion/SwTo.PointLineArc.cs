@@ -10,6 +10,7 @@ using System;
 using Python.Runtime;
 using Fennetec.Addin.SW.Python;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Fennetec.Addin.SW.Conversion
 {
@@ -94,7 +95,7 @@ namespace Fennetec.Addin.SW.Conversion
                     if (isConstruction)
                     {
                         seg.ConstructionGeometry = true;
-                        seg.Style = 4; // swSketchCONSTRUCTION
+                        seg.Style = (int)swLineStyles_e.swLineCENTER;
                     }
                 }
 
@@ -139,7 +140,7 @@ namespace Fennetec.Addin.SW.Conversion
                     center.x, center.y, center.z,
                     start.x, start.y, start.z,
                     end.x, end.y, end.z,
-                    1
+                    SwConstants.ROTATION_DIR_CCW
                 );
 
                 // When creation fails, the construction setting, point binding and registration

@@ -41,8 +41,8 @@ namespace Fennetec.Addin.SW.Conversion
                 }
                 (double x, double y, double z) vertex = PointToMeters(pts[0]);
 
-                Log.Debug($"Creating polygon: {n} sides, center=({center.x*1000:F2}, {center.y*1000:F2})mm, " +
-                    $"vertex=({vertex.x*1000:F2}, {vertex.y*1000:F2})mm");
+                Log.Debug($"Creating polygon: {n} sides, center=({UnitConverter.ToMm(center.x):F2}, {UnitConverter.ToMm(center.y):F2})mm, " +
+                    $"vertex=({UnitConverter.ToMm(vertex.x):F2}, {UnitConverter.ToMm(vertex.y):F2})mm");
 
                 var result = context.SketchManager.CreatePolygon(
                     center.x, center.y, center.z,

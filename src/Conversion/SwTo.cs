@@ -95,7 +95,7 @@ namespace Fennetec.Addin.SW.Conversion
       static double ToMeters (dynamic mm)
       {
           // Scales by one thousandth, for example 25 mm becomes 0.025 m.
-          return (double) mm * 1.0e-3;
+          return (double) mm * UnitConverter.MmToMeters;
       }
 
       static (double x, double y, double z) PointToMeters (dynamic point)
