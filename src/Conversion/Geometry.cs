@@ -119,7 +119,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// </summary>
         public static (double X, double Y)? FindPatternCenterPoint(ISketch sketch, List<(double X, double Y)> points)
         {
-            const double tolerance = 0.1;
+            const double tolerance = SwConstants.PATTERN_POSITION_EPSILON_MM;
             if (sketch == null || points.Count == 0) return null;
             var raw = sketch.GetSketchPoints2() as object[];
             if (raw == null) return null;

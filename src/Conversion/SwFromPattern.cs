@@ -227,11 +227,11 @@ namespace Fennetec.Addin.SW.Conversion
             if (copies.Count >= 2)
             {
                 // The 0.1 tolerance applies to the mm positions built above.
-                if (Geometry.ArePointsCollinear(points, 0.1))
+                if (Geometry.ArePointsCollinear(points, SwConstants.PATTERN_POSITION_EPSILON_MM))
                     return PatternType.Linear;
 
                 var center = Geometry.FindCircleCenter(points);
-                if (center.HasValue && Geometry.ArePointsOnCircle(points, center.Value, 0.1))
+                if (center.HasValue && Geometry.ArePointsOnCircle(points, center.Value, SwConstants.PATTERN_POSITION_EPSILON_MM))
                     return PatternType.Circular;
             }
 
@@ -306,7 +306,7 @@ namespace Fennetec.Addin.SW.Conversion
 
             // Rejects a first copy that coincides with the seed, which would give a zero spacing
             // and a degenerate direction line.
-            if (distance < 0.001)
+            if (distance < SwConstants.PATTERN_MIN_SPACING_MM)
             {
                 Log.Debug($"Pattern spacing too small: {distance}mm");
                 return null;
@@ -419,7 +419,7 @@ namespace Fennetec.Addin.SW.Conversion
             var center = Geometry.FindCircleCenter(positions);
             // Returns null before the GIL block if no centre is found, so a null result never
             // leaves a centre Point in the sketch.
-            if ((!center.HasValue || !Geometry.ArePointsOnCircle(positions, center.Value, 0.1)) && sketch != null)
+            if ((!center.HasValue || !Geometry.ArePointsOnCircle(positions, center.Value, SwConstants.PATTERN_POSITION_EPSILON_MM)) && sketch != null)
             {
                 var sketchCenter = Geometry.FindPatternCenterPoint(sketch, positions);
                 if (sketchCenter.HasValue)
@@ -473,8 +473,7 @@ namespace Fennetec.Addin.SW.Conversion
             bool symmetric = true;
             for (int i = 0; i < angleDiffs.Count; i++)
             {
-                // 0.01 radian tolerance
-                if (Math.Abs(angleDiffs[i] - expectedSpacing) > 0.01)
+                if (Math.Abs(angleDiffs[i] - expectedSpacing) > SwConstants.PATTERN_ANGLE_EPSILON_RAD)
                 {
                     symmetric = false;
                     break;
@@ -533,7 +532,7 @@ namespace Fennetec.Addin.SW.Conversion
                     {
                         referenceGap = angleDiffs[i];
                     }
-                    else if (Math.Abs(angleDiffs[i] - referenceGap) > 0.01)
+                    else if (Math.Abs(angleDiffs[i] - referenceGap) > SwConstants.PATTERN_ANGLE_EPSILON_RAD)
                     {
                         totalAngleSymmetric = false;
                         break;
