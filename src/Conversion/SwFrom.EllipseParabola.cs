@@ -101,14 +101,14 @@ namespace Fennetec.Addin.SW.Conversion
 			{
 				// When GetRotationDir returns -1, start and end are swapped before conversion. The
 				// kernel therefore receives the reverse order of what SolidWorks reports.
-				bool ccw = swObj.GetRotationDir() == SwConstants.ROTATION_DIR_CW;
+				bool isClockwise = swObj.GetRotationDir() == SwConstants.ROTATION_DIR_CW;
 				result = _design.EllipticalArc(
 					center: center,
 					major_axis: result,
 					major_radius: majorRadius,
 					minor_radius: minorRadius,
-					start: SwRegistry.FromSw(ccw ? endPoint! : startPoint, context, cache),
-					end: SwRegistry.FromSw(ccw ? startPoint : endPoint!, context, cache),
+					start: SwRegistry.FromSw(isClockwise ? endPoint! : startPoint, context, cache),
+					end: SwRegistry.FromSw(isClockwise ? startPoint : endPoint!, context, cache),
 					id: id,
 					construction: isConstructionGeometry);
 			}

@@ -17,11 +17,11 @@ namespace Fennetec.Addin.SW.Conversion
         [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_HORIZONTAL)]
         private static dynamic? ReadHorizontalConstraint(object swObj, SketchContext context, EntityCache cache)
         {
-            (object[] info, string id) info = GetRelationInfo((SketchRelation)swObj);
+            (object[] entities, string id) info = GetRelationInfo((SketchRelation)swObj);
             // A null or empty entity list leaves nothing to constrain, so it returns before
             // indexing.
-            if (info.info == null || info.info.Length < 1) return null;
-            var first = info.info[0];
+            if (info.entities == null || info.entities.Length < 1) return null;
+            var first = info.entities[0];
 
             // A line takes precedence, so a line followed by a point still gives a line
             // constraint.
@@ -31,7 +31,7 @@ namespace Fennetec.Addin.SW.Conversion
                 if (targetDesignLine != null)
                     return _design.HorizontalConstraint(line: targetDesignLine, id: info.id);
             }
-            else if (info.info.Length >= 2 && first is SketchPoint p1 && info.info[1] is SketchPoint p2)
+            else if (info.entities.Length >= 2 && first is SketchPoint p1 && info.entities[1] is SketchPoint p2)
             {
                 // Both points must resolve, or the relation is skipped.
                 var d1 = GetCachedDesignObject(context, cache, p1);
@@ -53,9 +53,9 @@ namespace Fennetec.Addin.SW.Conversion
         [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_VERTICAL)]
         private static dynamic? ReadVerticalConstraint(object swObj, SketchContext context, EntityCache cache)
         {
-            (object[] info, string id) info = GetRelationInfo((SketchRelation)swObj);
-            if (info.info == null || info.info.Length < 1) return null;
-            var first = info.info[0];
+            (object[] entities, string id) info = GetRelationInfo((SketchRelation)swObj);
+            if (info.entities == null || info.entities.Length < 1) return null;
+            var first = info.entities[0];
 
             if (first is SketchLine line)
             {
@@ -63,7 +63,7 @@ namespace Fennetec.Addin.SW.Conversion
                 if (targetDesignLine != null)
                     return _design.VerticalConstraint(line: targetDesignLine, id: info.id);
             }
-            else if (info.info.Length >= 2 && first is SketchPoint p1 && info.info[1] is SketchPoint p2)
+            else if (info.entities.Length >= 2 && first is SketchPoint p1 && info.entities[1] is SketchPoint p2)
             {
                 var d1 = GetCachedDesignObject(context, cache, p1);
                 var d2 = GetCachedDesignObject(context, cache, p2);

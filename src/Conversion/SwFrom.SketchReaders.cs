@@ -148,8 +148,8 @@ namespace Fennetec.Addin.SW.Conversion
             int offsetIndex = 0;
             foreach (var kvp in offsetGroups)
             {
-                object sourceSketch = kvp.Value.Item1;
-                List<object> copiedSketches = kvp.Value.Item2;
+                object sourceSketch = kvp.Value.Source;
+                List<object> copiedSketches = kvp.Value.Copies;
 
                 if (copiedSketches.Count == 0) continue;
 

@@ -74,10 +74,10 @@ namespace Fennetec.Addin.SW.Conversion
         /// Keys each group by its first entity's ID and collects distinct second entities as
         /// copies. For example, relations (A,B), (A,C) and (A,B) give A → [B, C].
         /// </summary>
-        internal static Dictionary<string, (object Entity1, List<object> Copies, HashSet<string> CopyIds)> GroupCopiesBySource(
+        internal static Dictionary<string, (object Source, List<object> Copies, HashSet<string> CopyIds)> GroupCopiesBySource(
             SketchContext context, IReadOnlyList<SolidWorks.Interop.sldworks.SketchRelation> relations, int relationType)
         {
-            var result = new Dictionary<string, (object Entity1, List<object> Copies, HashSet<string> CopyIds)>();
+            var result = new Dictionary<string, (object Source, List<object> Copies, HashSet<string> CopyIds)>();
             foreach (var rel in relations)
             {
                 if (rel.GetRelationType() != relationType) continue;
@@ -161,7 +161,7 @@ namespace Fennetec.Addin.SW.Conversion
             Log.Debug($"Dimensions: found {dimCount}, converted {convertedCount}");
         }
 
-        private static (SolidWorks.Interop.sldworks.IDimension dim, double value, dynamic position, bool isDriven, string name)? GetDimensionInfo(
+        private static (SolidWorks.Interop.sldworks.IDimension dim, double value, dynamic position, bool isDriving, string name)? GetDimensionInfo(
             SolidWorks.Interop.sldworks.IDisplayDimension dispDim)
         {
             // A display dimension with no underlying IDimension returns null, and callers treat
@@ -170,12 +170,12 @@ namespace Fennetec.Addin.SW.Conversion
             if (dim == null) return null;
 
             double value = dim.SystemValue;
-            bool isDriven = dim.DrivenState == (int)SolidWorks.Interop.swconst.swDimensionDrivenState_e.swDimensionDriving;
+            bool isDriving = dim.DrivenState == (int)SolidWorks.Interop.swconst.swDimensionDrivenState_e.swDimensionDriving;
             string name = dim.FullName;
             // The text position may be null; it is passed on unchanged to the core function.
             dynamic? position = ReadTextPosition(dispDim);
 
-            return (dim, value, position, isDriven, name);
+            return (dim, value, position, isDriving, name);
         }
 
         private static dynamic? ReadDimension(
@@ -188,8 +188,8 @@ namespace Fennetec.Addin.SW.Conversion
 
             // The IDimension itself is discarded; core functions receive only the extracted values
             // and the display dimension.
-            var (_, value, position, isDriven, name) = info.Value;
-            return core(context, cache, dispDim, value, position, isDriven, name);
+            var (_, value, position, isDriving, name) = info.Value;
+            return core(context, cache, dispDim, value, position, isDriving, name);
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace Fennetec.Addin.SW.Conversion
                 if (sketch.GetConstrainedStatus() == (int)swConstrainedStatus_e.swFullyConstrained)
                     return output;   // nothing under‑constrained
                 // The preference is read once and reused as the comparison colour for every point.
-                int swBlue = context.App.GetUserPreferenceIntegerValue(UnderdefinedSketchColorPreference);
+                int underdefinedColor = context.App.GetUserPreferenceIntegerValue(UnderdefinedSketchColorPreference);
                 object[] raw = sketch.GetSketchPoints2() as object[];
                 if (raw == null) return output;
                 foreach (object item in raw)
@@ -47,7 +47,7 @@ namespace Fennetec.Addin.SW.Conversion
                     // A point whose Color read throws is skipped, so one bad point neither ends
                     // the loop nor reaches the outer catch.
                     try { col = sp.Color; } catch { continue; }
-                    if (col == swBlue)
+                    if (col == underdefinedColor)
                         output.Add(new Point(sp.X, sp.Y, sp.Z));
                 }
             }

@@ -31,13 +31,13 @@ namespace Fennetec.Addin.SW.Conversion
         /// Null means the converter is registered for the plain COM type; a value makes it one of
         /// several per type, chosen in FromSw by the object's relation or dimension type code.
         /// </summary>
-        private readonly int? tn;
-        public int? Discriminator => tn;
+        private readonly int? _discriminator;
+        public int? Discriminator => _discriminator;
 
         public SwFromAttribute(Type swType)
         {
             SwType = swType;
-            tn = null;
+            _discriminator = null;
         }
         /// <summary>
         /// Use this overload for SketchRelation and IDisplayDimension converters, since FromSw
@@ -46,7 +46,7 @@ namespace Fennetec.Addin.SW.Conversion
         public SwFromAttribute(Type swType, int discriminator)
         {
             SwType = swType;
-            tn = discriminator;
+            _discriminator = discriminator;
         }
     }
 
