@@ -61,8 +61,8 @@ namespace Fennetec.Addin.SW.Conversion
             // or less yields an empty list, and the same False object is appended once per
             // instance.
             var flags = new PyList();
-            using (var y = false.ToPython())
-                for (int i = 0; i < quantity; i++) flags.Append(y);
+            using (var pyFalse = false.ToPython())
+                for (int i = 0; i < quantity; i++) flags.Append(pyFalse);
             return flags;
         }
 
@@ -133,8 +133,8 @@ namespace Fennetec.Addin.SW.Conversion
 
                 // Fallback label used when type detection itself throws; it is replaced once the
                 // type is known.
-                var dimensionLabel = $"native sketch pattern with {CopiesText(copies.Count)}";
-                dynamic child = null;
+                var patternLabel = $"native sketch pattern with {CopiesText(copies.Count)}";
+                dynamic patternConstraint = null;
                 claimed.UnionWith(memberIds);
                 handledGroups.Add(memberIds);
 
@@ -144,7 +144,7 @@ namespace Fennetec.Addin.SW.Conversion
 
                     Log.Debug($"{copies.Count} copies detected as {patternType}");
 
-                    dimensionLabel =
+                    patternLabel =
                         $"native {patternType.ToString().ToLowerInvariant()} sketch pattern with {CopiesText(copies.Count)}";
 
                     if (patternType == PatternType.Circular)
@@ -152,29 +152,29 @@ namespace Fennetec.Addin.SW.Conversion
                         Log.Debug("Converting circular pattern...");
                         // The circular builder adds its centre Point to the sketch itself, before
                         // returning the constraint.
-                        child = ReadCircularPatternGroup(context, cache, source, copies, patternIndex, designSketch, sketch);
+                        patternConstraint = ReadCircularPatternGroup(context, cache, source, copies, patternIndex, designSketch, sketch);
                     }
                     else
                     {
                         Log.Debug("Converting linear pattern...");
                         // The linear builder adds nothing to the sketch; its direction line
                         // travels inside the pattern spec.
-                        child = ReadLinearPatternGroup(context, cache, source, copies, patternIndex);
+                        patternConstraint = ReadLinearPatternGroup(context, cache, source, copies, patternIndex);
                     }
 
                     // A group that could not be rebuilt is recorded as an omission instead of
                     // adding an empty pattern constraint.
-                    if (child == null)
+                    if (patternConstraint == null)
                     {
-                        var label = $"a {dimensionLabel}: it could not be rebuilt";
+                        var label = $"a {patternLabel}: it could not be rebuilt";
                         Log.Error($"Dropped {label}");
                         SwFrom.RecordOmission(designSketch, label);
                         continue;
                     }
 
-                    // Only reached with a non-null child, so the sketch never receives an empty
+                    // Only reached with a non-null constraint, so the sketch never receives an empty
                     // constraint.
-                    designSketch.add(child);
+                    designSketch.add(patternConstraint);
                     Log.Debug("Pattern constraint created successfully");
                     patternIndex++;
                 }
@@ -184,7 +184,7 @@ namespace Fennetec.Addin.SW.Conversion
                     // point behind. Because the index has not advanced, this id matches the point
                     // created for the failed group.
                     designSketch.remove(CircularCenterId(patternIndex));
-                    var label = $"a {dimensionLabel}: its rebuild threw";
+                    var label = $"a {patternLabel}: its rebuild threw";
                     Log.Error(ex, $"Dropped {label}");
                     SwFrom.RecordOmission(designSketch, label);
                     continue;
@@ -442,11 +442,11 @@ namespace Fennetec.Addin.SW.Conversion
             var firstAngle = Math.Atan2(dy, dx);
 
             var angles = new List<double>();
-            foreach (var (PositionX, PositionY) in positions)
+            foreach (var (positionX, positionY) in positions)
             {
-                var angleX = PositionX - centerX;
-                var angleY = PositionY - centerY;
-                var angle = Math.Atan2(angleY, angleX) - firstAngle;
+                var offsetX = positionX - centerX;
+                var offsetY = positionY - centerY;
+                var angle = Math.Atan2(offsetY, offsetX) - firstAngle;
                 // The C# remainder keeps the sign of the dividend, so adding 2π and taking the
                 // remainder again maps every angle into [0, 2π). Example: −π/2 becomes 3π/2.
                 angle = (angle % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI);
