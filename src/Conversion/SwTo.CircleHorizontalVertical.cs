@@ -33,12 +33,12 @@ namespace Fennetec.Addin.SW.Conversion
                 var c = PointToMeters(circle.center); 
                 
                 // 2. Hydrate Scalar: Extract radius and scale to meters
-                var radiusUnits = (double)ToMeters(circle.radius);
+                var radiusMeters = (double)ToMeters(circle.radius);
 
                 // 3. Grounding: Direct committed API invocation
                 var swCircle = context.SketchManager.CreateCircleByRadius(
                     c.Item1, c.Item2, c.Item3, 
-                    radiusUnits);
+                    radiusMeters);
 
                 // A null result means no circle was created, so the construction flag, point
                 // binding and cache registration are all skipped.

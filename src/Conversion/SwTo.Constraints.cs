@@ -67,9 +67,9 @@ namespace Fennetec.Addin.SW.Conversion
             context.Doc.ClearSelection2(true);
             bool anySelected = false;
 
-            foreach (dynamic py_par in parentsList)
+            foreach (dynamic parent in parentsList)
             {
-                string entityId = (string)py_par.id;
+                string entityId = (string)parent.id;
                 object swEntity = cache.GetSwEntity(entityId);
                 if (swEntity != null)
                 {
@@ -94,9 +94,9 @@ namespace Fennetec.Addin.SW.Conversion
         private static object ConstrainTwo(dynamic first, dynamic second, string constraintString, 
                                            SketchContext context, EntityCache cache)
         {
-            object fs = SwRegistry.ToSw(first, context, cache);
-            object ss = SwRegistry.ToSw(second, context, cache);
-            return SelectAndConstrain(new object[]{fs, ss}, constraintString, context);
+            object swFirst = SwRegistry.ToSw(first, context, cache);
+            object swSecond = SwRegistry.ToSw(second, context, cache);
+            return SelectAndConstrain(new object[]{swFirst, swSecond}, constraintString, context);
         }
 
         private static bool SelectAndConstrain(System.Object[] entities, 

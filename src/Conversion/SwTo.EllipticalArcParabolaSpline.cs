@@ -116,11 +116,11 @@ namespace Fennetec.Addin.SW.Conversion
                 // y = x² / (4f) through the chord ends puts the focus at (half chord)² / (4 ·
                 // distance of apex from chord midpoint) from the apex
                 double halfChordX = start.x - midX, halfChordY = start.y - midY;
-                double focaLength = (halfChordX * halfChordX + halfChordY * halfChordY) / (4 * distance);
+                double focalLength = (halfChordX * halfChordX + halfChordY * halfChordY) / (4 * distance);
                 // Example: apex (0,0), start (-2,1) and end (2,1) give midpoint (0,1), distance 1,
                 // unit direction (0,1), half chord 2, focal length 1 and focus (0,1).
-                double focusX = apex.x + dx * focaLength;
-                double focusY = apex.y + dy * focaLength;
+                double focusX = apex.x + dx * focalLength;
+                double focusY = apex.y + dy * focalLength;
                 // The focus takes the apex z, so it lies in the apex's plane whatever the z of the
                 // chord ends.
                 double focusZ = apex.z;

@@ -42,8 +42,8 @@ namespace Fennetec.Addin.SW.Conversion
             var second = SwRegistry.ToSw(c.second, ctx, cache);
             // The symmetry line is converted last and placed third in the array, after the two
             // entities being mirrored.
-            var datum = SwRegistry.ToSw(c.symmetry_line, ctx, cache);
-            return SelectAndConstrain(new object[] { first, second, datum }, SG_SYMMETRIC, ctx);
+            var symmetryLine = SwRegistry.ToSw(c.symmetry_line, ctx, cache);
+            return SelectAndConstrain(new object[] { first, second, symmetryLine }, SG_SYMMETRIC, ctx);
         }
     }
 }

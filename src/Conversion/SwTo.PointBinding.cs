@@ -77,16 +77,16 @@ namespace Fennetec.Addin.SW.Conversion
             if (designPoint == null) return;
 
             string id = (string)designPoint.id;
-            SketchPoint curve = curvePoint();
-            if (curve == null)
+            SketchPoint point = curvePoint();
+            if (point == null)
                 return;
 
             // The cache lookup by id is what detects a point shared across curves.
             SketchPoint existing = cache.GetSwEntity(id) as SketchPoint;
-            if (existing != null && existing != curve)
+            if (existing != null && existing != point)
             {
                 // Ensure the new point coincides with the existing shared point.
-                if (!SelectAndConstrain(new object[] { curve, existing }, SG_COINCIDENT, context))
+                if (!SelectAndConstrain(new object[] { point, existing }, SG_COINCIDENT, context))
                 {
                     Log.Info("BindPoint: could not tie new point to existing point " + id);
                 }

@@ -84,8 +84,8 @@ namespace Fennetec.Addin.SW.Conversion
                 // order.
                 int rows_first     = (int)((dynamic)first .quantity);
                 int cols_second    = (int)((dynamic)second.quantity);
-                double deltax_metres1  = (double)((dynamic)first .distance);
-                double deltax_metres2 = (double)((dynamic)second.distance);
+                double firstSpacingMm  = (double)((dynamic)first .distance);
+                double secondSpacingMm = (double)((dynamic)second.distance);
 
                 double angle_rad = DirectionAngle( first, 0.0 );
                 // The column angle is computed with the row angle plus a quarter turn as its
@@ -103,7 +103,7 @@ namespace Fennetec.Addin.SW.Conversion
                 int parentCount = (int)Builtins.len(parentsAttr);
 
                 Log.Debug($"Applying pattern: {rows_first}x{cols_second}, " +
-                          $"spacing={deltax_metres1}x{deltax_metres2}mm, " +
+                          $"spacing={firstSpacingMm}x{secondSpacingMm}mm, " +
                           $"angle={angle_rad * 180.0 / Math.PI}°, {parentCount} parents");
 
                 // The parents must be selected first, because CreateLinearSketchStepAndRepeat
@@ -115,8 +115,8 @@ namespace Fennetec.Addin.SW.Conversion
                     return false;
                 }
 
-                double spacingU_M = ToMeters(deltax_metres1);
-                double spacingV_M  = ToMeters(deltax_metres2);
+                double spacingU_M = ToMeters(firstSpacingMm);
+                double spacingV_M  = ToMeters(secondSpacingMm);
 
                 bool ok = ((ISketchManager)context.SketchManager).CreateLinearSketchStepAndRepeat(
                     rows_first, cols_second,
