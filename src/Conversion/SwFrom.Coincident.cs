@@ -14,8 +14,7 @@ public static partial class SwFrom
     [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_COINCIDENT)]
     static object? ReadCoincidentConstraint(object swObj, SketchContext context, EntityCache cache)
     {
-        (object[]? entities, string? id) info = GetRelationInfo((SketchRelation)swObj);
-        object[]? entities = info.entities;
+        var (entities, id) = GetRelationInfo((SketchRelation)swObj);
         // Entities after the second are ignored.
         if (entities == null || entities.Length < 2) { return null; }
 
@@ -29,7 +28,7 @@ public static partial class SwFrom
             var p2 = GetCachedDesignObject(context, cache, pt2);
             if (p1 != null && p2 != null)
             {
-                return _design.CoincidentPointConstraint(first: p1, second: p2, id: info.id);
+                return _design.CoincidentPointConstraint(first: p1, second: p2, id: id);
             }
         }
 
@@ -40,7 +39,7 @@ public static partial class SwFrom
             var s = GetCachedDesignObject(context, cache, seg);
             if (p != null && s != null)
             {
-                return _design.CoincidentCurveConstraint(first: p, second: s, id: info.id);
+                return _design.CoincidentCurveConstraint(first: p, second: s, id: id);
             }
         }
 
@@ -52,7 +51,7 @@ public static partial class SwFrom
             var s = GetCachedDesignObject(context, cache, seg2);
             if (p != null && s != null)
             {
-                return _design.CoincidentCurveConstraint(first: p, second: s, id: info.id);
+                return _design.CoincidentCurveConstraint(first: p, second: s, id: id);
             }
         }
 

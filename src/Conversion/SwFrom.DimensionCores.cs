@@ -101,8 +101,8 @@ namespace Fennetec.Addin.SW.Conversion
                 return null;
 
             // Check design types
-            string type1 = (string)(designEntity1.__class__.__name__);
-            string type2 = (string)(designEntity2.__class__.__name__);
+            string type1 = designEntity1.__class__.__name__;
+            string type2 = designEntity2.__class__.__name__;
             // For example, Circle with Arc passes, while Line with Circle is logged and rejected.
             if ((type1 != "Circle" && type1 != "Arc") ||
                 (type2 != "Circle" && type2 != "Arc"))

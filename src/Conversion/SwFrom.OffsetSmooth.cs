@@ -176,7 +176,7 @@ public static partial class SwFrom
         Dictionary<string, (object spline1, object spline2, bool isG3)> pairs = new Dictionary<string, (object, object, bool)>();
         foreach (SketchRelation relation in relations)
         {
-            int relType = (int)relation.GetRelationType();
+            int relType = relation.GetRelationType();
             if (relType != EqualCurvatureRelationType
                 && relType != SmoothRelationType) continue;
 

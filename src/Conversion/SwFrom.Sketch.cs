@@ -27,7 +27,7 @@ namespace Fennetec.Addin.SW.Conversion {
             // A failed append is logged and swallowed, so writing a note can never abort the
             // conversion.
             try {
-                ((dynamic)designSketch).read_omissions.append((string)what);
+                ((dynamic)designSketch).read_omissions.append(what);
             } catch (Exception ex) {
                 Log.Error(ex, "Could not note an omission on the sketch: " + what);
             }

@@ -59,7 +59,7 @@ namespace Fennetec.Addin.SW.Conversion
 
             // Final fallback: Try via ID string
             string id = GetId(context.Doc, swEntity);
-            return id != null ? cache.GetDesignObject((string)id) : null;
+            return id != null ? cache.GetDesignObject(id) : null;
         }
 
         internal static List<SolidWorks.Interop.sldworks.SketchRelation> SketchRelations(object sketch)
