@@ -99,7 +99,7 @@ namespace Fennetec.Addin.SW.Conversion
             return SelectAndConstrain(new object[]{swFirst, swSecond}, constraintString, context);
         }
 
-        private static bool SelectAndConstrain(System.Object[] entities, 
+        private static bool SelectAndConstrain(object[] entities, 
                                                 string constraintString, SketchContext context)
         {
             if (entities == null || entities.Length == 0) return false;

@@ -82,7 +82,7 @@ namespace Fennetec.Addin.SW.Conversion
                 (double, double, double) positionMeters = PointToMeters2D((object)dimension.text_position);
                 // The linear value goes through ToMeters, unlike the angular value, which is only
                 // cast.
-                double valueMeters = (double)ToMeters(dimension.value);
+                double valueMeters = ToMeters(dimension.value);
                 bool isDriving = (bool)dimension.is_driving;
 
                 return ApplyDimension(

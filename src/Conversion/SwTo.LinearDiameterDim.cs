@@ -34,7 +34,7 @@ namespace Fennetec.Addin.SW.Conversion
             // Every read of the dynamic dimension's attributes touches a Python object, so the
             // whole body holds the GIL; the using block releases it on every return, including the
             // early null return.
-            using (global::Python.Runtime.Py.GIL())
+            using (Py.GIL())
             {
                 // Convert first and second entities to SolidWorks points
                 object startPoint = SwRegistry.ToSw(dimension.first, context, cache);
@@ -46,7 +46,7 @@ namespace Fennetec.Addin.SW.Conversion
                     return null;
                 
                 // Calculate half distance
-                var distanceInMeters = (double)SwTo.ToMeters(dimension.value);
+                var distanceInMeters = (double)ToMeters(dimension.value);
                 // For example, a value that converts to 0.02 m (a 20 mm diameter) gives 0.01 m,
                 // logged as 10mm instead of 20mm.
                 var halfDistanceMeters = distanceInMeters / 2.0;

@@ -93,9 +93,9 @@ public static partial class SwTo
 			double[] pointData = new double[points.Length * 3];
 			for (int i = 0; i < points.Length; i++)
 			{
-				pointData[i * 3] = (double)UnitConverter.ToMeters(points[i].Item1);
-				pointData[i * 3 + 1] = (double)UnitConverter.ToMeters(points[i].Item2);
-				pointData[i * 3 + 2] = (double)UnitConverter.ToMeters(points[i].Item3);
+				pointData[i * 3] = UnitConverter.ToMeters(points[i].Item1);
+				pointData[i * 3 + 1] = UnitConverter.ToMeters(points[i].Item2);
+				pointData[i * 3 + 2] = UnitConverter.ToMeters(points[i].Item3);
 			}
 			
 			// A null segment from the sketch manager is passed on as a null result.

@@ -23,11 +23,11 @@ namespace Fennetec.Addin.SW.Conversion
             {
                 // The center is bound outside the try, so an exception while reading the start or
                 // end point is swallowed and the center binding still stands.
-                BindPoint(() => ((ISketchEllipse)swEllipse).GetCenterPoint2() as SketchPoint, (object)designEllipse.center, context, cache);
+                BindPoint(() => swEllipse.GetCenterPoint2() as SketchPoint, (object)designEllipse.center, context, cache);
                 try
                 {
-                    BindPoint(() => ((ISketchEllipse)swEllipse).GetStartPoint2() as SketchPoint, (object)designEllipse.start, context, cache);
-                    BindPoint(() => ((ISketchEllipse)swEllipse).GetEndPoint2() as SketchPoint, (object)designEllipse.end, context, cache);
+                    BindPoint(() => swEllipse.GetStartPoint2() as SketchPoint, (object)designEllipse.start, context, cache);
+                    BindPoint(() => swEllipse.GetEndPoint2() as SketchPoint, (object)designEllipse.end, context, cache);
                 }
                 catch
                 {
@@ -43,7 +43,7 @@ namespace Fennetec.Addin.SW.Conversion
             using (Py.GIL())
             {
                 // Spline sketch points are matched to design controls by position.
-                var controlsObj = ((ISketchSpline)swSpline).GetPoints2() as object[];
+                var controlsObj = swSpline.GetPoints2() as object[];
                 if (controlsObj == null)
                     return;
 
@@ -57,7 +57,7 @@ namespace Fennetec.Addin.SW.Conversion
                     // A for-loop variable is one variable shared by all iterations, so the copy
                     // gives each lambda its own index.
                     int index = i;
-                    BindPoint(() => (((ISketchSpline)swSpline).GetPoints2() as object[])?[index] as SketchPoint,
+                    BindPoint(() => (swSpline.GetPoints2() as object[])?[index] as SketchPoint,
                         (object)controls[i].point, context, cache);
                 }
             }

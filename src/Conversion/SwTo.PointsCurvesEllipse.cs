@@ -101,10 +101,10 @@ namespace Fennetec.Addin.SW.Conversion
                 dynamic val = ellipse;
                 (double, double, double) center = PointToMeters(val.center);
                 (double, double, double, double, double, double) axes = EllipseAxes(center.Item1, center.Item2, center.Item3, ellipse);
-                SketchSegment segment = ((ISketchManager)context.SketchManager).CreateEllipse(center.Item1, center.Item2, center.Item3, axes.Item1, axes.Item2, axes.Item3, axes.Item4, axes.Item5, axes.Item6);
+                SketchSegment segment = context.SketchManager.CreateEllipse(center.Item1, center.Item2, center.Item3, axes.Item1, axes.Item2, axes.Item3, axes.Item4, axes.Item5, axes.Item6);
                 // When no segment is created, null is returned before any flag is set or point
                 // cached.
-                if ((object)segment == null)
+                if (segment == null)
                 {
                     return null;
                 }

@@ -29,12 +29,12 @@ namespace Fennetec.Addin.SW.Conversion
                     return null;
 
                 var args = new object?[] { entity };
-                var (swTextX, swTextY, swTextZ) = PointToMeters2D((object)dimension.text_position);
-                double distance = (double)SwTo.ToMeters(dimension.value);
+                var textPosition = PointToMeters2D((object)dimension.text_position);
+                double distance = ToMeters(dimension.value);
                 bool isDriving = (bool)dimension.is_driving;
 
                 // Created as radial: the default placement makes a diameter dimension on a circle.
-                return ApplyDimension(args, (swTextX, swTextY, swTextZ), distance, isDriving, context,
+                return ApplyDimension(args, textPosition, distance, isDriving, context,
                     (p, ctx) => ctx.Doc.AddRadialDimension2(p.Item1, p.Item2, p.Item3) as DisplayDimension, null);
             }
         }
@@ -49,13 +49,13 @@ namespace Fennetec.Addin.SW.Conversion
                     return null;
 
                 var args = new object?[] { entity };
-                var (swTextX, swTextY, swTextZ) = PointToMeters2D((object)dimension.text_position);
-                double distance = (double)SwTo.ToMeters(dimension.value);
+                var textPosition = PointToMeters2D((object)dimension.text_position);
+                double distance = ToMeters(dimension.value);
                 bool isDriving = (bool)dimension.is_driving;
 
                 // This is the only converter that passes a callback; it makes the display
                 // dimension show as a diameter.
-                return ApplyDimension(args, (swTextX, swTextY, swTextZ), distance, isDriving, context, null, (DisplayDimension dim) =>
+                return ApplyDimension(args, textPosition, distance, isDriving, context, null, (DisplayDimension dim) =>
                 {
                     dim.Diametric = true;
                 });
@@ -75,11 +75,11 @@ namespace Fennetec.Addin.SW.Conversion
 
                 // The two entities are passed in model order, first then second.
                 var args = new object?[] { first, second };
-                var (swTextX, swTextY, swTextZ) = PointToMeters2D((object)dimension.text_position);
-                double distance = (double)SwTo.ToMeters(dimension.value);
+                var textPosition = PointToMeters2D((object)dimension.text_position);
+                double distance = ToMeters(dimension.value);
                 bool isDriving = (bool)dimension.is_driving;
 
-                return ApplyDimension(args, (swTextX, swTextY, swTextZ), distance, isDriving, context, null, null);
+                return ApplyDimension(args, textPosition, distance, isDriving, context, null, null);
             }
         }
 

@@ -57,7 +57,7 @@ namespace Fennetec.Addin.SW.Conversion
             if (segment is SketchSegment)
             {
                 ((ISketchSegment)segment).ConstructionGeometry =
-                    ((PyObject)(dynamic)entity).GetAttrBool("construction");
+                    ((PyObject)entity).GetAttrBool("construction");
             }
             else
             {

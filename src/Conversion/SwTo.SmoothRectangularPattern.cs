@@ -82,10 +82,10 @@ namespace Fennetec.Addin.SW.Conversion
                 // The first direction supplies the row count and spacing, and the second supplies
                 // the column count and spacing. They are passed to the step-and-repeat in that
                 // order.
-                int rows_first     = (int)((dynamic)first .quantity);
-                int cols_second    = (int)((dynamic)second.quantity);
-                double firstSpacingMm  = (double)((dynamic)first .distance);
-                double secondSpacingMm = (double)((dynamic)second.distance);
+                int rows_first     = (int)first.quantity;
+                int cols_second    = (int)second.quantity;
+                double firstSpacingMm  = (double)first.distance;
+                double secondSpacingMm = (double)second.distance;
 
                 double angle_rad = DirectionAngle( first, 0.0 );
                 // The column angle is computed with the row angle plus a quarter turn as its
@@ -118,7 +118,7 @@ namespace Fennetec.Addin.SW.Conversion
                 double spacingU_M = ToMeters(firstSpacingMm);
                 double spacingV_M  = ToMeters(secondSpacingMm);
 
-                bool ok = ((ISketchManager)context.SketchManager).CreateLinearSketchStepAndRepeat(
+                bool ok = context.SketchManager.CreateLinearSketchStepAndRepeat(
                     rows_first, cols_second,
                     spacingU_M, spacingV_M,
                     angle_rad,

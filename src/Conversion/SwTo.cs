@@ -100,9 +100,8 @@ namespace Fennetec.Addin.SW.Conversion
 
       static (double x, double y, double z) PointToMeters (dynamic point)
       {
-          dynamic p = point;
           // The point must expose x, y and z, and each is scaled separately.
-          return (ToMeters(p.x), ToMeters(p.y), ToMeters(p.z));
+          return (ToMeters(point.x), ToMeters(point.y), ToMeters(point.z));
       }
    }
 }
