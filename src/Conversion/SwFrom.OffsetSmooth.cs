@@ -13,8 +13,6 @@ using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using Python.Runtime;
-using PythonList = Python.Runtime.PyList;
-using PythonObject = Python.Runtime.PyObject;
 
 namespace Fennetec.Addin.SW.Conversion;
 
@@ -88,13 +86,13 @@ public static partial class SwFrom
         // Creating Python lists and calling into the design module requires holding the GIL.
         using (Py.GIL())
         {
-            var parents = new PythonList();
-            parents.Append((PythonObject)designSource);
+            var parents = new PyList();
+            parents.Append((PyObject)designSource);
 
-            var children = new PythonList();
+            var children = new PyList();
             foreach (var designChild in designChildren)
             {
-                children.Append((PythonObject)designChild);
+                children.Append((PyObject)designChild);
             }
 
             dynamic constraint = _design.OffsetConstraint(
