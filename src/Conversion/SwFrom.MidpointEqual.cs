@@ -59,9 +59,9 @@ namespace Fennetec.Addin.SW.Conversion
                     return _design.MidpointConstraint(first: dSeg, second: dPt, id: id);
             }
 
-                        // Reached for two points, two segments or a failed lookup in the reversed
-                        // case.
-                        return null;
+            // Reached for two points, two segments or a failed lookup in the reversed
+            // case.
+            return null;
         }
 
         /// <summary>

@@ -29,13 +29,13 @@ namespace Fennetec.Addin.SW.Conversion
             // including the id cast at the end, touches Python objects.
             using (Py.GIL())
             {
-                // 1. Convert center point coordinates to meters
+                // Convert the center point coordinates to meters
                 var c = PointToMeters(circle.center); 
                 
-                // 2. Hydrate Scalar: Extract radius and scale to meters
+                // Read the radius and scale it to meters
                 var radiusMeters = (double)ToMeters(circle.radius);
 
-                // 3. Grounding: Direct committed API invocation
+                // Create the circle in the sketch
                 var swCircle = context.SketchManager.CreateCircleByRadius(
                     c.Item1, c.Item2, c.Item3, 
                     radiusMeters);
@@ -54,7 +54,7 @@ namespace Fennetec.Addin.SW.Conversion
                     BindPoint((Func<SketchPoint>)(() => swArc.GetCenterPoint2() as SketchPoint), circle.center, context, cache);
                 }
 
-                // 4. Registry: Register entity in cache for subsequent link creation (e.g. Center Point entity bindings)
+                // Register the circle in the cache for later links to it (e.g. center point bindings)
                 string id = (string)circle.id;
                 cache.Register(swCircle, id, circle);
                 

@@ -15,7 +15,7 @@ using SolidWorks.Interop.sldworks;
 namespace Fennetec.Addin.SW.Conversion
 {
     /// <summary>
-    /// Linear and angular dimension converts for the <c>SwTo</c> partial.
+    /// Linear and angular dimension converters for the <c>SwTo</c> partial.
     /// </summary>
     public static partial class SwTo
     {
