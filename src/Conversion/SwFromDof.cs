@@ -13,10 +13,6 @@ using SolidWorks.Interop.swconst;
 
 namespace Fennetec.Addin.SW.Conversion
 {
-    public static partial class SwFrom
-    {
-    }
-
     public static class SwFromDof
     {
         private const int UnderdefinedSketchColorPreference = 116;
