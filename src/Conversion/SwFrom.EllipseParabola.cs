@@ -1,5 +1,5 @@
 /*
- * Converts SolidWorks sketch ellipses, elliptical arcs and parabolas into kernel curves built
+ * Converts SolidWorks sketch ellipses, elliptical arcs and parabolas into design curves built
  * through _design, then records each result in the EntityCache under its SolidWorks id. Every
  * defining point is converted through SwRegistry.FromSw with the same context and cache.
  * ReadEllipse measures both radii from the centre, builds a unit major-axis vector, and asks
@@ -15,17 +15,15 @@ using SolidWorks.Interop.swconst;
 namespace Fennetec.Addin.SW.Conversion
 {
 	/// <summary>
-	/// Handler for objects from SolidWorks to kernel adapter format to sketch kernel format.
+	/// Reads SolidWorks ellipses, elliptical arcs and parabolas into design curves.
 	/// </summary>
 	public static partial class SwFrom
 	{
-		#region kernel process per kernel dependency tree
-
 		#region create 2D elements
 		
 
 		/// <summary>
-		/// Convert a primitive <see cref="SolidWorks.Interop.sldworks.SketchEllipse"/> to a SketchKernel
+		/// Convert a primitive <see cref="SolidWorks.Interop.sldworks.SketchEllipse"/> to a design
 		/// ellipse or elliptical arc. The arc variant is emitted when SolidWorks
 		/// reports distinct start/end points for the segment.
 		/// </summary>
@@ -100,7 +98,7 @@ namespace Fennetec.Addin.SW.Conversion
 			if (startPoint != null)
 			{
 				// When GetRotationDir returns -1, start and end are swapped before conversion. The
-				// kernel therefore receives the reverse order of what SolidWorks reports.
+				// design model therefore receives the reverse order of what SolidWorks reports.
 				bool isClockwise = swObj.GetRotationDir() == SwConstants.ROTATION_DIR_CW;
 				result = _design.EllipticalArc(
 					center: center,
@@ -225,7 +223,7 @@ namespace Fennetec.Addin.SW.Conversion
 		}
 
 		/// <summary>
-		/// Convert a primitive <see cref="SolidWorks.Interop.sldworks.SketchParabola"/> to a SketchKernel
+		/// Convert a primitive <see cref="SolidWorks.Interop.sldworks.SketchParabola"/> to a design
 		/// conic curve.
 		/// </summary>
 		[SwFrom(typeof(SolidWorks.Interop.sldworks.SketchParabola))]
@@ -274,6 +272,5 @@ namespace Fennetec.Addin.SW.Conversion
 			return conic;
 		}
 		#endregion	// Create 2D elements
-		#endregion	// object method per kernel dependency tree
 	}
 }

@@ -15,8 +15,8 @@ using SolidWorks.Interop.swconst;
 namespace Fennetec.Addin.SW.Conversion
 {
     /// <summary>
-    ///     Handles all read operations from SolidWorks to EditorAPI
-    ///     Converts SolidWorks entities into EditorAPI entities; the handler methods
+    ///     Handles all read operations from SolidWorks to the design model
+    ///     Converts SolidWorks entities into design model entities; the handler methods
     ///     are marked with the SwFrom attribute and dispatched through the SwRegistry
     /// </summary>
     public static partial class SwFrom
@@ -24,7 +24,7 @@ namespace Fennetec.Addin.SW.Conversion
         private static int _sketchCounter = 0;
 
         /// <summary>
-        ///     Read a SolidWorks entity into EditorAPI using the sketch context registered for the token
+        ///     Read a SolidWorks entity into the design model using the sketch context registered for the token
         /// </summary>
         /// <param name="entity">the SolidWorks entity</param>
         /// <param name="sketchToken">the token of the registered sketch context</param>
@@ -41,7 +41,7 @@ namespace Fennetec.Addin.SW.Conversion
 
 
         /// <summary>
-        /// Transform SolidWorks entities into EditorAPI entities
+        /// Transform SolidWorks entities into design model entities
         /// </summary>
         /// <param name="entity">the SolidWorks entity</param>
         /// <param name="context">the current sketch context</param>
@@ -89,7 +89,7 @@ namespace Fennetec.Addin.SW.Conversion
         }
 
         /// <summary>
-        ///     Convert a SolidWorks SketchPoint into an EditorAPI point
+        ///     Convert a SolidWorks SketchPoint into a design point
         /// </summary>
         [SwFrom(typeof(SketchPoint))]
         private static object ReadPoint(object obj, SketchContext context, EntityCache cache)
@@ -109,7 +109,7 @@ namespace Fennetec.Addin.SW.Conversion
         }
 
         /// <summary>
-        ///     Convert a SolidWorks SketchLine into an EditorAPI line
+        ///     Convert a SolidWorks SketchLine into a design line
         /// </summary>
         [SwFrom(typeof(SketchLine))]
         private static object ReadLine(object obj, SketchContext context, EntityCache cache)
@@ -154,7 +154,7 @@ namespace Fennetec.Addin.SW.Conversion
         }
 
         /// <summary>
-        ///     Convert a SolidWorks SketchArc into an EditorAPI arc or circle
+        ///     Convert a SolidWorks SketchArc into a design arc or circle
         /// </summary>
         [SwFrom(typeof(SketchArc))]
         private static object ReadArc(object obj, SketchContext context, EntityCache cache)

@@ -13,7 +13,7 @@ using Python.Runtime;
 namespace Fennetec.Addin.SW.Conversion
 {
     /// <summary>
-    /// Static class responsible for converting LayoutEditor output into SolidWorks API objects.
+    /// Static class responsible for converting design objects into SolidWorks API objects.
     /// Uses SwToAttribute methodology for clean, modular entity creation.
     /// </summary>
     public static partial class SwTo

@@ -16,14 +16,14 @@ using Python.Runtime;
 namespace Fennetec.Addin.SW.Conversion
 {
     /// <summary>
-    /// pyDesignIntent → SolidWorks conversion
+    /// Design model → SolidWorks conversion
     /// </summary>
     public static partial class SwTo
     {
         #region Pattern Constraints
 
         /// <summary>
-        /// Creates a SolidWorks Circular Pattern from a di.CircularPatternConstraint.
+        /// Creates a SolidWorks Circular Pattern from a design CircularPatternConstraint.
         /// Handles both open arcs and full circles (360 degrees).
         ///
         /// The radius and start angle are taken from the SW geometry of the
@@ -226,7 +226,7 @@ namespace Fennetec.Addin.SW.Conversion
         #region Offset Constraints
 
         /// <summary>
-        /// Creates a SolidWorks Offset from a di.OffsetConstraint.
+        /// Creates a SolidWorks Offset from a design OffsetConstraint.
         /// Offset creates parallel copies of sketch entities at a specified distance.
         /// API: SketchManager.SketchOffset2
         /// </summary>
