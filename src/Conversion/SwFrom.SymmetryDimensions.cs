@@ -66,7 +66,7 @@ namespace Fennetec.Addin.SW.Conversion
         {
             // Returns an empty list when the object is not a Sketch, the relation manager is null,
             // or the result is not an object array; items that are not SketchRelation are dropped.
-            return ((sketch as SolidWorks.Interop.sldworks.Sketch)?.RelationManager?.GetRelations(0) as object[])
+            return ((sketch as SolidWorks.Interop.sldworks.Sketch)?.RelationManager?.GetRelations((int)SolidWorks.Interop.swconst.swSketchRelationFilterType_e.swAll) as object[])
                 ?.OfType<SolidWorks.Interop.sldworks.SketchRelation>().ToList() ?? new();
         }
 
