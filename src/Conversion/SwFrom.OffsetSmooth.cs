@@ -24,12 +24,12 @@ public static partial class SwFrom
     /// <summary>
     /// Relation type code handled as the G2 case; relations of this type give isG3 = false.
     /// </summary>
-    private const int EqualCurvatureRelationType = 62;
+    private const int EqualCurvatureRelationType = (int)swConstraintType_e.swConstraintType_EQUALCURVATURE;
     /// <summary>
     /// Relation type code handled as the G3 case; for the same spline pair it overrides a G2
     /// relation.
     /// </summary>
-    private const int SmoothRelationType = 83;
+    private const int SmoothRelationType = (int)swConstraintType_e.swConstraintType_SMOOTH;
 
     /// <summary>
     /// Read all offset curves sharing the same source and aggregate them into one OffsetConstraint.
