@@ -13,7 +13,7 @@ namespace Fennetec.Addin.SW.Conversion
 {
     /// <summary>
     /// Reads SolidWorks sketch entities and constraints and creates corresponding
-    /// fennetecCAD objects via the dynamic _design object.
+    /// design model objects via the dynamic _design object.
     /// </summary>
     public static partial class SwFrom
     {

@@ -138,7 +138,7 @@ namespace Fennetec.Addin.SW.Conversion
 
         private static void ReadOffsetConstraints(SketchContext context, IReadOnlyList<SketchRelation> relations, dynamic designSketch, EntityCache cache)
         {
-            // Group offset copies by source sketch
+            // Group offset copies by source curve
             var offsetGroups = GroupCopiesBySource(context, relations, (int)swConstraintType_e.swConstraintType_SKETCHOFFSET);
 
             if (offsetGroups.Count == 0) return;

@@ -1,5 +1,5 @@
 /*
- * Turns layout editor objects, read as dynamic Python objects, into SolidWorks sketch entities and
+ * Turns design model objects, read as dynamic Python objects, into SolidWorks sketch entities and
  * relations, with each handler tagged by a SwTo name. The circle handler holds the Python lock
  * while it reads the object, scales the center and radius to meters, and creates the circle. It
  * then applies the construction flag, binds the center point and registers the circle in the

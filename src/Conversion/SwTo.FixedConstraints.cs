@@ -13,7 +13,7 @@ namespace Fennetec.Addin.SW.Conversion
     public static partial class SwTo
     {
         /// <summary>
-        /// Apply FIXED constraints for all geometry marked fixed in the Fennetec CadSketch.
+        /// Apply FIXED constraints for all geometry marked fixed in the design sketch.
         /// </summary>
         private static void CreateSketchFixedConstraints(dynamic designSketch,
             SketchContext context, EntityCache cache)

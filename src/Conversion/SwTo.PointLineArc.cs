@@ -16,8 +16,8 @@ namespace Fennetec.Addin.SW.Conversion
 {
     /// <summary>
     /// Converts Python geometry objects to SW sketch entities.
-    /// All coordinate values arrive in meters from Python.
-    /// SW API always expects coordinates in meters too (base unit).
+    /// All coordinate values arrive in millimeters from Python.
+    /// SW API always expects coordinates in meters (base unit).
     /// </summary>
     public static partial class SwTo
     {
@@ -33,7 +33,7 @@ namespace Fennetec.Addin.SW.Conversion
             // point.id) call into the Python runtime.
             using (Py.GIL())
             {
-                // COORDINATE CONVERSION: Python meters → SW meters
+                // COORDINATE CONVERSION: Python millimeters → SW meters
                 var (x, y, z) = PointToMeters((object)point);
 
                 // SW API: CreatePoint(x, y, z) -- all in meters
@@ -134,7 +134,7 @@ namespace Fennetec.Addin.SW.Conversion
                 var start = PointToMeters((object)arc.start);
                 var end = PointToMeters((object)arc.end);
 
-                // The final 1 is the SOLIDWORKS direction argument, which sweeps the arc
+                // The final argument is the SOLIDWORKS direction, which sweeps the arc
                 // counterclockwise from start to end around the centre.
                 SketchSegment seg = context.SketchManager.CreateArc(
                     center.x, center.y, center.z,

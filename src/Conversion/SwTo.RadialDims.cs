@@ -53,8 +53,8 @@ namespace Fennetec.Addin.SW.Conversion
                 double distance = ToMeters(dimension.value);
                 bool isDriving = (bool)dimension.is_driving;
 
-                // This is the only converter that passes a callback; it makes the display
-                // dimension show as a diameter.
+                // This is the only converter that passes a postCreate action; it makes the
+                // display dimension show as a diameter.
                 return ApplyDimension(args, textPosition, distance, isDriving, context, null, (DisplayDimension dim) =>
                 {
                     dim.Diametric = true;
