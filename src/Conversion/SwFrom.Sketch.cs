@@ -70,37 +70,37 @@ namespace Fennetec.Addin.SW.Conversion {
             // Every call on the design objects happens inside this scope, which is disposed on
             // return or on an exception.
             using (DesignModule.Acquire()) {
-                dynamic design_sketch = _design.Sketch(id: sketchId);
+                dynamic designSketch = _design.Sketch(id: sketchId);
 
                 // Track which entities have been read by constraints:
                 HashSet<object> constrainedEntities = new HashSet<object>();
 
-                ReadPoints(context, design_sketch, cache);
-                ReadOrigin(context, design_sketch, cache);
-                ReadSegments(context, design_sketch, cache);
+                ReadPoints(context, designSketch, cache);
+                ReadOrigin(context, designSketch, cache);
+                ReadSegments(context, designSketch, cache);
 
                 // Relations are read once and shared by the constraint, pattern, offset and smooth
                 // readers.
                 var relations = SketchRelations(context.Sketch);
-                ReadConstraints(context, relations, design_sketch, cache, constrainedEntities);
+                ReadConstraints(context, relations, designSketch, cache, constrainedEntities);
 
                 // And only now can patterns tell a mirror from a generic pair: each
                 // instance's role is only decided right above, by the relation reads
-                try { SwFromPattern.ReadPatterns(context, relations, design_sketch, cache); }
+                try { SwFromPattern.ReadPatterns(context, relations, designSketch, cache); }
                 catch (Exception ex) {
                     // One failure drops all patterns, but the rest of the sketch still converts.
                     Log.Error(ex, "Dropped every native sketch pattern: grouping them threw");
-                    RecordOmission(design_sketch, "every native sketch pattern: grouping them threw");
+                    RecordOmission(designSketch, "every native sketch pattern: grouping them threw");
                 }
 
-                ReadOffsetConstraints(context, relations, design_sketch, cache);
-                ReadSmoothConstraints(context, relations, design_sketch, cache);
+                ReadOffsetConstraints(context, relations, designSketch, cache);
+                ReadSmoothConstraints(context, relations, designSketch, cache);
                 // This step relies on ReadConstraints having already filled constrainedEntities.
                 ApplyFixedProperties(context, cache, constrainedEntities);
-                ReadDimensions(context, design_sketch, cache);
+                ReadDimensions(context, designSketch, cache);
                 // Bounds are computed last, once every entity has been added.
-                ComputeSketchBounds(design_sketch);
-                return design_sketch;
+                ComputeSketchBounds(designSketch);
+                return designSketch;
             }
         }
 

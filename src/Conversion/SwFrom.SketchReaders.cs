@@ -148,18 +148,18 @@ namespace Fennetec.Addin.SW.Conversion
             int offsetIndex = 0;
             foreach (var kvp in offsetGroups)
             {
-                object sourceSketch = kvp.Value.Source;
-                List<object> copiedSketches = kvp.Value.Copies;
+                object source = kvp.Value.Source;
+                List<object> copies = kvp.Value.Copies;
 
-                if (copiedSketches.Count == 0) continue;
+                if (copies.Count == 0) continue;
 
                 try
                 {
-                    var offsetRel = ReadOffsetGroup(context, cache, sourceSketch, copiedSketches, offsetIndex, designSketch);
-                    if (offsetRel != null)
+                    var offsetConstraint = ReadOffsetGroup(context, cache, source, copies, offsetIndex, designSketch);
+                    if (offsetConstraint != null)
                     {
                         Log.Debug($"Offset constraint created successfully");
-                        designSketch.add(offsetRel);
+                        designSketch.add(offsetConstraint);
                         offsetIndex++;
                     }
                 }

@@ -24,20 +24,20 @@ namespace Fennetec.Addin.SW.Conversion
         {
             // The first two definition entities are the mirrored pair and the third is the
             // symmetry line, so fewer than three entities means there is nothing to build.
-            var (def, id) = GetRelationInfo((SolidWorks.Interop.sldworks.SketchRelation)swObj);
-            if (def == null || def.Length < 3) return null;
+            var (entities, id) = GetRelationInfo((SolidWorks.Interop.sldworks.SketchRelation)swObj);
+            if (entities == null || entities.Length < 3) return null;
 
-            var symLine = def[2] as SolidWorks.Interop.sldworks.SketchLine;
-            if (symLine == null) return null;
+            var symmetryLine = entities[2] as SolidWorks.Interop.sldworks.SketchLine;
+            if (symmetryLine == null) return null;
 
-            dynamic symObj = GetCachedDesignObject(context, cache, symLine);
-            dynamic pt1Obj = GetCachedDesignObject(context, cache, def[0]);
-            dynamic pt2Obj = GetCachedDesignObject(context, cache, def[1]);
+            dynamic designSymmetryLine = GetCachedDesignObject(context, cache, symmetryLine);
+            dynamic designFirst = GetCachedDesignObject(context, cache, entities[0]);
+            dynamic designSecond = GetCachedDesignObject(context, cache, entities[1]);
 
             // All three entities must resolve; if any one is missing, the result is null rather
             // than a partial constraint.
-            if (symObj != null && pt1Obj != null && pt2Obj != null)
-                 return _design.SymmetryConstraint(first: pt1Obj, second: pt2Obj, symmetry_line: symObj, id: id);
+            if (designSymmetryLine != null && designFirst != null && designSecond != null)
+                 return _design.SymmetryConstraint(first: designFirst, second: designSecond, symmetry_line: designSymmetryLine, id: id);
             return null;
         }
 

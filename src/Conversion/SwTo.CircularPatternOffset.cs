@@ -165,11 +165,11 @@ namespace Fennetec.Addin.SW.Conversion
                 Log.Debug($"Created circular pattern: {quantity} instances");
 
                 // For open arc patterns, edit the pattern to use the correct spacing
-                double effectiveSpan = (2 * Math.PI) / quantity;
+                double evenSpacing = (2 * Math.PI) / quantity;
                 // The edit runs only for open patterns whose step beats the even split by more
                 // than 0.001 rad; 270° with quantity 3 gives a 135° step against 120°, so it is
                 // edited.
-                if (!symmetric && spacing > effectiveSpan + 0.001)
+                if (!symmetric && spacing > evenSpacing + 0.001)
                 {
                     // Build instance ID string from the parent segment names
                     StringBuilder instanceIds = new StringBuilder();

@@ -85,10 +85,10 @@ namespace Fennetec.Addin.SW.Conversion
             return anySelected;
         }
 
-        private static object ConstrainOne(dynamic entity, string sg, SketchContext context, EntityCache cache)
+        private static object ConstrainOne(dynamic entity, string constraintString, SketchContext context, EntityCache cache)
         {
             object swEntity = SwRegistry.ToSw(entity, context, cache);
-            return SelectAndConstrain(new object[]{swEntity}, sg, context);
+            return SelectAndConstrain(new object[]{swEntity}, constraintString, context);
         }
 
         private static object ConstrainTwo(dynamic first, dynamic second, string constraintString, 

@@ -43,14 +43,14 @@ namespace Fennetec.Addin.SW.Conversion
             using (Py.GIL())
             {
                 // Spline sketch points are matched to design controls by position.
-                var controlsObj = swSpline.GetPoints2() as object[];
-                if (controlsObj == null)
+                var splinePoints = swSpline.GetPoints2() as object[];
+                if (splinePoints == null)
                     return;
 
                 dynamic controls = designSpline.controls;
                 int designCount = Builtins.len(controls);
                 // For example, 5 sketch points and 4 design controls bind indices 0 to 3 only.
-                int count = Math.Min(controlsObj.Length, designCount);
+                int count = Math.Min(splinePoints.Length, designCount);
 
                 for (int i = 0; i < count; i++)
                 {

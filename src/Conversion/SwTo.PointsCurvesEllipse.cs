@@ -83,11 +83,11 @@ namespace Fennetec.Addin.SW.Conversion
         /// </summary>
         private static (double, double, double, double, double, double) EllipseAxes(double cx, double cy, double cz, object entity)
         {
-            dynamic val = entity;
-            double axisX = (double)val.major_axis.x;
-            double axisY = (double)val.major_axis.y;
-            double majorRadius = ToMeters(val.major_radius);
-            double minorRadius = ToMeters(val.minor_radius);
+            dynamic ellipse = entity;
+            double axisX = (double)ellipse.major_axis.x;
+            double axisY = (double)ellipse.major_axis.y;
+            double majorRadius = ToMeters(ellipse.major_radius);
+            double minorRadius = ToMeters(ellipse.minor_radius);
             // Example: center (0,0,0), major_axis (1,0), radii converting to 0.02 and 0.01 give
             // (0.02,0,0) and (0,0.01,0).
             return (cx + axisX * majorRadius, cy + axisY * majorRadius, cz, cx + -axisY * minorRadius, cy + axisX * minorRadius, cz);
@@ -98,8 +98,8 @@ namespace Fennetec.Addin.SW.Conversion
         {
             using (Py.GIL())
             {
-                dynamic val = ellipse;
-                (double, double, double) center = PointToMeters(val.center);
+                dynamic designEllipse = ellipse;
+                (double, double, double) center = PointToMeters(designEllipse.center);
                 (double, double, double, double, double, double) axes = EllipseAxes(center.Item1, center.Item2, center.Item3, ellipse);
                 SketchSegment segment = context.SketchManager.CreateEllipse(center.Item1, center.Item2, center.Item3, axes.Item1, axes.Item2, axes.Item3, axes.Item4, axes.Item5, axes.Item6);
                 // When no segment is created, null is returned before any flag is set or point
@@ -108,8 +108,8 @@ namespace Fennetec.Addin.SW.Conversion
                 {
                     return null;
                 }
-                SetConstruction(segment, val);
-                CacheEllipsePoints(segment as SketchEllipse, val, context, cache);
+                SetConstruction(segment, designEllipse);
+                CacheEllipsePoints(segment as SketchEllipse, designEllipse, context, cache);
                 return segment;
             }
         }

@@ -28,13 +28,13 @@ namespace Fennetec.Addin.SW.Conversion
                 if (entity == null)
                     return null;
 
-                var args = new object?[] { entity };
+                var entities = new object?[] { entity };
                 var textPosition = PointToMeters2D((object)dimension.text_position);
                 double distance = ToMeters(dimension.value);
                 bool isDriving = (bool)dimension.is_driving;
 
                 // Created as radial: the default placement makes a diameter dimension on a circle.
-                return ApplyDimension(args, textPosition, distance, isDriving, context,
+                return ApplyDimension(entities, textPosition, distance, isDriving, context,
                     (p, ctx) => ctx.Doc.AddRadialDimension2(p.Item1, p.Item2, p.Item3) as DisplayDimension, null);
             }
         }
@@ -48,14 +48,14 @@ namespace Fennetec.Addin.SW.Conversion
                 if (entity == null)
                     return null;
 
-                var args = new object?[] { entity };
+                var entities = new object?[] { entity };
                 var textPosition = PointToMeters2D((object)dimension.text_position);
                 double distance = ToMeters(dimension.value);
                 bool isDriving = (bool)dimension.is_driving;
 
                 // This is the only converter that passes a postCreate action; it makes the
                 // display dimension show as a diameter.
-                return ApplyDimension(args, textPosition, distance, isDriving, context, null, (DisplayDimension dim) =>
+                return ApplyDimension(entities, textPosition, distance, isDriving, context, null, (DisplayDimension dim) =>
                 {
                     dim.Diametric = true;
                 });
@@ -74,12 +74,12 @@ namespace Fennetec.Addin.SW.Conversion
                     return null;
 
                 // The two entities are passed in model order, first then second.
-                var args = new object?[] { first, second };
+                var entities = new object?[] { first, second };
                 var textPosition = PointToMeters2D((object)dimension.text_position);
                 double distance = ToMeters(dimension.value);
                 bool isDriving = (bool)dimension.is_driving;
 
-                return ApplyDimension(args, textPosition, distance, isDriving, context, null, null);
+                return ApplyDimension(entities, textPosition, distance, isDriving, context, null, null);
             }
         }
 

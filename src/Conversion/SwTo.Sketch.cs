@@ -75,18 +75,18 @@ namespace Fennetec.Addin.SW.Conversion
             object spec,
             double defaultAngle)
         {
-            dynamic directionSpecPy = spec;
-            dynamic dirTuple = directionSpecPy.direction;
-            PyObject dirTuplePy = dirTuple as PyObject;
+            dynamic directionSpec = spec;
+            dynamic directionLine = directionSpec.direction;
+            PyObject directionObject = directionLine as PyObject;
             // When direction is None, or is not a PyObject, defaultAngle is returned unchanged.
-            if (dirTuplePy != null && !dirTuplePy.IsNone())
+            if (directionObject != null && !directionObject.IsNone())
             {
-                dynamic startPy = dirTuple.start;
-                dynamic endPy = dirTuple.end;
-                double startX = (double)startPy.x;
-                double startY = (double)startPy.y;
-                double endX = (double)endPy.x;
-                double endY = (double)endPy.y;
+                dynamic start = directionLine.start;
+                dynamic end = directionLine.end;
+                double startX = (double)start.x;
+                double startY = (double)start.y;
+                double endX = (double)end.x;
+                double endY = (double)end.y;
                 // Atan2 returns a value in (-pi, pi]. For example, start (0,0) and end (0,1) give
                 // pi/2, start (1,0) and end (0,0) give pi, and equal points give 0.
                 double direction = Math.Atan2(endY - startY, endX - startX);

@@ -82,15 +82,15 @@ namespace Fennetec.Addin.SW.Conversion
                 // The first direction supplies the row count and spacing, and the second supplies
                 // the column count and spacing. They are passed to the step-and-repeat in that
                 // order.
-                int rows_first     = (int)first.quantity;
-                int cols_second    = (int)second.quantity;
+                int rowCount    = (int)first.quantity;
+                int columnCount = (int)second.quantity;
                 double firstSpacingMm  = (double)first.distance;
                 double secondSpacingMm = (double)second.distance;
 
-                double angle_rad = DirectionAngle( first, 0.0 );
+                double rowAngle = DirectionAngle( first, 0.0 );
                 // The column angle is computed with the row angle plus a quarter turn as its
                 // second argument. For example, a row angle of 0 gives π/2.
-                double col_angle = DirectionAngle( second, angle_rad + Math.PI/2.0 );
+                double columnAngle = DirectionAngle( second, rowAngle + Math.PI/2.0 );
 
                 // If parents is missing or is not a PyObject, the method returns false before
                 // anything is selected.
@@ -102,9 +102,9 @@ namespace Fennetec.Addin.SW.Conversion
                 }
                 int parentCount = (int)Builtins.len(parentsAttr);
 
-                Log.Debug($"Applying pattern: {rows_first}x{cols_second}, " +
+                Log.Debug($"Applying pattern: {rowCount}x{columnCount}, " +
                           $"spacing={firstSpacingMm}x{secondSpacingMm}mm, " +
-                          $"angle={angle_rad * 180.0 / Math.PI}°, {parentCount} parents");
+                          $"angle={rowAngle * 180.0 / Math.PI}°, {parentCount} parents");
 
                 // The parents must be selected first, because CreateLinearSketchStepAndRepeat
                 // patterns the current selection.
@@ -115,14 +115,14 @@ namespace Fennetec.Addin.SW.Conversion
                     return false;
                 }
 
-                double spacingU_M = ToMeters(firstSpacingMm);
-                double spacingV_M  = ToMeters(secondSpacingMm);
+                double firstSpacingM = ToMeters(firstSpacingMm);
+                double secondSpacingM = ToMeters(secondSpacingMm);
 
                 bool ok = context.SketchManager.CreateLinearSketchStepAndRepeat(
-                    rows_first, cols_second,
-                    spacingU_M, spacingV_M,
-                    angle_rad,
-                    col_angle,
+                    rowCount, columnCount,
+                    firstSpacingM, secondSpacingM,
+                    rowAngle,
+                    columnAngle,
                     "",
                     false,
                     false,
@@ -136,7 +136,7 @@ namespace Fennetec.Addin.SW.Conversion
                 context.Doc.ClearSelection2(true);
 
                 if (ok)
-                    Log.Debug($"Created linear pattern: {rows_first}x{cols_second}");
+                    Log.Debug($"Created linear pattern: {rowCount}x{columnCount}");
                 else
                     Log.Debug("CreateLinearSketchStepAndRepeat failed");
 
