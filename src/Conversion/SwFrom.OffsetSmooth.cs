@@ -95,7 +95,7 @@ public static partial class SwFrom
                 children.Append((PyObject)designChild);
             }
 
-            dynamic constraint = _design.OffsetConstraint(
+            return _design.OffsetConstraint(
                 id: objectId,
                 parents: parents,
                 children: children,
@@ -103,8 +103,6 @@ public static partial class SwFrom
                 distance: distance,
                 topology_matched: true
             );
-
-            return constraint;
         }
     }
 
@@ -144,8 +142,7 @@ public static partial class SwFrom
                 {
                     // Point-to-line distance |dy·x − dx·y + x2·y1 − y2·x1| / length. Example:
                     // source (0,0)→(10,0) and offset start (3,5) give |0 − 50 + 0 − 0| / 10 = 5.
-                    double distance = Math.Abs((endY - srcY) * offX - (endX - srcX) * offY + endX * srcY - endY * srcX) / lineLength;
-                    return distance;
+                    return Math.Abs((endY - srcY) * offX - (endX - srcX) * offY + endX * srcY - endY * srcX) / lineLength;
                 }
             }
         }

@@ -42,7 +42,7 @@ namespace Fennetec.Addin.SW.Conversion
                         // Only a boxed true counts as applied; false, null or any other result is
                         // logged as not applied. For example, five constraints with one returning
                         // false log "Applied 4/5".
-                        if (result is bool && (bool)result)
+                        if (result is bool ok && ok)
                             applied++;
                         else
                             Log.Debug($"Could not apply {type}");

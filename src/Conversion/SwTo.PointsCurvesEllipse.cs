@@ -93,7 +93,7 @@ namespace Fennetec.Addin.SW.Conversion
             return (cx + axisX * majorRadius, cy + axisY * majorRadius, cz, cx + -axisY * minorRadius, cy + axisX * minorRadius, cz);
         }
 
-        [SwToAttribute("Ellipse")]
+        [SwTo("Ellipse")]
         private static object CreateEllipse(object ellipse, SketchContext context, EntityCache cache)
         {
             using (Py.GIL())

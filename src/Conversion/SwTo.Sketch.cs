@@ -54,9 +54,9 @@ namespace Fennetec.Addin.SW.Conversion
         {
             // Any other result, including null, is only logged: no exception is thrown and the
             // construction flag stays as SolidWorks set it.
-            if (segment is SketchSegment)
+            if (segment is SketchSegment sketchSegment)
             {
-                ((ISketchSegment)segment).ConstructionGeometry =
+                sketchSegment.ConstructionGeometry =
                     ((PyObject)entity).GetAttrBool("construction");
             }
             else
@@ -89,8 +89,7 @@ namespace Fennetec.Addin.SW.Conversion
                 double endY = (double)end.y;
                 // Atan2 returns a value in (-pi, pi]. For example, start (0,0) and end (0,1) give
                 // pi/2, start (1,0) and end (0,0) give pi, and equal points give 0.
-                double direction = Math.Atan2(endY - startY, endX - startX);
-                return direction;
+                return Math.Atan2(endY - startY, endX - startX);
             }
             else { return defaultAngle; }
         }
@@ -118,7 +117,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// <param name="designSketch">Python design sketch whose entities are created.</param>
         /// <param name="context">The sketch context the entities are created in.</param>
         /// <param name="cache">Python entity cache: link for python and C# 3d models.</param>
-        [SwToAttribute("Sketch")]
+        [SwTo("Sketch")]
         private static object CreateSketchEntities(
             dynamic designSketch,
             SketchContext context,
