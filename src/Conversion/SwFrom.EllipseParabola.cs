@@ -23,15 +23,15 @@ namespace Fennetec.Addin.SW.Conversion
 		
 
 		/// <summary>
-		/// Convert a primitive <see cref="SolidWorks.Interop.sldworks.SketchEllipse"/> to a design
+		/// Convert a primitive <see cref="SketchEllipse"/> to a design
 		/// ellipse or elliptical arc. The arc variant is emitted when SolidWorks
 		/// reports distinct start/end points for the segment.
 		/// </summary>
-		[SwFrom(typeof(SolidWorks.Interop.sldworks.SketchEllipse))]
+		[SwFrom(typeof(SketchEllipse))]
 		private static dynamic? ReadEllipse(dynamic obj, SketchContext context, EntityCache cache)
 		{
-			SolidWorks.Interop.sldworks.SketchSegment swSegment = obj as SolidWorks.Interop.sldworks.SketchSegment;
-			SolidWorks.Interop.sldworks.SketchEllipse? swObj = obj as SolidWorks.Interop.sldworks.SketchEllipse;
+			SketchSegment swSegment = obj as SketchSegment;
+			SketchEllipse? swObj = obj as SketchEllipse;
 
 			// Both casts must succeed; otherwise the method returns null and nothing is
 			// registered.
@@ -42,7 +42,7 @@ namespace Fennetec.Addin.SW.Conversion
 
 			string id = GetId(context.Doc, swSegment);
 
-			var swCenter = swObj.GetCenterPoint2() as SolidWorks.Interop.sldworks.SketchPoint;
+			var swCenter = swObj.GetCenterPoint2() as SketchPoint;
 			if (swCenter == null)
 			{
 				Log.Debug($"Ellipse {id} has null center, skipping");
@@ -52,8 +52,8 @@ namespace Fennetec.Addin.SW.Conversion
 
 			bool isConstructionGeometry = swSegment.ConstructionGeometry;
 
-			var swMajor = swObj.GetMajorPoint2() as SolidWorks.Interop.sldworks.SketchPoint;
-			var swMinor = swObj.GetMinorPoint2() as SolidWorks.Interop.sldworks.SketchPoint;
+			var swMajor = swObj.GetMajorPoint2() as SketchPoint;
+			var swMinor = swObj.GetMinorPoint2() as SketchPoint;
 			if (swMajor == null || swMinor == null)
 			{
 				Log.Debug($"Ellipse {id} has null axis points, skipping");
@@ -137,13 +137,13 @@ namespace Fennetec.Addin.SW.Conversion
 
 		private static List<(string Id, bool Major)> CollectEllipseAxisPointIds(
 			SketchContext context,
-			SolidWorks.Interop.sldworks.SketchPoint center,
-			SolidWorks.Interop.sldworks.SketchPoint majorPt,
-			SolidWorks.Interop.sldworks.SketchPoint minorPt)
+			SketchPoint center,
+			SketchPoint majorPt,
+			SketchPoint minorPt)
 		{
 			// If the sketch is not a Sketch or yields no array, the loop finds no candidates, and
 			// only the two axis points themselves are recorded.
-			object[] sketchPoints = (context.Sketch as SolidWorks.Interop.sldworks.Sketch)?.GetSketchPoints2() as object[] ?? new object[0];
+			object[] sketchPoints = (context.Sketch as Sketch)?.GetSketchPoints2() as object[] ?? new object[0];
 			var axisIds = new List<(string Id, bool Major)>();
 
 			foreach (var anchor in new[] { (Point: majorPt, Major: true), (Point: minorPt, Major: false) })
@@ -159,7 +159,7 @@ namespace Fennetec.Addin.SW.Conversion
 
 				foreach (var item in sketchPoints)
 				{
-					if (!(item is SolidWorks.Interop.sldworks.SketchPoint candidate))
+					if (!(item is SketchPoint candidate))
 					{
 						continue;
 					}
@@ -181,17 +181,17 @@ namespace Fennetec.Addin.SW.Conversion
 		/// Read the elliptical arc end points via SketchEllipse.GetStartPoint2/GetEndPoint2.
 		/// Returns no points when they are missing, coincide, or cannot be read.
 		/// </summary>
-		private static (SolidWorks.Interop.sldworks.SketchPoint? Start, SolidWorks.Interop.sldworks.SketchPoint? End) GetEllipticalArcEnds(
-			SolidWorks.Interop.sldworks.SketchEllipse ellipse)
+		private static (SketchPoint? Start, SketchPoint? End) GetEllipticalArcEnds(
+			SketchEllipse ellipse)
 		{
-			SolidWorks.Interop.sldworks.SketchPoint? start;
-			SolidWorks.Interop.sldworks.SketchPoint? end;
+			SketchPoint? start;
+			SketchPoint? end;
 			// Any exception from reading the end points is treated like a closed ellipse, so the
 			// caller builds a full Ellipse.
 			try
 			{
-				start = ellipse.GetStartPoint2() as SolidWorks.Interop.sldworks.SketchPoint;
-				end = ellipse.GetEndPoint2() as SolidWorks.Interop.sldworks.SketchPoint;
+				start = ellipse.GetStartPoint2() as SketchPoint;
+				end = ellipse.GetEndPoint2() as SketchPoint;
 			}
 			catch (System.Exception)
 			{
@@ -208,12 +208,12 @@ namespace Fennetec.Addin.SW.Conversion
 			return (start, end);
 		}
 
-		private static bool SamePosition(SolidWorks.Interop.sldworks.SketchPoint a, SolidWorks.Interop.sldworks.SketchPoint b)
+		private static bool SamePosition(SketchPoint a, SketchPoint b)
 		{
 			return SamePosition(a, b.X, b.Y, b.Z);
 		}
 
-		private static bool SamePosition(SolidWorks.Interop.sldworks.SketchPoint a, double x, double y, double z)
+		private static bool SamePosition(SketchPoint a, double x, double y, double z)
 		{
 			// The tolerance is 1e-6 per coordinate in SolidWorks units, so the match region is a
 			// small box rather than a sphere.
@@ -223,16 +223,16 @@ namespace Fennetec.Addin.SW.Conversion
 		}
 
 		/// <summary>
-		/// Convert a primitive <see cref="SolidWorks.Interop.sldworks.SketchParabola"/> to a design
+		/// Convert a primitive <see cref="SketchParabola"/> to a design
 		/// conic curve.
 		/// </summary>
-		[SwFrom(typeof(SolidWorks.Interop.sldworks.SketchParabola))]
+		[SwFrom(typeof(SketchParabola))]
 		private static dynamic? ReadParabola(dynamic obj, SketchContext context, EntityCache cache)
 		{
 			// As with ellipses, the object must be both a segment and a parabola, or null is
 			// returned.
-			SolidWorks.Interop.sldworks.SketchSegment swSegment = obj as SolidWorks.Interop.sldworks.SketchSegment;
-			SolidWorks.Interop.sldworks.SketchParabola? swObj = obj as SolidWorks.Interop.sldworks.SketchParabola;
+			SketchSegment swSegment = obj as SketchSegment;
+			SketchParabola? swObj = obj as SketchParabola;
 
 			if (swObj == null || swSegment == null)
 			{
@@ -241,9 +241,9 @@ namespace Fennetec.Addin.SW.Conversion
 
 			string id = GetId(context.Doc, swSegment);
 
-			var swApex = swObj.GetApexPoint2() as SolidWorks.Interop.sldworks.SketchPoint;
-			var swStart = swObj.GetStartPoint2() as SolidWorks.Interop.sldworks.SketchPoint;
-			var swEnd = swObj.GetEndPoint2() as SolidWorks.Interop.sldworks.SketchPoint;
+			var swApex = swObj.GetApexPoint2() as SketchPoint;
+			var swStart = swObj.GetStartPoint2() as SketchPoint;
+			var swEnd = swObj.GetEndPoint2() as SketchPoint;
 			// A missing apex, start or end point skips the whole parabola without registering
 			// anything.
 			if (swApex == null || swStart == null || swEnd == null)

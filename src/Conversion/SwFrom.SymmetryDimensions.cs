@@ -11,6 +11,8 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Fennetec.Addin.SW;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Fennetec.Addin.SW.Conversion
 {
@@ -19,15 +21,15 @@ namespace Fennetec.Addin.SW.Conversion
     /// </summary>
     public static partial class SwFrom
     {
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.SketchRelation), (int)SolidWorks.Interop.swconst.swConstraintType_e.swConstraintType_SYMMETRIC)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_SYMMETRIC)]
         private static object? ReadSymmetryConstraint(object swObj, SketchContext context, EntityCache cache)
         {
             // The first two definition entities are the mirrored pair and the third is the
             // symmetry line, so fewer than three entities means there is nothing to build.
-            var (entities, id) = GetRelationInfo((SolidWorks.Interop.sldworks.SketchRelation)swObj);
+            var (entities, id) = GetRelationInfo((SketchRelation)swObj);
             if (entities == null || entities.Length < 3) return null;
 
-            var symmetryLine = entities[2] as SolidWorks.Interop.sldworks.SketchLine;
+            var symmetryLine = entities[2] as SketchLine;
             if (symmetryLine == null) return null;
 
             dynamic designSymmetryLine = GetCachedDesignObject(context, cache, symmetryLine);
@@ -41,12 +43,12 @@ namespace Fennetec.Addin.SW.Conversion
             return null;
         }
 
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.SketchRelation), (int)SolidWorks.Interop.swconst.swConstraintType_e.swConstraintType_COLINEAR)]
+        [SwFrom(typeof(SketchRelation), (int)swConstraintType_e.swConstraintType_COLINEAR)]
         private static object? ReadCollinearConstraint(object swObj, SketchContext context, EntityCache cache)
         {
             // The generic argument limits both curves to SketchLine, and the lambda builds the
             // collinear constraint from the two resolved curves and the relation id.
-            return ReadTwoCurveConstraint<SolidWorks.Interop.sldworks.SketchLine>(swObj, context, cache,
+            return ReadTwoCurveConstraint<SketchLine>(swObj, context, cache,
                 (c1, c2, id) => _design.CollinearConstraint(first: c1, second: c2, id: id));
         }
 
@@ -62,12 +64,12 @@ namespace Fennetec.Addin.SW.Conversion
             return id != null ? cache.GetDesignObject(id) : null;
         }
 
-        internal static List<SolidWorks.Interop.sldworks.SketchRelation> SketchRelations(object sketch)
+        internal static List<SketchRelation> SketchRelations(object sketch)
         {
             // Returns an empty list when the object is not a Sketch, the relation manager is null,
             // or the result is not an object array; items that are not SketchRelation are dropped.
-            return ((sketch as SolidWorks.Interop.sldworks.Sketch)?.RelationManager?.GetRelations((int)SolidWorks.Interop.swconst.swSketchRelationFilterType_e.swAll) as object[])
-                ?.OfType<SolidWorks.Interop.sldworks.SketchRelation>().ToList() ?? new();
+            return ((sketch as Sketch)?.RelationManager?.GetRelations((int)swSketchRelationFilterType_e.swAll) as object[])
+                ?.OfType<SketchRelation>().ToList() ?? new();
         }
 
         /// <summary>
@@ -75,7 +77,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// copies. For example, relations (A,B), (A,C) and (A,B) give A → [B, C].
         /// </summary>
         internal static Dictionary<string, (object Source, List<object> Copies, HashSet<string> CopyIds)> GroupCopiesBySource(
-            SketchContext context, IReadOnlyList<SolidWorks.Interop.sldworks.SketchRelation> relations, int relationType)
+            SketchContext context, IReadOnlyList<SketchRelation> relations, int relationType)
         {
             var result = new Dictionary<string, (object Source, List<object> Copies, HashSet<string> CopyIds)>();
             foreach (var rel in relations)
@@ -117,7 +119,7 @@ namespace Fennetec.Addin.SW.Conversion
             EntityCache cache
         )
         {
-            var feature = context.Sketch as SolidWorks.Interop.sldworks.Feature;
+            var feature = context.Sketch as Feature;
             // Display dimensions are read through the Feature interface, so a sketch that cannot
             // be cast is logged and skipped entirely.
             if (feature == null)
@@ -131,7 +133,7 @@ namespace Fennetec.Addin.SW.Conversion
 
             // https://help.solidworks.com/2026/english/api/sldworksapi/solidworks.interop.sldworks~solidworks.interop.sldworks.idisplaydimension_members.html
             // Iterate display dimensions
-            var dispDim = feature.GetFirstDisplayDimension() as SolidWorks.Interop.sldworks.IDisplayDimension;
+            var dispDim = feature.GetFirstDisplayDimension() as IDisplayDimension;
             while (dispDim != null)
             {
                 dimCount++;
@@ -155,14 +157,14 @@ namespace Fennetec.Addin.SW.Conversion
 
                 // The next dimension is fetched relative to the current one, so the loop ends when
                 // this call returns null.
-                dispDim = feature.GetNextDisplayDimension(dispDim) as SolidWorks.Interop.sldworks.IDisplayDimension;
+                dispDim = feature.GetNextDisplayDimension(dispDim) as IDisplayDimension;
             }
 
             Log.Debug($"Dimensions: found {dimCount}, converted {convertedCount}");
         }
 
-        private static (SolidWorks.Interop.sldworks.IDimension dim, double value, dynamic position, bool isDriving, string name)? GetDimensionInfo(
-            SolidWorks.Interop.sldworks.IDisplayDimension dispDim)
+        private static (IDimension dim, double value, dynamic position, bool isDriving, string name)? GetDimensionInfo(
+            IDisplayDimension dispDim)
         {
             // A display dimension with no underlying IDimension returns null, and callers treat
             // that as not converted.
@@ -170,7 +172,7 @@ namespace Fennetec.Addin.SW.Conversion
             if (dim == null) return null;
 
             double value = dim.SystemValue;
-            bool isDriving = dim.DrivenState == (int)SolidWorks.Interop.swconst.swDimensionDrivenState_e.swDimensionDriving;
+            bool isDriving = dim.DrivenState == (int)swDimensionDrivenState_e.swDimensionDriving;
             string name = dim.FullName;
             // The text position may be null; it is passed on unchanged to the core function.
             dynamic? position = ReadTextPosition(dispDim);
@@ -180,9 +182,9 @@ namespace Fennetec.Addin.SW.Conversion
 
         private static dynamic? ReadDimension(
             object swObj, SketchContext context, EntityCache cache,
-            Func<SketchContext, EntityCache, SolidWorks.Interop.sldworks.IDisplayDimension, double, object?, bool, string, dynamic?> core)
+            Func<SketchContext, EntityCache, IDisplayDimension, double, object?, bool, string, dynamic?> core)
         {
-            var dispDim = (SolidWorks.Interop.sldworks.IDisplayDimension)swObj;
+            var dispDim = (IDisplayDimension)swObj;
             var info = GetDimensionInfo(dispDim);
             if (info == null) return null;
 
@@ -196,22 +198,22 @@ namespace Fennetec.Addin.SW.Conversion
         /// All five type codes share the linear core, so any change to it affects every one of
         /// these dimension types.
         /// </summary>
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swLinearDimension)]
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swHorLinearDimension)]
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swVertLinearDimension)]
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swDimensionTypeRadialLinear)]
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swDimensionTypeDiametricLinear)]
+        [SwFrom(typeof(IDisplayDimension), (int)swDimensionType_e.swLinearDimension)]
+        [SwFrom(typeof(IDisplayDimension), (int)swDimensionType_e.swHorLinearDimension)]
+        [SwFrom(typeof(IDisplayDimension), (int)swDimensionType_e.swVertLinearDimension)]
+        [SwFrom(typeof(IDisplayDimension), (int)swDimensionType_e.swDimensionTypeRadialLinear)]
+        [SwFrom(typeof(IDisplayDimension), (int)swDimensionType_e.swDimensionTypeDiametricLinear)]
         private static dynamic? ReadLinearDimension(object swObj, SketchContext context, EntityCache cache)
             => ReadDimension(swObj, context, cache, ReadLinearDimensionCore);
 
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swAngularDimension)]
+        [SwFrom(typeof(IDisplayDimension), (int)swDimensionType_e.swAngularDimension)]
         private static dynamic? ReadAngularDimension(object swObj, SketchContext context, EntityCache cache)
             => ReadDimension(swObj, context, cache, ReadAngularDimensionCore);
 
         /// <summary>
         /// Radial dimensions go to the core function named for both radial and diametric cases.
         /// </summary>
-        [SwFrom(typeof(SolidWorks.Interop.sldworks.IDisplayDimension), (int)SolidWorks.Interop.swconst.swDimensionType_e.swRadialDimension)]
+        [SwFrom(typeof(IDisplayDimension), (int)swDimensionType_e.swRadialDimension)]
         private static dynamic? ReadRadialDimension(object swObj, SketchContext context, EntityCache cache)
             => ReadDimension(swObj, context, cache, ReadRadialOrDiametricCore);
     }

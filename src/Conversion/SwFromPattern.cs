@@ -13,6 +13,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Python.Runtime;
 using Fennetec.Addin.SW;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Fennetec.Addin.SW.Conversion
 {
@@ -33,7 +35,7 @@ namespace Fennetec.Addin.SW.Conversion
         private static dynamic _design => DesignModule.Design;
 
         // Copies-by-source gathering shared with SwFrom.
-        internal static Func<SketchContext, System.Collections.Generic.IReadOnlyList<SolidWorks.Interop.sldworks.SketchRelation>, int, System.Collections.Generic.Dictionary<string, (object Source, System.Collections.Generic.List<object> Copies, System.Collections.Generic.HashSet<string> MemberIds)>> GroupCopies =
+        internal static Func<SketchContext, IReadOnlyList<SketchRelation>, int, Dictionary<string, (object Source, List<object> Copies, HashSet<string> MemberIds)>> GroupCopies =
             SwFrom.GroupCopiesBySource;
 
         /// <summary>
@@ -71,16 +73,16 @@ namespace Fennetec.Addin.SW.Conversion
         /// design sketch.
         /// </summary>
         public static void ReadPatterns(SketchContext context,
-            IReadOnlyList<SolidWorks.Interop.sldworks.SketchRelation> relations,
+            IReadOnlyList<SketchRelation> relations,
             dynamic designSketch, EntityCache cache)
         {
             // Contexts whose sketch is not a SolidWorks Sketch produce no patterns at all.
-            if (!(context.Sketch is SolidWorks.Interop.sldworks.Sketch sketch))
+            if (!(context.Sketch is Sketch sketch))
                 return;
 
             // Each entry is keyed by the source id and carries the source entity, its copies and
             // the ids of its members.
-            var patternGroups = GroupCopies(context, relations, (int)SolidWorks.Interop.swconst.swConstraintType_e.swConstraintType_PATTERNED);
+            var patternGroups = GroupCopies(context, relations, (int)swConstraintType_e.swConstraintType_PATTERNED);
 
             if (patternGroups.Count == 0)
                 return;
@@ -206,7 +208,7 @@ namespace Fennetec.Addin.SW.Conversion
         /// </summary>
         private static PatternType DetectPatternType(
             object source, List<object> copies,
-            SolidWorks.Interop.sldworks.ISketch sketch = null)
+            ISketch sketch = null)
         {
             var sourcePos = ToMm(Geometry.GetEntityPosition(source));
             if (!sourcePos.HasValue)
@@ -359,7 +361,7 @@ namespace Fennetec.Addin.SW.Conversion
         private static dynamic ReadCircularPatternGroup(
             SketchContext context, EntityCache cache,
             object source, List<object> copies, int index,
-            dynamic designSketch, SolidWorks.Interop.sldworks.ISketch sketch = null)
+            dynamic designSketch, ISketch sketch = null)
         {
             Log.Debug($"CircularPattern: {source?.GetType().Name}, {copies.Count} copies");
 

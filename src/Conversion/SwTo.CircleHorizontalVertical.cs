@@ -47,7 +47,7 @@ namespace Fennetec.Addin.SW.Conversion
                 // Construction Geometry Handling
                 SetConstruction(swCircle, circle);
                 
-                if (swCircle is SolidWorks.Interop.sldworks.SketchArc swArc)
+                if (swCircle is SketchArc swArc)
                 {
                     // The center point is passed as a lambda, so it is fetched from the arc only
                     // when BindPoint invokes it.
