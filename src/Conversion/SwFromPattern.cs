@@ -35,7 +35,7 @@ namespace Fennetec.Addin.SW.Conversion
         private static dynamic _design => DesignModule.Design;
 
         // Copies-by-source gathering shared with SwFrom.
-        internal static Func<SketchContext, IReadOnlyList<SketchRelation>, int, Dictionary<string, (object Source, List<object> Copies, HashSet<string> MemberIds)>> GroupCopies =
+        internal static Func<SketchContext, IReadOnlyList<SketchRelation>, int, Dictionary<string, (object Source, List<object> Copies, HashSet<string> CopyIds)>> GroupCopies =
             SwFrom.GroupCopiesBySource;
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace Fennetec.Addin.SW.Conversion
                 return;
 
             // Each entry is keyed by the source id and carries the source entity, its copies and
-            // the ids of its members.
+            // the ids of its copies.
             var patternGroups = GroupCopies(context, relations, (int)swConstraintType_e.swConstraintType_PATTERNED);
 
             if (patternGroups.Count == 0)
@@ -113,7 +113,7 @@ namespace Fennetec.Addin.SW.Conversion
                     continue;
 
                 // A fresh set so adding the source id does not alter the grouping result.
-                var memberIds = new HashSet<string>(kvp.Value.MemberIds) { sourceId };
+                var memberIds = new HashSet<string>(kvp.Value.CopyIds) { sourceId };
                 // Example: group A (source s1, copies c1, c2, c3) sorts first and claims {s1, c1,
                 // c2, c3}. Group B (source c1, copy c4) then overlaps through its source, and
                 // since {c1, c4} is not inside A's set, it is recorded as an omission. A group B
