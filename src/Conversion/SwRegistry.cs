@@ -19,7 +19,7 @@ namespace Fennetec.Addin.SW.Conversion
     // ========================================================================
 
     /// <summary>
-    /// Marks a public static C# method as the converter from a specific SolidWorks COM type
+    /// Marks a static C# method as the converter from a specific SolidWorks COM type
     /// to a Python design object.  Multiple methods may be decorated with the same type
     /// using distinct discriminators (the registry picks one at runtime by discriminator).
     /// </summary>
@@ -51,7 +51,7 @@ namespace Fennetec.Addin.SW.Conversion
     }
 
     /// <summary>
-    /// Marks a public static C# method as the converter from a Python design object
+    /// Marks a static C# method as the converter from a Python design object
     /// to a specific SolidWorks COM type.
     /// </summary>
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
