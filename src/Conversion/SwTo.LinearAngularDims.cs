@@ -58,8 +58,7 @@ namespace Fennetec.Addin.SW.Conversion
                 Func<(double, double, double), SketchContext, DisplayDimension> addFn;
                 try
                 {
-                    var orientationValue = dimension.orientation;
-                    orientation = orientationValue.name;
+                    orientation = dimension.orientation.name;
                 }
                 catch
                 {

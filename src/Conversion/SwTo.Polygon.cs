@@ -82,10 +82,10 @@ namespace Fennetec.Addin.SW.Conversion
 
                 // Register the polygon center point
                 string centerId = (string)constraint.center.id;
-                Sketch polyActiveSketch = context.SketchManager.ActiveSketch;
-                if (polyActiveSketch != null)
+                Sketch activeSketch = context.SketchManager.ActiveSketch;
+                if (activeSketch != null)
                 {
-                    var points = polyActiveSketch.GetSketchPoints2() as object[];
+                    var points = activeSketch.GetSketchPoints2() as object[];
                     if (points != null)
                     {
                         foreach (var p in points)
