@@ -1,9 +1,9 @@
 /*
  * Converts a native sketch into a Python-side design sketch by running a fixed sequence of readers
- * that all fill one design object, passing the entity cache and a set of constrained entities
+ * that all fill one design object, passing the entity cache and a set of fixed entities
  * between them. Radial dimensions are sent to a diameter or radius reader, and anything dropped is
  * noted on the sketch's omission list. The order matters: patterns need the roles set while
- * relations are read, and fixed properties need the entities the constraints have marked.
+ * relations are read, and fixed properties need the entities the fixed relations have marked.
  */
 #nullable enable
 
@@ -72,8 +72,8 @@ namespace Fennetec.Addin.SW.Conversion {
             using (DesignModule.Acquire()) {
                 dynamic designSketch = _design.Sketch(id: sketchId);
 
-                // Track which entities have been read by constraints:
-                HashSet<object> constrainedEntities = new HashSet<object>();
+                // Track which entities fixed relations name, as the relations are read:
+                HashSet<object> fixedEntities = new HashSet<object>();
 
                 ReadPoints(context, designSketch, cache);
                 ReadOrigin(context, designSketch, cache);
@@ -82,7 +82,7 @@ namespace Fennetec.Addin.SW.Conversion {
                 // Relations are read once and shared by the constraint, pattern, offset and smooth
                 // readers.
                 var relations = SketchRelations(context.Sketch);
-                ReadConstraints(context, relations, designSketch, cache, constrainedEntities);
+                ReadConstraints(context, relations, designSketch, cache, fixedEntities);
 
                 // And only now can patterns tell a mirror from a generic pair: each
                 // instance's role is only decided right above, by the relation reads
@@ -95,8 +95,8 @@ namespace Fennetec.Addin.SW.Conversion {
 
                 ReadOffsetConstraints(context, relations, designSketch, cache);
                 ReadSmoothConstraints(context, relations, designSketch, cache);
-                // This step relies on ReadConstraints having already filled constrainedEntities.
-                ApplyFixedProperties(context, cache, constrainedEntities);
+                // This step relies on ReadConstraints having already filled fixedEntities.
+                ApplyFixedProperties(context, cache, fixedEntities);
                 ReadDimensions(context, designSketch, cache);
                 // Bounds are computed last, once every entity has been added.
                 ComputeSketchBounds(designSketch);
