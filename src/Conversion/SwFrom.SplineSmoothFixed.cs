@@ -43,7 +43,7 @@ namespace Fennetec.Addin.SW.Conversion
                 return null;
             }
 
-            var pyPoints = new PyList();
+            var controls = new PyList();
             // Entries that are not SketchPoints are dropped without notice.
             foreach (var point in points)
             {
@@ -52,21 +52,21 @@ namespace Fennetec.Addin.SW.Conversion
                     // Each point goes through the general registry conversion with the same
                     // context and cache.
                     var pyPoint = SwRegistry.FromSw(swPoint, context, cache);
-                    dynamic ctrl = _design.SplineControl(point: pyPoint);
-                    pyPoints.Append((PyObject)ctrl);
+                    dynamic control = _design.SplineControl(point: pyPoint);
+                    controls.Append((PyObject)control);
                 }
             }
 
             // This counts converted controls, not raw points: three raw points with one non-point
             // give two controls, and the spline is kept.
-            if (pyPoints.Length() < 2)
+            if (controls.Length() < 2)
             {
                 Log.Debug($"Spline {id} has fewer than 2 points, skipping");
                 return null;
             }
 
             var pySpline = _design.FittedSpline(
-                controls: pyPoints,
+                controls: controls,
                 id: id,
                 construction: isConstruction);
 
