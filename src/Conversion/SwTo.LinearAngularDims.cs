@@ -55,7 +55,6 @@ namespace Fennetec.Addin.SW.Conversion
                 // ALIGNED stays in effect when reading orientation or its name throws, because the
                 // catch swallows that failure.
                 string orientation = "ALIGNED";
-                Func<(double, double, double), SketchContext, DisplayDimension> addFn;
                 try
                 {
                     orientation = dimension.orientation.name;
@@ -64,7 +63,7 @@ namespace Fennetec.Addin.SW.Conversion
                 {
                 }
 
-                addFn = null;
+                Func<(double, double, double), SketchContext, DisplayDimension> addFn = null;
                 // The comparisons are exact and case-sensitive, so a name such as "horizontal"
                 // leaves addFn null.
                 if (orientation == "HORIZONTAL")
