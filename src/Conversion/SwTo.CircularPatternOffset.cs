@@ -82,7 +82,7 @@ namespace Fennetec.Addin.SW.Conversion
                 double arcRadius = 0;
                 double arcStartAngle = 0;
 
-                // First parent is the sketch being patterned
+                // First parent is the entity being patterned
                 if (parentCount > 0)
                 {
                     // Only the first parent supplies geometry; the other parents are used only for
