@@ -5,7 +5,6 @@
  * the already converted counterparts of both. The equal-length reader hands its work to
  * ReadTwoCurveConstraint.
  */
-using System.Runtime.InteropServices;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

@@ -4,7 +4,6 @@
  * to a set the caller supplies.
  */
 #pragma warning disable CS8524, CS8618, CS8600, CS8602, CS8604
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Python.Runtime;
 

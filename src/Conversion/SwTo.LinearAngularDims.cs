@@ -8,7 +8,6 @@
  */
 using System;
 using Python.Runtime;
-using SolidWorks;
 using SolidWorks.Interop.swconst;
 using SolidWorks.Interop.sldworks;
 

@@ -5,7 +5,6 @@
  * points, text position, half value and driving flag to ApplyDimension. The method is tagged with
  * the "LinearDiameterDimension" key through the SwTo attribute.
  */
-using NLog;
 using Python.Runtime;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Linq;
-using Microsoft.CSharp.RuntimeBinder;
 using Fennetec.Addin.SW.Python;
 using Python.Runtime;
 using SolidWorks.Interop.sldworks;

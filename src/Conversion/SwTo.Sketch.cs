@@ -6,8 +6,6 @@
  * throughout: it first gathers the ids of entities that pattern, offset and polygon constraints
  * produce, then creates the points, curves, constraints and dimensions inside one batch-mode scope.
  */
-using NLog;
-using NLog.LayoutRenderers;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using System;

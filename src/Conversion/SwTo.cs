@@ -7,7 +7,6 @@
  * failure from an empty result. The helpers scale millimetre values to metres.
  */
 using System;
-using System.Collections.Concurrent;
 using Fennetec.Addin.SW;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
