@@ -23,7 +23,7 @@ namespace Fennetec.Addin.SW.Python
         private bool _isInitialized  = false;
         private bool _isDisposed     = false;
         private ISldWorks _swApp     = null;
-        private dynamic _adapter_module = null;
+        private dynamic _adapterModule = null;
 
         /// <summary>
         /// Initialize the Suggestions instance with SolidWorks application reference.
@@ -44,12 +44,12 @@ namespace Fennetec.Addin.SW.Python
                 // Note: Python.Runtime is already initialized by PythonRuntime.Initialize()
                 using (Py.GIL())
                 {
-                    // If the import succeeds but initialize() throws, _adapter_module keeps the
+                    // If the import succeeds but initialize() throws, _adapterModule keeps the
                     // module while the instance stays uninitialized, and the exception is logged
                     // and rethrown.
-                    _adapter_module = Py.Import("addin.solidworks.python.solidworks_adapter");
+                    _adapterModule = Py.Import("addin.solidworks.python.solidworks_adapter");
 
-                    _adapter_module.initialize();
+                    _adapterModule.initialize();
                 }
 
                 _isInitialized = true;
@@ -73,7 +73,7 @@ namespace Fennetec.Addin.SW.Python
             {
                 // Unlike Initialize and Shutdown, this catches no Python error, so any error
                 // reaches the caller.
-                _adapter_module.cancel_pass(reason);
+                _adapterModule.cancel_pass(reason);
             }
         }
 
@@ -90,8 +90,8 @@ namespace Fennetec.Addin.SW.Python
                 Log.Info("Suggestions: Shutting down...");
                 using (Py.GIL())
                 {
-                    _adapter_module.shutdown();
-                    _adapter_module = null;
+                    _adapterModule.shutdown();
+                    _adapterModule = null;
                 }
                 _swApp = null;
                 // If shutdown() throws, the error is only logged and _isInitialized stays true.
