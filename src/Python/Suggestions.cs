@@ -16,7 +16,7 @@ namespace Fennetec.Addin.SW.Python
     /// 
     /// Scope:
     ///   - Initialize Suggestions instance with ISldWorks application
-    ///   - Pass to Python adapter for geometry extraction
+    ///   - Start and stop the Python adapter, which hooks the sketch events
     /// </summary>
     public class Suggestions : IDisposable
     {
@@ -27,7 +27,7 @@ namespace Fennetec.Addin.SW.Python
 
         /// <summary>
         /// Initialize the Suggestions instance with SolidWorks application reference.
-        /// Must be called during OnAttach before any geometry extraction.
+        /// Called once by AddinCore.Start, after PythonRuntime.Initialize.
         /// </summary>
         public void Initialize(ISldWorks swApp)
         {
@@ -40,7 +40,7 @@ namespace Fennetec.Addin.SW.Python
                 Log.Info("Suggestions: Initializing...");
                 _swApp = swApp;
 
-                // Import Python module and store reference for geometry extraction
+                // Import Python module and store reference for CancelPass and Shutdown
                 // Note: Python.Runtime is already initialized by PythonRuntime.Initialize()
                 using (Py.GIL())
                 {
