@@ -128,8 +128,8 @@ namespace Fennetec.Addin.SW.Python
                         {
                             // Also non-fatal: a failed import or call is logged, and startup
                             // continues without the bridge.
-                            dynamic logging_bridge = Py.Import("addin.solidworks.python.logging_bridge");
-                            logging_bridge.configure_solidworks_logging();
+                            dynamic loggingBridge = Py.Import("addin.solidworks.python.logging_bridge");
+                            loggingBridge.configure_solidworks_logging();
                             Log.Info("Python logging bridge initialized");
                         }
                     }
@@ -216,29 +216,29 @@ namespace Fennetec.Addin.SW.Python
         /// <summary>
         /// Gets the path to Python DLL in embedded distribution.
         /// </summary>
-        private static string GetPythonDll(string pythonPath)
+        private static string GetPythonDll(string pythonHome)
         {
-            if (!Directory.Exists(pythonPath))
+            if (!Directory.Exists(pythonHome))
             {
-                throw new DirectoryNotFoundException($"Python directory not found: {pythonPath}");
+                throw new DirectoryNotFoundException($"Python directory not found: {pythonHome}");
             }
 
             // Linux/Mono: the shared library named by PYTHONNET_PYDLL (e.g. libpython3.11.so.1.0).
             if (Path.DirectorySeparatorChar == '/' && File.Exists(Environment.GetEnvironmentVariable("PYTHONNET_PYDLL"))) return Environment.GetEnvironmentVariable("PYTHONNET_PYDLL");
 
             // Look for python3*.dll, excluding the python3.dll stub
-            var dll = Directory.GetFiles(pythonPath, "python3*.dll")
+            var dlls = Directory.GetFiles(pythonHome, "python3*.dll")
                 .Where(f => !Path.GetFileName(f).Equals("python3.dll", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
 
             // Of several versioned DLLs, the first one GetFiles returns is used, and GetFiles does
             // not guarantee any order.
-            if (dll.Length == 0)
+            if (dlls.Length == 0)
             {
-                throw new FileNotFoundException($"No Python DLL found in {pythonPath}");
+                throw new FileNotFoundException($"No Python DLL found in {pythonHome}");
             }
 
-            return dll[0];
+            return dlls[0];
         }
 
         /// <summary>
@@ -364,12 +364,12 @@ namespace Fennetec.Addin.SW.Python
         /// <summary>
         /// Finds the stdlib zip (python*.zip) for production mode.
         /// </summary>
-        private static string GetStdLibZip(string pythonPath)
+        private static string GetStdLibZip(string pythonHome)
         {
-            var zips = Directory.GetFiles(pythonPath, "python*.zip");
+            var zips = Directory.GetFiles(pythonHome, "python*.zip");
             if (zips.Length == 0)
             {
-                throw new FileNotFoundException($"No Python stdlib zip found in {pythonPath}");
+                throw new FileNotFoundException($"No Python stdlib zip found in {pythonHome}");
             }
             return zips[0];
         }
