@@ -28,7 +28,7 @@ namespace Fennetec.Addin.SW.Python
 
         /// <summary>
         /// Initialize the Python runtime with the embedded Python distribution.
-        /// Must be called once during addon initialization (OnConnect).
+        /// Must be called once during addon initialization (AddinCore.Start).
         /// </summary>
         /// <exception cref="DirectoryNotFoundException">If embedded Python not found</exception>
         /// <exception cref="FileNotFoundException">If the Python DLL or stdlib zip is not found</exception>
