@@ -15,11 +15,11 @@ using System.IO;
 namespace Fennetec.Addin.SW.Shadow
 {
     /// <summary>
-    /// Renders small PNG icons at 3D anchor points in the export viewport,
+    /// Renders small PNG icons at 3D anchor points in the model view,
     /// in screen space so they read identically regardless of zoom or part
     /// size.
     ///
-    /// Must be called while the export's GL context is current (from inside
+    /// Must be called while the view's GL context is current (from inside
     /// Renderer.Render). All GL calls are issued explicitly rather than
     /// relying on currently bound state.
     /// </summary>
@@ -52,7 +52,7 @@ namespace Fennetec.Addin.SW.Shadow
         /// <summary>
         /// Renders one icon centered on the projection of (x, y, z).
         ///
-        /// Must be called while the export's GL context is current (i.e. from
+        /// Must be called while the view's GL context is current (i.e. from
         /// inside the render callback), since GL texture and fixed-function
         /// pipeline commands are only valid there.
         /// </summary>

@@ -17,9 +17,9 @@ using Point = Fennetec.Addin.SW.Common.Point;
 namespace Fennetec.Addin.SW.Shadow
 {
     /// <summary>
-    /// Core rendering engine that receives plain geometry data (from Domain layer)
-    /// and draws it using OpenGL. Called from the SolidWorks export process
-    /// during the callback provided by RenderView2().
+    /// Core rendering engine that receives plain geometry data (from Calculator)
+    /// and draws it using OpenGL. Called from AddinCore's handler of the model
+    /// view's BufferSwapNotify.
     /// </summary>
     public class Renderer : IDisposable
     {
