@@ -451,12 +451,12 @@ namespace Fennetec.Addin.SW.Shadow
         // Samples the live SolidWorks curve between its end parameters.
         private static (Point[] Points, bool Closed)? SampleLiveCurve(SketchSegment seg)
         {
-            var icurve = seg.GetCurve() as Curve;
-            if (icurve == null)
+            var curve = seg.GetCurve() as Curve;
+            if (curve == null)
                 return null;
 
             // Without end parameters the curve cannot be sampled, so nothing is drawn.
-            if (!icurve.GetEndParams(out double t0, out double t1, out bool closed, out bool periodic))
+            if (!curve.GetEndParams(out double t0, out double t1, out bool closed, out bool periodic))
                 return null;
 
             // The same count rule as Sweep applies, taking closedness from the live curve.
@@ -466,7 +466,7 @@ namespace Fennetec.Addin.SW.Shadow
             {
                 // The parameter runs linearly from t0 to t1 in 64 equal steps.
                 double t = t0 + (t1 - t0) * i / CurveSegments;
-                var res = icurve.Evaluate2(t, 0) as double[];
+                var res = curve.Evaluate2(t, 0) as double[];
                 // A single failed evaluation abandons the whole curve rather than leaving a gap;
                 // entries 0 to 2 are taken as the point.
                 if (res == null || res.Length < 4 || !EvaluateSucceeded(res[3]))
