@@ -103,15 +103,15 @@ namespace Fennetec.Addin.SW.UI
         }
 
         /// <summary>
-        /// available is true for a fully constrained sketch; otherwise the pill shows how many
-        /// points are under-constrained.
+        /// fullyConstrained is true for a fully constrained sketch; otherwise the pill shows how
+        /// many points are under-constrained.
         /// </summary>
-        public void SetConstraintStatus(bool available, int underconstrainedCount)
+        public void SetConstraintStatus(bool fullyConstrained, int underconstrainedCount)
         {
-            StatusPillText.Text = available
+            StatusPillText.Text = fullyConstrained
                 ? "Fully constrained"
                 : $"{underconstrainedCount} under-constrained";
-            StatusPill.Background = (Brush)FindResource(available ? "OkBrush" : "WarnBrush");
+            StatusPill.Background = (Brush)FindResource(fullyConstrained ? "OkBrush" : "WarnBrush");
         }
 
         public void ShowUpdateBanner(string message)

@@ -385,7 +385,7 @@ namespace Fennetec.Addin.SW.UI
             {
                 // Resets the pill to the state of a fully constrained sketch, with nothing
                 // under-constrained.
-                _shadowMenu?.SetConstraintStatus(available: true, underconstrainedCount: 0);
+                _shadowMenu?.SetConstraintStatus(fullyConstrained: true, underconstrainedCount: 0);
             });
         }
 
@@ -404,9 +404,9 @@ namespace Fennetec.Addin.SW.UI
                 count = pts.Count;
                 _uiDispatcher?.Invoke(() =>
                 {
-                    // Example: 3 under-constrained points give available false with count 3; 0
-                    // points give available true with count 0.
-                    _shadowMenu?.SetConstraintStatus(available: count == 0, underconstrainedCount: count);
+                    // Example: 3 under-constrained points give fullyConstrained false with count
+                    // 3; 0 points give fullyConstrained true with count 0.
+                    _shadowMenu?.SetConstraintStatus(fullyConstrained: count == 0, underconstrainedCount: count);
                 });
             }
             catch (Exception ex)
