@@ -521,7 +521,7 @@ namespace Fennetec.Addin.SW.UI
             // The duration is null for an open event or when nothing is shown; otherwise it is the
             // seconds since ShownAt.
             double? dwell = eventType == "SHADOW_OBSERVED" || !_shown.HasValue
-                ? (double?)null
+                ? null
                 : (DateTime.UtcNow - _shown.Value.ShownAt).TotalSeconds;
 
             TelemetryBridge.SendEvent(eventType, new Dictionary<string, object>
@@ -589,7 +589,7 @@ namespace Fennetec.Addin.SW.UI
                 // Let the thank-you message show briefly before closing
                 Thread.Sleep(1500);
                 dialog?.Close();
-            }), System.Windows.Threading.DispatcherPriority.Background);
+            }), DispatcherPriority.Background);
         }
 
         private void OnFeedbackClose(object sender, EventArgs e)
