@@ -298,7 +298,7 @@ namespace Fennetec.Addin.SW.UI
             if (suggestion == null) return;
             if (_shown != null)
             {
-                // Example: a suggestion shown 4.2 s before Ctrl-accept emits SHADOW_APPLIED with
+                // Example: a suggestion shown 4.2 s before a Tab accept emits SHADOW_APPLIED with
                 // trigger SHORTCUT_COMMIT and duration 4.2.
                 EmitShadowEvent("SHADOW_APPLIED", src == InteractionSource.Shortcut ? "SHORTCUT_COMMIT" : "PANEL_COMMIT");
                 // Cleared right after the applied event so the later SetSuggestions or dismissal
