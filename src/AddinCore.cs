@@ -85,7 +85,7 @@ namespace Fennetec.Addin.SW
         private PartDoc _partDocEvents;
 
         // Sketch tools
-        private SolidWorks.Interop.sldworks.ISketch _lastActiveSketch;
+        private ISketch _lastActiveSketch;
 
         // Shadow rendering (OpenGL overlay for suggestion proposals)
         private Renderer _shadowRenderer;
@@ -96,7 +96,7 @@ namespace Fennetec.Addin.SW
         private bool _overlayPendingRedraw;
 
         // Suggestions
-        private Fennetec.Addin.SW.Python.Suggestions _suggestions;
+        private Suggestions _suggestions;
         /// <summary>
         /// True only after Suggestions.Initialize has returned. It gates OnIdlePoll and
         /// CancelSuggestionPass and is set to false before Shutdown, so no tick uses a suggestion
@@ -658,7 +658,7 @@ namespace Fennetec.Addin.SW
             // so OnIdlePoll never drives the state machine.
             try
             {
-                _suggestions = new Fennetec.Addin.SW.Python.Suggestions();
+                _suggestions = new Suggestions();
                 _suggestions.Initialize(_swApp);
                 _suggestionsReady = true;
                 Log.Info("Suggestions system initialized");
