@@ -16,7 +16,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
 {
     // Pure decision layer: what should happen next, given the current state and a signal.
     // Given the same state, signal and context it always transitions the same way, which is
-    // what makes the phantom-line lifecycle testable without a live SolidWorks session.
+    // what makes the suggestion lifecycle testable without a live SolidWorks session.
     public sealed class SuggestionStateMachine
     {
         /// <summary>
