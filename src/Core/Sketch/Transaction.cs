@@ -6,6 +6,7 @@
  */
 using System;
 using System.Threading;
+using Fennetec.Addin.SW.Conversion;
 using SolidWorks.Interop.sldworks;
 
 namespace Fennetec.Addin.SW.Core.Sketch
@@ -15,7 +16,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
     // selection. Rollback is best-effort by nature.
     public class Transaction : IDisposable
     {
-        public Transaction(Fennetec.Addin.SW.Conversion.SketchContext context)
+        public Transaction(SketchContext context)
         {
             _context = context ?? throw new ArgumentNullException(nameof(context));
         }
@@ -60,7 +61,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
                     {
                         _context.Doc.EditUndo2(1);
                     }
-                    Log.Info($"Transaction.Rollback: EditUndo2 <-");
+                    Log.Info("Transaction.Rollback: EditUndo2 <-");
                 }
                 Log.Info("Transaction.Rollback: ClearSelection2 ->");
                 _context.Doc.ClearSelection2(true);
@@ -80,7 +81,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
             GC.SuppressFinalize(this);
         }
 
-        private readonly Fennetec.Addin.SW.Conversion.SketchContext _context;
+        private readonly SketchContext _context;
         /// <summary>
         /// Each instance takes the next number from a shared counter, incremented atomically,
         /// giving names such as "Fennetec 1" and "Fennetec 2".
