@@ -1002,7 +1002,7 @@ namespace Fennetec.Addin.SW
                 return;
             }
             Log.Info($"OnAcceptSuggestion: command active (id={cmdId} '{cmdName}') — clearing selection " +
-                     $"to dismiss it before apply");
+                     "to dismiss it before apply");
 
             // Clearing the selection is the only dismissal attempted. The command is queried again
             // just for the log, and the apply goes ahead either way.
@@ -1011,7 +1011,7 @@ namespace Fennetec.Addin.SW
             if (cmdActiveAfter)
             {
                 Log.Warn($"OnAcceptSuggestion: command still active (id={cmdIdAfter} '{cmdNameAfter}') " +
-                         $"after clearing selection — applying anyway");
+                         "after clearing selection — applying anyway");
             }
         }
 
