@@ -27,7 +27,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
             _origPreferences = MutedPreferences.Select(pref => _app.GetUserPreferenceToggle((int)pref)).ToArray();
             _docExt = context.Doc.Extension;
             _origSketchDimensions = _docExt.GetUserPreferenceToggle(
-                SketchDimensionsToggle, 0);
+                SketchDimensionsToggle, (int)swUserPreferenceOption_e.swDetailingNoOptionSpecified);
         }
 
         // Mutes the host's reactions to sketch events for the duration of the scope.
@@ -46,7 +46,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
                     () => _app.SetUserPreferenceToggle((int)pref, false));
             Attempt.OrLog("SuppressionScope swHideShowSketchDimensions", () =>
                 _docExt.SetUserPreferenceToggle(
-                    SketchDimensionsToggle, 0, false));
+                    SketchDimensionsToggle, (int)swUserPreferenceOption_e.swDetailingNoOptionSpecified, false));
         }
 
         public void Dispose()
@@ -71,7 +71,7 @@ namespace Fennetec.Addin.SW.Core.Sketch
             }
             Attempt.OrLog("SuppressionScope restore swHideShowSketchDimensions", () =>
                 _docExt.SetUserPreferenceToggle(
-                    SketchDimensionsToggle, 0, _origSketchDimensions));
+                    SketchDimensionsToggle, (int)swUserPreferenceOption_e.swDetailingNoOptionSpecified, _origSketchDimensions));
         }
 
         // Document toggle for showing sketch dimensions.
