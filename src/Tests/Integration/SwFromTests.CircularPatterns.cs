@@ -80,13 +80,10 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
                 var sketch = SwFrom.Read(fixture.ActiveSketch, (SketchContext)fixture, new EntityCache());
 
-                // The first item describes the circular pattern, with its quantity first. The
-                // second holds the counts of circular and rectangular pattern constraints, in that
-                // order.
-                var counts = CountPatternConstraints(sketch);
-                var circular = counts.Item1;
-                Assert.That(counts.Item2.Item1, Is.EqualTo(1), "Should produce 1 CircularPatternConstraint");
-                Assert.That(circular.Item1, Is.EqualTo(4), "CircularPatternConstraint should have quantity=4");
+                var patterns = CountPatternConstraints(sketch);
+                var circular = patterns.circular;
+                Assert.That(patterns.counts.circular, Is.EqualTo(1), "Should produce 1 CircularPatternConstraint");
+                Assert.That(circular.quantity, Is.EqualTo(4), "CircularPatternConstraint should have quantity=4");
                 Assert.That(GetOmissions(sketch), Is.Empty, "A whole pattern read should note no omission");
                 AssertPicklesUnsuppressed(sketch, "CircularPatternConstraint", 4);
             }
@@ -107,9 +104,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     false, false, false);
 
                 var sketch = SwFrom.Read(fixture.ActiveSketch, (SketchContext)fixture, new EntityCache());
-                var counts = CountPatternConstraints(sketch).Item2;
-                Assert.That(counts.Item1, Is.EqualTo(1), "Should be detected as CircularPatternConstraint");
-                Assert.That(counts.Item2, Is.EqualTo(0), "Should NOT be detected as RectangularPatternConstraint");
+                var counts = CountPatternConstraints(sketch).counts;
+                Assert.That(counts.circular, Is.EqualTo(1), "Should be detected as CircularPatternConstraint");
+                Assert.That(counts.rectangular, Is.EqualTo(0), "Should NOT be detected as RectangularPatternConstraint");
             }
         }
 
@@ -152,9 +149,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 var info = GetCircularPatternInfo(
                     SwFrom.Read(fixture.ActiveSketch, (SketchContext)fixture, new EntityCache()));
                 Assert.That(info, Is.Not.Null, "Should detect a CircularPatternConstraint");
-                Assert.That(info.Value.Item1, Is.EqualTo(3));
+                Assert.That(info.Value.instances, Is.EqualTo(3));
                 // Here 2 × 0.698 gives about 1.396 rad. The tolerance of 0.05 rad is roughly 2.9°.
-                Assert.That(info.Value.Item2, Is.EqualTo(spacing * 2).Within(0.05),
+                Assert.That(info.Value.spanAngle, Is.EqualTo(spacing * 2).Within(0.05),
                     "Total angle should be 80° (2 steps of 40°)");
             }
         }
@@ -180,12 +177,12 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 var info = GetCircularPatternInfo(
                     SwFrom.Read(fixture.ActiveSketch, (SketchContext)fixture, new EntityCache()));
                 Assert.That(info, Is.Not.Null, "Should detect a CircularPatternConstraint");
-                Assert.That(info.Value.Item1, Is.EqualTo(4));
+                Assert.That(info.Value.instances, Is.EqualTo(4));
 
                 // Four instances span three steps, so the expected total is three spacings, the
                 // roughly 349° named in the message.
                 double expectedTotal = spacing * 3;
-                Assert.That(info.Value.Item2, Is.EqualTo(expectedTotal).Within(0.05),
+                Assert.That(info.Value.spanAngle, Is.EqualTo(expectedTotal).Within(0.05),
                     "Total angle should be ~349°");
             }
         }

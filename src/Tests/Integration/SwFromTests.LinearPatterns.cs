@@ -56,9 +56,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             object symbol = SwFrom.Read(sketch, context, cache);
 
-            // Only the second element of the nested tuple returned by the helper is checked, and
-            // it must be exactly 1.
-            Assert.That(CountPatternConstraints(symbol).Item2.Item2, Is.EqualTo(1), "Should produce 1 RectangularPatternConstraint");
+            // Only the rectangular pattern count is checked, and it must be exactly 1.
+            Assert.That(CountPatternConstraints(symbol).counts.rectangular, Is.EqualTo(1), "Should produce 1 RectangularPatternConstraint");
             Assert.That(GetOmissions(symbol), Is.Empty, "A whole pattern read should note no omission");
             // The helper receives the constraint type name and the count 3.
             AssertPicklesUnsuppressed(symbol, "RectangularPatternConstraint", 3);
@@ -75,7 +74,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             object symbol = SwFrom.Read(sketch, context, cache);
 
-            Assert.That(CountPatternConstraints(symbol).Item2.Item2, Is.EqualTo(1), "Should produce 1 RectangularPatternConstraint");
+            Assert.That(CountPatternConstraints(symbol).counts.rectangular, Is.EqualTo(1), "Should produce 1 RectangularPatternConstraint");
         }
 
         [Test]

@@ -29,7 +29,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // groups[1] the one-copy group. The destructuring and the assertions below rely on
             // this order.
             var groups = SwFrom.GroupCopiesBySource(context, relations, (int)swSketchRelationType_e.swSketchREL_PATTERNED)
-                .OrderByDescending(g => g.Value.Item2.Count).ToList();
+                .OrderByDescending(g => g.Value.Copies.Count).ToList();
             Assert.That(groups.Count, Is.EqualTo(2), "Each pattern forms a group");
             var (largerSource, largerCopies, largerMembers) = groups[0].Value;
             var (smallerSource, smallerCopies, smallerMembers) = groups[1].Value;
@@ -81,8 +81,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
                 // Both counts summing to zero means no pattern constraint of either kind reached
                 // the sketch.
-                var counts = CountPatternConstraints(partialSketch).Item2;
-                Assert.That(counts.Item2 + counts.Item1, Is.EqualTo(0),
+                var counts = CountPatternConstraints(partialSketch).counts;
+                Assert.That(counts.rectangular + counts.circular, Is.EqualTo(0),
                     "The group sharing a dropped member should be passed over");
                 // Omissions are compared in order: the dropped pattern first, then the one passed
                 // over.
@@ -113,8 +113,8 @@ namespace Fennetec.Addin.SW.Tests.Integration
             Assert.That(patternLines.Where(line
                 => line.Contains("Dropped a native " + expectedPattern)).ToList().Count,
                 Is.EqualTo(1), "The reader's copy count should drop the pattern and log it at ERROR");
-            var counts = CountPatternConstraints(partialSketch).Item2;
-            Assert.That(counts.Item2 + counts.Item1, Is.EqualTo(0),
+            var counts = CountPatternConstraints(partialSketch).counts;
+            Assert.That(counts.rectangular + counts.circular, Is.EqualTo(0),
                 "The dropped pattern should add no pattern constraint");
 
             // Converting the last copy into the same cache completes the pattern. It is then read

@@ -62,9 +62,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
 			using (Py.GIL())
 			{
-				// Item2 deconstructs as (circular, linear), as the circular test shows, so
-				// Item2.Item2 is the RectangularPatternConstraint count.
-				Assert.That(CountPatternConstraints(designSketchObj).Item2.Item2, Is.EqualTo(0),
+				Assert.That(CountPatternConstraints(designSketchObj).counts.rectangular, Is.EqualTo(0),
 					"The read should hold no RectangularPatternConstraint");
 			}
 
@@ -103,7 +101,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 				Assert.That(designSketchObj, Is.Not.Null, "A dropped pattern should not fail the read");
 				Assert.That(GetCurveTypes(designSketchObj), Is.EqualTo(new[] { "Circle", "Circle", "Circle" }),
 					"The seed and its copies read as free circles");
-				Assert.That(CountPatternConstraints(designSketchObj).Item2.Item2, Is.EqualTo(0),
+				Assert.That(CountPatternConstraints(designSketchObj).counts.rectangular, Is.EqualTo(0),
 					"The read should hold no RectangularPatternConstraint");
 
 				string[] errors = logged
@@ -159,7 +157,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 				Assert.That(GetCurveTypes(designSketchObj).Count(type => type == "Circle"), Is.EqualTo(7),
 					"Both patterns' seeds and copies read as circles");
 
-				(int circularConstraints, int linearConstraints) = CountPatternConstraints(designSketchObj).Item2;
+				(int circularConstraints, int linearConstraints) = CountPatternConstraints(designSketchObj).counts;
 				Assert.That(circularConstraints, Is.EqualTo(0), "The read should hold no CircularPatternConstraint");
 				Assert.That(linearConstraints, Is.EqualTo(1),
 					"The linear pattern should still rebuild after the circular one drops");
@@ -289,13 +287,13 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
 			var context = (SketchContext)fixture;
 			List<SketchRelation> relations = SwFrom.SketchRelations(fixture.ActiveSketch);
-			Dictionary<string, (object seed, List<object> copies, HashSet<string> curves)> groups =
+			Dictionary<string, (object seed, List<object> copies, HashSet<string> copyIds)> groups =
 				SwFrom.GroupCopiesBySource(context, relations,
 					(int)swSketchRelationType_e.swSketchREL_PATTERNED);
 
 			// Copies are keyed by their source, so a single pattern yields one group.
 			Assert.That(groups.Count, Is.EqualTo(1), "The pattern forms one group");
-			(object seed, List<object> copies, HashSet<string> curves) group = groups.Values.Single();
+			(object seed, List<object> copies, HashSet<string> copyIds) group = groups.Values.Single();
 			Assert.That(group.copies.Count, Is.EqualTo(2), "The seed has two copies");
 
 			using (DesignModule design = DesignModule.Acquire())
@@ -303,7 +301,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
 				// The helper's result is counted, and it must hold exactly one linear pattern
 				// constraint.
 				Assert.That(CountPatternConstraints(AssertPatternRebuildRequiresAllCopies(design, context,
-					relations, group.seed, group.copies, "linear sketch pattern with 2 copies")).Item2.Item2,
+					relations, group.seed, group.copies, "linear sketch pattern with 2 copies")).counts.rectangular,
 					Is.EqualTo(1));
 			}
 		}
@@ -321,18 +319,18 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
 			var context = (SketchContext)fixture;
 			List<SketchRelation> relations = SwFrom.SketchRelations(fixture.ActiveSketch);
-			Dictionary<string, (object seed, List<object> copies, HashSet<string> curves)> groups =
+			Dictionary<string, (object seed, List<object> copies, HashSet<string> copyIds)> groups =
 				SwFrom.GroupCopiesBySource(context, relations,
 					(int)swSketchRelationType_e.swSketchREL_PATTERNED);
 
-			(object seed, List<object> copies, HashSet<string> curves) seedGroup =
+			(object seed, List<object> copies, HashSet<string> copyIds) seedGroup =
 				(from patternGroup in groups.Values orderby patternGroup.copies.Count descending select patternGroup).First();
 			Assert.That(seedGroup.copies.Count, Is.EqualTo(3), "The seed has three copies");
 
 			using (DesignModule design = DesignModule.Acquire())
 			{
 				Assert.That(CountPatternConstraints(AssertPatternRebuildRequiresAllCopies(design, context,
-					relations, seedGroup.seed, seedGroup.copies, "circular sketch pattern with 3 copies")).Item2.Item1,
+					relations, seedGroup.seed, seedGroup.copies, "circular sketch pattern with 3 copies")).counts.circular,
 					Is.EqualTo(1));
 			}
 		}

@@ -50,8 +50,8 @@ public partial class SwFromTests
             // A new EntityCache is created on every iteration, so no cache instance is shared
             // between the 20 reads.
             var sketch = SwFrom.Read(fixture.ActiveSketch, fixture, new EntityCache());
-            // The nested tuple count must stay exactly 1 on every read.
-            Assert.That(CountPatternConstraints(sketch).Item2.Item2, Is.EqualTo(1), $"read {i + 1}");
+            // The rectangular pattern count must stay exactly 1 on every read.
+            Assert.That(CountPatternConstraints(sketch).counts.rectangular, Is.EqualTo(1), $"read {i + 1}");
 
             var info = GetLinearPatternInfo(sketch);
 

@@ -91,8 +91,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             Assert.That(model, Is.Not.Null, "A skipped pattern member should not fail the read");
             Assert.That(GetCurveTypes(model), Is.EqualTo(new[] { "Circle", "Circle" }),
                 "The two circles that read stay in the sketch");
-            // The pattern-constraint count sits in the nested tuple at Item2.Item2.
-            int patternConstraints = CountPatternConstraints(model).Item2.Item2;
+            int patternConstraints = CountPatternConstraints(model).counts.rectangular;
             Assert.That(patternConstraints, Is.EqualTo(0),
                 "The short pattern should not be rebuilt");
             Assert.That(logged.Count(line => line.Contains("Dropped a native linear sketch pattern with 2 copies")), Is.EqualTo(1),
@@ -141,7 +140,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 fixture, SwFrom.SketchRelations(fixture.ActiveSketch),
                 (int)SolidWorks.Interop.swconst.swSketchRelationType_e.swSketchREL_OFFSET);
             Assert.That(copiesBySource, Has.Count.EqualTo(1), "Both offsets tie a copy to the one circle");
-            var copies = copiesBySource.Values.Single().Item2;
+            var copies = copiesBySource.Values.Single().Copies;
             Assert.That(copies, Has.Count.EqualTo(2), "The circle has two offset copies");
             double firstRadius = RadiusMm(copies[0]);    // created first -- the one that fails to read
             double newestRadius = RadiusMm(copies[1]);   // created last -- the one the measurement names

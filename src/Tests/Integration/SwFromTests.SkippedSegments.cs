@@ -77,9 +77,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
                     Is.EqualTo(new[] { "FittedSpline", "FittedSpline", "FittedSpline" }),
                     "The seed spline and its two copies");
 
-                var patternCounts = CountPatternConstraints(designSketchObj).Item2;
-                Assert.That(patternCounts.Item2, Is.EqualTo(0), "No RectangularPatternConstraint");
-                Assert.That(patternCounts.Item1, Is.EqualTo(0), "No CircularPatternConstraint");
+                var patternCounts = CountPatternConstraints(designSketchObj).counts;
+                Assert.That(patternCounts.rectangular, Is.EqualTo(0), "No RectangularPatternConstraint");
+                Assert.That(patternCounts.circular, Is.EqualTo(0), "No CircularPatternConstraint");
                 AssertSketchPickles(designSketchObj);
             }
         }
