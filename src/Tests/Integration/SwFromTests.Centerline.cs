@@ -129,8 +129,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var types = new List<string>();
             using (Py.GIL())
             {
-                System.Collections.IEnumerable curvesDict = designSketch.curves.values();
-                foreach (dynamic c in curvesDict)
+                foreach (dynamic c in designSketch.curves.values())
                     types.Add((string)c.__class__.__name__);
             }
             return types;

@@ -26,15 +26,15 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 var ctx = (SketchContext)fixture;
                 var cache = new EntityCache();
 
-                dynamic entities = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
+                dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, ctx, cache);
 
-                var items = GetSketchCounts(entities);
+                var counts = GetSketchCounts(designSketch);
 
                 // Item2 is the curve count and Item1 the point count.
-                Assert.That(items.Item2, Is.EqualTo(1), "Expected 1 curve (circle)");
-                Assert.That(items.Item1, Is.GreaterThanOrEqualTo(1), "At least 1 point (center)");
+                Assert.That(counts.Item2, Is.EqualTo(1), "Expected 1 curve (circle)");
+                Assert.That(counts.Item1, Is.GreaterThanOrEqualTo(1), "At least 1 point (center)");
 
-                var types = GetCurveTypes(entities);
+                var types = GetCurveTypes(designSketch);
                 Assert.That(types, Does.Contain("Circle"),
                     "Full circle should be read as Circle, not Arc");
             }

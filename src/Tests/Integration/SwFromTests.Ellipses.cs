@@ -26,13 +26,12 @@ namespace Fennetec.Addin.SW.Tests.Integration
 				0.050 + 0.030 * cos, 0.050 + 0.030 * sin, 0.0,
 				0.050 - 0.015 * sin, 0.050 + 0.015 * cos, 0.0);
 
-			object swSketch = fx.ActiveSketch;
-			dynamic entities = SwFrom.Read(swSketch, fx, new EntityCache());
+			dynamic designSketch = SwFrom.Read(fx.ActiveSketch, fx, new EntityCache());
 
-			Assert.That(GetCurveTypes(entities), Is.EqualTo(new[] { "Ellipse" }));
+			Assert.That(GetCurveTypes(designSketch), Is.EqualTo(new[] { "Ellipse" }));
 			// The GIL must be held while the dynamic Python objects are accessed.
 			using var _ = Py.GIL();
-			var ellipse = GetFirstCurve(entities);
+			var ellipse = GetFirstCurve(designSketch);
 			Assert.That((double)ellipse.center.x, Is.EqualTo(50.0).Within(1e-6));
 			Assert.That((double)ellipse.center.y, Is.EqualTo(50.0).Within(1e-6));
 			Assert.That((double)ellipse.major_radius, Is.EqualTo(30.0).Within(1e-6));

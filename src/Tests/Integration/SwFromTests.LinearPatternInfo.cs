@@ -16,10 +16,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
             // block while the GIL is held.
             using (Py.GIL())
             {
-                dynamic bld = designSketchObj; 
                 dynamic builtins = Py.Import("builtins");
                 // The values() view is copied into a list so it can be sized and indexed.
-                dynamic constraints = builtins.list(bld.constraints.values());
+                dynamic constraints = builtins.list(designSketchObj.constraints.values());
                 int count = builtins.len(constraints);
                 for (int i = 0; i < count; i++)
                 {

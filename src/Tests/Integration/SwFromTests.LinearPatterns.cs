@@ -1,6 +1,6 @@
 /*
  * Integration tests that draw geometry in a live SolidWorks sketch, read the active sketch with
- * SwFrom.Read using a fresh SketchContext and EntityCache, then inspect the returned symbol
+ * SwFrom.Read using a fresh SketchContext and EntityCache, then inspect the returned design sketch
  * through helper methods. Each test creates its own SketchFixture and disposes it when the method
  * ends. Elliptical-arc checks share one private helper that takes the direction and the expected
  * end points.
@@ -32,12 +32,12 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
             var context = (SketchContext)fixture;
             var cache = new EntityCache();
-            var symbol = SwFrom.Read(fixture.ActiveSketch, context, cache);
+            var designSketch = SwFrom.Read(fixture.ActiveSketch, context, cache);
 
             // The arc has centre (0,0), start (0.02,0), end (0,0.02) and radius 0.02 m, so a full
             // Circle reading would be wrong. Both asserts are needed because a list could hold Arc
             // and Circle together.
-            var types = GetCurveTypes(symbol);
+            var types = GetCurveTypes(designSketch);
             Assert.That(types, Does.Contain("Arc"), "Partial arc should be read as Arc");
             Assert.That(types, Does.Not.Contain("Circle"),
                 "Partial arc should not be misclassified as Circle");
@@ -54,13 +54,13 @@ namespace Fennetec.Addin.SW.Tests.Integration
             ISketch sketch = fixture.ActiveSketch;
             var context = (SketchContext)fixture;
             var cache = new EntityCache();
-            object symbol = SwFrom.Read(sketch, context, cache);
+            object designSketch = SwFrom.Read(sketch, context, cache);
 
             // Only the rectangular pattern count is checked, and it must be exactly 1.
-            Assert.That(CountPatternConstraints(symbol).counts.rectangular, Is.EqualTo(1), "Should produce 1 RectangularPatternConstraint");
-            Assert.That(GetOmissions(symbol), Is.Empty, "A whole pattern read should note no omission");
+            Assert.That(CountPatternConstraints(designSketch).counts.rectangular, Is.EqualTo(1), "Should produce 1 RectangularPatternConstraint");
+            Assert.That(GetOmissions(designSketch), Is.Empty, "A whole pattern read should note no omission");
             // The helper receives the constraint type name and the count 3.
-            AssertPicklesUnsuppressed(symbol, "RectangularPatternConstraint", 3);
+            AssertPicklesUnsuppressed(designSketch, "RectangularPatternConstraint", 3);
         }
 
         [Test]
@@ -72,9 +72,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
             ISketch sketch = fixture.ActiveSketch;
             var context = (SketchContext)fixture;
             var cache = new EntityCache();
-            object symbol = SwFrom.Read(sketch, context, cache);
+            object designSketch = SwFrom.Read(sketch, context, cache);
 
-            Assert.That(CountPatternConstraints(symbol).counts.rectangular, Is.EqualTo(1), "Should produce 1 RectangularPatternConstraint");
+            Assert.That(CountPatternConstraints(designSketch).counts.rectangular, Is.EqualTo(1), "Should produce 1 RectangularPatternConstraint");
         }
 
         [Test]
@@ -111,15 +111,15 @@ namespace Fennetec.Addin.SW.Tests.Integration
 
             var context = (SketchContext)fixture;
             var cache = new EntityCache();
-            var symbol = SwFrom.Read(fixture.ActiveSketch, context, cache);
+            var designSketch = SwFrom.Read(fixture.ActiveSketch, context, cache);
 
             // Exactly one curve, of type EllipticalArc, must come back.
-            Assert.That(GetCurveTypes(symbol), Is.EqualTo(new[] { "EllipticalArc" }));
+            Assert.That(GetCurveTypes(designSketch), Is.EqualTo(new[] { "EllipticalArc" }));
 
             // The curve is a Python object, so its attributes are read while holding the GIL.
             using (Py.GIL())
             {
-                dynamic item = GetFirstCurve(symbol);
+                dynamic item = GetFirstCurve(designSketch);
                 // Radii are checked in millimetres: the major point (0.08,0.05) is 0.03 m from the
                 // centre, giving 30, and the minor point (0.05,0.065) is 0.015 m away, giving 15.
                 Assert.That((double)item.major_radius, Is.EqualTo(30.0).Within(1e-6));

@@ -7,7 +7,6 @@ using Python.Runtime;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using Fennetec.Addin.SW.Conversion;
-using static Fennetec.Addin.SW.Conversion.DesignModule;
 
 namespace Fennetec.Addin.SW.Tests.Integration
 {

@@ -42,7 +42,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, context, cache);
 
-            // Count all constraint types
+            // Count the smooth constraints
             int constraintCount = CountConstraintsByType(designSketch, "SmoothConstraint");
             // Counting only SmoothConstraint entries lets other relations the sketch may hold pass
             // without failing the test.
@@ -86,7 +86,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
             var cache = new EntityCache();
             dynamic designSketch = SwFrom.Read(fixture.ActiveSketch, context, cache);
 
-            // Count all constraint types
+            // Count the smooth constraints
             int constraintCount = CountConstraintsByType(designSketch, "SmoothConstraint");
             Assert.That(constraintCount, Is.EqualTo(1), "Should detect exactly 1 smooth constraint");
 

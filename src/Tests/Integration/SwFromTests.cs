@@ -57,7 +57,7 @@ namespace Fennetec.Addin.SW.Tests.Integration
       Assert.That(GetOmissions(result), Is.Empty, "A whole read should note no omission");
       // Reading an attribute of the Python-side result needs the GIL, which is held until this
       // block ends.
-      using (var gil = global::Python.Runtime.Py.GIL()) {
+      using (global::Python.Runtime.Py.GIL()) {
         Assert.That((bool)result.partially_read, Is.False);
       }
     }
