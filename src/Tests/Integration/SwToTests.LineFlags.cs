@@ -23,18 +23,18 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 // SwTo.Add runs after that block ends.
                 dynamic sketch;
                 // create sketch and points, line with construction=true
-                using (var module = DesignModule.Acquire())
+                using (var designModule = DesignModule.Acquire())
                 {
-                    dynamic dm = module.Module;
-                    sketch = dm.Sketch();
-                    var p1 = dm.Point(id: "p1", x: 0, y: 0, z: 0);
-                    var p2 = dm.Point(id: "p2", x: 100, y: 0, z: 0);
+                    dynamic design = designModule.Module;
+                    sketch = design.Sketch();
+                    var p1 = design.Point(id: "p1", x: 0, y: 0, z: 0);
+                    var p2 = design.Point(id: "p2", x: 100, y: 0, z: 0);
                     // Add both points first
                     sketch.add(p1);
                     sketch.add(p2);
                     // Here construction is the only flag set, so this test and the centerline test
                     // tell apart how SwTo maps each flag.
-                    var line = dm.Line(id: "line1", start: p1, end: p2, construction: true);
+                    var line = design.Line(id: "line1", start: p1, end: p2, construction: true);
                     sketch.add(line);
                 }
 
@@ -57,16 +57,16 @@ namespace Fennetec.Addin.SW.Tests.Integration
             using (var fixture = new SketchFixture(_swApp))
             {
                 dynamic sketch;
-                using (var module = DesignModule.Acquire())
+                using (var designModule = DesignModule.Acquire())
                 {
-                    dynamic dm = module.Module;
-                    sketch = dm.Sketch();
-                    var p1 = dm.Point(id: "p1", x: 0, y: 0, z: 0);
-                    var p2 = dm.Point(id: "p2", x: 100, y: 0, z: 0);
+                    dynamic design = designModule.Module;
+                    sketch = design.Sketch();
+                    var p1 = design.Point(id: "p1", x: 0, y: 0, z: 0);
+                    var p2 = design.Point(id: "p2", x: 100, y: 0, z: 0);
                     // Add both points first
                     sketch.add(p1);
                     sketch.add(p2);
-                    var line = dm.Line(id: "line1", start: p1, end: p2, centerline: true);
+                    var line = design.Line(id: "line1", start: p1, end: p2, centerline: true);
                     sketch.add(line);
                 }
 

@@ -29,9 +29,9 @@ namespace Fennetec.Addin.SW.Tests.Integration
                 // Declared outside the DesignModule scope so the finished model can still be
                 // passed to SwTo.Add after that scope is disposed.
                 dynamic sketch;
-                using (DesignModule d = DesignModule.Acquire())
+                using (DesignModule designModule = DesignModule.Acquire())
                 {
-                    dynamic module = d.Module;
+                    dynamic module = designModule.Module;
                     sketch = module.Sketch();
                     dynamic p1 = module.Point(id: "p1", x: 0, y: 0, z: 0);
                     dynamic p2 = module.Point(id: "p2", x: 20, y: 30, z: 0);
