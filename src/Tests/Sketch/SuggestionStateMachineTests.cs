@@ -62,7 +62,7 @@ namespace Fennetec.Addin.SW.Tests.Sketch
         {
             // Python starts _last_selection_count = None, which forced
             // entering-idle's recompute to fire once. The C# state machine
-            // initializes _prevSelectionCount = 0; on the same revision, the
+            // keeps no selection count between signals; on the same revision, the
             // first idle tick must NOT double-fire (matches Python after its
             // first _attempt_recompute completes ~90-200ms later).
             var sm = new SuggestionStateMachine();
