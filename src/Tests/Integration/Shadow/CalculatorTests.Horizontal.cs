@@ -24,8 +24,8 @@ namespace Fennetec.Addin.SW.Tests.Integration.Shadow
             var cache = new EntityCache();
 
             dynamic actionGroup;
-            // Python objects may only be used while the GIL is held; row is declared outside the
-            // block so the group survives it.
+            // Python objects may only be used while the GIL is held; actionGroup is declared
+            // outside the block so the group survives it.
             using (Py.GIL())
             using (var designModule = DesignModule.Acquire())
             {
