@@ -114,8 +114,9 @@ namespace Fennetec.Addin.SW.Tests.Unit.Core
             Assert.That(text.ToString(), Is.Empty);
         }
 
-        // Two test bodies: the first swallows its own AssertionException, the second expects to
-        // start with no assertion results left over from the first.
+        // Test bodies for the runner tests above: the first swallows its own AssertionException,
+        // the second expects to start with no assertion results left over from the first, and the
+        // rest take a parameter, fail or end inconclusive, with each tear-down counted.
         public class SwallowedFailureHost
         {
             public void FailAndCatch()
